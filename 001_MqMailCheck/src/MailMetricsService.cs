@@ -1,0 +1,14 @@
+using MqCenCore;
+
+namespace MqMailCheck
+{
+    /// <summary>
+    /// Holds no state or behaviour; constructing it has no effect.
+    /// </summary>
+    internal class MailMetricsService
+    {
+        public MailMetricsService()
+        {
+        }
+    }
+}
