@@ -1,0 +1,9 @@
+namespace CyneZo
+{
+    public enum ComparisonResults
+    {
+        NotFound,
+        Same,
+        Different
+    }
+}

@@ -1,0 +1,17 @@
+namespace CyneZo
+{
+    /// <summary>
+    /// A field known to the code by its ID and its column name.
+    /// </summary>
+    public class DeclaredDtsField
+    {
+        public DeclaredDtsField(int id, string name)
+        {
+            ID = id;
+            Name = name;
+        }
+
+        public int ID { get; }
+        public string Name { get; }
+    }
+}

@@ -1,0 +1,21 @@
+namespace CyneZo
+{
+    /// <summary>
+    /// The definition of a field (a row of tblDtsFields): its column Name in Table, and for choice
+    /// fields the choice table it takes its values from.
+    /// </summary>
+    public class Field
+    {
+        public int ID { get; set; }
+        public string Name { get; set; } = "";
+        public string Caption { get; set; } = "";
+        public DataType DataType { get; set; }
+        public string Table { get; set; } = "";
+        public VNDataStore.DataStoreType TableDSType { get; set; }
+        public string ChoiceTable { get; set; } = "";
+        public VNDataStore.DataStoreType ChoiceTable_DSType { get; set; }
+        public string ChoiceTable_IDField { get; set; } = "";
+        public string ChoiceTable_NameField { get; set; } = "";
+        public string ChoiceTable_Where { get; set; } = "";
+    }
+}

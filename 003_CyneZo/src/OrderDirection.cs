@@ -1,0 +1,8 @@
+namespace CyneZo
+{
+    public enum OrderDirection
+    {
+        Ascending,
+        Descending
+    }
+}
