@@ -73,7 +73,7 @@ namespace CyneZo
     public const string FLD_DEPENDENT_TABLE = "tDependentTable";
     public const string FLD_TIMESTAMP = "dTimestamp";
 
-    public string IDField { get; set; }
+    public string IDField { get; set; } = FLD_ID;
     public string NameField { get; set; } = FLD_NAME;
     public string Where { get; set; }
 
@@ -553,6 +553,9 @@ namespace CyneZo
             }
             sqlIns.FinishInsert();
             ChoicesDataStore.ExecuteScalar(sqlIns);
+            // Lookups that missed before the insert must not keep reporting the new choice as absent.
+            _notInDBChoiceNames.Remove(newChoice.Name);
+            _notInDBChoiceIDs.Remove(newChoice.ID);
           }
           // True also covers "already present", so callers cannot tell an insert from a skip by
           // the result alone.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
@@ -9,9 +10,9 @@ using MqUtilsNET;
 namespace CyneZo
 {
     /// <summary>
-    /// One database of the program. Every statement runs through ADO.NET's provider model: the provider
-    /// is looked up by its invariant name (System.Data.SqlClient for SQL Server), so the application's
-    /// .config decides which ADO.NET provider serves it. SQL errors are thrown to the caller.
+    /// One database of the program. Every statement runs through ADO.NET's provider model: SQL Server is
+    /// served by the provider whose invariant name the application setting SqlServerProvider gives,
+    /// System.Data.SqlClient without it. SQL errors are thrown to the caller.
     /// </summary>
     public class VNDataStore
     {
@@ -44,6 +45,10 @@ namespace CyneZo
         }
 
         public const string SQL_SERVER_PROVIDER = "System.Data.SqlClient";
+        public const string SETTING_SQL_SERVER_PROVIDER = "SqlServerProvider";
+
+        public static DbProviderFactory ProviderFactory =>
+            DbProviderFactories.GetFactory(ConfigurationManager.AppSettings[SETTING_SQL_SERVER_PROVIDER] ?? SQL_SERVER_PROVIDER);
 
         public VNDataStore(DataStoreInfo info)
         {
@@ -108,7 +113,7 @@ namespace CyneZo
 
         public DbConnection OpenConnection()
         {
-            DbConnection connection = DbProviderFactories.GetFactory(SQL_SERVER_PROVIDER).CreateConnection();
+            DbConnection connection = ProviderFactory.CreateConnection();
             connection.ConnectionString = ConnectionString;
             connection.Open();
             return connection;
@@ -167,7 +172,7 @@ namespace CyneZo
         {
             return Run(sql, -1, values, command =>
             {
-                DbDataAdapter adapter = DbProviderFactories.GetFactory(SQL_SERVER_PROVIDER).CreateDataAdapter();
+                DbDataAdapter adapter = ProviderFactory.CreateDataAdapter();
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);

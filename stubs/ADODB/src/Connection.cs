@@ -1,8 +1,9 @@
 // Stand-in for the ADODB COM library, which can't be had off Windows: the ADODB members the program
 // calls, carried out over ADO.NET. An ADO connection string names an OLE DB provider for SQL Server
-// (SQLOLEDB, SQLNCLI, MSOLEDBSQL or none); the connection is opened through ADO.NET's provider
-// "System.Data.SqlClient", which the application's .config may point at another provider.
+// (SQLOLEDB, SQLNCLI, MSOLEDBSQL or none); the connection is opened through the ADO.NET provider that
+// the application setting SqlServerProvider names, System.Data.SqlClient without it.
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
@@ -18,6 +19,7 @@ namespace ADODB
     public class Connection
     {
         public const string ADO_NET_PROVIDER = "System.Data.SqlClient";
+        public const string SETTING_SQL_SERVER_PROVIDER = "SqlServerProvider";
 
         private DbConnection _connection;
 
@@ -40,7 +42,7 @@ namespace ADODB
                 builder["User ID"] = UserID;
                 builder["Password"] = Password;
             }
-            _connection = DbProviderFactories.GetFactory(ADO_NET_PROVIDER).CreateConnection();
+            _connection = DbProviderFactories.GetFactory(ConfigurationManager.AppSettings[SETTING_SQL_SERVER_PROVIDER] ?? ADO_NET_PROVIDER).CreateConnection();
             _connection.ConnectionString = builder.ConnectionString;
             _connection.Open();
         }

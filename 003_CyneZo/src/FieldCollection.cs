@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+namespace CyneZo
+{
+    /// <summary>
+    /// The fields of a project, read from tblDtsFields in the project's database. A field's table is the
+    /// project's main table and its data store the project's records store unless the row says
+    /// otherwise.
+    /// </summary>
+    public class FieldCollection
+    {
+        public const string TBL_DTS_FIELDS = "tblDtsFields";
+
+        public FieldCollection(VNDataStore fieldsDS, string mainDataTable)
+        {
+            DataSet ds = fieldsDS.ExecuteQuery("SELECT * FROM [" + TBL_DTS_FIELDS + "] ORDER BY [nID]");
+            foreach (DataRow row in ds.Tables[0].Rows)
+            {
+                VNDataRow field = new VNDataRow(row);
+                List.Add(new Field
+                {
+                    ID = field.GetL("nID"),
+                    Name = field.Get("tName"),
+                    Caption = field.Get("tCaption"),
+                    DataType = (DataType)field.GetL("nDataType"),
+                    Table = field.Get("tTable") == "" ? mainDataTable : field.Get("tTable"),
+                    TableDSType = field.GetL("nTableDSType") == 0 ? VNDataStore.DataStoreType.Records : (VNDataStore.DataStoreType)field.GetL("nTableDSType"),
+                    ChoiceTable = field.Get("tChoiceTable"),
+                    ChoiceTable_DSType = (VNDataStore.DataStoreType)field.GetL("nChoiceTableDSType"),
+                    ChoiceTable_IDField = field.Get("tChoiceTableIDField"),
+                    ChoiceTable_NameField = field.Get("tChoiceTableNameField"),
+                    ChoiceTable_Where = field.Get("tChoiceTableWhere")
+                });
+            }
+        }
+
+        public List<Field> List { get; } = new List<Field>();
+
+        /// <summary>
+        /// The field with that ID, null when the project has none.
+        /// </summary>
+        public Field GetField(int fieldID)
+        {
+            return List.FirstOrDefault(f => f.ID == fieldID);
+        }
+
+        public Field GetField(DeclaredDtsField field)
+        {
+            return GetField(field.ID);
+        }
+
+        /// <summary>
+        /// The first field with that column name, compared without case.
+        /// </summary>
+        public Field GetFirstField(string name)
+        {
+            return List.FirstOrDefault(f => string.Equals(f.Name, name, System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        public bool Exists(int fieldID)
+        {
+            return GetField(fieldID) != null;
+        }
+    }
+}

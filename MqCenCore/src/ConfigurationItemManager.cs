@@ -1,0 +1,75 @@
+using System;
+using System.ComponentModel;
+using System.Reflection;
+using CyneZo;
+using MqUtilsNET;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The program's settings: a row of tblSettings (tName, tValue) in the settings data store for each
+    /// setting that has a value. A setting without a row has its default.
+    /// </summary>
+    public class ConfigurationItemManager
+    {
+        public const string TBL_SETTINGS = "tblSettings";
+
+        /// <summary>
+        /// The settings, stored under these names; DefaultValue gives the value of a setting that
+        /// isn't stored.
+        /// </summary>
+        public enum Setting
+        {
+            InboundMailBoxFull,
+            AlwaysUnarchivedEmails,
+            MailIntegrUseTidyDLL,
+            MailboxSetting,
+            UseDotNetSmtpMailSender,
+            CompanyEmailFromAddr,
+            /// <summary>Minutes between two mail checks.</summary>
+            [DefaultValue("2")]
+            RefreshTime,
+            Username,
+            Port,
+            EnableTLC,
+            OrganizationMainService,
+            PROFILE_FIELD_IDs_SIS,
+            UserImportVirtualRecordUniqueFields,
+            MqActionsMode,
+            MqEmploymentStatusMode,
+            GSuiteIntegration,
+            EnginePropertyAzureAutEnabled,
+            MSAZURE_ENABLE
+        }
+
+        private readonly MqCensusSessionCore _session;
+
+        public ConfigurationItemManager(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        public static string GetDefaultValue(Setting setting)
+        {
+            DefaultValueAttribute attribute = typeof(Setting).GetField(setting.ToString()).GetCustomAttribute<DefaultValueAttribute>();
+            return attribute == null ? "" : Convert.ToString(attribute.Value);
+        }
+
+        public string GetSettingValue(Setting setting)
+        {
+            object value = _session.DataStore(VNDataStore.DataStoreType.VN_GLOBAL_AND_PROJECTS_SETTINGS_DATASTORE)
+                .ExecuteScalar("SELECT [tValue] FROM [" + TBL_SETTINGS + "] WHERE [tName] = @p0", setting.ToString());
+            return value == null || value is DBNull ? GetDefaultValue(setting) : MqCenUtils.IfNull(value);
+        }
+
+        public int GetSettingValueL(Setting setting)
+        {
+            return MqCenUtils.IfNullL(GetSettingValue(setting));
+        }
+
+        public YesNo.Values GetSettingValueYN(Setting setting)
+        {
+            return MqCenUtils.IfNullBoolean(GetSettingValue(setting)) ? YesNo.Values.Yes : YesNo.Values.no;
+        }
+    }
+}

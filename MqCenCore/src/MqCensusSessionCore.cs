@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using CyneZo;
+using MqUtilsNET;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// A session of the program: the data stores named by the session file, the settings and the
+    /// projects. The session file holds a "DataStoreType=connection string" line for each data store:
+    /// <code>
+    /// cenDef=Data Source=/srv/program/sql;Initial Catalog=MqDef
+    /// cenUsers=Data Source=/srv/program/sql;Initial Catalog=MqUsers
+    /// License=Data Source=/srv/program/sql;Initial Catalog=Licenses_mdb
+    /// </code>
+    /// </summary>
+    public class MqCensusSessionCore
+    {
+        private string _userName = "";
+        private ConfigurationItemManager _settings;
+
+        public VNDataStoreCollection DataStores { get; private set; } = new VNDataStoreCollection();
+        public VNProjectCollection Projects { get; private set; }
+        public bool IsOpen { get; private set; }
+
+        public ConfigurationItemManager Settings => _settings ?? (_settings = new ConfigurationItemManager(this));
+
+        /// <summary>
+        /// Opens a session for a trusted caller, a service or a server part of the program, without a
+        /// password: the caller passes its trusted code. Gives false, with the reason logged, when the
+        /// session file can't be read, names no definitions data store, or that database can't be
+        /// reached.
+        /// </summary>
+        public bool OpenTrustedSession(string user, string sessionFile, string trustedCode)
+        {
+            CloseSession();
+            if (string.IsNullOrEmpty(trustedCode))
+            {
+                MqEventLog.LogWarning("A trusted session needs the caller's trusted code.");
+                return false;
+            }
+            VNDataStoreCollection dataStores = ReadDataStores(sessionFile);
+            VNDataStore def = dataStores.Get(VNDataStore.DataStoreType.cenDef);
+            if (def == null || !def.TestConnection())
+            {
+                MqEventLog.LogWarning("No session opened for " + user + ": the session file " + sessionFile + " names no definitions data store that can be reached.");
+                return false;
+            }
+            DataStores = dataStores;
+            _userName = user ?? "";
+            Projects = new VNProjectCollection(this);
+            IsOpen = true;
+            MqEventLog.LogInformation("Opened a trusted session for " + _userName + " in " + def.DatabaseFullName, MqEventLog.EventLogLevel.Debug);
+            return true;
+        }
+
+        /// <summary>
+        /// The data stores a session file names; lines whose name is no DataStoreType are left out.
+        /// </summary>
+        public static VNDataStoreCollection ReadDataStores(string sessionFile)
+        {
+            VNDataStoreCollection dataStores = new VNDataStoreCollection();
+            foreach (KeyValuePair<string, string> store in VNLogonInfoFile.ReadValues(sessionFile))
+            {
+                if (Enum.TryParse(store.Key, true, out VNDataStore.DataStoreType type))
+                {
+                    DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = store.Value };
+                    if (!builder.TryGetValue("Initial Catalog", out object database))
+                    {
+                        builder.TryGetValue("Database", out database);
+                    }
+                    dataStores.Add(new VNDataStore(store.Value, Convert.ToString(database)) { DSType = type });
+                }
+            }
+            return dataStores;
+        }
+
+        public void CloseSession()
+        {
+            IsOpen = false;
+            DataStores = new VNDataStoreCollection();
+            Projects = null;
+            _settings = null;
+        }
+
+        public string GetUserName()
+        {
+            return _userName;
+        }
+
+        /// <summary>
+        /// The session's data store of that type. Without its own, the settings data store is the
+        /// definitions data store.
+        /// </summary>
+        public VNDataStore DataStore(VNDataStore.DataStoreType type)
+        {
+            VNDataStore ds = DataStores.Get(type);
+            if (ds == null && type == VNDataStore.DataStoreType.VN_GLOBAL_AND_PROJECTS_SETTINGS_DATASTORE)
+            {
+                ds = DataStores.Get(VNDataStore.DataStoreType.cenDef);
+            }
+            return ds;
+        }
+
+        public VNDataStore GetUsersDataStore()
+        {
+            return DataStore(VNDataStore.DataStoreType.cenUsers);
+        }
+
+        /// <summary>
+        /// The project with that ID; without useCache it is read again from the database. Null when
+        /// there is none.
+        /// </summary>
+        public VNProject OpenProject(int projectID, bool useCache = true)
+        {
+            return useCache ? Projects?.Get(projectID) : VNProjectCollection.Load(this, projectID, null);
+        }
+
+        public VNProject OpenProject(string projectName, bool useCache = true)
+        {
+            return useCache ? Projects?.Get(projectName) : VNProjectCollection.Load(this, 0, projectName);
+        }
+    }
+}

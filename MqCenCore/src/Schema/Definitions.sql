@@ -1,0 +1,41 @@
+-- The definitions database (cenDef): the projects, the settings, the registry of choice tables and
+-- the ID pools.
+CREATE TABLE [tblProjects] (
+    [nID] [int] NOT NULL,
+    [tName] [varchar](255) NOT NULL,
+    [nTemplateID] [int] NOT NULL,
+    [tDatabase] [varchar](255) NOT NULL,
+    [tMainDataTable] [varchar](255) NULL,
+    CONSTRAINT [PK_tblProjects] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblSettings] (
+    [tName] [varchar](255) NOT NULL,
+    [tValue] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblSettings] PRIMARY KEY ([tName])
+)
+GO
+CREATE TABLE [tblDtsFieldValueTables] (
+    [tSourceTableName] [varchar](255) NOT NULL,
+    [nDSType] [int] NOT NULL,
+    [nID] [int] NULL,
+    [tName] [varchar](255) NULL,
+    [tCaption] [varchar](255) NULL,
+    [fChoiceOrder] [bit] NULL,
+    [fEditable] [bit] NULL,
+    [fFilterContext] [bit] NULL,
+    [nFilterProject] [int] NULL,
+    [nType] [int] NULL,
+    [nLayout] [int] NULL,
+    [tDependentTable] [varchar](255) NULL,
+    [dTimestamp] [datetime] NULL
+)
+GO
+CREATE TABLE [tblNextID] (
+    [tName] [varchar](255) NOT NULL,
+    [nID] [int] NOT NULL
+)
+GO
+CREATE TABLE [tblNextObjectID] (
+    [nNewQueryID] [int] NOT NULL
+)

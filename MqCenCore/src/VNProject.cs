@@ -1,0 +1,149 @@
+using System.Data;
+using CyneZo;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// A project (a row of tblProjects): its records live in the table MainDataTable of its own
+    /// database, on the server of the definitions database, with its fields in tblDtsFields there.
+    /// </summary>
+    public class VNProject
+    {
+        public const string DEFAULT_MAIN_DATA_TABLE = "tblDts";
+
+        /// <summary>
+        /// The template a project was made from (nTemplateID). Names that callers use for the same
+        /// template share its value.
+        /// </summary>
+        public enum ProjTemplate
+        {
+            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1,
+            Users = 2, User = 2, USER = 2, UserAccounts = 2,
+            Configurations = 3, ConfigurationItems = 3, ConfigurationItem = 3,
+            HelpDesk = 4, HelpDeskTickets = 4,
+            Action = 5, ActionsProject = 5,
+            ImportConfigurationV2 = 6,
+            ImportConfigurations = 7,
+            IMPORT_RULES = 8,
+            ConfigurationSetup = 9,
+            Connectors = 10,
+            Oauth2Token = 11,
+            CMActions = 12,
+            RequestsProj = 13,
+            AssetsGOOGLE = 14,
+            GoogleAssets = 15,
+            TEMPL_VND_ASSETS_MAIN = 16,
+            TEMPL_VND_MAIN_WORKFLOWS = 17,
+            Transactions = 18,
+            SWInventory = 19,
+            People = 20,
+            PROJ_SBI = 21,
+            MailServices = 22,
+            Locations = 23,
+            HardwareAssetManagement = 24,
+            AssetManagement = 25,
+            ExternalDataExchange = 26,
+            EmployeeManager = 27,
+            ENTRA_DEVICE = 28,
+            DTSFile = 29,
+            COMPUTER = 30,
+            AzureAD_RecentUsers = 31,
+            AuEmployeesAzure = 32,
+            AssetTeacherDevice = 33,
+            ActionsForGoogleAssetsWarning = 34
+        }
+
+        /// <summary>
+        /// The data store roles that mean the project's own database.
+        /// </summary>
+        public static readonly VNDataStore.DataStoreType[] ProjectDataStoreTypes =
+        {
+            VNDataStore.DataStoreType.Records, VNDataStore.DataStoreType.VNDB, VNDataStore.DataStoreType.SQL,
+            VNDataStore.DataStoreType.MSSQLQuariria, VNDataStore.DataStoreType.UserData, VNDataStore.DataStoreType.Action,
+            VNDataStore.DataStoreType.ActionsDataRecords, VNDataStore.DataStoreType.VN_PROJ_WORKFLOW_DATASTORE
+        };
+
+        private VNDataStoreCollection _dataStores;
+        private FieldCollection _fields;
+
+        public VNProject(MqCensusSessionCore session, VNDataRow row)
+        {
+            Session = session;
+            ID = row.GetL("nID");
+            Name = row.Get("tName");
+            TemplateID = row.GetL("nTemplateID");
+            DatabaseName = row.Get("tDatabase");
+            MainDataTable = row.Get("tMainDataTable") == "" ? DEFAULT_MAIN_DATA_TABLE : row.Get("tMainDataTable");
+            Records = new DtsRecordCollection(this);
+        }
+
+        public MqCensusSessionCore Session { get; }
+        public int ID { get; }
+        public string Name { get; }
+        public int TemplateID { get; }
+        public string DatabaseName { get; }
+        public string MainDataTable { get; }
+        public DtsRecordCollection Records { get; }
+
+        /// <summary>
+        /// The session's data stores, with the project's own database in its roles.
+        /// </summary>
+        public VNDataStoreCollection VNDataStores
+        {
+            get
+            {
+                if (_dataStores == null)
+                {
+                    VNDataStoreCollection stores = new VNDataStoreCollection();
+                    foreach (VNDataStore.DataStoreType type in System.Enum.GetValues(typeof(VNDataStore.DataStoreType)))
+                    {
+                        VNDataStore ds = Session.DataStore(type);
+                        if (ds != null)
+                        {
+                            stores.Add(ds);
+                        }
+                    }
+                    VNDataStore def = Session.DataStore(VNDataStore.DataStoreType.cenDef);
+                    foreach (VNDataStore.DataStoreType type in ProjectDataStoreTypes)
+                    {
+                        stores.Add(new VNDataStore(def.ConnectionString, DatabaseName) { DSType = type });
+                    }
+                    _dataStores = stores;
+                }
+                return _dataStores;
+            }
+        }
+
+        public VNDataStore DataStore(VNDataStore.DataStoreType type)
+        {
+            return VNDataStores.Get(type);
+        }
+
+        public FieldCollection Fields => _fields ?? (_fields = new FieldCollection(DataStore(VNDataStore.DataStoreType.Records), MainDataTable));
+
+        public FieldValueCollection FieldValuesToSave()
+        {
+            return new FieldValueCollection(this);
+        }
+
+        public DataSet ExecuteQuery(string sql)
+        {
+            return DataStore(VNDataStore.DataStoreType.Records).ExecuteQuery(sql);
+        }
+
+        public DataSet ExecuteQuery(SQLStatementBuilder sql)
+        {
+            return DataStore(VNDataStore.DataStoreType.Records).ExecuteQuery(sql);
+        }
+
+        public int ExecuteNonQuery(SQLStatementBuilder sql)
+        {
+            return DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery(sql);
+        }
+
+        public object ExecuteScalar(string sql)
+        {
+            return DataStore(VNDataStore.DataStoreType.Records).ExecuteScalar(sql);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using CyneZo;
+
+namespace Tests
+{
+    /// <summary>
+    /// A fresh SQL Server for a test: a new folder of the stand-in, which makes a database on first use.
+    /// </summary>
+    internal static class TestServer
+    {
+        public static string NewFolder()
+        {
+            return Path.Combine(Path.GetTempPath(), "mq-tests", Guid.NewGuid().ToString("N"));
+        }
+
+        /// <summary>
+        /// Writes a session file naming the definitions database MqDef on the server, and a service
+        /// logon info file for it, in the server's folder; MQ_LOGON_INFO_FILE points at it. Returns the
+        /// logon info file's path.
+        /// </summary>
+        public static string WriteLogonInfo(string server)
+        {
+            Directory.CreateDirectory(server);
+            File.WriteAllText(Path.Combine(server, "Session.txt"), "# data stores\ncenDef=Data Source=" + server + ";Initial Catalog=MqDef\n");
+            string logonInfo = Path.Combine(server, "ServiceLogonInfo.txt");
+            File.WriteAllText(logonInfo, "User=Administrator\nCenSessionFile=Session.txt\n");
+            Environment.SetEnvironmentVariable("MQ_LOGON_INFO_FILE", logonInfo);
+            return logonInfo;
+        }
+
+        public static VNDataStore Store(string server, string database, VNDataStore.DataStoreType type)
+        {
+            return new VNDataStore(new DataStoreInfo { DSType = type, Location = server, Name = database, Provider = VNDataStore.DataStoreProvider.cenSQLServer });
+        }
+    }
+}
