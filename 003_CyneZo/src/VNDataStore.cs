@@ -106,10 +106,12 @@ namespace CyneZo
         public string DatabaseFullName => Location + "." + DatabaseName;
         public string ConnectionString { get; }
 
+        private CMqDataStore _mqDataStore;
+
         /// <summary>
-        /// The same database for the ADO based tools.
+        /// The same database for the ADO based tools, which keep its connection open.
         /// </summary>
-        public CMqDataStore MQDataStore => new CMqDataStore("Provider=SQLOLEDB;" + ConnectionString, DatabaseName);
+        public CMqDataStore MQDataStore => _mqDataStore ?? (_mqDataStore = new CMqDataStore("Provider=SQLOLEDB;" + ConnectionString, DatabaseName));
 
         public DbConnection OpenConnection()
         {

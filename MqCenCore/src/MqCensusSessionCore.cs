@@ -22,7 +22,6 @@ namespace MqCenCore
 
         public VNDataStoreCollection DataStores { get; private set; } = new VNDataStoreCollection();
         public VNProjectCollection Projects { get; private set; }
-        public bool IsOpen { get; private set; }
 
         public ConfigurationItemManager Settings => _settings ?? (_settings = new ConfigurationItemManager(this));
 
@@ -30,7 +29,7 @@ namespace MqCenCore
         /// Opens a session for a trusted caller, a service or a server part of the program, without a
         /// password: the caller passes its trusted code. Gives false, with the reason logged, when the
         /// session file can't be read, names no definitions data store, or that database can't be
-        /// reached.
+        /// reached or read.
         /// </summary>
         public bool OpenTrustedSession(string user, string sessionFile, string trustedCode)
         {
@@ -40,19 +39,27 @@ namespace MqCenCore
                 MqEventLog.LogWarning("A trusted session needs the caller's trusted code.");
                 return false;
             }
-            VNDataStoreCollection dataStores = ReadDataStores(sessionFile);
-            VNDataStore def = dataStores.Get(VNDataStore.DataStoreType.cenDef);
-            if (def == null || !def.TestConnection())
+            try
             {
-                MqEventLog.LogWarning("No session opened for " + user + ": the session file " + sessionFile + " names no definitions data store that can be reached.");
+                VNDataStoreCollection dataStores = ReadDataStores(sessionFile);
+                VNDataStore def = dataStores.Get(VNDataStore.DataStoreType.cenDef);
+                if (def == null || !def.TestConnection())
+                {
+                    MqEventLog.LogWarning("No session opened for " + user + ": the session file " + sessionFile + " names no definitions data store that can be reached.");
+                    return false;
+                }
+                DataStores = dataStores;
+                _userName = user ?? "";
+                Projects = new VNProjectCollection(this);
+                MqEventLog.LogInformation("Opened a trusted session for " + _userName + " in " + def.DatabaseFullName, MqEventLog.EventLogLevel.Debug);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+                CloseSession();
                 return false;
             }
-            DataStores = dataStores;
-            _userName = user ?? "";
-            Projects = new VNProjectCollection(this);
-            IsOpen = true;
-            MqEventLog.LogInformation("Opened a trusted session for " + _userName + " in " + def.DatabaseFullName, MqEventLog.EventLogLevel.Debug);
-            return true;
         }
 
         /// <summary>
@@ -78,7 +85,6 @@ namespace MqCenCore
 
         public void CloseSession()
         {
-            IsOpen = false;
             DataStores = new VNDataStoreCollection();
             Projects = null;
             _settings = null;
