@@ -36,10 +36,19 @@ namespace CyneZo
             return MqCenUtils.IfNullL(_ds.ExecuteScalar("SELECT COUNT(*) FROM sys.objects WHERE type = 'U' AND name = @p0", _tableName)) > 0;
         }
 
+        /// <summary>
+        /// The table's column names, in their order.
+        /// </summary>
+        private List<string> ColumnNames()
+        {
+            DataSet columns = _ds.ExecuteQuery("SELECT sys.columns.name FROM sys.columns INNER JOIN sys.objects ON sys.columns.object_id = sys.objects.object_id " +
+                "WHERE sys.objects.name = @p0 ORDER BY sys.columns.column_id", _tableName);
+            return columns.Tables[0].Rows.Cast<DataRow>().Select(row => MqCenUtils.IfNull(row[0])).ToList();
+        }
+
         public bool FieldExists(string fieldName)
         {
-            return MqCenUtils.IfNullL(_ds.ExecuteScalar("SELECT COUNT(*) FROM sys.columns INNER JOIN sys.objects ON sys.columns.object_id = sys.objects.object_id " +
-                "WHERE sys.objects.name = @p0 AND sys.columns.name = @p1", _tableName, fieldName)) > 0;
+            return ColumnNames().Contains(fieldName, StringComparer.OrdinalIgnoreCase);
         }
 
         public bool RecordExists(string fieldName, string value, string where)
@@ -82,10 +91,7 @@ namespace CyneZo
         /// </summary>
         public int FirstMatchInFields(string value, string fieldPrefix, string returnField, bool caseSensitive)
         {
-            DataSet columns = _ds.ExecuteQuery("SELECT sys.columns.name FROM sys.columns INNER JOIN sys.objects ON sys.columns.object_id = sys.objects.object_id " +
-                "WHERE sys.objects.name = @p0 ORDER BY sys.columns.column_id", _tableName);
-            List<string> matching = columns.Tables[0].Rows.Cast<DataRow>().Select(row => MqCenUtils.IfNull(row[0]))
-                .Where(name => name.StartsWith(fieldPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<string> matching = ColumnNames().Where(name => name.StartsWith(fieldPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
             if (matching.Count == 0)
             {
                 return ChoiceTable.ID_NotFound;

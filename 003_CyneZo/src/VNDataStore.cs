@@ -240,12 +240,8 @@ namespace CyneZo
         /// </summary>
         public int Execute_GetID(SQLStatement sql)
         {
-            DataSet ds = ExecuteQuery(sql.GetSQL());
-            if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
-            {
-                return MqCenUtils.IfNullL(ds.Tables[0].Rows[0][0]);
-            }
-            return ChoiceTable.ID_NotFound;
+            VNDataRow row = GetRow(sql);
+            return row == null ? ChoiceTable.ID_NotFound : MqCenUtils.IfNullL(row.DataRow[0]);
         }
 
         /// <summary>
