@@ -609,6 +609,7 @@ namespace CyneZo
         sql.Start_Delete(SourceTableName, 0);
         sql.AddEqualCondition(FLD_ID, choiceIDToRemove);
         ChoicesDataStore.ExecuteNonQuery(sql);
+        _choiceValues.RemoveAll((c) => c.ID == choiceIDToRemove);
       }
       catch (Exception e) { MqEventLog.LogError(e); }
     }
@@ -621,6 +622,7 @@ namespace CyneZo
         sql.Start_Delete(SourceTableName, 0);
         sql.AddEqualCondition(FLD_NAME, choiceNameToRemove);
         ChoicesDataStore.ExecuteNonQuery(sql);
+        _choiceValues.RemoveAll((c) => string.Equals(c.Name, choiceNameToRemove, StringComparison.OrdinalIgnoreCase));
       }
       catch (Exception e) { MqEventLog.LogError(e); }
     }
@@ -982,8 +984,8 @@ namespace CyneZo
       {
         if (!string.IsNullOrWhiteSpace(name))
         {
-          // The cache match uses C# string equality, so it is case- and whitespace-sensitive.
-          if (!_choiceValues.Exists((c) => c.Name == name))
+          // The cache matches names without case, as the database does.
+          if (!_choiceValues.Exists((c) => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
           {
             // Unknown names are remembered, so each one is queried at most once per instance.
             if (!_notInDBChoiceNames.Contains(name))
@@ -1012,7 +1014,7 @@ namespace CyneZo
           }
           else
           {
-            value = _choiceValues.First((c) => c.Name == name);
+            value = _choiceValues.First((c) => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
           }
         }
       }

@@ -116,8 +116,9 @@ namespace CyneZo
                 }
                 // Both files under Support in the tools folder are overwritten. An error earlier
                 // in the method means neither file is written.
-                File.WriteAllText(Path.Combine(BRAVOVIOInstallationPaths.ToolsFolder(), "Support\\CollationDropIndexes.sql"), strDropScripts);
-                File.WriteAllText(Path.Combine(BRAVOVIOInstallationPaths.ToolsFolder(), "Support\\CollationCreateIndexes.sql"), strCreateScripts);
+                string supportFolder = Directory.CreateDirectory(Path.Combine(BRAVOVIOInstallationPaths.ToolsFolder(), "Support")).FullName;
+                File.WriteAllText(Path.Combine(supportFolder, "CollationDropIndexes.sql"), strDropScripts);
+                File.WriteAllText(Path.Combine(supportFolder, "CollationCreateIndexes.sql"), strCreateScripts);
             }
             catch (Exception ex)
             {
@@ -204,9 +205,9 @@ namespace CyneZo
                             }
                             else
                             {
-                                // max_length is in bytes; halving assumes two bytes per character,
-                                // so 100 becomes (50).
-                                strFieldDataType = strFieldDataType + "(" + (fieldSize / 2) + ")";
+                                // max_length is in bytes: nchar and nvarchar hold two a character.
+                                bool twoBytes = strFieldDataType.Equals("nchar", StringComparison.OrdinalIgnoreCase) || strFieldDataType.Equals("nvarchar", StringComparison.OrdinalIgnoreCase);
+                                strFieldDataType = strFieldDataType + "(" + (twoBytes ? fieldSize / 2 : fieldSize) + ")";
                             }
                             tableField.FieldDataType = strFieldDataType;
                             MqEventLog.LogInformation("Adding " + tableField.TableName + "." + tableField.FieldName + " to the fields without default collation", MqEventLog.EventLogLevel.Trace);

@@ -926,6 +926,16 @@ namespace CyneZo
                         _value = ((int)value).ToString();
                     }
 
+                    if (value is decimal)
+                    {
+                        _value = ((decimal)value).ToString();
+                    }
+
+                    if (value is bool)
+                    {
+                        _value = (bool)value ? "1" : "0";
+                    }
+
                     if(value == null)
                     {
                         _value = "NULL";

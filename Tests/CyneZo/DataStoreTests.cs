@@ -79,6 +79,53 @@ namespace CyneZo.Tests
         }
 
         [TestMethod()]
+        public void ChoiceFoundByNameInOtherCaseIsListedOnceTest()
+        {
+            ChoiceTableDef colours = new ChoiceTableDef { ID = 7, SourceTableName = "tblColour", DSType = VNDataStore.DataStoreType.cenDef, Caption = "Colour", DefaultChoices = new[] { "Red", "Yellow" } };
+            ChoiceTable table = ChoiceTable.CreateAndRegister(colours, _stores);
+
+            Assert.AreEqual("Yellow", table.GetName(2));
+            Assert.AreEqual(2, table.GetID("yellow"));
+            CollectionAssert.AreEqual(new[] { 2, 1 }, table.GetAllChoices().ConvertAll(c => c.ID));
+        }
+
+        [TestMethod()]
+        public void RemovedChoiceLeavesTheTablesCacheTest()
+        {
+            ChoiceTableDef colours = new ChoiceTableDef { ID = 7, SourceTableName = "tblColour", DSType = VNDataStore.DataStoreType.cenDef, Caption = "Colour", DefaultChoices = new[] { "Red", "Navy" } };
+            ChoiceTable table = ChoiceTable.CreateAndRegister(colours, _stores);
+            Assert.AreEqual("Navy", table.GetName(2));
+
+            table.RemoveChoice(2);
+
+            Assert.AreEqual("", table.GetName(2));
+            Assert.IsFalse(table.ValueExists(2));
+        }
+
+        [TestMethod()]
+        public void CollationKeepsTheColumnSizesAndWritesScriptsInSupportTest()
+        {
+            string install = TestServer.NewFolder();
+            System.Environment.SetEnvironmentVariable("MQ_INSTALL_FOLDER", install);
+            _def.ExecuteNonQuery("CREATE TABLE [tblNote]([nID] [int] NOT NULL, [tText] [varchar](100) COLLATE Latin1_General_CS_AS NULL, [tWide] [nvarchar](40) COLLATE Latin1_General_CS_AS NULL)");
+            try
+            {
+                SQLCollation.GenerateScripts(new System.Collections.Generic.List<VNDataStore> { _def });
+                SQLCollation.UpdateColumns(new System.Collections.Generic.List<VNDataStore> { _def });
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("MQ_INSTALL_FOLDER", null);
+            }
+
+            DataTable columns = _def.ExecuteQuery("SELECT c.name, c.max_length, c.collation_name FROM sys.columns c, sys.objects o WHERE c.object_id = o.object_id AND o.name = 'tblNote' AND c.name <> 'nID' ORDER BY c.name").Tables[0];
+            Assert.AreEqual(100, VNDataRow.GetL(columns.Rows[0], "max_length"));
+            Assert.AreEqual(80, VNDataRow.GetL(columns.Rows[1], "max_length"));
+            Assert.AreEqual(_def.Collation(), VNDataRow.Get(columns.Rows[0], "collation_name"));
+            Assert.IsTrue(System.IO.File.Exists(System.IO.Path.Combine(install, "Tools", "Support", "CollationDropIndexes.sql")));
+        }
+
+        [TestMethod()]
         public void IDGeneratorKeepsOneCounterForEachTableTest()
         {
             _def.ExecuteNonQuery("CREATE TABLE [tblA]([nID] [int] NOT NULL)");

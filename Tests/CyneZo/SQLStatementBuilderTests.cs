@@ -40,6 +40,18 @@ namespace CyneZo.Tests
         }
 
         [TestMethod()]
+        public void InsertValuesWriteDecimalsAndBoolsTest()
+        {
+            SQLStatementBuilder sb = new SQLStatementBuilder();
+            sb.Start_Insert("tblDock");
+            sb.AddInsertFields("[nID]", "[tName]", "[nLength]", "[bFree]");
+            sb.AddInsertFieldValues(20, "Dock", 45.5m, true);
+            sb.FinishInsertMultipleRecords();
+
+            StringAssert.Contains(sb.ToString(), "VALUES (20, 'Dock', 45.5, 1)");
+        }
+
+        [TestMethod()]
         public void UpdateClampsDatesBeforeSqlServerMinimumTest()
         {
             SQLStatementBuilder sb = new SQLStatementBuilder();
