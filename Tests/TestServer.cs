@@ -15,14 +15,15 @@ namespace Tests
         }
 
         /// <summary>
-        /// Writes a session file naming the definitions database MqDef on the server, and a service
-        /// logon info file for it, in the server's folder; MQ_LOGON_INFO_FILE points at it. Returns the
-        /// logon info file's path.
+        /// Writes a session file naming the definitions database MqDef on the server (and the users
+        /// database MqUsers when withUsers is set), and a service logon info file for it, in the
+        /// server's folder; MQ_LOGON_INFO_FILE points at it. Returns the logon info file's path.
         /// </summary>
-        public static string WriteLogonInfo(string server)
+        public static string WriteLogonInfo(string server, bool withUsers = false)
         {
             Directory.CreateDirectory(server);
-            File.WriteAllText(Path.Combine(server, "Session.txt"), "# data stores\ncenDef=Data Source=" + server + ";Initial Catalog=MqDef\n");
+            File.WriteAllText(Path.Combine(server, "Session.txt"), "# data stores\ncenDef=Data Source=" + server + ";Initial Catalog=MqDef\n" +
+                (withUsers ? "cenUsers=Data Source=" + server + ";Initial Catalog=MqUsers\n" : ""));
             string logonInfo = Path.Combine(server, "ServiceLogonInfo.txt");
             File.WriteAllText(logonInfo, "User=Administrator\nCenSessionFile=Session.txt\n");
             Environment.SetEnvironmentVariable("MQ_LOGON_INFO_FILE", logonInfo);

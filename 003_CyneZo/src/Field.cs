@@ -17,5 +17,14 @@ namespace CyneZo
         public string ChoiceTable_IDField { get; set; } = "";
         public string ChoiceTable_NameField { get; set; } = "";
         public string ChoiceTable_Where { get; set; } = "";
+        /// <summary>
+        /// The data stores of the field's project, where its choice table is.
+        /// </summary>
+        public VNDataStoreCollection DataStores { get; set; }
+
+        /// <summary>
+        /// The field's choice table; null when it takes its values from none.
+        /// </summary>
+        public CyneZo.ChoiceTable ChoiceValues => string.IsNullOrEmpty(ChoiceTable) || DataStores == null ? null : new CyneZo.ChoiceTable(this, DataStores);
     }
 }

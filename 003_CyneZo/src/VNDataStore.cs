@@ -230,6 +230,15 @@ namespace CyneZo
             return GetRow(sql.GetSQL());
         }
 
+        /// <summary>
+        /// The first row of the SQL, its values as parameters @p0, @p1, ...; null when there is none.
+        /// </summary>
+        public VNDataRow GetRow(string sql, params object[] values)
+        {
+            DataSet ds = ExecuteQuery(sql, values);
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? new VNDataRow(ds.Tables[0].Rows[0]) : null;
+        }
+
         public VNDataRowCollection ExecuteQuery_GetRows(SQLStatement sql)
         {
             return new VNDataRowCollection(ExecuteQuery(sql.GetSQL()));
@@ -245,11 +254,11 @@ namespace CyneZo
         }
 
         /// <summary>
-        /// The first column of every row as IDs.
+        /// The first column of every row as IDs; the values are parameters @p0, @p1, ...
         /// </summary>
-        public int[] Execute_GetIDs(string sql)
+        public int[] Execute_GetIDs(string sql, params object[] values)
         {
-            DataSet ds = ExecuteQuery(sql);
+            DataSet ds = ExecuteQuery(sql, values);
             if (ds.Tables.Count == 0)
             {
                 return new int[0];

@@ -9,6 +9,8 @@ namespace CyneZo
     {
         private readonly Dictionary<int, VNDataStore> _stores = new Dictionary<int, VNDataStore>();
 
+        public IEnumerable<VNDataStore> List => _stores.Values;
+
         public void Add(VNDataStore ds)
         {
             _stores[(int)ds.DSType] = ds;

@@ -65,11 +65,11 @@ namespace MqHRITActionExec
                         MqMacroHelper macroHelp = new MqMacroHelper();
                         // Each value has its macros resolved and is then URL-encoded, so a ';' or
                         // '=' inside a value cannot split the pair list.
-                        recordFieldValue += ";836=" + MqCenUtils.URLEncode(macroHelp.ResolveMacros(MqCenUtils.IfNull(approvalList.Fields[0]),
+                        recordFieldValue += ";836=" + MqCenUtils.URLEncode(macroHelp.ResolveMacros(MqCenUtils.IfNull(approvalList.Fields[0].Value),
                                                                                 false, actTemp.ID, actionsProject, cenApp))
-                                         + ";837=" + MqCenUtils.URLEncode(macroHelp.ResolveMacros(MqCenUtils.IfNull(approvalList.Fields[1]),
+                                         + ";837=" + MqCenUtils.URLEncode(macroHelp.ResolveMacros(MqCenUtils.IfNull(approvalList.Fields[1].Value),
                                                                                 false, actTemp.ID, actionsProject, cenApp))
-                                         + ";838=" + MqCenUtils.URLEncode(macroHelp.ResolveMacros(MqCenUtils.IfNull(approvalList.Fields[2]),
+                                         + ";838=" + MqCenUtils.URLEncode(macroHelp.ResolveMacros(MqCenUtils.IfNull(approvalList.Fields[2].Value),
                                                                                                     false, actTemp.ID, actionsProject, cenApp));
                     }
                 }

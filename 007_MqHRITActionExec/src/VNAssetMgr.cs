@@ -435,9 +435,9 @@ namespace MqHRITActionExec
                             if ((reqAct.Status == (int)MqCenCore.VNAction.StatusEnum.Ałocate_Requested_Asset) ||
                                 (reqAct.Status == (int)MqCenCore.VNAction.StatusEnum.Auto_Generate_Asset))
                             {
-                                MqCenCore.AssetAllocator allocator = new MqCenCore.AssetAllocator(ActionsProject);
+                                MqCenCore.AssetAllocator allocator = new MqCenCore.AssetAllocator(cenSess.Projects.GetResourcesProject());
 
-                                MqCenCore.Asset reqAsset = new MqCenCore.Asset(ActionsProject, reqAct.AssetSpecificationID);
+                                MqCenCore.Asset reqAsset = new MqCenCore.Asset(cenSess.Projects.GetResourcesProject(), reqAct.AssetSpecificationID);
 
                                 //allocate asset to employee
                                 if (reqAsset.AllocatedToPerson == 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -10,12 +11,26 @@ namespace MqCenCore
     /// <summary>
     /// Brings the databases named by the service logon info file's session file up to the program's
     /// schema: the scripts in Schema/ (embedded in this assembly), batches separated by GO lines. A
-    /// CREATE TABLE runs only when its table is missing, so the set-up can run again at any time. The
-    /// definitions database gets Definitions.sql; each project in tblProjects gets Project.sql in its
-    /// own database and its records table a pool of IDs.
+    /// batch with a CREATE TABLE runs only when its table is missing, one that begins with ALTER TABLE
+    /// .. ADD only when the first column it adds is missing, so the set-up can run again at any time.
+    /// The definitions database gets Definitions.sql; each project in tblProjects gets Project.sql in
+    /// its own database, then the script of its template (its fields and tables), and its records
+    /// table a pool of IDs.
     /// </summary>
     public class ApplicationSetup
     {
+        /// <summary>
+        /// The scripts of the templates whose fields and tables the program's own code uses.
+        /// </summary>
+        public static readonly Dictionary<VNProject.ProjTemplate, string> TemplateScripts = new Dictionary<VNProject.ProjTemplate, string>
+        {
+            [VNProject.ProjTemplate.Assets] = "Assets.sql",
+            [VNProject.ProjTemplate.Users] = "Users.sql",
+            [VNProject.ProjTemplate.Action] = "Actions.sql",
+            [VNProject.ProjTemplate.HelpDesk] = "HelpDesk.sql",
+            [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql"
+        };
+
         public void Setup(SetupParams setupParams)
         {
             VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
@@ -26,11 +41,15 @@ namespace MqCenCore
                 return;
             }
             ApplyScript(def, "Definitions.sql");
-            DataSet projects = def.ExecuteQuery("SELECT [tDatabase], [tMainDataTable] FROM [" + VNProjectCollection.TBL_PROJECTS + "]");
+            DataSet projects = def.ExecuteQuery("SELECT [tDatabase], [tMainDataTable], [nTemplateID] FROM [" + VNProjectCollection.TBL_PROJECTS + "]");
             foreach (DataRow project in projects.Tables[0].Rows)
             {
                 VNDataStore projectDS = new VNDataStore(def.ConnectionString, VNDataRow.Get(project, "tDatabase"));
                 ApplyScript(projectDS, "Project.sql");
+                if (TemplateScripts.TryGetValue((VNProject.ProjTemplate)VNDataRow.GetL(project, "nTemplateID"), out string templateScript))
+                {
+                    ApplyScript(projectDS, templateScript);
+                }
                 string mainTable = VNDataRow.Get(project, "tMainDataTable");
                 IDGenerator.Add(mainTable == "" ? VNProject.DEFAULT_MAIN_DATA_TABLE : mainTable, projectDS);
             }
@@ -51,7 +70,9 @@ namespace MqCenCore
             foreach (string batch in Regex.Split(GetScript(name), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             {
                 Match create = Regex.Match(batch, @"CREATE\s+TABLE\s+\[([^\]]+)\]", RegexOptions.IgnoreCase);
-                if (batch.Trim() != "" && !(create.Success && ds.GetTable(create.Groups[1].Value).Exists()))
+                Match add = Regex.Match(batch, @"^(\s*--.*\n)*\s*ALTER\s+TABLE\s+\[([^\]]+)\]\s+ADD\s+\[([^\]]+)\]", RegexOptions.IgnoreCase);
+                if (batch.Trim() != "" && !(create.Success && ds.GetTable(create.Groups[1].Value).Exists())
+                    && !(add.Success && ds.GetTable(add.Groups[2].Value).FieldExists(add.Groups[3].Value)))
                 {
                     ds.ExecuteNonQuery(batch);
                 }

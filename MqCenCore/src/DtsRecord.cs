@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using CyneZo;
 using MqUtilsNET;
 
@@ -37,6 +38,11 @@ namespace MqCenCore
             }
         }
 
+        /// <summary>
+        /// Whether a choice field's value is given as the choice's ID (the default) or its name.
+        /// </summary>
+        public bool GetChoiceFieldValueAsID { get; set; } = true;
+
         private string ColumnOf(int fieldID)
         {
             return Project.Fields.GetField(fieldID)?.Name ?? "";
@@ -47,9 +53,20 @@ namespace MqCenCore
             return Row.GetO(ColumnOf(fieldID));
         }
 
+        /// <summary>
+        /// The value of the column, null when the record has no such column.
+        /// </summary>
+        public object GetColumnValue(string columnName)
+        {
+            return Row.DataRow != null && Row.DataRow.Table.Columns.Contains(columnName) ? Row.DataRow[columnName] : null;
+        }
+
         public string GetFieldValueS(int fieldID)
         {
-            return Row.Get(ColumnOf(fieldID));
+            Field field = Project.Fields.GetField(fieldID);
+            string value = Row.Get(field?.Name ?? "");
+            ChoiceTable choices = GetChoiceFieldValueAsID || value == "" ? null : field.ChoiceValues;
+            return choices == null ? value : choices.GetName(MqCenUtils.IfNullL(value));
         }
 
         public string GetFieldValueS(DeclaredDtsField field)
@@ -72,6 +89,11 @@ namespace MqCenCore
             return Row.GetC(ColumnOf(field.ID));
         }
 
+        public MultiChoiceValues GetFieldValueMC(DeclaredDtsField field)
+        {
+            return new MultiChoiceValues(GetFieldValueS(field));
+        }
+
         public FieldValueCollection FieldValuesToSave()
         {
             return new FieldValueCollection(Project);
@@ -82,10 +104,15 @@ namespace MqCenCore
         /// </summary>
         public FieldValueCollection GetMultipleFieldValues(params DeclaredDtsField[] fields)
         {
+            return GetMultipleFieldValues(fields.Select(f => f.ID).ToArray());
+        }
+
+        public FieldValueCollection GetMultipleFieldValues(params int[] fieldIDs)
+        {
             FieldValueCollection values = new FieldValueCollection(Project);
-            foreach (DeclaredDtsField field in fields)
+            foreach (int fieldID in fieldIDs)
             {
-                values.Add(field.ID, GetFieldValue(field.ID));
+                values.Add(fieldID, GetFieldValue(fieldID));
             }
             return values;
         }

@@ -134,7 +134,15 @@ namespace MqCenCore
         /// </summary>
         public DtsRecord GetRecord(int recordID)
         {
-            return Exists(recordID) ? new DtsRecord(_project.Session, _project, recordID) : null;
+            return GetRecord(recordID, true);
+        }
+
+        /// <summary>
+        /// The record; without checkExists it is given without asking whether the project has it.
+        /// </summary>
+        public DtsRecord GetRecord(int recordID, bool checkExists)
+        {
+            return !checkExists || Exists(recordID) ? new DtsRecord(_project.Session, _project, recordID) : null;
         }
 
         /// <summary>

@@ -60,6 +60,46 @@ namespace MqCenCore
             return Get(field)?.ValueL ?? 0;
         }
 
+        /// <summary>
+        /// Whether the collection has a value of the field, and where in List.
+        /// </summary>
+        public bool Exists(int fieldID, out int position)
+        {
+            position = List.FindIndex(fv => fv.ID == fieldID);
+            return position >= 0;
+        }
+
+        /// <summary>
+        /// Adds the values of "field=value" pairs separated by the delimiter; a field is given by its
+        /// ID or its column name, pairs naming no field of the project are left out.
+        /// </summary>
+        public void Load(string fieldValues, string delimiter)
+        {
+            foreach (string pair in (fieldValues ?? "").Split(new[] { delimiter }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                int at = pair.IndexOf('=');
+                string name = at > 0 ? pair.Substring(0, at).Trim() : "";
+                Field field = int.TryParse(name, out int id) ? Project.Fields.GetField(id) : Project.Fields.GetFirstField(name);
+                if (field == null)
+                {
+                    MqUtilsNET.MqEventLog.LogWarning("No field of project " + Project.Name + " in the value " + pair + "; it is left out.");
+                }
+                else
+                {
+                    Add(field.ID, pair.Substring(at + 1));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The values as "ID=value;ID=value", with each field's column name after its ID when
+        /// withNames is set.
+        /// </summary>
+        public string ToStringIDs(bool withNames = false)
+        {
+            return string.Join(";", List.Select(fv => fv.ID + (withNames ? " " + Project?.Fields.GetField(fv.ID)?.Name : "") + "=" + fv.ValueS));
+        }
+
         public int[] IDs()
         {
             return List.Select(fv => fv.ID).ToArray();

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using CyneZo;
+using MqCenX20;
+using MqDBTools404;
 using MqUtilsNET;
 
 namespace MqCenCore
@@ -19,11 +21,43 @@ namespace MqCenCore
     {
         private string _userName = "";
         private ConfigurationItemManager _settings;
+        private IMqCenApp _app;
+        private AssetTypeCollection _assetTypes;
+
+        public MqCensusSessionCore()
+        {
+        }
+
+        /// <summary>
+        /// A session over the data stores of the desktop application.
+        /// </summary>
+        public MqCensusSessionCore(IMqCenApp app)
+        {
+            object[] keys = (object[])app.DataStores.Keys();
+            object[] stores = (object[])app.DataStores.ItemsArray();
+            for (int i = 0; i < keys.Length; i++)
+            {
+                DataStores.Add(new VNDataStore((CMqDataStore)stores[i]) { DSType = (VNDataStore.DataStoreType)(int)keys[i] });
+            }
+            _app = app;
+            Projects = new VNProjectCollection(this);
+        }
 
         public VNDataStoreCollection DataStores { get; private set; } = new VNDataStoreCollection();
         public VNProjectCollection Projects { get; private set; }
 
         public ConfigurationItemManager Settings => _settings ?? (_settings = new ConfigurationItemManager(this));
+
+        /// <summary>
+        /// The application the session is seen as by the desktop parts: the one it was opened for, or
+        /// else one of its own.
+        /// </summary>
+        public IMqCenApp CenSessionApp => _app ?? (_app = new CMqCenApp(this));
+
+        public UserAccountCollection UserAccounts => new UserAccountCollection(this);
+        public UserGroupCollection UserGroups => new UserGroupCollection(this);
+        public AssetCollection AssetCollection => new AssetCollection(this);
+        public AssetTypeCollection AssetTypes => _assetTypes ?? (_assetTypes = new AssetTypeCollection(this));
 
         /// <summary>
         /// Opens a session for a trusted caller, a service or a server part of the program, without a
@@ -88,6 +122,8 @@ namespace MqCenCore
             DataStores = new VNDataStoreCollection();
             Projects = null;
             _settings = null;
+            _app = null;
+            _assetTypes = null;
         }
 
         public string GetUserName()
@@ -97,7 +133,7 @@ namespace MqCenCore
 
         /// <summary>
         /// The session's data store of that type. Without its own, the settings data store is the
-        /// definitions data store.
+        /// definitions data store and the groups data store the users data store.
         /// </summary>
         public VNDataStore DataStore(VNDataStore.DataStoreType type)
         {
@@ -105,6 +141,10 @@ namespace MqCenCore
             if (ds == null && type == VNDataStore.DataStoreType.VN_GLOBAL_AND_PROJECTS_SETTINGS_DATASTORE)
             {
                 ds = DataStores.Get(VNDataStore.DataStoreType.cenDef);
+            }
+            if (ds == null && type == VNDataStore.DataStoreType.Groups)
+            {
+                ds = DataStores.Get(VNDataStore.DataStoreType.cenUsers);
             }
             return ds;
         }
@@ -121,6 +161,11 @@ namespace MqCenCore
         public VNProject OpenProject(int projectID, bool useCache = true)
         {
             return useCache ? Projects?.Get(projectID) : VNProjectCollection.Load(this, projectID, null);
+        }
+
+        public VNProject OpenProject(VNProject.ProjTemplate template)
+        {
+            return Projects?.Get(template);
         }
 
         public VNProject OpenProject(string projectName, bool useCache = true)

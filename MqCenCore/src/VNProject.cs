@@ -1,5 +1,6 @@
 using System.Data;
 using CyneZo;
+using MqCenX20;
 
 namespace MqCenCore
 {
@@ -17,11 +18,11 @@ namespace MqCenCore
         /// </summary>
         public enum ProjTemplate
         {
-            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1,
+            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1,
             Users = 2, User = 2, USER = 2, UserAccounts = 2,
             Configurations = 3, ConfigurationItems = 3, ConfigurationItem = 3,
             HelpDesk = 4, HelpDeskTickets = 4,
-            Action = 5, ActionsProject = 5,
+            Action = 5, ActionsProject = 5, TEMPL_VND_MAIN_WORKFLOWS = 5, RequestsProj = 5,
             ImportConfigurationV2 = 6,
             ImportConfigurations = 7,
             IMPORT_RULES = 8,
@@ -29,11 +30,8 @@ namespace MqCenCore
             Connectors = 10,
             Oauth2Token = 11,
             CMActions = 12,
-            RequestsProj = 13,
             AssetsGOOGLE = 14,
             GoogleAssets = 15,
-            TEMPL_VND_ASSETS_MAIN = 16,
-            TEMPL_VND_MAIN_WORKFLOWS = 17,
             Transactions = 18,
             SWInventory = 19,
             People = 20,
@@ -65,6 +63,7 @@ namespace MqCenCore
 
         private VNDataStoreCollection _dataStores;
         private FieldCollection _fields;
+        private CMqProject _mqProject;
 
         public VNProject(MqCensusSessionCore session, VNDataRow row)
         {
@@ -119,7 +118,23 @@ namespace MqCenCore
             return VNDataStores.Get(type);
         }
 
-        public FieldCollection Fields => _fields ?? (_fields = new FieldCollection(DataStore(VNDataStore.DataStoreType.Records), MainDataTable));
+        public FieldCollection Fields
+        {
+            get
+            {
+                if (_fields == null)
+                {
+                    _fields = new FieldCollection(DataStore(VNDataStore.DataStoreType.Records), MainDataTable);
+                    _fields.List.ForEach(f => f.DataStores = VNDataStores);
+                }
+                return _fields;
+            }
+        }
+
+        /// <summary>
+        /// The project as the desktop host sees it.
+        /// </summary>
+        public CMqProject MqProject => _mqProject ?? (_mqProject = new CMqProject(this));
 
         public FieldValueCollection FieldValuesToSave()
         {

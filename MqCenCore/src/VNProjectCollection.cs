@@ -45,6 +45,16 @@ namespace MqCenCore
             return _projects.FirstOrDefault(p => p.TemplateID == (int)template);
         }
 
+        public VNProject GetUsersProject()
+        {
+            return Get(VNProject.ProjTemplate.Users);
+        }
+
+        public VNProject GetResourcesProject()
+        {
+            return Get(VNProject.ProjTemplate.Resources);
+        }
+
         public VNProject Get(int projectID)
         {
             return _projects.FirstOrDefault(p => p.ID == projectID);

@@ -1,5 +1,8 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
+using ADODB;
+using MqDBTools404;
 
 namespace MqUtilsNET
 {
@@ -130,6 +133,51 @@ namespace MqUtilsNET
                 return trimmed;
             }
             return "[" + name.Replace("]", "]]") + "]";
+        }
+
+        /// <summary>
+        /// The value for a URL or a "name=value;name=value" list: every character that could end the
+        /// value is escaped (%3B for ';', %3D for '=').
+        /// </summary>
+        public static string URLEncode(string value)
+        {
+            return Uri.EscapeDataString(value ?? "");
+        }
+
+        /// <summary>
+        /// A date, given as text in the CONVERT style (such as 109, CenUtilsNETConstants.DATETIME_OUTPUT_FORMAT),
+        /// as a SQL literal for the provider: CONVERT(DATETIME, 'text', style) for SQL Server (provider 1).
+        /// unquoted gives the text alone.
+        /// </summary>
+        public static string FormatValue(string value, int style, int providerType, bool unquoted)
+        {
+            if (unquoted)
+            {
+                return value ?? "";
+            }
+            string text = "'" + (value ?? "").Replace("'", "''") + "'";
+            return providerType == 1 ? "CONVERT(DATETIME, " + text + ", " + style + ")" : text;
+        }
+
+        /// <summary>
+        /// The next ID for a new row of the table: the highest value of the field plus one.
+        /// </summary>
+        public static int GetNewID(Connection connection, string tableName, string fieldName)
+        {
+            string where = "";
+            return new CMQADOUtilities().GetMaxID(ref connection, ref tableName, ref fieldName, ref where) + 1;
+        }
+
+        /// <summary>
+        /// The text with {0}, {1}, ... replaced by the values; other braces stay as they are.
+        /// </summary>
+        public static string FormatString(string format, string[] values)
+        {
+            return Regex.Replace(format ?? "", @"\{(\d+)\}", m =>
+            {
+                int index = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                return values != null && index < values.Length ? values[index] : m.Value;
+            });
         }
     }
 }

@@ -1,5 +1,5 @@
--- A project's database: its fields, its records (one column for each field, added with the field)
--- and the pool of record IDs.
+-- A project's database: its fields, its records (one column for each field, added with the field),
+-- the pool of record IDs and the mail it queues for the mail service (tblMailQueue).
 CREATE TABLE [tblDtsFields] (
     [nID] [int] NOT NULL,
     [tName] [varchar](255) NOT NULL,
@@ -23,4 +23,19 @@ GO
 CREATE TABLE [tblNextID] (
     [tName] [varchar](255) NOT NULL,
     [nID] [int] NOT NULL
+)
+GO
+CREATE TABLE [tblMailQueue] (
+    [nID] [int] NOT NULL,
+    [tFrom] [nvarchar](255) NULL,
+    [tRecipients] [nvarchar](MAX) NULL,
+    [mCC] [nvarchar](MAX) NULL,
+    [tSubject] [nvarchar](255) NULL,
+    [mBodyText] [nvarchar](MAX) NULL,
+    [mAttachments] [nvarchar](MAX) NULL,
+    [bHTMLBody] [bit] NULL,
+    [tReplyTo] [nvarchar](255) NULL,
+    [nMessageID] [int] NULL,
+    [bRequireReceipt] [bit] NULL,
+    CONSTRAINT [PK_tblMailQueue] PRIMARY KEY ([nID])
 )

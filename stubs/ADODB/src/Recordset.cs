@@ -1,6 +1,6 @@
 // Stand-in for the ADODB COM library (see Connection.cs): Recordset, Fields and Field over a DataTable
-// read through ADO.NET. AddNew with field and value lists inserts the row at once, as ADO does in
-// immediate update mode.
+// read through ADO.NET, or from a Stream holding a recordset persisted as XML. AddNew with field and
+// value lists inserts the row at once, as ADO does in immediate update mode.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,6 +32,11 @@ namespace ADODB
         public void Open(object Source, object ActiveConnection, CursorTypeEnum CursorType = CursorTypeEnum.adOpenUnspecified,
             LockTypeEnum LockType = LockTypeEnum.adLockUnspecified, int Options = -1)
         {
+            if (Source is Stream stream)
+            {
+                Attach(stream.ReadRecordset(), null, null);
+                return;
+            }
             Connection connection = ActiveConnection as Connection;
             if (connection == null)
             {

@@ -66,6 +66,7 @@ namespace SqlServerStandIn
         private static readonly string[] DateFormats =
         {
             "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK", "yyyy-MM-dd", "yyyyMMdd", "yyyyMMdd HH:mm:ss",
+            "MMM d yyyy hh:mm:ss:ffftt", // style 109
         };
         private static readonly string[] TimeFormats = { "HH:mm:ss.FFFFFFF", "HH:mm", "h:mmtt", "h:mm:sstt" };
 

@@ -1,0 +1,37 @@
+using CyneZo;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// A help desk ticket: a record of the help desk project.
+    /// </summary>
+    public static class HDTicket
+    {
+        public static class DtsFields
+        {
+            public static readonly DeclaredDtsField CreatedFromExtEntity = new DeclaredDtsField(101, "CreatedFromExtEntity");
+            public static readonly DeclaredDtsField Summary = new DeclaredDtsField(102, "Summary");
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(103, "Organization");
+            public static readonly DeclaredDtsField Contact = new DeclaredDtsField(104, "Contact");
+            public static readonly DeclaredDtsField State = new DeclaredDtsField(105, "State");
+            public static readonly DeclaredDtsField Owner = new DeclaredDtsField(106, "Owner");
+            public static readonly DeclaredDtsField Submitted_Date = new DeclaredDtsField(107, "Submitted_Date");
+            public static readonly DeclaredDtsField ClosedDate = new DeclaredDtsField(108, "ClosedDate");
+            public static readonly DeclaredDtsField ActivityLog = new DeclaredDtsField(109, "ActivityLog");
+        }
+    }
+
+    /// <summary>
+    /// A change request: a record of the change management project (template CMActions).
+    /// </summary>
+    public static class ChangeRequest
+    {
+        public static class DtsFields
+        {
+            public static readonly DeclaredDtsField Summary = new DeclaredDtsField(101, "Summary");
+            public static readonly DeclaredDtsField Contact = new DeclaredDtsField(102, "Contact");
+            public static readonly DeclaredDtsField State = new DeclaredDtsField(103, "State");
+            public static readonly DeclaredDtsField Owner = new DeclaredDtsField(104, "Owner");
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+
+namespace MqUtilsNET
+{
+    /// <summary>
+    /// An error of the program. Wrap gives an exception that the event log writes with the place it
+    /// was caught as well as the original error.
+    /// </summary>
+    public class MqException : Exception
+    {
+        public MqException(string message) : base(message)
+        {
+        }
+
+        public MqException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        /// <summary>
+        /// The exception with the method that caught it; an MqException is returned as it is.
+        /// </summary>
+        public static Exception Wrap(Exception ex)
+        {
+            if (ex == null || ex is MqException)
+            {
+                return ex;
+            }
+            System.Diagnostics.StackFrame caller = new System.Diagnostics.StackFrame(1);
+            System.Reflection.MethodBase method = caller.GetMethod();
+            return new MqException("Caught in " + (method == null ? "?" : method.DeclaringType?.Name + "." + method.Name) + ": " + ex.Message, ex);
+        }
+
+        public override string ToString()
+        {
+            return InnerException == null ? base.ToString() : Message + Environment.NewLine + InnerException;
+        }
+    }
+}
