@@ -124,16 +124,16 @@ namespace MqCenCore
             return updated;
         }
 
-        public bool UpdateField(int fieldID, object value)
+        public bool UpdateField(int fieldID, object value, string notes = "")
         {
             FieldValueCollection values = FieldValuesToSave();
-            values.Add(fieldID, value);
+            values.Add(fieldID, value, notes);
             return Update(values);
         }
 
-        public bool UpdateField(DeclaredDtsField field, object value)
+        public bool UpdateField(DeclaredDtsField field, object value, string notes = "")
         {
-            return UpdateField(field.ID, value);
+            return UpdateField(field.ID, value, notes);
         }
     }
 }

@@ -53,7 +53,15 @@ namespace MqCenCore
         /// </summary>
         private static string InIDs(int[] recordIDs, int firstParameter)
         {
-            return "[" + FLD_ID + "] IN (" + string.Join(", ", recordIDs.Select((id, i) => "@p" + (firstParameter + i))) + ")";
+            return InParameters("[" + FLD_ID + "]", recordIDs.Length, firstParameter);
+        }
+
+        /// <summary>
+        /// "column IN (@pN, ...)" for count values, their parameters numbered from firstParameter.
+        /// </summary>
+        internal static string InParameters(string column, int count, int firstParameter)
+        {
+            return column + " IN (" + string.Join(", ", Enumerable.Range(firstParameter, count).Select(i => "@p" + i)) + ")";
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace MqCenCore
                 int[] templates = Templates((int)eventType);
                 VNProject assets = _session.Projects.GetResourcesProject();
                 int[] forAssetTypes = templates.Length == 0 || assets == null ? new int[0] : assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs(
-                    "SELECT [nActID] FROM [" + VNActionCollection.TBL_ACT_RES + "] WHERE [nActID] IN (" + string.Join(", ", templates) + ")");
+                    "SELECT [nActID] FROM [" + VNActionCollection.TBL_ACT_RES + "] WHERE " + DtsRecordCollection.InParameters("[nActID]", templates.Length, 0), templates.Cast<object>().ToArray());
                 List<int> queued = CopyTemplates(templates.Except(forAssetTypes), employeeID);
                 MqEventLog.LogInformation("Queued the " + eventType + " actions " + string.Join(", ", queued) + " for the employee " + employeeID);
                 return true;
@@ -156,7 +156,8 @@ namespace MqCenCore
                 }
                 VNDataStore assetsDS = asset.Project.DataStore(VNDataStore.DataStoreType.Records);
                 int[] linked = VNActionCollection.ActionIDsOfResource(_session, assetID);
-                if (linked.Length == 0 || Select(Col(VNAction.DtsFields.EventType) + " = @p0 AND [" + DtsRecordCollection.FLD_ID + "] IN (" + string.Join(", ", linked) + ")", (int)eventType).Length == 0)
+                if (linked.Length == 0 || Select(Col(VNAction.DtsFields.EventType) + " = @p0 AND " + DtsRecordCollection.InParameters("[" + DtsRecordCollection.FLD_ID + "]", linked.Length, 1),
+                    new object[] { (int)eventType }.Concat(linked.Cast<object>()).ToArray()).Length == 0)
                 {
                     int[] templates = Templates((int)eventType).Intersect(VNActionCollection.ActionIDsOfResource(_session, asset.AssetType)).ToArray();
                     foreach (int actionID in CopyTemplates(templates, asset.AllocatedToPerson))

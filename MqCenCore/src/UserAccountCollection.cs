@@ -51,7 +51,8 @@ namespace MqCenCore
             string sql = "SELECT [" + DtsRecordCollection.FLD_ID + "] FROM " + MqCenUtils.BracketString(Project.MainDataTable) + " WHERE " + condition;
             if (types != null && types.Length > 0 && !types.Contains(UserAccount.SecurityType.AnyUser))
             {
-                sql += " AND " + Col(UserAccount.DtsFields.Security_Type) + " IN (" + string.Join(", ", types.Select(t => (int)t)) + ")";
+                sql += " AND " + DtsRecordCollection.InParameters(Col(UserAccount.DtsFields.Security_Type), types.Length, values.Length);
+                values = values.Concat(types.Select(t => (object)(int)t)).ToArray();
             }
             return Project.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs(sql + " ORDER BY [" + DtsRecordCollection.FLD_ID + "]", values);
         }

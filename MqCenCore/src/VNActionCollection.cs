@@ -50,10 +50,10 @@ namespace MqCenCore
 
         private void ReadIDs(IEnumerable<int> ids)
         {
-            int[] list = ids.Distinct().ToArray();
+            object[] list = ids.Distinct().Cast<object>().ToArray();
             if (list.Length > 0)
             {
-                Read("a.[" + DtsRecordCollection.FLD_ID + "] IN (" + string.Join(", ", list) + ")");
+                Read(DtsRecordCollection.InParameters("a.[" + DtsRecordCollection.FLD_ID + "]", list.Length, 0), list);
             }
         }
 
@@ -79,6 +79,10 @@ namespace MqCenCore
         /// </summary>
         public void LoadForResource(int resourceID)
         {
+            if (_project == null)
+            {
+                return;
+            }
             ReadIDs(ActionIDsOfResource(_project.Session, resourceID));
         }
 
