@@ -140,6 +140,8 @@ namespace MqHRITActionExec.Tests
             int done = NewAction(VNAction.ActionTypeEnum.Manual);
             SetExecStatus(done, Status.CompleteSuccess);
             int desk = NewAction(VNAction.ActionTypeEnum.HelpDesk, Act.PrevAction, done, Act.TicketDefaultValues, "102=A desk for Bob;State=Open");
+            int starterTicket = Add(_helpDesk, HDTicket.DtsFields.Summary, "Set up a new starter", HDTicket.DtsFields.State, "Open");
+            int starter = NewAction(VNAction.ActionTypeEnum.HelpDesk, Act.TemplateTicketID, starterTicket, Act.EmployeeID, newcomer);
 
             Pass();
 
@@ -171,6 +173,10 @@ namespace MqHRITActionExec.Tests
             Assert.AreEqual("A desk for Bob", Get(_helpDesk, ticket, HDTicket.DtsFields.Summary));
             Assert.AreEqual("Open", Get(_helpDesk, ticket, HDTicket.DtsFields.State));
             Assert.AreEqual(Status.InProgress, ExecStatus(desk));
+            int fromTemplate = GetL(_actions, starter, Act.TicketID);
+            Assert.AreNotEqual(starterTicket, fromTemplate);
+            Assert.AreEqual("Set up a new starter", Get(_helpDesk, fromTemplate, HDTicket.DtsFields.Summary));
+            Assert.AreEqual(newcomer, GetL(_helpDesk, fromTemplate, HDTicket.DtsFields.Contact));
         }
 
         [TestMethod()]
