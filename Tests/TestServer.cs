@@ -16,14 +16,16 @@ namespace Tests
 
         /// <summary>
         /// Writes a session file naming the definitions database MqDef on the server (and the users
-        /// database MqUsers when withUsers is set), and a service logon info file for it, in the
-        /// server's folder; MQ_LOGON_INFO_FILE points at it. Returns the logon info file's path.
+        /// database MqUsers when withUsers is set, the licence database Licenses_mdb when withLicense
+        /// is), and a service logon info file for it, in the server's folder; MQ_LOGON_INFO_FILE points
+        /// at it. Returns the logon info file's path.
         /// </summary>
-        public static string WriteLogonInfo(string server, bool withUsers = false)
+        public static string WriteLogonInfo(string server, bool withUsers = false, bool withLicense = false)
         {
             Directory.CreateDirectory(server);
             File.WriteAllText(Path.Combine(server, "Session.txt"), "# data stores\ncenDef=Data Source=" + server + ";Initial Catalog=MqDef\n" +
-                (withUsers ? "cenUsers=Data Source=" + server + ";Initial Catalog=MqUsers\n" : ""));
+                (withUsers ? "cenUsers=Data Source=" + server + ";Initial Catalog=MqUsers\n" : "") +
+                (withLicense ? "License=Data Source=" + server + ";Initial Catalog=Licenses_mdb\n" : ""));
             string logonInfo = Path.Combine(server, "ServiceLogonInfo.txt");
             File.WriteAllText(logonInfo, "User=Administrator\nCenSessionFile=Session.txt\n");
             Environment.SetEnvironmentVariable("MQ_LOGON_INFO_FILE", logonInfo);

@@ -104,7 +104,7 @@ namespace CyneZo
         }
 
         /// <summary>
-        /// Adds a nullable column of the SQL type for the data type: whole numbers and choices as int,
+        /// Adds a nullable column of the SQL type for the data type: numbers and choices as int,
         /// dates as datetime, anything else as text of the given size (255 when 0). An empty
         /// defaultValue gives no default.
         /// </summary>
@@ -114,6 +114,7 @@ namespace CyneZo
             switch (dataType)
             {
                 case DataType.Number:
+                case DataType.Numeric:
                 case DataType.SingleChoice:
                 case DataType.RecordsID:
                     sqlType = "[int]";

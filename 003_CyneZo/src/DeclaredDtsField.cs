@@ -13,5 +13,10 @@ namespace CyneZo
 
         public int ID { get; }
         public string Name { get; }
+
+        public static explicit operator int(DeclaredDtsField field)
+        {
+            return field.ID;
+        }
     }
 }

@@ -9,6 +9,10 @@ namespace CyneZo
         public int ID { get; set; }
         public string Name { get; set; } = "";
         public string Caption { get; set; } = "";
+        /// <summary>
+        /// The field's global ID, the same in every installation (tGID).
+        /// </summary>
+        public string GID { get; set; } = "";
         public DataType DataType { get; set; }
         public string Table { get; set; } = "";
         public VNDataStore.DataStoreType TableDSType { get; set; }

@@ -24,6 +24,7 @@ namespace CyneZo
                     ID = field.GetL("nID"),
                     Name = field.Get("tName"),
                     Caption = field.Get("tCaption"),
+                    GID = field.Get("tGID"),
                     DataType = (DataType)field.GetL("nDataType"),
                     Table = field.Get("tTable") == "" ? mainDataTable : field.Get("tTable"),
                     TableDSType = field.GetL("nTableDSType") == 0 ? VNDataStore.DataStoreType.Records : (VNDataStore.DataStoreType)field.GetL("nTableDSType"),
@@ -57,6 +58,16 @@ namespace CyneZo
         public Field GetFirstField(string name)
         {
             return List.FirstOrDefault(f => string.Equals(f.Name, name, System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The field with that global ID or, when alsoByName is set and none has it, that column name;
+        /// null when there is none.
+        /// </summary>
+        public Field GetField(string gid, bool alsoByName)
+        {
+            return List.FirstOrDefault(f => f.GID != "" && string.Equals(f.GID, gid, System.StringComparison.OrdinalIgnoreCase))
+                ?? (alsoByName ? GetFirstField(gid) : null);
         }
 
         public bool Exists(int fieldID)

@@ -13,7 +13,8 @@ namespace MqCenCore
     /// schema: the scripts in Schema/ (embedded in this assembly), batches separated by GO lines. A
     /// batch with a CREATE TABLE runs only when its table is missing, one that begins with ALTER TABLE
     /// .. ADD only when the first column it adds is missing, so the set-up can run again at any time.
-    /// The definitions database gets Definitions.sql; each project in tblProjects gets Project.sql in
+    /// The definitions database gets Definitions.sql, the licence database (when the session file names
+    /// one) Licenses.sql; each project in tblProjects gets Project.sql in
     /// its own database, then the script of its template (its fields and tables), and its records
     /// table a pool of IDs.
     /// </summary>
@@ -28,19 +29,26 @@ namespace MqCenCore
             [VNProject.ProjTemplate.Users] = "Users.sql",
             [VNProject.ProjTemplate.Action] = "Actions.sql",
             [VNProject.ProjTemplate.HelpDesk] = "HelpDesk.sql",
-            [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql"
+            [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql",
+            [VNProject.ProjTemplate.Transactions] = "Transactions.sql"
         };
 
         public void Setup(SetupParams setupParams)
         {
             VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            VNDataStore def = MqCensusSessionCore.ReadDataStores(info.CenSessionFile).Get(VNDataStore.DataStoreType.cenDef);
+            VNDataStoreCollection dataStores = MqCensusSessionCore.ReadDataStores(info.CenSessionFile);
+            VNDataStore def = dataStores.Get(VNDataStore.DataStoreType.cenDef);
             if (def == null)
             {
                 MqEventLog.LogWarning("Set-up: the session file " + info.CenSessionFile + " names no definitions data store.");
                 return;
             }
             ApplyScript(def, "Definitions.sql");
+            VNDataStore license = dataStores.Get(VNDataStore.DataStoreType.License);
+            if (license != null)
+            {
+                ApplyScript(license, "Licenses.sql");
+            }
             DataSet projects = def.ExecuteQuery("SELECT [tDatabase], [tMainDataTable], [nTemplateID] FROM [" + VNProjectCollection.TBL_PROJECTS + "]");
             foreach (DataRow project in projects.Tables[0].Rows)
             {

@@ -39,7 +39,9 @@ namespace MqCenCore
             MqEmploymentStatusMode,
             GSuiteIntegration,
             EnginePropertyAzureAutEnabled,
-            MSAZURE_ENABLE
+            MSAZURE_ENABLE,
+            /// <summary>The address the installation's web parts are reached at.</summary>
+            PublicURL
         }
 
         private readonly MqCensusSessionCore _session;

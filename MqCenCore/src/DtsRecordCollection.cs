@@ -174,6 +174,38 @@ namespace MqCenCore
             return ids.Length > 0 ? ids[0] : ChoiceTable.ID_NotFound;
         }
 
+        /// <summary>
+        /// The first record (by ID) whose field has the value, 0 when none has.
+        /// </summary>
+        public int GetID(Field field, string value)
+        {
+            int[] ids = DataStore.Execute_GetIDs("SELECT TOP 1 [" + FLD_ID + "] FROM " + Table + " WHERE " + MqCenUtils.BracketString(field.Name) + " = @p0 ORDER BY [" + FLD_ID + "]", value ?? "");
+            return ids.Length > 0 ? ids[0] : 0;
+        }
+
+        /// <summary>
+        /// The first record (by ID) whose field is an address on the same host as the value, whatever
+        /// its protocol (http or https); 0 when none is.
+        /// </summary>
+        public int GetID_MatchURLHostName(Field field, string url)
+        {
+            string host = URI.GetPart(url, URI.URLPartEnum.Host);
+            host = host == "" ? (url ?? "").Trim() : host;
+            DataTable table = DataStore.ExecuteQuery("SELECT [" + FLD_ID + "], " + MqCenUtils.BracketString(field.Name) + " AS [URL] FROM " + Table + " WHERE " +
+                MqCenUtils.BracketString(field.Name) + " LIKE @p0 ORDER BY [" + FLD_ID + "]", "%" + host + "%").Tables[0];
+            DataRow match = table.Rows.Cast<DataRow>().FirstOrDefault(row =>
+                string.Equals(URI.GetPart(VNDataRow.Get(row, "URL"), URI.URLPartEnum.Host), host, StringComparison.OrdinalIgnoreCase));
+            return match == null ? 0 : VNDataRow.GetL(match, FLD_ID);
+        }
+
+        /// <summary>
+        /// The rows of the list as JSON: an array with an object for each record.
+        /// </summary>
+        public string GetJSON(DataListInfo listInfo)
+        {
+            return VNString.JSON_Serialize(listInfo.GetDataTable(false));
+        }
+
         public DataTable Get(SQLStatement sql)
         {
             return DataStore.ExecuteQuery(sql.GetSQL()).Tables[0];

@@ -132,6 +132,20 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The features that the session's user may use.
+        /// </summary>
+        public FeatureCollection Features => new FeatureCollection(this);
+
+        /// <summary>
+        /// The address the installation's web parts are reached at (the setting PublicURL), ending in /.
+        /// </summary>
+        public string PublicURL()
+        {
+            string url = Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
+            return url == "" || url.EndsWith("/") ? url : url + "/";
+        }
+
+        /// <summary>
         /// The session's data store of that type. Without its own, the settings data store is the
         /// definitions data store and the groups data store the users data store.
         /// </summary>
@@ -161,6 +175,11 @@ namespace MqCenCore
         public VNProject OpenProject(int projectID, bool useCache = true)
         {
             return useCache ? Projects?.Get(projectID) : VNProjectCollection.Load(this, projectID, null);
+        }
+
+        public VNProject OpenProject(VNProject.VNProjects project)
+        {
+            return Projects?.Get((int)project);
         }
 
         public VNProject OpenProject(VNProject.ProjTemplate template)

@@ -52,6 +52,15 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The IDs of the standard projects of an installation.
+        /// </summary>
+        public enum VNProjects
+        {
+            AssetManGeneric = 1,
+            EMPLOYEE_MANAGER = 27
+        }
+
+        /// <summary>
         /// The data store roles that mean the project's own database.
         /// </summary>
         public static readonly VNDataStore.DataStoreType[] ProjectDataStoreTypes =
@@ -70,19 +79,23 @@ namespace MqCenCore
             Session = session;
             ID = row.GetL("nID");
             Name = row.Get("tName");
-            TemplateID = row.GetL("nTemplateID");
+            TemplateID = (ProjTemplate)row.GetL("nTemplateID");
             DatabaseName = row.Get("tDatabase");
             MainDataTable = row.Get("tMainDataTable") == "" ? DEFAULT_MAIN_DATA_TABLE : row.Get("tMainDataTable");
             Records = new DtsRecordCollection(this);
+            ListLayouts = new ListLayoutCollection(this);
+            Queries = new VNQueryCollection(this);
         }
 
         public MqCensusSessionCore Session { get; }
         public int ID { get; }
         public string Name { get; }
-        public int TemplateID { get; }
+        public ProjTemplate TemplateID { get; }
         public string DatabaseName { get; }
         public string MainDataTable { get; }
         public DtsRecordCollection Records { get; }
+        public ListLayoutCollection ListLayouts { get; }
+        public VNQueryCollection Queries { get; }
 
         /// <summary>
         /// The session's data stores, with the project's own database in its roles.
@@ -135,6 +148,24 @@ namespace MqCenCore
         /// The project as the desktop host sees it.
         /// </summary>
         public CMqProject MqProject => _mqProject ?? (_mqProject = new CMqProject(this));
+
+        /// <summary>
+        /// The field of the records' ID (nID).
+        /// </summary>
+        public Field GetIDField()
+        {
+            return Fields.GetFirstField(DtsRecordCollection.FLD_ID) ?? new Field { ID = 1, Name = DtsRecordCollection.FLD_ID, Caption = "ID", Table = MainDataTable };
+        }
+
+        /// <summary>
+        /// Lets go of what the project has read (its fields and data stores); they are read again
+        /// when next used.
+        /// </summary>
+        public void Close()
+        {
+            _fields = null;
+            _dataStores = null;
+        }
 
         public FieldValueCollection FieldValuesToSave()
         {

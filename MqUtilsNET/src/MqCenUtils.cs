@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using ADODB;
@@ -17,7 +18,7 @@ namespace MqUtilsNET
             return value == null || value is DBNull || value.ToString().Length == 0;
         }
 
-        public static string IfNull(object value)
+        public static string IfNull(this object value)
         {
             if (value == null || value is DBNull)
             {
@@ -26,7 +27,7 @@ namespace MqUtilsNET
             return value.ToString();
         }
 
-        public static int IfNullL(object value)
+        public static int IfNullL(this object value)
         {
             try
             {
@@ -178,6 +179,36 @@ namespace MqUtilsNET
                 int index = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
                 return values != null && index < values.Length ? values[index] : m.Value;
             });
+        }
+    
+        /// <summary>
+        /// Whether the text is a number.
+        /// </summary>
+        public static bool IsNumeric(this string value)
+        {
+            return decimal.TryParse((value ?? "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal _);
+        }
+
+        /// <summary>
+        /// The row's value of the column as text, "" when it has none or no such column.
+        /// </summary>
+        public static string Get(this DataRow row, string columnName)
+        {
+            return row != null && row.Table.Columns.Contains(columnName) ? IfNull(row[columnName]) : "";
+        }
+
+        public static int GetL(this DataRow row, string columnName)
+        {
+            return IfNullL(row.Get(columnName));
+        }
+
+        /// <summary>
+        /// The text as the content of a grid's XML cell: markup characters escaped, line breaks as
+        /// &lt;br&gt;.
+        /// </summary>
+        public static string EncodeXMLValueForDataGrid(this string value)
+        {
+            return System.Security.SecurityElement.Escape(VNString.EncodeXMLData(value)).Replace("\r\n", "&lt;br&gt;").Replace("\n", "&lt;br&gt;");
         }
     }
 }

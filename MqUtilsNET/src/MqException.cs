@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Entities.Common;
 
 namespace MqUtilsNET
 {
@@ -14,6 +17,34 @@ namespace MqUtilsNET
 
         public MqException(string message, Exception innerException) : base(message, innerException)
         {
+        }
+
+        /// <summary>
+        /// The exception as an error of the program, to report it to a caller.
+        /// </summary>
+        public MqException(Exception innerException) : base(innerException?.Message, innerException)
+        {
+        }
+
+        /// <summary>
+        /// The error as an operation reports it: a general exception with its message.
+        /// </summary>
+        public ErrorCode GetErrorCode()
+        {
+            return new ErrorCode { ErrorId = ErrorId.GeneralException, ErrorMessage = Message };
+        }
+
+        public static List<ErrorCode> CreateErrorCodes(ErrorId errorId, string message)
+        {
+            return CreateErrorCodes(errorId, new[] { message });
+        }
+
+        /// <summary>
+        /// One error of that kind for each message.
+        /// </summary>
+        public static List<ErrorCode> CreateErrorCodes(ErrorId errorId, IEnumerable<string> messages)
+        {
+            return messages.Select(m => new ErrorCode { ErrorId = errorId, ErrorMessage = m }).ToList();
         }
 
         /// <summary>

@@ -1,3 +1,6 @@
+using System.Linq;
+using Newtonsoft.Json;
+
 namespace MqUtilsNET
 {
     public static class VNString
@@ -32,6 +35,23 @@ namespace MqUtilsNET
                 return value;
             }
             return wrapChar + value.Replace(wrapChar, wrapChar + wrapChar) + wrapChar;
+        }
+
+        /// <summary>
+        /// The object as JSON text.
+        /// </summary>
+        public static string JSON_Serialize(object value)
+        {
+            return JsonConvert.SerializeObject(value);
+        }
+
+        /// <summary>
+        /// The text without the characters that XML 1.0 can't hold (control characters other than tab,
+        /// line feed and carriage return); escaping the markup characters is left to the caller.
+        /// </summary>
+        public static string EncodeXMLData(string value)
+        {
+            return new string((value ?? "").Where(c => c == '\t' || c == '\n' || c == '\r' || (c >= 0x20 && c != 0xFFFE && c != 0xFFFF)).ToArray());
         }
     }
 }

@@ -31,7 +31,7 @@ namespace ServiceCensusCore
 		{
 			if (_sliderTemplate == "")
 			{
-				string path = Path.Combine(VIZORInstallationPaths.WebTemplatesFolder(), @"View\Misc\SliderFld.htmpl");
+				string path = Path.Combine(VIZORInstallationPaths.WebTemplatesFolder(), "View", "Misc", "SliderFld.htmpl");
 				_sliderTemplate = File.ReadAllText(path);
 			}
 

@@ -30,6 +30,9 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [tDependentTable] [varchar](255) NULL,
     [dTimestamp] [datetime] NULL
 )
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
+    ('tblChargeTypes', 5, 'Charge types'),
+    ('tblLocations', 5, 'Locations')
 GO
 CREATE TABLE [tblNextID] (
     [tName] [varchar](255) NOT NULL,
@@ -38,4 +41,14 @@ CREATE TABLE [tblNextID] (
 GO
 CREATE TABLE [tblNextObjectID] (
     [nNewQueryID] [int] NOT NULL
+)
+GO
+-- The saved queries of the projects: each selects the records of its project that meet its
+-- condition (tWhere, on the columns of the project's main table).
+CREATE TABLE [tblSystemCustomQueries] (
+    [nID] [int] NOT NULL,
+    [nProjectID] [int] NOT NULL,
+    [tName] [varchar](255) NULL,
+    [tWhere] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY ([nID])
 )

@@ -1,5 +1,5 @@
 -- A project's database: its fields, its records (one column for each field, added with the field),
--- the pool of record IDs and the mail it queues for the mail service (tblMailQueue).
+-- the pool of record IDs, the mail it queues for the mail service (tblMailQueue) and its list layouts.
 CREATE TABLE [tblDtsFields] (
     [nID] [int] NOT NULL,
     [tName] [varchar](255) NOT NULL,
@@ -12,6 +12,7 @@ CREATE TABLE [tblDtsFields] (
     [tChoiceTableIDField] [varchar](255) NULL,
     [tChoiceTableNameField] [varchar](255) NULL,
     [tChoiceTableWhere] [varchar](1000) NULL,
+    [tGID] [varchar](255) NULL,
     CONSTRAINT [PK_tblDtsFields] PRIMARY KEY ([nID])
 )
 GO
@@ -38,4 +39,20 @@ CREATE TABLE [tblMailQueue] (
     [nMessageID] [int] NULL,
     [bRequireReceipt] [bit] NULL,
     CONSTRAINT [PK_tblMailQueue] PRIMARY KEY ([nID])
+)
+GO
+-- The list layouts of the project: the columns (fields) a list of its records shows.
+CREATE TABLE [tblListLayouts] (
+    [nID] [int] NOT NULL,
+    [tCaption] [varchar](255) NULL,
+    CONSTRAINT [PK_tblListLayouts] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblListLayoutColumns] (
+    [nLayoutID] [int] NOT NULL,
+    [nOrder] [int] NOT NULL,
+    [nFieldID] [int] NOT NULL,
+    [tTitle] [varchar](255) NULL,
+    [nWidth] [int] NULL,
+    [tAlign] [varchar](10) NULL
 )

@@ -66,3 +66,22 @@ CREATE TABLE [tblGroups] (
     CONSTRAINT [PK_tblGroups] PRIMARY KEY ([nID])
 )
 INSERT INTO [tblGroups] ([nID], [tName]) VALUES (1, 'Users'), (2, 'Employees'), (3, 'Teachers'), (4, 'Students')
+GO
+ALTER TABLE [tblUser] ADD
+    [Location] [int] NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType], [tChoiceTable], [nChoiceTableDSType]) VALUES
+    (12, 'Location', 3, 'tblLocations', 5)
+GO
+CREATE TABLE [tblLocations] (
+    [nID] [int] NOT NULL,
+    [nChoiceID] [int] NULL,
+    [tName] [varchar](255) NULL,
+    CONSTRAINT [PK_tblLocations] PRIMARY KEY ([nID])
+)
+GO
+-- The program's features that each group's users may use.
+CREATE TABLE [tblGroupFeatures] (
+    [nGroupID] [int] NOT NULL,
+    [nFeatureID] [int] NOT NULL,
+    [tFeatureName] [varchar](255) NULL
+)

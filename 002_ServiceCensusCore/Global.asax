@@ -1,0 +1,1 @@
+<%@ Application Inherits="ServiceCensusCore.MvcApplication" Language="C#" %>

@@ -1,0 +1,63 @@
+using System;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using CyneZo;
+using MqCenCore;
+using MqUtilsNET;
+
+namespace ServiceCensusCore
+{
+    /// <summary>
+    /// The web API's application (Global.asax): its routes (the controllers' attribute routes, then
+    /// {controller}/{action}/{id}), the database schema and the licence database that logons are kept
+    /// in, from the session file that the service logon info file names, and the end of each request's
+    /// and browser session's program sessions.
+    /// </summary>
+    public class MvcApplication : HttpApplication
+    {
+        protected void Application_Start()
+        {
+            MqEventLog.Source = "ServiceCensusCore";
+            RegisterRoutes(RouteTable.Routes);
+            StartProgram();
+        }
+
+        /// <summary>
+        /// Brings the databases up to the schema and sets the licence database (LicConStr) from the
+        /// session file that the service logon info file names.
+        /// </summary>
+        public static void StartProgram()
+        {
+            try
+            {
+                new ApplicationSetup().Setup(new SetupParams());
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                VNDataStore licDB = MqCensusSessionCore.ReadDataStores(logonInfo.CenSessionFile).Get(VNDataStore.DataStoreType.License);
+                GlobalVariables.Set(ViewSessionMgr.LIC_CON_STR, licDB?.ConnectionString ?? "");
+                MqEventLog.LogInformation("ServiceCensusCore started; licence database: " + (licDB?.DatabaseFullName ?? "none"));
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
+
+        public static void RegisterRoutes(RouteCollection routes)
+        {
+            routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+            routes.MapMvcAttributeRoutes();
+            routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Logon", action = "Index", id = UrlParameter.Optional });
+        }
+
+        protected void Application_EndRequest()
+        {
+            WebSessionProxy.OnEndRequest(Request);
+        }
+
+        protected void Session_End()
+        {
+            WebSessionProxy.CloseAll(Session);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ServiceCensusCore.RequestEntities
+{
+    public class FieldSimple
+    {
+        public int ID { get; set; }
+        public string Caption { get; set; }
+    }
+}
