@@ -1,6 +1,16 @@
 namespace CyneZo
 {
     /// <summary>
+    /// How a field's table relates to its project's records (nRelationshipType).
+    /// </summary>
+    public enum TableRelationshipType
+    {
+        None = 0,
+        SingleChild = 1,
+        MultipleChild = 2
+    }
+
+    /// <summary>
     /// The definition of a field (a row of tblDtsFields): its column Name in Table, and for choice
     /// fields the choice table it takes its values from.
     /// </summary>
@@ -14,6 +24,11 @@ namespace CyneZo
         /// </summary>
         public string GID { get; set; } = "";
         public DataType DataType { get; set; }
+        /// <summary>
+        /// Whether the field is shown to users (fVisible; a field that doesn't say is).
+        /// </summary>
+        public bool Visible { get; set; } = true;
+        public TableRelationshipType RelationshipType { get; set; }
         public string Table { get; set; } = "";
         public VNDataStore.DataStoreType TableDSType { get; set; }
         public string ChoiceTable { get; set; } = "";

@@ -25,6 +25,8 @@ namespace CyneZo
                     Name = field.Get("tName"),
                     Caption = field.Get("tCaption"),
                     GID = field.Get("tGID"),
+                    Visible = field.Get("fVisible") == "" || field.GetB("fVisible"),
+                    RelationshipType = (TableRelationshipType)field.GetL("nRelationshipType"),
                     DataType = (DataType)field.GetL("nDataType"),
                     Table = field.Get("tTable") == "" ? mainDataTable : field.Get("tTable"),
                     TableDSType = field.GetL("nTableDSType") == 0 ? VNDataStore.DataStoreType.Records : (VNDataStore.DataStoreType)field.GetL("nTableDSType"),
@@ -68,6 +70,16 @@ namespace CyneZo
         {
             return List.FirstOrDefault(f => f.GID != "" && string.Equals(f.GID, gid, System.StringComparison.OrdinalIgnoreCase))
                 ?? (alsoByName ? GetFirstField(gid) : null);
+        }
+
+        /// <summary>
+        /// The ID of the choice with that name among the choices of the field; ChoiceTable.ID_NotFound
+        /// when it has no such choice or is no choice field.
+        /// </summary>
+        public int ConvertToChoiceID(DeclaredDtsField field, string choiceName)
+        {
+            ChoiceTable choices = GetField(field)?.ChoiceValues;
+            return choices == null ? ChoiceTable.ID_NotFound : choices.GetID(choiceName);
         }
 
         public bool Exists(int fieldID)

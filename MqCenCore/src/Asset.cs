@@ -36,6 +36,16 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// What checking an asset out does when its person already has one of its type.
+        /// </summary>
+        public enum ActionOnAssignmentLimitEnum
+        {
+            Allow = 0,
+            Warn = 1,
+            Refuse = 2
+        }
+
+        /// <summary>
         /// The asset type records that the program itself refers to.
         /// </summary>
         public enum AssetTypes

@@ -13,6 +13,17 @@ namespace MqCenCore
     {
         private VNDataRow _row;
 
+        public const string FLD_REVISION = "nRevision";
+
+        /// <summary>
+        /// How a record is tracked (the Track_As field).
+        /// </summary>
+        public enum TrackingState
+        {
+            Item = 0,
+            Container = 1
+        }
+
         public DtsRecord(MqCensusSessionCore session, VNProject project, int id)
         {
             Session = session;
@@ -107,15 +118,41 @@ namespace MqCenCore
             return GetMultipleFieldValues(fields.Select(f => f.ID).ToArray());
         }
 
+        /// <summary>
+        /// The values of the fields, choices as their names when GetChoiceFieldValueAsID is off; the ID
+        /// field (1) is the record's ID when the project doesn't name it.
+        /// </summary>
         public FieldValueCollection GetMultipleFieldValues(params int[] fieldIDs)
         {
             FieldValueCollection values = new FieldValueCollection(Project);
             foreach (int fieldID in fieldIDs)
             {
-                values.Add(fieldID, GetFieldValue(fieldID));
+                Field field = Project.Fields.GetField(fieldID);
+                values.Add(fieldID, field == null && fieldID == 1 ? ID : !GetChoiceFieldValueAsID && field?.ChoiceValues != null ? GetFieldValueS(fieldID) : GetFieldValue(fieldID));
             }
             return values;
         }
+
+        /// <summary>
+        /// The record's revision (nRevision, 0 for a record that has none).
+        /// </summary>
+        public int GetRevision()
+        {
+            return MqCenUtils.IfNullL(GetColumnValue(FLD_REVISION));
+        }
+
+        /// <summary>
+        /// The values of the fields as a JSON object, by the fields' column names.
+        /// </summary>
+        public string GetJSON(int[] fieldIDs)
+        {
+            return GetMultipleFieldValues(fieldIDs).ToJSON(DtsFieldDef.JSONPropertyMapping.useNameAsJSONProperty);
+        }
+
+        /// <summary>
+        /// Whether the session's user may see the record: it is one of the project's records.
+        /// </summary>
+        public bool IsAccessibleToMe => Project.Records.Exists(ID);
 
         public bool Update(FieldValueCollection values)
         {

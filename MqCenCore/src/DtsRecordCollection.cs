@@ -175,6 +175,105 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The column of a field to search in; the ID field (1) is nID when the project doesn't name it.
+        /// Null for a field the project doesn't have, or a number field when the key isn't a number.
+        /// </summary>
+        private string SearchColumn(int fieldID, string key)
+        {
+            Field field = fieldID == 1 ? _project.GetIDField() : _project.Fields.GetField(fieldID);
+            bool number = field != null && (field.DataType == DataType.Numeric || field.DataType == DataType.Number || field.DataType == DataType.RecordsID || field.DataType == DataType.SingleChoice);
+            return field == null || (number && !int.TryParse((key ?? "").Trim(), out int _)) ? null : MqCenUtils.BracketString(field.Name);
+        }
+
+        /// <summary>
+        /// "(col = @p0 OR ...)" over the fields searched for the key (or "col LIKE @p1" with
+        /// partialMatch: the key anywhere in the value); "" when no field can hold the key. The key is
+        /// @p0 and its LIKE pattern @p1.
+        /// </summary>
+        private string KeyCondition(int[] fieldIDs, string key, bool partialMatch)
+        {
+            List<string> columns = (fieldIDs ?? new int[0]).Select(id => SearchColumn(id, partialMatch ? "0" : key)).Where(c => c != null).Distinct().ToList();
+            return columns.Count == 0 ? "" : "(" + string.Join(" OR ", columns.Select(c => partialMatch ? "CAST(" + c + " AS nvarchar(MAX)) LIKE @p1" : c + " = @p0")) + ")";
+        }
+
+        private int[] GetIDsWithKey(int[] fieldIDs, string key, bool partialMatch, string where)
+        {
+            string condition = KeyCondition(fieldIDs, key, partialMatch);
+            if (condition == "" || string.IsNullOrEmpty(key))
+            {
+                return new int[0];
+            }
+            return DataStore.Execute_GetIDs("SELECT [" + FLD_ID + "] FROM " + Table + " WHERE " + condition + (string.IsNullOrWhiteSpace(where) ? "" : " AND (" + where + ")") +
+                " ORDER BY [" + FLD_ID + "]", key.Trim(), "%" + key.Trim() + "%");
+        }
+
+        /// <summary>
+        /// The records whose value in one of the fields is the key, those meeting the query (when
+        /// queryID is above 0) and the extra condition. The view names the page asking; it doesn't
+        /// narrow the search.
+        /// </summary>
+        public int[] GetIDs(int viewID, int[] fieldIDs, string key, string additionalWhere, int queryID)
+        {
+            string queryWhere = queryID > 0 ? _project.Queries.Get(queryID)?.Where : "";
+            string where = string.Join(" AND ", new[] { queryWhere, additionalWhere }.Where(w => !string.IsNullOrWhiteSpace(w)).Select(w => "(" + w + ")"));
+            return GetIDsWithKey(fieldIDs, key, false, where);
+        }
+
+        /// <summary>
+        /// The first of the records that GetIDs gives, 0 when there is none.
+        /// </summary>
+        public int GetID(int viewID, int[] fieldIDs, string key, string additionalWhere)
+        {
+            return GetIDs(viewID, fieldIDs, key, additionalWhere, 0).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The records with the key anywhere in one of the fields' values.
+        /// </summary>
+        public int[] GetIDsWithPartialKeyMatchInField(string key, int[] fieldIDs)
+        {
+            return GetIDsWithKey(fieldIDs, key, true, "");
+        }
+
+        /// <summary>
+        /// The first record whose value in one of the fields is the user's input or, with
+        /// allowPartialMatch and no such record, holds it; numberOfMatches gets how many there are.
+        /// Null when there is none.
+        /// </summary>
+        public DtsRecord GetRecordWithKeyMatchInField(string userInput, int[] fieldsToSearch, bool allowPartialMatch, out int numberOfMatches)
+        {
+            int[] ids = GetIDsWithKey(fieldsToSearch, userInput, false, "");
+            if (ids.Length == 0 && allowPartialMatch)
+            {
+                ids = GetIDsWithPartialKeyMatchInField(userInput, fieldsToSearch);
+            }
+            numberOfMatches = ids.Length;
+            return ids.Length == 0 ? null : GetRecord(ids[0], false);
+        }
+
+        public DtsRecord GetRecordWithKeyMatchInField(string userInput, int[] fieldsToSearch)
+        {
+            return GetRecordWithKeyMatchInField(userInput, fieldsToSearch, false, out int _);
+        }
+
+        /// <summary>
+        /// Whether an open record has all these values: one not closed (its ClosedDate empty), in a
+        /// project whose records can be closed.
+        /// </summary>
+        public bool ExistsOpen(FieldValueCollection values)
+        {
+            List<KeyValuePair<string, object>> columns = Columns(values);
+            List<string> conditions = columns.Select((c, i) => MqCenUtils.BracketString(c.Key) + " = @p" + i).ToList();
+            Field closed = _project.Fields.GetField(HDTicket.DtsFields.ClosedDate);
+            if (closed != null && closed.Name == HDTicket.DtsFields.ClosedDate.Name)
+            {
+                conditions.Add(MqCenUtils.BracketString(closed.Name) + " IS NULL");
+            }
+            string sql = "SELECT COUNT(*) FROM " + Table + (conditions.Count == 0 ? "" : " WHERE " + string.Join(" AND ", conditions));
+            return MqCenUtils.IfNullL(DataStore.ExecuteScalar(sql, columns.Select(c => c.Value).ToArray())) > 0;
+        }
+
+        /// <summary>
         /// The first record (by ID) whose field has the value, 0 when none has.
         /// </summary>
         public int GetID(Field field, string value)

@@ -1,9 +1,23 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyneZo;
 
 namespace MqCenCore
 {
+    public static class DtsFieldDef
+    {
+        /// <summary>
+        /// What a field's value is named by in JSON.
+        /// </summary>
+        public enum JSONPropertyMapping
+        {
+            useNameAsJSONProperty,
+            useCaptionAsJSONProperty,
+            useIDAsJSONProperty
+        }
+    }
+
     /// <summary>
     /// Values of fields of a project's records, at most one for each field ID.
     /// </summary>
@@ -30,6 +44,19 @@ namespace MqCenCore
         public void Add(DeclaredDtsField field, object value, string notes = "")
         {
             Add(field.ID, value, notes);
+        }
+
+        public void Add(Field field, object value, string notes = "")
+        {
+            Add(field.ID, value, notes);
+        }
+
+        /// <summary>
+        /// Adds the values of a request, "ID=value;ID=value" (see Load).
+        /// </summary>
+        public void Add(string fieldValues)
+        {
+            Load(fieldValues, ";");
         }
 
         public void Remove(int fieldID)
@@ -98,6 +125,23 @@ namespace MqCenCore
         public string ToStringIDs(bool withNames = false)
         {
             return string.Join(";", List.Select(fv => fv.ID + (withNames ? " " + Project?.Fields.GetField(fv.ID)?.Name : "") + "=" + fv.ValueS));
+        }
+
+        /// <summary>
+        /// The values as a JSON object, each under its field's column name, caption (its column name
+        /// when it has none) or ID.
+        /// </summary>
+        public string ToJSON(DtsFieldDef.JSONPropertyMapping mapping)
+        {
+            Dictionary<string, object> json = new Dictionary<string, object>();
+            foreach (FieldValue value in List)
+            {
+                Field field = value.ID == 1 && Project?.Fields.GetField(1) == null ? Project?.GetIDField() : Project?.Fields.GetField(value.ID);
+                string name = mapping == DtsFieldDef.JSONPropertyMapping.useIDAsJSONProperty || field == null ? value.ID.ToString()
+                    : mapping == DtsFieldDef.JSONPropertyMapping.useCaptionAsJSONProperty && field.Caption != "" ? field.Caption : field.Name;
+                json[name] = value.Value is DBNull ? null : value.Value;
+            }
+            return MqUtilsNET.VNString.JSON_Serialize(json);
         }
 
         public int[] IDs()

@@ -187,9 +187,9 @@ namespace MqCenCore
             return Projects?.Get(template);
         }
 
-        public VNProject OpenProject(string projectName, bool useCache = true)
+        public VNProject OpenProject(string project, bool useCache = true)
         {
-            return useCache ? Projects?.Get(projectName) : VNProjectCollection.Load(this, 0, projectName);
+            return useCache ? Projects?.Get(project) : VNProjectCollection.Load(this, 0, project);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using CyneZo;
 using MqCenX20;
@@ -73,6 +74,7 @@ namespace MqCenCore
         private VNDataStoreCollection _dataStores;
         private FieldCollection _fields;
         private CMqProject _mqProject;
+        private List<WebView> _webViews;
 
         public VNProject(MqCensusSessionCore session, VNDataRow row)
         {
@@ -148,6 +150,11 @@ namespace MqCenCore
         /// The project as the desktop host sees it.
         /// </summary>
         public CMqProject MqProject => _mqProject ?? (_mqProject = new CMqProject(this));
+
+        /// <summary>
+        /// The project's web views, read once for the session.
+        /// </summary>
+        public IEnumerable<WebView> WebViews => _webViews ?? (_webViews = WebView.Load(this));
 
         /// <summary>
         /// The field of the records' ID (nID).

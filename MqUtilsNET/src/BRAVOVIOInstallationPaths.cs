@@ -15,6 +15,14 @@ namespace MqUtilsNET
             return string.IsNullOrWhiteSpace(folder) ? AppDomain.CurrentDomain.BaseDirectory : folder;
         }
 
+        /// <summary>
+        /// The files of the configurations' imports, a folder for each configuration.
+        /// </summary>
+        public static string ConfigurationImportsFolder()
+        {
+            return Path.Combine(InstallationFolder(), "ConfigurationImports");
+        }
+
         public static string ToolsFolder()
         {
             return Path.Combine(InstallationFolder(), "Tools");

@@ -18,7 +18,7 @@ namespace ServiceCensusCore.Tests
     /// with a users, an assets and a transactions project, started as the web application starts.
     /// </summary>
     [TestClass()]
-    public class WebApiTests
+    public partial class WebApiTests
     {
         private const string CALLER_TOKEN = "CALLER_ACCESS_TOKEN_PLACEHOLDER";
 

@@ -1,5 +1,6 @@
 -- A project's database: its fields, its records (one column for each field, added with the field),
--- the pool of record IDs, the mail it queues for the mail service (tblMailQueue) and its list layouts.
+-- the pool of record IDs, the mail it queues for the mail service (tblMailQueue), its list layouts and
+-- its web views.
 CREATE TABLE [tblDtsFields] (
     [nID] [int] NOT NULL,
     [tName] [varchar](255) NOT NULL,
@@ -13,11 +14,14 @@ CREATE TABLE [tblDtsFields] (
     [tChoiceTableNameField] [varchar](255) NULL,
     [tChoiceTableWhere] [varchar](1000) NULL,
     [tGID] [varchar](255) NULL,
+    [fVisible] [bit] NULL,
+    [nRelationshipType] [int] NULL,
     CONSTRAINT [PK_tblDtsFields] PRIMARY KEY ([nID])
 )
 GO
 CREATE TABLE [tblDts] (
     [nID] [int] NOT NULL,
+    [nRevision] [int] NULL,
     CONSTRAINT [PK_tblDts] PRIMARY KEY ([nID])
 )
 GO
@@ -55,4 +59,19 @@ CREATE TABLE [tblListLayoutColumns] (
     [tTitle] [varchar](255) NULL,
     [nWidth] [int] NULL,
     [tAlign] [varchar](10) NULL
+)
+GO
+-- The web views of the project: the fields a web page shows of a record (tblWebViewFields) and the
+-- XML it shows them in, [column] standing for a value.
+CREATE TABLE [tblWebViews] (
+    [nID] [int] NOT NULL,
+    [tName] [varchar](255) NULL,
+    [dLastGen] [datetime] NULL,
+    [mXMLData] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblWebViews] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblWebViewFields] (
+    [nViewID] [int] NOT NULL,
+    [nFieldID] [int] NOT NULL
 )

@@ -587,7 +587,7 @@ namespace ServiceCensusCore.Controllers
         /// <summary>
         /// This Controller method is used when a single match is expected or a all matches case is okay.
         /// </summary>
-        [HttpGet]
+        [HttpGet, NonAction]
         public ActionResult Get(string project, string id)
         {
             FindDtsRecordRequest request = new FindDtsRecordRequest()
