@@ -39,7 +39,7 @@ namespace CyneZo
         /// <summary>
         /// The table's column names, in their order.
         /// </summary>
-        private List<string> ColumnNames()
+        public List<string> ColumnNames()
         {
             DataSet columns = _ds.ExecuteQuery("SELECT sys.columns.name FROM sys.columns INNER JOIN sys.objects ON sys.columns.object_id = sys.objects.object_id " +
                 "WHERE sys.objects.name = @p0 ORDER BY sys.columns.column_id", _tableName);

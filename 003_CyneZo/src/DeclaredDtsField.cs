@@ -13,5 +13,10 @@ namespace CyneZo
 
         public int ID { get; }
         public string Name { get; }
+
+        /// <summary>
+        /// The field's global ID, the same in every project: its column name.
+        /// </summary>
+        public string GID => Name;
     }
 }

@@ -9,6 +9,11 @@ namespace CyneZo
         public int ID { get; set; }
         public string Name { get; set; } = "";
         public string Caption { get; set; } = "";
+
+        /// <summary>
+        /// The field's global ID, the same in every project: its column name.
+        /// </summary>
+        public string GID => Name;
         public DataType DataType { get; set; }
         public string Table { get; set; } = "";
         public VNDataStore.DataStoreType TableDSType { get; set; }
@@ -26,5 +31,19 @@ namespace CyneZo
         /// The field's choice table; null when it takes its values from none.
         /// </summary>
         public CyneZo.ChoiceTable ChoiceValues => string.IsNullOrEmpty(ChoiceTable) || DataStores == null ? null : new CyneZo.ChoiceTable(this, DataStores);
+
+        /// <summary>
+        /// The value to store for a single choice field: a choice's name gives its ID; an ID, a name
+        /// that is no choice, and the values of other fields stay as they are.
+        /// </summary>
+        public string ConvertToChoiceIDIfNeeded(string value)
+        {
+            if (DataType != DataType.SingleChoice || string.IsNullOrWhiteSpace(value) || int.TryParse(value.Trim(), out _))
+            {
+                return value;
+            }
+            int id = ChoiceValues?.GetID(value.Trim()) ?? CyneZo.ChoiceTable.ID_NotFound;
+            return id == CyneZo.ChoiceTable.ID_NotFound ? value : id.ToString();
+        }
     }
 }

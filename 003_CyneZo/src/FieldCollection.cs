@@ -59,6 +59,17 @@ namespace CyneZo
             return List.FirstOrDefault(f => string.Equals(f.Name, name, System.StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The field with that global ID (byGID), or else with that column name or caption;
+        /// compared without case.
+        /// </summary>
+        public Field GetField(string nameOrGID, bool byGID)
+        {
+            string text = (nameOrGID ?? "").Trim();
+            return byGID ? List.FirstOrDefault(f => string.Equals(f.GID, text, System.StringComparison.OrdinalIgnoreCase))
+                : GetFirstField(text) ?? List.FirstOrDefault(f => string.Equals(f.Caption, text, System.StringComparison.OrdinalIgnoreCase));
+        }
+
         public bool Exists(int fieldID)
         {
             return GetField(fieldID) != null;

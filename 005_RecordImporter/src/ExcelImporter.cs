@@ -43,7 +43,7 @@ namespace RecordImporter
             ProcessOtherFiles = true;
         }
 
-        public async void ImportUsers(bool forceImports, string filePath = "")
+        public async void ImportUsers(bool forceImports = false, string filePath = "")
         {
             try
             {
@@ -361,7 +361,7 @@ namespace RecordImporter
             return ret;
         }
 
-        public async Task<bool> ImportAssets(bool forceImports, string filePath = "")
+        public async Task<bool> ImportAssets(bool forceImports = false, string filePath = "")
         {
             bool importDone = false;
             try

@@ -237,7 +237,7 @@ namespace RecordImporter
 							{
 								UserAccountBase uab = new UserAccountBase();
 								uab.Name = org;
-								Guid newID = _session.Organizations.Create(uab, "Created from CSV/Excel, " + MqCenUtils.IfNull(record[0]));
+								int newID = _session.Organizations.Create(uab, "Created from CSV/Excel, " + MqCenUtils.IfNull(record[0]));
 								org = newID.ToString();
 							}
 						}

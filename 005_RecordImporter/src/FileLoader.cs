@@ -189,7 +189,7 @@ namespace RecordImporter
             DataTable data = null;
             try
             {
-                data = VNString.JSON_Deserialize<DataTable>(filepath);
+                data = VNString.JSON_Deserialize<DataTable>(File.ReadAllText(filepath));
             }
             catch (Exception ex)
             {

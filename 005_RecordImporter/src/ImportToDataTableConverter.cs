@@ -60,7 +60,7 @@ namespace RecordImporter
 				int i = 1;
 				foreach (T obj in sourceCollectionObjects)
 				{
-					if (MqEventLog.CurrentLogLevel == 191)
+					if ((int)MqEventLog.CurrentLogLevel == 191)
 					{
 						string json = VNString.JSON_Serialize(obj);
 						MqEventLog.LogInformation("Converting source object:\n" + json + "\nto a data row.",

@@ -1,6 +1,5 @@
 using MqCenCore;
 using MqUtilsNET;
-using MqRulesNET;
 using System;
 using System.Collections.Generic;
 using System.IO;

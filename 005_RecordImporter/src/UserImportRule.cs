@@ -1,16 +1,12 @@
 using MqCenCore;
 using MqHRITActionExec;
-using MqRulesNET;
 using MqUtilsNET;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using CyneZo;
-using CyneZo.DataSet;
 using static MqCenCore.ConfigurationItemManager;
-using static MqCenCore.CustomFieldValue;
-using static MqCenCore.DtsRecordBase;
 
 namespace RecordImporter {
 

@@ -60,6 +60,14 @@ namespace MqCenCore
             _session = session;
         }
 
+        /// <summary>
+        /// The asset types of the project's session, loaded.
+        /// </summary>
+        public AssetTypeCollection(VNProject assetsProject) : this(assetsProject.Session)
+        {
+            Load();
+        }
+
         public List<AssetType> List { get; private set; } = new List<AssetType>();
 
         public void Load()

@@ -39,7 +39,9 @@ namespace MqCenCore
             MqEmploymentStatusMode,
             GSuiteIntegration,
             EnginePropertyAzureAutEnabled,
-            MSAZURE_ENABLE
+            MSAZURE_ENABLE,
+            /// <summary>The address users reach the program at, such as https://assets.example.org.</summary>
+            PublicURL
         }
 
         private readonly MqCensusSessionCore _session;
@@ -65,6 +67,24 @@ namespace MqCenCore
         public int GetSettingValueL(Setting setting)
         {
             return MqCenUtils.IfNullL(GetSettingValue(setting));
+        }
+
+        /// <summary>
+        /// The project of the configuration items (settings records, import rules, scheduled tasks).
+        /// </summary>
+        public VNProject ConfigurationProject => _session.Projects.Get(VNProject.ProjTemplate.Configurations);
+
+        /// <summary>
+        /// The configuration item with that record ID, null when there is none.
+        /// </summary>
+        public DtsRecord GetRecord(int recordID)
+        {
+            return ConfigurationProject?.Records.GetRecord(recordID);
+        }
+
+        public ScheduledTask GetScheduledTask(int recordID)
+        {
+            return new ScheduledTask(ConfigurationProject, recordID);
         }
 
         public YesNo.Values GetSettingValueYN(Setting setting)

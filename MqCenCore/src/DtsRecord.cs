@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CyneZo;
 using MqUtilsNET;
@@ -9,7 +11,7 @@ namespace MqCenCore
     /// One record of a project. Its row is read when a value is first asked for, and again after an
     /// update.
     /// </summary>
-    public class DtsRecord
+    public class DtsRecord : UpdatableDtsRecord
     {
         private VNDataRow _row;
 
@@ -23,6 +25,11 @@ namespace MqCenCore
         public MqCensusSessionCore Session { get; }
         public VNProject Project { get; }
         public int ID { get; }
+
+        /// <summary>
+        /// The record's changes, as the project's history keeps them.
+        /// </summary>
+        public DtsRecHistory History => new DtsRecHistory(this);
 
         private VNDataRow Row
         {
@@ -94,6 +101,22 @@ namespace MqCenCore
             return new MultiChoiceValues(GetFieldValueS(field));
         }
 
+        /// <summary>
+        /// A yes/no field: Yes for 1 (or true), No otherwise.
+        /// </summary>
+        public YesNo.Values GetFieldValueYN(DeclaredDtsField field)
+        {
+            return GetFieldValueL(field) == (int)YesNo.Values.Yes ? YesNo.Values.Yes : YesNo.Values.No;
+        }
+
+        /// <summary>
+        /// The ID of the choice a single choice field holds.
+        /// </summary>
+        public int GetSingleChoiceFieldValueID(DeclaredDtsField field)
+        {
+            return GetFieldValueL(field);
+        }
+
         public FieldValueCollection FieldValuesToSave()
         {
             return new FieldValueCollection(Project);
@@ -122,6 +145,54 @@ namespace MqCenCore
             bool updated = Project.Records.Update(new[] { ID }, values);
             _row = null;
             return updated;
+        }
+
+        /// <summary>
+        /// Writes the values as the parameters say: only into empty fields, only the values that
+        /// changed; a single choice field given a choice's name gets its ID. results tells what was
+        /// saved or why nothing could be.
+        /// </summary>
+        public bool Update(FieldValueCollection values, UpdateParams updateParams, out UpdateResults results)
+        {
+            results = new UpdateResults();
+            FieldValueCollection toSave = PrepareValues(Project, values);
+            foreach (FieldValue value in values.List.ToList())
+            {
+                string current = MqCenUtils.IfNull(GetFieldValue(value.ID));
+                if ((updateParams?.OnlySaveFieldsIfEmptyInTheDB == true && current != "") ||
+                    (updateParams?.CheckFieldsChangedBeforeSaving == true && current == MqCenUtils.IfNull(toSave.Get(value.ID)?.Value)))
+                {
+                    toSave.Remove(value.ID);
+                }
+            }
+            bool updated = Update(toSave);
+            results.Message = updated ? "Saved " + toSave.Count + " values of record " + ID + "." : "Record " + ID + " of " + Project.Name + " could not be saved.";
+            return updated;
+        }
+
+        /// <summary>
+        /// Shows only these fields on the record (the VisibleFields field of a configuration item).
+        /// </summary>
+        public bool SetVisibleFields(params int[] fieldIDs)
+        {
+            return UpdateField(ConfigurationItem.DtsFields.VisibleFields, string.Join(SQLStatementBuilder.MC_VALUE_DELIMITER.ToString(), fieldIDs));
+        }
+
+        /// <summary>
+        /// The files of the folder with one of the extensions (compared without case), as
+        /// attachments of this record; none when the folder is missing.
+        /// </summary>
+        public VNAttachmentCollection GetAttachmentsInFolder(string folder, string[] extensions)
+        {
+            VNAttachmentCollection attachments = new VNAttachmentCollection(Project);
+            if (Directory.Exists(folder))
+            {
+                foreach (string file in Directory.GetFiles(folder).Where(f => extensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase)).OrderBy(f => f))
+                {
+                    attachments.Add(new VNAttachment(Project) { ID = ID, CompositeID = VNAttachment.NOT_STORED, Name = file, FilePath = file });
+                }
+            }
+            return attachments;
         }
 
         public bool UpdateField(int fieldID, object value, string notes = "")

@@ -15,6 +15,7 @@ namespace MqCenCore
     public class DtsRecordCollection
     {
         public const string FLD_ID = "nID";
+        public const string TBL_HISTORY = "tblDtsHistory";
 
         private readonly VNProject _project;
 
@@ -79,6 +80,7 @@ namespace MqCenCore
                     string sql = "INSERT INTO " + Table + " (" + string.Join(", ", columns.Select(c => MqCenUtils.BracketString(c.Key))) + ") VALUES (" +
                         string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")";
                     DataStore.ExecuteNonQuery(sql, -1, columns.Select(c => c.Value).ToArray());
+                    WriteHistory(new[] { id }, values);
                 }
                 return id;
             }
@@ -104,6 +106,7 @@ namespace MqCenCore
                 string sql = "UPDATE " + Table + " SET " + string.Join(", ", columns.Select((c, i) => MqCenUtils.BracketString(c.Key) + " = @p" + i)) +
                     " WHERE " + InIDs(recordIDs, columns.Count);
                 DataStore.ExecuteNonQuery(sql, -1, columns.Select(c => c.Value).Concat(recordIDs.Cast<object>()).ToArray());
+                WriteHistory(recordIDs, values);
                 return true;
             }
             catch (Exception ex)
@@ -111,6 +114,47 @@ namespace MqCenCore
                 MqEventLog.LogError(ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Keeps each value written, with its time and notes, in the project's history (tblDtsHistory).
+        /// A history that can't be written is logged and doesn't stop the save.
+        /// </summary>
+        private void WriteHistory(int[] recordIDs, FieldValueCollection values)
+        {
+            try
+            {
+                DateTime now = DateTime.Now;
+                foreach (int recordID in recordIDs)
+                {
+                    foreach (FieldValue value in values.List.Where(v => _project.Fields.Exists(v.ID)))
+                    {
+                        DataStore.ExecuteNonQuery("INSERT INTO [" + TBL_HISTORY + "] ([nRecordID], [nFieldID], [dTimestamp], [tValue], [tNotes]) VALUES (@p0, @p1, @p2, @p3, @p4)", -1,
+                            recordID, value.ID, now, value.ValueS, value.Notes ?? "");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
+
+        /// <summary>
+        /// The latest change of the field of the record in the history, null when it was never written.
+        /// </summary>
+        public DtsRecHistoryChange GetMostRecentChange(int recordID, int fieldID)
+        {
+            VNDataRow row = DataStore.GetRow("SELECT TOP 1 [dTimestamp], [tValue], [tNotes] FROM [" + TBL_HISTORY + "] WHERE [nRecordID] = @p0 AND [nFieldID] = @p1 ORDER BY [dTimestamp] DESC", recordID, fieldID);
+            return row == null ? null : new DtsRecHistoryChange { TimeStamp = row.GetD("dTimestamp"), Value = row.Get("tValue"), Notes = row.Get("tNotes") };
+        }
+
+        /// <summary>
+        /// The IDs of the records with a change in the history at or after the time.
+        /// </summary>
+        public int[] GetIDsChangedSince(DateTime since)
+        {
+            return DataStore.Execute_GetIDs("SELECT DISTINCT [nRecordID] FROM [" + TBL_HISTORY + "] WHERE [dTimestamp] >= @p0", since);
         }
 
         /// <summary>
@@ -151,6 +195,14 @@ namespace MqCenCore
         public DtsRecord GetRecord(int recordID, bool checkExists)
         {
             return !checkExists || Exists(recordID) ? new DtsRecord(_project.Session, _project, recordID) : null;
+        }
+
+        /// <summary>
+        /// The record with that ID, null when there is none.
+        /// </summary>
+        public DtsRecord GetRecordByRecordID(int recordID)
+        {
+            return GetRecord(recordID, true);
         }
 
         /// <summary>

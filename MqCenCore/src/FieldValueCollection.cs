@@ -1,13 +1,15 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using CyneZo;
+using MqUtilsNET;
 
 namespace MqCenCore
 {
     /// <summary>
     /// Values of fields of a project's records, at most one for each field ID.
     /// </summary>
-    public class FieldValueCollection
+    public class FieldValueCollection : IEnumerable<FieldValue>
     {
         public FieldValueCollection(VNProject project)
         {
@@ -32,9 +34,100 @@ namespace MqCenCore
             Add(field.ID, value, notes);
         }
 
+        public void Add(Field field, object value)
+        {
+            Add(field.ID, value);
+        }
+
+        /// <summary>
+        /// The value of the project's field with that column name; a name that is no field of the
+        /// project is left out.
+        /// </summary>
+        public void Add(string fieldName, object value)
+        {
+            Field field = Project?.Fields.GetFirstField(fieldName);
+            if (field == null)
+            {
+                MqEventLog.LogWarning("No field " + fieldName + " in project " + Project?.Name + "; its value is not added.");
+                return;
+            }
+            Add(field.ID, value);
+        }
+
+        /// <summary>
+        /// Sets each of the values, replacing those the collection has for the same fields.
+        /// </summary>
+        public void Add(List<FieldValue> values)
+        {
+            foreach (FieldValue value in values.ToList())
+            {
+                Remove(value.ID);
+                List.Add(new FieldValue { ID = value.ID, Value = value.Value, GlobalID = value.GlobalID, Notes = value.Notes });
+            }
+        }
+
+        public void Add(FieldValueCollection values)
+        {
+            Add(values.List);
+        }
+
+        /// <summary>
+        /// The value of the row's column for the field, when the row has that column.
+        /// </summary>
+        public void Add(VNDataRow row, string columnName, int fieldID)
+        {
+            object value = row.GetO(columnName);
+            if (value != null)
+            {
+                Add(fieldID, value);
+            }
+        }
+
+        /// <summary>
+        /// Sets the field's value unless the collection has one already.
+        /// </summary>
+        public void AddIfNotInCollection(Field field, string value)
+        {
+            if (field != null && Get(field.ID) == null)
+            {
+                Add(field.ID, value);
+            }
+        }
+
+        /// <summary>
+        /// Adds the row's values of the enabled mapped fields (column ExternalFieldName to field
+        /// FieldID); empty cells are left out, and a value already in the collection is replaced
+        /// only when overwrite is set.
+        /// </summary>
+        public void Load(VNDataRow row, List<MappedField> mappedFields, bool overwrite = true)
+        {
+            foreach (MappedField mapped in mappedFields.Where(m => !m.Disabled && m.FieldID > 0))
+            {
+                object value = row.GetO(mapped.ExternalFieldName ?? "");
+                if (MqCenUtils.IsNullOrEmpty(value) || (Project != null && !Project.Fields.Exists(mapped.FieldID)) || (!overwrite && Get(mapped.FieldID) != null))
+                {
+                    continue;
+                }
+                Add(mapped.FieldID, value is string text ? text.Trim() : value);
+            }
+        }
+
         public void Remove(int fieldID)
         {
             List.RemoveAll(fv => fv.ID == fieldID);
+        }
+
+        public void Remove(DeclaredDtsField field)
+        {
+            Remove(field.ID);
+        }
+
+        /// <summary>
+        /// Keeps only the values of these fields.
+        /// </summary>
+        public void RemoveAllExcept(int[] fieldIDs)
+        {
+            List.RemoveAll(fv => !fieldIDs.Contains(fv.ID));
         }
 
         /// <summary>
@@ -55,6 +148,16 @@ namespace MqCenCore
             return Get(field)?.ValueS ?? "";
         }
 
+        public string GetValueS(Field field)
+        {
+            return Get(field.ID)?.ValueS ?? "";
+        }
+
+        public string GetValueS(int fieldID)
+        {
+            return Get(fieldID)?.ValueS ?? "";
+        }
+
         public int GetValueL(DeclaredDtsField field)
         {
             return Get(field)?.ValueL ?? 0;
@@ -67,6 +170,21 @@ namespace MqCenCore
         {
             position = List.FindIndex(fv => fv.ID == fieldID);
             return position >= 0;
+        }
+
+        public bool Exists(Field field, out int position)
+        {
+            return Exists(field.ID, out position);
+        }
+
+        public IEnumerator<FieldValue> GetEnumerator()
+        {
+            return List.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         /// <summary>

@@ -23,6 +23,8 @@ namespace MqCenCore
         private ConfigurationItemManager _settings;
         private IMqCenApp _app;
         private AssetTypeCollection _assetTypes;
+        private AssetCollection _assets;
+        private VIZOREdition _edition;
 
         public MqCensusSessionCore()
         {
@@ -56,8 +58,24 @@ namespace MqCenCore
 
         public UserAccountCollection UserAccounts => new UserAccountCollection(this);
         public UserGroupCollection UserGroups => new UserGroupCollection(this);
-        public AssetCollection AssetCollection => new AssetCollection(this);
+        public AssetCollection AssetCollection => _assets ?? (_assets = new AssetCollection(this));
         public AssetTypeCollection AssetTypes => _assetTypes ?? (_assetTypes = new AssetTypeCollection(this));
+        public OrganizationCollection Organizations => new OrganizationCollection(this);
+        public VNLocationCollection Locations => new VNLocationCollection(this);
+        public VIZOREdition Edition => _edition ?? (_edition = VIZOREdition.Load(this));
+
+        /// <summary>
+        /// The server's folder (see BRAVOVIOInstallationPaths.ServerFolder).
+        /// </summary>
+        public string ServerLocation => BRAVOVIOInstallationPaths.ServerFolder();
+
+        /// <summary>
+        /// The address users reach the program at (the setting PublicURL).
+        /// </summary>
+        public string PublicURL()
+        {
+            return Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL).TrimEnd('/');
+        }
 
         /// <summary>
         /// Opens a session for a trusted caller, a service or a server part of the program, without a
@@ -124,6 +142,8 @@ namespace MqCenCore
             _settings = null;
             _app = null;
             _assetTypes = null;
+            _assets = null;
+            _edition = null;
         }
 
         public string GetUserName()

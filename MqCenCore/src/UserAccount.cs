@@ -24,7 +24,9 @@ namespace MqCenCore
             PARENT = 4,
             Personnel = 5,
             Tutorials_and_Roles = 6,
-            Conflict_or_No_Security_Group = 7
+            Conflict_or_No_Security_Group = 7,
+            /// <summary>An organization's account (see OrganizationCollection).</summary>
+            Organization = 8
         }
 
         /// <summary>

@@ -24,6 +24,8 @@ namespace MqCenCore
 
         private VNProject Project => _session.Projects.GetUsersProject();
 
+        public AccountManager AccountManager => new AccountManager(_session);
+
         private static string Col(DeclaredDtsField field)
         {
             return MqCenUtils.BracketString(field.Name);
@@ -91,6 +93,14 @@ namespace MqCenCore
         public UserAccount FirstWithEmail(string email, params UserAccount.SecurityType[] types)
         {
             return First(email, AnyEquals(Emails), types);
+        }
+
+        /// <summary>
+        /// By any of the user's e-mail addresses (see UserAccountBase.Emails), tried in order.
+        /// </summary>
+        public UserAccount FirstWithEmails(UserAccountBase user)
+        {
+            return user.Emails().Select(email => FirstWithEmail(email)).FirstOrDefault(account => account != null);
         }
 
         public UserAccount FirstWithExternalID(string externalID, params UserAccount.SecurityType[] types)

@@ -18,14 +18,12 @@ namespace MqCenCore
         /// </summary>
         public enum ProjTemplate
         {
-            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1,
+            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1, AssetTeacherDevice = 1,
             Users = 2, User = 2, USER = 2, UserAccounts = 2,
             Configurations = 3, ConfigurationItems = 3, ConfigurationItem = 3,
+            ImportConfigurationV2 = 3, ImportConfigurations = 3, IMPORT_RULES = 3,
             HelpDesk = 4, HelpDeskTickets = 4,
             Action = 5, ActionsProject = 5, TEMPL_VND_MAIN_WORKFLOWS = 5, RequestsProj = 5,
-            ImportConfigurationV2 = 6,
-            ImportConfigurations = 7,
-            IMPORT_RULES = 8,
             ConfigurationSetup = 9,
             Connectors = 10,
             Oauth2Token = 11,
@@ -47,7 +45,6 @@ namespace MqCenCore
             COMPUTER = 30,
             AzureAD_RecentUsers = 31,
             AuEmployeesAzure = 32,
-            AssetTeacherDevice = 33,
             ActionsForGoogleAssetsWarning = 34
         }
 
@@ -70,7 +67,7 @@ namespace MqCenCore
             Session = session;
             ID = row.GetL("nID");
             Name = row.Get("tName");
-            TemplateID = row.GetL("nTemplateID");
+            TemplateID = (ProjTemplate)row.GetL("nTemplateID");
             DatabaseName = row.Get("tDatabase");
             MainDataTable = row.Get("tMainDataTable") == "" ? DEFAULT_MAIN_DATA_TABLE : row.Get("tMainDataTable");
             Records = new DtsRecordCollection(this);
@@ -79,7 +76,7 @@ namespace MqCenCore
         public MqCensusSessionCore Session { get; }
         public int ID { get; }
         public string Name { get; }
-        public int TemplateID { get; }
+        public ProjTemplate TemplateID { get; }
         public string DatabaseName { get; }
         public string MainDataTable { get; }
         public DtsRecordCollection Records { get; }
@@ -135,6 +132,23 @@ namespace MqCenCore
         /// The project as the desktop host sees it.
         /// </summary>
         public CMqProject MqProject => _mqProject ?? (_mqProject = new CMqProject(this));
+
+        /// <summary>
+        /// Makes sure the project's fields are read.
+        /// </summary>
+        public void Open()
+        {
+            _ = Fields;
+        }
+
+        /// <summary>
+        /// Reads the project's fields again, after fields were added.
+        /// </summary>
+        public void Reload()
+        {
+            _fields = null;
+            Open();
+        }
 
         public FieldValueCollection FieldValuesToSave()
         {

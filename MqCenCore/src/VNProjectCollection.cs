@@ -42,7 +42,7 @@ namespace MqCenCore
         /// </summary>
         public VNProject Get(VNProject.ProjTemplate template)
         {
-            return _projects.FirstOrDefault(p => p.TemplateID == (int)template);
+            return _projects.FirstOrDefault(p => p.TemplateID == template);
         }
 
         public VNProject GetUsersProject()

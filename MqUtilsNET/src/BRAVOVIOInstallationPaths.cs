@@ -19,5 +19,45 @@ namespace MqUtilsNET
         {
             return Path.Combine(InstallationFolder(), "Tools");
         }
+
+        /// <summary>
+        /// The server's folder, where the configuration's data and the logs are kept.
+        /// </summary>
+        public static string ServerFolder()
+        {
+            return Path.Combine(InstallationFolder(), "ConnectServer");
+        }
+
+        /// <summary>
+        /// The files attached to configuration items, a folder for each item's ID.
+        /// </summary>
+        public static string ConfigurationImportsFolder()
+        {
+            return Path.Combine(ServerFolder(), "Configuration", "Data", "Import Files");
+        }
+
+        /// <summary>
+        /// The files the importers read, in a folder for each configuration item.
+        /// </summary>
+        public static string ImportsFolder()
+        {
+            return ConfigurationImportsFolder();
+        }
+
+        /// <summary>
+        /// Where outside systems leave files for an import rule to pick up, a folder for each rule's ID.
+        /// </summary>
+        public static string ExternalImportsFolder()
+        {
+            return Path.Combine(InstallationFolder(), "External Imports");
+        }
+
+        /// <summary>
+        /// The files shared by the program's parts, such as the monthly logon files (MqLogons*.csv).
+        /// </summary>
+        public static string CommonFilesMQFolder()
+        {
+            return Path.Combine(InstallationFolder(), "Common Files", "MQ");
+        }
     }
 }

@@ -96,6 +96,27 @@ namespace MqUtilsNET
             return new DateTime(0);
         }
 
+        /// <summary>
+        /// The date of the value; a text is read in the format given, else as IfNullDate reads it.
+        /// </summary>
+        public static DateTime IfNullDate(object value, string format)
+        {
+            if (value is string s && !string.IsNullOrEmpty(format) &&
+                DateTime.TryParseExact(s.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed))
+            {
+                return parsed;
+            }
+            return IfNullDate(value);
+        }
+
+        /// <summary>
+        /// Whether the text is a number, such as 12 or -3.5.
+        /// </summary>
+        public static bool IsNumeric(string value)
+        {
+            return double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        }
+
         public static decimal IfNullCurrency(object value)
         {
             try

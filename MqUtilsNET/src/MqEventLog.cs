@@ -55,9 +55,26 @@ namespace MqUtilsNET
             Write("INFO", message, level);
         }
 
+        /// <summary>
+        /// An entry of another source: it goes to that source's log file (&lt;source&gt;.log), or to
+        /// the file named when one is given.
+        /// </summary>
+        public static void LogInformation(string message, EventLogLevel level, string source, string file = null)
+        {
+            Write("INFO", message, level, string.IsNullOrEmpty(file) ? (string.IsNullOrEmpty(source) ? LogFile : Path.Combine(LogFolder, source + ".log")) : file);
+        }
+
         public static void LogInformationDebug(string message)
         {
             Write("DEBUG", message, EventLogLevel.Debug);
+        }
+
+        /// <summary>
+        /// The text of the value (a StringBuilder, say).
+        /// </summary>
+        public static void LogInformationDebug(object message)
+        {
+            LogInformationDebug(message?.ToString());
         }
 
         public static void LogWarning(string message, EventLogLevel level = EventLogLevel.Warning)
@@ -75,7 +92,7 @@ namespace MqUtilsNET
             LogError(ex?.ToString(), level);
         }
 
-        private static void Write(string kind, string message, EventLogLevel level)
+        private static void Write(string kind, string message, EventLogLevel level, string file = null)
         {
             if (level > CurrentLogLevel)
             {
@@ -85,8 +102,8 @@ namespace MqUtilsNET
             {
                 lock (_lock)
                 {
-                    Directory.CreateDirectory(LogFolder);
-                    File.AppendAllText(LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + kind + " " + message + Environment.NewLine);
+                    Directory.CreateDirectory(Path.GetDirectoryName(file ?? LogFile));
+                    File.AppendAllText(file ?? LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + kind + " " + message + Environment.NewLine);
                 }
             }
             catch (Exception)

@@ -1,7 +1,58 @@
+using System.Data;
+using Newtonsoft.Json;
+
 namespace MqUtilsNET
 {
     public static class VNString
     {
+        /// <summary>
+        /// The number with zeros before it up to the length: 7 gives 07, 12 with length 3 gives 012.
+        /// </summary>
+        public static string AddLeadingZeros(int value, int length = 2)
+        {
+            return value.ToString().PadLeft(length, '0');
+        }
+
+        /// <summary>
+        /// The value as JSON, for logs and files; a value that can't be written gives its type's name.
+        /// </summary>
+        public static string JSON_Serialize(this object value)
+        {
+            try
+            {
+                return JsonConvert.SerializeObject(value, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+            }
+            catch (System.Exception ex)
+            {
+                MqEventLog.LogError(ex);
+                return value?.GetType().FullName ?? "";
+            }
+        }
+
+        /// <summary>
+        /// The value as indented JSON, for a reader.
+        /// </summary>
+        public static string JSON_Serialize_ForDisplay(this object value)
+        {
+            try
+            {
+                return JsonConvert.SerializeObject(value, Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+            }
+            catch (System.Exception ex)
+            {
+                MqEventLog.LogError(ex);
+                return value?.GetType().FullName ?? "";
+            }
+        }
+
+        /// <summary>
+        /// The object that the JSON text describes; a DataTable is read from an array of objects,
+        /// one row for each, a column for each name.
+        /// </summary>
+        public static T JSON_Deserialize<T>(string json)
+        {
+            return JsonConvert.DeserializeObject<T>(json);
+        }
         /// <summary>
         /// Makes a T-SQL string literal: O'Brien gives 'O''Brien'. Null stays null, so callers can
         /// leave the value out.

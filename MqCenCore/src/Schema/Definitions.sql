@@ -39,3 +39,19 @@ GO
 CREATE TABLE [tblNextObjectID] (
     [nNewQueryID] [int] NOT NULL
 )
+GO
+-- The locations (the choices of the Location fields), in a tree from countries down.
+CREATE TABLE [tblLocations] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [tShortName] [nvarchar](255) NULL,
+    [nLevel] [int] NULL,
+    [nParentID] [int] NULL,
+    [tCountry] [nvarchar](255) NULL,
+    [tCity] [nvarchar](255) NULL,
+    [nStatus] [int] NULL,
+    [Alias_1] [nvarchar](255) NULL,
+    [Alias_2] [nvarchar](255) NULL,
+    CONSTRAINT [PK_tblLocations] PRIMARY KEY ([nID])
+)
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblLocations', 1, 'Locations')

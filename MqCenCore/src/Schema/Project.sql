@@ -39,3 +39,23 @@ CREATE TABLE [tblMailQueue] (
     [bRequireReceipt] [bit] NULL,
     CONSTRAINT [PK_tblMailQueue] PRIMARY KEY ([nID])
 )
+GO
+-- The history of the records: each value written, when, and the notes given with it.
+CREATE TABLE [tblDtsHistory] (
+    [nRecordID] [int] NOT NULL,
+    [nFieldID] [int] NOT NULL,
+    [dTimestamp] [datetime] NOT NULL,
+    [tValue] [nvarchar](MAX) NULL,
+    [tNotes] [nvarchar](MAX) NULL
+)
+GO
+-- The files attached to the records (see VNAttachment).
+CREATE TABLE [tblAttachments] (
+    [nCompositeID] [int] NOT NULL,
+    [nID] [int] NOT NULL,
+    [nFieldID] [int] NULL,
+    [nCategory] [int] NULL,
+    [tAttachments] [nvarchar](255) NULL,
+    [dCreated] [datetime] NULL,
+    CONSTRAINT [PK_tblAttachments] PRIMARY KEY ([nCompositeID])
+)

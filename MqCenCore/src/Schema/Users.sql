@@ -66,3 +66,94 @@ CREATE TABLE [tblGroups] (
     CONSTRAINT [PK_tblGroups] PRIMARY KEY ([nID])
 )
 INSERT INTO [tblGroups] ([nID], [tName]) VALUES (1, 'Users'), (2, 'Employees'), (3, 'Teachers'), (4, 'Students')
+GO
+-- The fields the importers fill, and the captions the columns of import files are matched with.
+ALTER TABLE [tblUser] ADD
+    [Authentication] [int] NULL,
+    [Last_Imported_Date] [datetime] NULL,
+    [Last_Imported_Time] [datetime] NULL,
+    [IntegrationSource] [int] NULL,
+    [Location] [int] NULL,
+    [Lunch_ID] [nvarchar](255) NULL,
+    [Grade_Level] [nvarchar](50) NULL,
+    [Homeroom_Teacher] [int] NULL,
+    [DisplayPic] [nvarchar](255) NULL,
+    [Country] [nvarchar](255) NULL,
+    [StateProv] [nvarchar](255) NULL,
+    [Department] [int] NULL,
+    [PostalCode] [nvarchar](50) NULL,
+    [City] [nvarchar](255) NULL,
+    [StreetAddress_1] [nvarchar](255) NULL,
+    [Phone_1] [nvarchar](50) NULL,
+    [Phone_2] [nvarchar](50) NULL,
+    [Phone_3] [nvarchar](50) NULL,
+    [JobTitle] [int] NULL,
+    [LastLogonTime] [datetime] NULL,
+    [Comments] [nvarchar](MAX) NULL,
+    [Organizational_Unit] [nvarchar](255) NULL,
+    [Supervisor] [int] NULL,
+    [Gender] [nvarchar](50) NULL,
+    [Email_ContactTab] [nvarchar](255) NULL,
+    [Email_InfoTab] [nvarchar](255) NULL,
+    [Email_UserInfoTab] [nvarchar](255) NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTable], [nChoiceTableDSType], [tChoiceTableWhere]) VALUES
+    (7, 'Authentication', 'Authentication', 1, NULL, NULL, NULL),
+    (9, 'Last_Imported_Date', 'Last Imported Date', 2, NULL, NULL, NULL),
+    (10, 'Last_Imported_Time', 'Last Imported Time', 2, NULL, NULL, NULL),
+    (11, 'IntegrationSource', 'Integration Source', 1, NULL, NULL, NULL),
+    (12, 'Location', 'Location', 3, 'tblLocations', 1, NULL),
+    (13, 'Lunch_ID', 'Lunch ID', 0, NULL, NULL, NULL),
+    (20, 'Grade_Level', 'Grade Level', 0, NULL, NULL, NULL),
+    (21, 'Homeroom_Teacher', 'Homeroom Teacher', 1, NULL, NULL, NULL),
+    (23, 'DisplayPic', 'Display Picture', 0, NULL, NULL, NULL),
+    (25, 'Country', 'Country', 0, NULL, NULL, NULL),
+    (26, 'StateProv', 'State', 0, NULL, NULL, NULL),
+    (27, 'Department', 'Department', 3, 'tblRoles', 2, '[nType] = 1'),
+    (28, 'PostalCode', 'Postal Code', 0, NULL, NULL, NULL),
+    (29, 'City', 'City', 0, NULL, NULL, NULL),
+    (30, 'StreetAddress_1', 'Street Address', 0, NULL, NULL, NULL),
+    (31, 'Phone_1', 'Phone 1', 0, NULL, NULL, NULL),
+    (32, 'Phone_2', 'Phone 2', 0, NULL, NULL, NULL),
+    (33, 'Phone_3', 'Phone 3', 0, NULL, NULL, NULL),
+    (34, 'JobTitle', 'Job Title', 3, 'tblRoles', 2, '[nType] = 2'),
+    (38, 'LastLogonTime', 'Last Logon Time', 2, NULL, NULL, NULL),
+    (40, 'Comments', 'Comments', 0, NULL, NULL, NULL),
+    (41, 'Organizational_Unit', 'Organizational Unit', 0, NULL, NULL, NULL),
+    (42, 'Supervisor', 'Supervisor', 1, NULL, NULL, NULL),
+    (43, 'Gender', 'Gender', 0, NULL, NULL, NULL),
+    (47, 'Email_ContactTab', 'Contact Email', 0, NULL, NULL, NULL),
+    (48, 'Email_InfoTab', 'Info Email', 0, NULL, NULL, NULL),
+    (49, 'Email_UserInfoTab', 'User Info Email', 0, NULL, NULL, NULL)
+UPDATE [tblDtsFields] SET [tCaption] = 'Unique ID' WHERE [nID] = 5
+UPDATE [tblDtsFields] SET [tCaption] = 'ID Within Organization' WHERE [nID] = 14
+UPDATE [tblDtsFields] SET [tCaption] = 'Email 1' WHERE [nID] = 15
+UPDATE [tblDtsFields] SET [tCaption] = 'Full Name' WHERE [nID] = 16
+UPDATE [tblDtsFields] SET [tCaption] = 'User Name' WHERE [nID] = 17
+UPDATE [tblDtsFields] SET [tCaption] = 'First Name' WHERE [nID] = 18
+UPDATE [tblDtsFields] SET [tCaption] = 'Last Name' WHERE [nID] = 19
+UPDATE [tblDtsFields] SET [tCaption] = 'Category', [tChoiceTable] = 'tblCategories', [nChoiceTableDSType] = 2 WHERE [nID] = 22
+GO
+-- The users' departments (nType 1) and jobs (nType 2).
+CREATE TABLE [tblRoles] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [nType] [int] NOT NULL,
+    [nStatus] [int] NULL,
+    CONSTRAINT [PK_tblRoles] PRIMARY KEY ([nID])
+)
+GO
+-- The users' categories (UserAccount.CategoryEnum).
+CREATE TABLE [tblCategories] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    CONSTRAINT [PK_tblCategories] PRIMARY KEY ([nID])
+)
+INSERT INTO [tblCategories] ([nID], [tName]) VALUES (1, 'Student'), (2, 'Employee'), (3, 'Teacher'), (4, 'Admin')
+GO
+-- The choice tables of the users database.
+CREATE TABLE [tblDtsFieldValueTables] (
+    [tSourceTableName] [varchar](255) NOT NULL,
+    [nDSType] [int] NOT NULL,
+    [tCaption] [varchar](255) NULL
+)
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblCategories', 2, 'Categories'), ('tblRoles', 2, 'Roles')

@@ -1,0 +1,317 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using CyneZo;
+using MqUtilsNET;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// A place: a row of tblLocations in the definitions database (the choices of the Location
+    /// fields), in a tree from countries down (nParentID), known also by a short name and aliases
+    /// (Alias_ columns).
+    /// </summary>
+    public class VNLocation
+    {
+        public const string TBL_LOCATIONS = "tblLocations";
+
+        public enum LevelEnum
+        {
+            LEVEL_LOCATION_UNASSIGNED = 0,
+            Country = 1, LEVEL_COUNTRY = 1,
+            LEVEL_CITY = 2,
+            LEVEL_LOCATION = 3,
+            LEVEL_FLOOR = 4,
+            LEVEL_ROOM = 5,
+            LEVEL_ROOM_SUBLOCATION = 6
+        }
+
+        private readonly MqCensusSessionCore _session;
+
+        public VNLocation(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        /// <summary>
+        /// The location with that ID; one that doesn't exist keeps the ID with no values.
+        /// </summary>
+        public VNLocation(MqCensusSessionCore session, int id) : this(session)
+        {
+            ID = id;
+            VNDataRow row = id > 0 ? DataStore(session).GetRow("SELECT * FROM [" + TBL_LOCATIONS + "] WHERE [nID] = @p0", id) : null;
+            if (row != null)
+            {
+                Load(row);
+            }
+        }
+
+        internal VNLocation(MqCensusSessionCore session, VNDataRow row) : this(session)
+        {
+            Load(row);
+        }
+
+        private void Load(VNDataRow row)
+        {
+            ID = row.GetL("nID");
+            Name = row.Get("tName");
+            ShortName = row.Get("tShortName");
+            Level = (LevelEnum)row.GetL("nLevel");
+            ParentID = row.GetL("nParentID");
+            Country = row.Get("tCountry");
+            City = row.Get("tCity");
+            Status = (Role.Status)row.GetL("nStatus");
+        }
+
+        internal static VNDataStore DataStore(MqCensusSessionCore session)
+        {
+            return session.DataStore(VNDataStore.DataStoreType.cenDef);
+        }
+
+        public int ID { get; private set; }
+        public string Name { get; set; } = "";
+        public string ShortName { get; set; } = "";
+        public LevelEnum Level { get; set; }
+        public int ParentID { get; private set; }
+        public string Country { get; set; } = "";
+        public string City { get; set; } = "";
+        public Role.Status Status { get; set; } = Role.Status.Active;
+
+        public void SetParentID(int parentID)
+        {
+            ParentID = parentID;
+        }
+
+        /// <summary>
+        /// Saves the location as a new one; its new ID.
+        /// </summary>
+        public int Add()
+        {
+            VNDataStore ds = DataStore(_session);
+            ID = MqCenUtils.IfNullL(ds.ExecuteScalar("SELECT MAX([nID]) FROM [" + TBL_LOCATIONS + "]")) + 1;
+            ds.ExecuteNonQuery("INSERT INTO [" + TBL_LOCATIONS + "] ([nID], [tName], [tShortName], [nLevel], [nParentID], [tCountry], [tCity], [nStatus]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)", -1,
+                ID, Name, ShortName, (int)Level, ParentID, Country, City, (int)Status);
+            MqEventLog.LogInformation("Added the location " + ResolveFullName() + " (" + ID + ")");
+            return ID;
+        }
+
+        /// <summary>
+        /// The names from the country down to this location: USA/Boston/North High.
+        /// </summary>
+        public string ResolveFullName()
+        {
+            List<string> names = new List<string>();
+            VNLocation location = this;
+            for (int depth = 0; location != null && location.Name != "" && depth < 10; depth++)
+            {
+                names.Insert(0, location.Name);
+                location = location.ParentID > 0 ? new VNLocation(_session, location.ParentID) : null;
+            }
+            return string.Join("/", names);
+        }
+
+        /// <summary>
+        /// The full name of the location with that ID.
+        /// </summary>
+        public string ResolveFullName(int locationID)
+        {
+            return new VNLocation(_session, locationID).ResolveFullName();
+        }
+
+        /// <summary>
+        /// A short name for the name at the level: a country's two-letter code when the name is a
+        /// country's (United States gives US), else the initials of its words (North High gives NH).
+        /// </summary>
+        public static string ParseShortName(string name, LevelEnum level)
+        {
+            string text = (name ?? "").Trim();
+            if (level == LevelEnum.Country)
+            {
+                RegionInfo region = CultureInfo.GetCultures(CultureTypes.SpecificCultures).Select(c => { try { return new RegionInfo(c.Name); } catch (ArgumentException) { return null; } })
+                    .FirstOrDefault(r => r != null && (string.Equals(r.EnglishName, text, StringComparison.OrdinalIgnoreCase) || string.Equals(r.TwoLetterISORegionName, text, StringComparison.OrdinalIgnoreCase)));
+                if (region != null)
+                {
+                    return region.TwoLetterISORegionName;
+                }
+            }
+            string[] words = text.Split(new[] { ' ', '-', '_' }, StringSplitOptions.RemoveEmptyEntries);
+            return words.Length > 1 ? string.Concat(words.Select(w => char.ToUpperInvariant(w[0]))) : text;
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+
+    /// <summary>
+    /// The locations of a session, found by their keys (ID, name, short name or alias, compared
+    /// without case) and made from paths.
+    /// </summary>
+    public class VNLocationCollection
+    {
+        /// <summary>
+        /// The columns of an import file that give a location's levels, from the country down.
+        /// </summary>
+        public static readonly string[] LevelColumns = { "Country", "City", "Building", "Floor", "Room", "Room Sub-location" };
+
+        private readonly MqCensusSessionCore _session;
+
+        public VNLocationCollection(MqCensusSessionCore session)
+        {
+            _session = session;
+        }
+
+        public List<VNLocation> List { get; private set; } = new List<VNLocation>();
+
+        public void LoadAll()
+        {
+            List = Find("1 = 1").ToList();
+        }
+
+        private IEnumerable<VNLocation> Find(string condition, params object[] values)
+        {
+            DataTable rows = VNLocation.DataStore(_session).ExecuteQuery("SELECT * FROM [" + VNLocation.TBL_LOCATIONS + "] WHERE " + condition + " ORDER BY [nLevel], [nID]", values).Tables[0];
+            return rows.Rows.Cast<DataRow>().Select(r => new VNLocation(_session, new VNDataRow(r)));
+        }
+
+        private string AnyName(string parameter)
+        {
+            List<string> columns = new List<string> { "tName", "tShortName" };
+            columns.AddRange(VNLocation.DataStore(_session).GetTable(VNLocation.TBL_LOCATIONS).ColumnNames().Where(c => c.StartsWith(ChoiceTable.FLD_ALIAS_PREFIX, StringComparison.OrdinalIgnoreCase)));
+            return "(" + string.Join(" OR ", columns.Select(c => "UPPER(" + MqCenUtils.BracketString(c) + ") = UPPER(" + parameter + ")")) + ")";
+        }
+
+        public VNLocation Get(int id)
+        {
+            return Find("[nID] = @p0", id).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// By ID, name, short name or alias; null when none matches.
+        /// </summary>
+        public VNLocation FirstWithAnyKey(string key)
+        {
+            string text = (key ?? "").Trim();
+            if (text == "")
+            {
+                return null;
+            }
+            return (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault();
+        }
+
+        public VNLocation GetByShortName(string shortName, VNLocation parent)
+        {
+            return Find("UPPER([tShortName]) = UPPER(@p0)" + (parent != null ? " AND [nParentID] = @p1" : ""), (shortName ?? "").Trim(), parent?.ID ?? 0).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The location of that name (or alias) under the parent (anywhere without one); when there is
+        /// none and create is set, a new one is made one level below the parent (a location of level
+        /// LEVEL_LOCATION without one). The field is the one the location is for.
+        /// </summary>
+        public VNLocation FindMatchOrCreateInLevel(string name, VNLocation parent, Field field, bool create, bool activeOnly = false)
+        {
+            string text = (name ?? "").Trim();
+            if (text == "")
+            {
+                return null;
+            }
+            VNLocation match = Find(AnyName("@p0") + (parent != null ? " AND [nParentID] = @p1" : "") + (activeOnly ? " AND [nStatus] = @p2" : ""), text, parent?.ID ?? 0, (int)Role.Status.Active).FirstOrDefault();
+            if (match == null && create)
+            {
+                match = new VNLocation(_session)
+                {
+                    Name = text,
+                    Level = parent != null ? parent.Level + 1 : VNLocation.LevelEnum.LEVEL_LOCATION,
+                    Country = parent?.Level == VNLocation.LevelEnum.Country ? parent.Name : parent?.Country ?? "",
+                    City = parent?.Level == VNLocation.LevelEnum.LEVEL_CITY ? parent.Name : parent?.City ?? ""
+                };
+                match.ShortName = VNLocation.ParseShortName(text, match.Level);
+                match.SetParentID(parent?.ID ?? 0);
+                match.Add();
+            }
+            return match;
+        }
+
+        /// <summary>
+        /// The deepest of the location's levels that is found, going down from the country; a
+        /// location that names a building only is looked for anywhere. Missing levels are made when
+        /// create is set.
+        /// </summary>
+        public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool create = false)
+        {
+            string[] levels = { location.Country, location.City, location.Building_School, location.Floor, location.Room, location.RoomSubLocation };
+            if (levels.Count(l => !string.IsNullOrWhiteSpace(l)) == 1 && !string.IsNullOrWhiteSpace(location.Building_School))
+            {
+                return FirstWithAnyKey(location.Building_School) ?? FindMatchOrCreateInLevel(location.Building_School, null, field, create);
+            }
+            VNLocation best = null;
+            foreach (string level in levels.Where(l => !string.IsNullOrWhiteSpace(l)))
+            {
+                VNLocation match = FindMatchOrCreateInLevel(level, best, field, create);
+                if (match == null)
+                {
+                    break;
+                }
+                best = match;
+            }
+            return best;
+        }
+
+        /// <summary>
+        /// The location a path names (see LocationBase.ParseLocation), made with the levels it lacks.
+        /// </summary>
+        public VNLocation ResolveOrCreateFromPath(string path)
+        {
+            return FindBestMatchFromExternalLocation(LocationBase.ParseLocation(path), null, true);
+        }
+
+        /// <summary>
+        /// The country's English name for its two-letter code (US gives United States); other text
+        /// stays as it is.
+        /// </summary>
+        public static string GetCountryName(string code)
+        {
+            try
+            {
+                return string.IsNullOrWhiteSpace(code) ? "" : new RegionInfo(code.Trim()).EnglishName;
+            }
+            catch (ArgumentException)
+            {
+                return code;
+            }
+        }
+
+        public static string[] GetLocationsLevels(MqCensusSessionCore session)
+        {
+            return LevelColumns;
+        }
+
+        /// <summary>
+        /// Gives a table that has no column of that caption but columns of levels (Building, Room, ...)
+        /// a location column: the path of the row's levels (USA/Boston/North High), which the
+        /// importers then resolve.
+        /// </summary>
+        public static DataTable CreateLocationColumnInDataTable(DataTable table, string locationCaption, string[] levels)
+        {
+            if (table == null || string.IsNullOrEmpty(locationCaption) || table.Columns.Contains(locationCaption))
+            {
+                return table;
+            }
+            string[] present = levels.Where(l => table.Columns.Contains(l)).ToArray();
+            if (present.Length == 0)
+            {
+                return table;
+            }
+            table.Columns.Add(locationCaption, typeof(string));
+            foreach (DataRow row in table.Rows)
+            {
+                row[locationCaption] = string.Join("/", levels.Select(l => VNDataRow.Get(row, l).Trim())).TrimEnd('/');
+            }
+            return table;
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace MqUtilsNET
+{
+    /// <summary>
+    /// The machine's processes as the importers see them: how busy the processors are, and where
+    /// the configuration program (VNConfig.exe, which runs one task on one file) is installed.
+    /// </summary>
+    public static class VNProcess
+    {
+        public const string VNCONFIG_EXE = "VNConfig.exe";
+
+        /// <summary>
+        /// The processors' use in percent over half a second; 0 when the machine doesn't say.
+        /// </summary>
+        public static float GetCPU()
+        {
+            try
+            {
+                using (PerformanceCounter counter = new PerformanceCounter("Processor", "% Processor Time", "_Total"))
+                {
+                    counter.NextValue();
+                    Thread.Sleep(500);
+                    return counter.NextValue();
+                }
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Debug);
+                return 0;
+            }
+        }
+
+        public static string GetCurrentVNConfigProcessPath()
+        {
+            return Path.Combine(BRAVOVIOInstallationPaths.InstallationFolder(), VNCONFIG_EXE);
+        }
+    }
+
+    /// <summary>
+    /// The configuration program, run as a worker for one task on one file:
+    /// VNConfig.exe /task:&lt;TaskID&gt; /file:"&lt;file&gt;" [/debug].
+    /// </summary>
+    public class VNConfig
+    {
+        private readonly string _exePath;
+
+        public VNConfig(string exePath)
+        {
+            _exePath = exePath;
+        }
+
+        public int TaskID { get; set; }
+        public bool Debug { get; set; }
+
+        /// <summary>
+        /// Starts the program for the file; false, with the reason logged, when it could not start.
+        /// </summary>
+        public bool RunWithFileArgument(string filePath)
+        {
+            try
+            {
+                string arguments = "/task:" + TaskID + " /file:\"" + filePath + "\"" + (Debug ? " /debug" : "");
+                MqEventLog.LogInformation("Starting " + _exePath + " " + arguments);
+                return Process.Start(new ProcessStartInfo(_exePath, arguments) { UseShellExecute = false }) != null;
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+                return false;
+            }
+        }
+    }
+}
+
+namespace MqUtilsNET
+{
+    public static class BRAVOVIOVersion
+    {
+        /// <summary>
+        /// The program's version: that of the program that runs, else of this library.
+        /// </summary>
+        public static string GetVersion()
+        {
+            return (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(BRAVOVIOVersion).Assembly).GetName().Version.ToString();
+        }
+    }
+}
