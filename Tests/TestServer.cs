@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using CyneZo;
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+using MqCenCore;
 
 namespace Tests
 {
@@ -28,6 +30,24 @@ namespace Tests
             File.WriteAllText(logonInfo, "User=Administrator\nCenSessionFile=Session.txt\n");
             Environment.SetEnvironmentVariable("MQ_LOGON_INFO_FILE", logonInfo);
             return logonInfo;
+        }
+
+        /// <summary>
+        /// Sets up a fresh server with the users database and the projects (rows of tblProjects:
+        /// "(nID, tName, nTemplateID, tDatabase, tMainDataTable), ..."), logs in its folder, and
+        /// opens a trusted session on it.
+        /// </summary>
+        public static MqCensusSessionCore OpenSession(string server, string projects)
+        {
+            WriteLogonInfo(server, true);
+            Environment.SetEnvironmentVariable("MQ_LOG_FOLDER", Path.Combine(server, "logs"));
+            new ApplicationSetup().Setup(new SetupParams());
+            Store(server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tMainDataTable]) VALUES " + projects);
+            new ApplicationSetup().Setup(new SetupParams());
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            Assert.IsTrue(session.OpenTrustedSession(info.User, info.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            return session;
         }
 
         public static VNDataStore Store(string server, string database, VNDataStore.DataStoreType type)

@@ -53,7 +53,8 @@ namespace MqCenCore
         /// <summary>
         /// Makes the account with the user's values; what AdditionalData doesn't give is taken from
         /// the user's properties (name, e-mail, user name, external IDs, organization, location,
-        /// authentication, groups). Null, with the reason in results, when it could not be made.
+        /// authentication), and the user's groups are added to those of AdditionalData. Null, with
+        /// the reason in results, when it could not be made.
         /// </summary>
         public UserAccount CreateUser(UserAccountBase user, out UpdatableDtsRecord.UpdateResults results)
         {
@@ -81,7 +82,10 @@ namespace MqCenCore
             {
                 groups.Add(group.Trim());
             }
-            AddIfMissing(values, UserAccount.DtsFields.Groups, groups.GetValue());
+            if (groups.Values.Count > 0)
+            {
+                values.Add(UserAccount.DtsFields.Groups, groups.GetValue());
+            }
             int id = project.Records.Create(UpdatableDtsRecord.PrepareValues(project, values));
             if (id <= 0)
             {

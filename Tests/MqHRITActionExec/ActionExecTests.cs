@@ -33,15 +33,7 @@ namespace MqHRITActionExec.Tests
         public void Install()
         {
             _server = TestServer.NewFolder();
-            TestServer.WriteLogonInfo(_server, true);
-            Environment.SetEnvironmentVariable("MQ_LOG_FOLDER", Path.Combine(_server, "logs"));
-            new ApplicationSetup().Setup(new SetupParams());
-            TestServer.Store(_server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tMainDataTable]) VALUES " +
-                "(1, 'Users', 2, 'MqUsers', 'tblUser'), (2, 'Assets', 1, 'MqAssets', NULL), (3, 'Actions', 5, 'MqActions', NULL), (4, 'Help desk', 4, 'MqHelpDesk', NULL)");
-            new ApplicationSetup().Setup(new SetupParams());
-            _session = new MqCensusSessionCore();
-            VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            Assert.IsTrue(_session.OpenTrustedSession(info.User, info.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+            _session = TestServer.OpenSession(_server, "(1, 'Users', 2, 'MqUsers', 'tblUser'), (2, 'Assets', 1, 'MqAssets', NULL), (3, 'Actions', 5, 'MqActions', NULL), (4, 'Help desk', 4, 'MqHelpDesk', NULL)");
             _users = _session.Projects.GetUsersProject();
             _assets = _session.Projects.GetResourcesProject();
             _actions = _session.Projects.Get(VNProject.ProjTemplate.Action);

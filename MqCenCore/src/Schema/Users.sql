@@ -132,6 +132,7 @@ UPDATE [tblDtsFields] SET [tCaption] = 'User Name' WHERE [nID] = 17
 UPDATE [tblDtsFields] SET [tCaption] = 'First Name' WHERE [nID] = 18
 UPDATE [tblDtsFields] SET [tCaption] = 'Last Name' WHERE [nID] = 19
 UPDATE [tblDtsFields] SET [tCaption] = 'Category', [tChoiceTable] = 'tblCategories', [nChoiceTableDSType] = 2 WHERE [nID] = 22
+UPDATE [tblDtsFields] SET [tCaption] = 'Groups', [tChoiceTable] = 'tblGroups', [nChoiceTableDSType] = 2 WHERE [nID] = 35
 GO
 -- The users' departments (nType 1) and jobs (nType 2).
 CREATE TABLE [tblRoles] (
@@ -156,4 +157,4 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [nDSType] [int] NOT NULL,
     [tCaption] [varchar](255) NULL
 )
-INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblCategories', 2, 'Categories'), ('tblRoles', 2, 'Roles')
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblCategories', 2, 'Categories'), ('tblRoles', 2, 'Roles'), ('tblGroups', 2, 'Groups')

@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security;
+using System.Text;
+using CyneZo;
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+using MqCenCore;
+using MqUtilsNET;
+using Tests;
+using CI = MqCenCore.ConfigurationItem.DtsFields;
+using Res = MqCenCore.Asset.DtsFields;
+using Usr = MqCenCore.UserAccount.DtsFields;
+
+namespace RecordImporter.Tests
+{
+    /// <summary>
+    /// The Excel/CSV importers, the file validator, the logon activity report and the matching of
+    /// imported users, on a fresh database of the SQL Server stand-in with an assets, a users and a
+    /// configurations project, and on files the tests write.
+    /// </summary>
+    [TestClass()]
+    public class ImportTests
+    {
+        private string _server;
+        private MqCensusSessionCore _session;
+        private VNProject _users, _assets, _config;
+
+        [TestInitialize()]
+        public void Install()
+        {
+            _server = TestServer.NewFolder();
+            Environment.SetEnvironmentVariable("MQ_INSTALL_FOLDER", Path.Combine(_server, "install"));
+            _session = TestServer.OpenSession(_server, "(1, 'Assets', 1, 'MqAssets', NULL), (2, 'Users', 2, 'MqUsers', 'tblUser'), (3, 'Configuration', 3, 'MqConfig', NULL)");
+            _users = _session.Projects.GetUsersProject();
+            _assets = _session.Projects.GetResourcesProject();
+            _config = _session.Projects.Get(VNProject.ProjTemplate.Configurations);
+        }
+
+        private static int Add(VNProject project, params object[] fieldsAndValues)
+        {
+            FieldValueCollection values = project.FieldValuesToSave();
+            for (int i = 0; i < fieldsAndValues.Length; i += 2)
+            {
+                values.Add((DeclaredDtsField)fieldsAndValues[i], fieldsAndValues[i + 1]);
+            }
+            int id = project.Records.Create(values);
+            Assert.IsTrue(id > 0);
+            return id;
+        }
+
+        private int Rule(ImportRule.ImportEntityType entity, string uniqueFields = "")
+        {
+            return Add(_config, CI.Name, "Excel " + entity, CI.EntityType, (int)entity, CI.SourceType, (int)ImportRule.SourceSystemType.Excel,
+                CI.Enabled, (int)YesNo.Values.Yes, CI.UniqueFields, uniqueFields);
+        }
+
+        private string WriteFile(string name, string text)
+        {
+            string path = Path.Combine(_server, "drop", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>
+        /// A workbook of one sheet with the rows (the first is the header), each cell an inline string.
+        /// </summary>
+        private string WriteXlsx(string name, params string[][] rows)
+        {
+            string path = Path.Combine(_server, "drop", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                void Part(string entry, string xml)
+                {
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entry).Open(), new UTF8Encoding(false)))
+                    {
+                        writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + xml);
+                    }
+                }
+                const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+                const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+                Part("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
+                    "<Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/>" +
+                    "<Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>");
+                Part("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
+                Part("xl/workbook.xml", "<workbook xmlns=\"" + main + "\" xmlns:r=\"" + rel + "\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+                Part("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+                Part("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"" + main + "\"><sheetData>" + string.Concat(rows.Select((row, r) => "<row r=\"" + (r + 1) + "\">" +
+                    string.Concat(row.Select((cell, c) => "<c r=\"" + (char)('A' + c) + (r + 1) + "\" t=\"inlineStr\"><is><t>" + SecurityElement.Escape(cell) + "</t></is></c>")) + "</row>")) + "</sheetData></worksheet>");
+            }
+            return path;
+        }
+
+        private UserAccount UserWithExcelID(string id)
+        {
+            return _session.UserAccounts.FirstWithExternalID_Excel(id);
+        }
+
+        private int CountUsers()
+        {
+            return MqCenUtils.IfNullL(_users.ExecuteScalar("SELECT COUNT(*) FROM [tblUser]"));
+        }
+
+        [TestMethod()]
+        public void ImportUsersFromCsvMakesThenUpdatesAccounts()
+        {
+            int rule = Rule(ImportRule.ImportEntityType.UserAccount);
+            string header = "Unique ID,First Name,Last Name,Email 1,Groups\n";
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", header + "u1,Ann,Lee,Ann@School.org,Teachers\nu2,Bob,Ray,bob@school.org,\n"));
+
+            UserAccount ann = UserWithExcelID("u1");
+            Assert.IsNotNull(ann);
+            Assert.AreEqual("Ann Lee", ann.Name);
+            Assert.AreEqual("ann@school.org", ann.DtsRecUser.GetFieldValueS(Usr.Email_1));
+            CollectionAssert.AreEquivalent(new[] { "Users", "Teachers" }, ann.Groups);
+            Assert.AreEqual(3, ann.DtsRecUser.GetFieldValueL(Usr.Category), "the category of the Teachers group, as its choice's ID");
+            Assert.AreEqual(rule, ann.DtsRecUser.GetFieldValueL(Usr.IntegrationSource));
+            Assert.IsNotNull(UserWithExcelID("u2"));
+            Assert.IsTrue(Directory.GetFiles(Path.Combine(_server, "drop"), "users_*.csv.bak").Length == 1, "the imported file is moved aside");
+            DtsRecord ruleRecord = _config.Records.GetRecord(rule);
+            Assert.AreEqual(2, ruleRecord.GetFieldValueL(CI.Total_Added));
+
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", header + "u1,Ann,Smith,ann@school.org,Teachers\n"));
+            Assert.AreEqual(2, CountUsers());
+            Assert.AreEqual(ann.ID, UserWithExcelID("u1").ID);
+            Assert.AreEqual("Smith", UserWithExcelID("u1").DtsRecUser.GetFieldValueS(Usr.Last_Name));
+            Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Synchronized));
+        }
+
+        [TestMethod()]
+        public void ImportAssetsFromXlsxMakesThenUpdatesAssets()
+        {
+            int rule = Rule(ImportRule.ImportEntityType.Asset, "Unique ID");
+            int laptop = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
+            string[] header = { "Unique ID", "Name", "Asset Type", "Serial Number" };
+            new ExcelImporter(_session).ImportAssets(true, WriteXlsx("assets.xlsx", header, new[] { "a1", "Laptop 1", "Laptop", "SN1" }, new[] { "a2", "Laptop 2", "laptop", "SN2" })).Wait();
+
+            int[] ids = _assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = @p0", "a1");
+            Assert.AreEqual(1, ids.Length);
+            DtsRecord first = _assets.Records.GetRecord(ids[0]);
+            Assert.AreEqual("Laptop 1", first.GetFieldValueS(Res.Name));
+            Assert.AreEqual("SN1", first.GetFieldValueS(Res.SerialNumber));
+            Assert.AreEqual(laptop, first.GetFieldValueL(Res.AssetType));
+            Assert.AreEqual(rule, first.GetFieldValueL(Res.IntegrationSource));
+            Assert.AreEqual("1;2;3", first.GetFieldValueS(Res.DisableAutomations));
+            Assert.AreEqual(1, _assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = @p0", "a2").Length);
+
+            new ExcelImporter(_session).ImportAssets(true, WriteXlsx("assets.xlsx", header, new[] { "a1", "Laptop One", "Laptop", "SN1" })).Wait();
+            Assert.AreEqual("Laptop One", _assets.Records.GetRecord(ids[0]).GetFieldValueS(Res.Name));
+            Assert.AreEqual(2, MqCenUtils.IfNullL(_assets.ExecuteScalar("SELECT COUNT(*) FROM [tblDts] WHERE [nUsageType] = 1")));
+            Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Synchronized));
+        }
+
+        [TestMethod()]
+        public void ValidatorReportsTheErrorsOfABadRow()
+        {
+            ExcelImporter.SetupAssets(_session);
+            Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
+            string path = WriteFile("assets.csv", "Name,AssetType,Serial Number,Manufacture Date,Colour\n" +
+                "Laptop 1,Laptop,SN1,2024-01-05,red\nLaptop 2,Spaceship,,31/31/2024,blue\nLaptop 3,Laptop,SN3,2024-02-01,green\n");
+
+            ExcelImportValidator validator = new ExcelImportValidator(_session, path, ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_ASSETS_FROM_EXCEL);
+
+            List<string> errors = validator.GetListErrors();
+            Assert.AreEqual("Processing  Assets project", errors[0]);
+            Assert.IsTrue(errors[1].Contains("Invalid column name: Colour"));
+            Assert.IsTrue(errors.Any(e => e.StartsWith("EMPTY CELL: [COLUMN:'Serial Number', 3, ROW 2]")), string.Join("\n", errors));
+            CollectionAssert.Contains(errors, "Invalid date in column 'Manufacture Date' at row 2: 31/31/2024");
+            CollectionAssert.Contains(errors, "Invalid Asset type in column 'AssetType' at row 2: Spaceship");
+            Assert.AreEqual(5, errors.Count, string.Join("\n", errors));
+            Assert.IsTrue(File.Exists(path + ".err"), "a file with errors is renamed .err");
+        }
+
+        [TestMethod()]
+        public void LogonActivityFileIsReadIntoItsReport()
+        {
+            string folder = Path.Combine(_server, "logons");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "MqLogonsMar2024.csv"), "2024-03-02 09:00:00,[Log On],1,ann,PC1,11,Assets,1,Named,User\n" +
+                "2024-03-04 10:00:00,[Log On],1,bob,PC2,12,Assets,1,Named,User\n2024-03-05 08:00:00,[Log Off],2,bob,PC2,12,Assets,1,Named,User\n");
+            File.WriteAllText(Path.Combine(folder, "MqLogonsFeb2024.csv"), "2024-02-10 09:00:00,[Log On],1,ann,PC1,10,Assets,1,Named,User\n" +
+                "2024-02-11 09:00:00,[Log On],1,ann,PC1,13,Assets,1,Named,User\n");
+            VZFileNameGenerator names = new VZFileNameGenerator();
+            names.CreateLogonsFilesNamesFromLastNDays(40, names.getMoreRecentDate(folder, "MqLogons*.csv"));
+            VZLogonsActivityDataManager report = new VZLogonsActivityDataManager();
+
+            report.SetDataOnDataTable(new VZLogonsActivityFileReader().Read(folder, names.FilesNamesList));
+
+            Assert.AreEqual("bob", report.GetUserClientLastActiveData().user);
+            StringAssert.Contains(report.GetUserLastActiveData(), "User: bob");
+            string byMonth = report.GetLogonsUserByMonths();
+            StringAssert.Contains(byMonth, "Date: March 2024");
+            StringAssert.Contains(byMonth, "User: ann, Number of logons: 2");
+            StringAssert.Contains(byMonth, "User: bob, Number of logons: 1");
+        }
+
+        /// <summary>
+        /// Imports the rows (Unique ID, First Name, Last Name, Email 1) with an Excel users rule,
+        /// as the Excel importer does.
+        /// </summary>
+        private void ImportUsers(params string[] rows)
+        {
+            ImportRule rule = ImportRuleCollection.Get(Rule(ImportRule.ImportEntityType.User), _session);
+            DataTable table = new DataTable();
+            foreach (string column in new[] { "Unique ID", "First Name", "Last Name", "Email 1" })
+            {
+                table.Columns.Add(column, typeof(string));
+            }
+            foreach (string row in rows)
+            {
+                table.Rows.Add(row.Split(','));
+            }
+            new ExcelDataConverter().LoadAdditionalMappings(table, _users, rule);
+            new UserImportRule(_session, rule).Import<UserAccountBase>(table, new[] { UserGroup.BuiltinGroups.Users.Name }, null);
+        }
+
+        private int NewUser(string excelID, string email, string lastName)
+        {
+            return Add(_users, Usr.ExternalID_Excel, excelID, Usr.Email_1, email, Usr.Last_Name, lastName, Usr.Full_Name, lastName);
+        }
+
+        [TestMethod()]
+        public void UserIsMatchedByItsExternalID()
+        {
+            int id = NewUser("x1", "old@school.org", "Old");
+            ImportUsers("x1,Ann,New,ann@school.org");
+            Assert.AreEqual(1, CountUsers());
+            Assert.AreEqual("New", _users.Records.GetRecord(id).GetFieldValueS(Usr.Last_Name));
+            Assert.AreEqual("ann@school.org", _users.Records.GetRecord(id).GetFieldValueS(Usr.Email_1));
+        }
+
+        [TestMethod()]
+        public void UserWithoutExternalIDIsMatchedByEmail()
+        {
+            int id = NewUser("", "ann@school.org", "Old");
+            ImportUsers("x2,Ann,New,ann@school.org");
+            Assert.AreEqual(1, CountUsers());
+            Assert.AreEqual("x2", _users.Records.GetRecord(id).GetFieldValueS(Usr.ExternalID_Excel), "the account is linked to the file's ID");
+            Assert.AreEqual("New", _users.Records.GetRecord(id).GetFieldValueS(Usr.Last_Name));
+        }
+
+        [TestMethod()]
+        public void UnmatchedUserIsMadeAndOneLinkedToAnotherIDIsNotTaken()
+        {
+            int other = NewUser("x9", "ann@school.org", "Other");
+            ImportUsers("x3,Ann,New,ann@school.org", "x4,Bob,Ray,bob@school.org");
+            Assert.AreEqual(3, CountUsers());
+            Assert.AreEqual("Other", _users.Records.GetRecord(other).GetFieldValueS(Usr.Last_Name), "the account of another ID with the same e-mail stays as it was");
+            Assert.AreEqual("Ann New", UserWithExcelID("x3").Name);
+            Assert.AreEqual("bob@school.org", UserWithExcelID("x4").DtsRecUser.GetFieldValueS(Usr.Email_1));
+        }
+    }
+}
