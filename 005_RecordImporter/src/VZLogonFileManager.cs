@@ -13,7 +13,7 @@ namespace RecordImporter
     {
         private MqCensusSessionCore session;
 
-        private string MQFolderPath = BRAVOVIOInstallationPaths.CommonFilesMQFolder() + @"\";
+        private string MQFolderPath = BRAVOVIOInstallationPaths.CommonFilesMQFolder() + Path.DirectorySeparatorChar;
         private VZFileNameGenerator nameGenerator = new VZFileNameGenerator();
         private VZLogonsActivityFileReader fileReader = new VZLogonsActivityFileReader();
 

@@ -254,5 +254,61 @@ namespace RecordImporter.Tests
             Assert.AreEqual("Ann New", UserWithExcelID("x3").Name);
             Assert.AreEqual("bob@school.org", UserWithExcelID("x4").DtsRecUser.GetFieldValueS(Usr.Email_1));
         }
+    
+        [TestMethod()]
+        public void HelpDeskTicketDatesAreTakenFromAFile()
+        {
+            TestServer.Store(_server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase]) VALUES (4, 'Help desk', 4, 'MqHelpDesk')");
+            new ApplicationSetup().Setup(new SetupParams());
+            _session.OpenTrustedSession("Administrator", Path.Combine(_server, "Session.txt"), "TRUSTED_SESSION_KEY_PLACEHOLDER");
+            VNProject helpDesk = _session.Projects.Get(VNProject.ProjTemplate.HelpDesk);
+            int ticket = Add(helpDesk, HDTicket.DtsFields.Summary, "Broken screen");
+
+            Assert.IsTrue(new ExcelImporter(_session).ImportHDTickets(WriteFile("tickets.csv", "Issue ID,DateofIncident,DateofRepair,ModifiedDate\n" + ticket + ",2024-01-05,2024-01-09,fixed\n999,2024-01-01,2024-01-02,none\n")));
+
+            DtsRecord record = helpDesk.Records.GetRecord(ticket);
+            Assert.AreEqual(new DateTime(2024, 1, 5), record.GetFieldValueD(HDTicket.DtsFields.Submitted_Date));
+            Assert.AreEqual(new DateTime(2024, 1, 9), record.GetFieldValueD(HDTicket.DtsFields.ClosedDate));
+            Assert.AreEqual("fixed", record.GetFieldValueS(HDTicket.DtsFields.ActivityLog));
+            Assert.IsFalse(helpDesk.Records.Exists(999), "a row of no ticket makes none");
+        }
+
+        [TestMethod()]
+        public void ImportCsvFilesAreConvertedToXml()
+        {
+            string folder = Path.Combine(BRAVOVIOInstallationPaths.ImportsFolder(), "30");
+            Directory.CreateDirectory(Path.Combine(folder, "Backup"));
+            File.WriteAllText(Path.Combine(folder, "people.csv"), "Name,City\n\"Lee, Ann\",Boston\n");
+            File.WriteAllText(Path.Combine(folder, "Backup", "old.csv"), "Name\nBob\n");
+
+            new ExcelImporter(_session).ConvertAllImportCSVs();
+
+            DataSet converted = new DataSet();
+            converted.ReadXml(Path.Combine(folder, "people.xml"));
+            Assert.AreEqual("Lee, Ann", converted.Tables[0].Rows[0]["Name"]);
+            Assert.AreEqual("Boston", converted.Tables[0].Rows[0]["City"]);
+            Assert.IsFalse(File.Exists(Path.Combine(folder, "Backup", "old.xml")), "the backups are left as they are");
+        }
+
+        [TestMethod()]
+        public void PicturesNamedByEmailBecomeDisplayPictures()
+        {
+            TestServer.Store(_server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tMainDataTable]) VALUES (4, 'People', 20, 'MqUsers', 'tblUser')");
+            _session.OpenTrustedSession("Administrator", Path.Combine(_server, "Session.txt"), "TRUSTED_SESSION_KEY_PLACEHOLDER");
+            VNProject people = _session.Projects.Get(VNProject.ProjTemplate.People);
+            int student = Add(_users, Usr.Full_Name, "Kid", Usr.Email_1, "kid@school.org", Usr.Security_Type, (int)UserAccount.SecurityType.STUDENT);
+            int teacher = Add(_users, Usr.Full_Name, "Teacher", Usr.Email_1, "teacher@school.org", Usr.Security_Type, (int)UserAccount.SecurityType.Teacher);
+            string pictures = Path.Combine(_session.ServerLocation, "Configuration", "Data", "Import Files", "30", "Pictures");
+            Directory.CreateDirectory(pictures);
+            File.WriteAllText(Path.Combine(pictures, "kid@school.org.JPG"), "picture");
+            File.WriteAllText(Path.Combine(pictures, "teacher@school.org.jpg"), "picture");
+            File.WriteAllText(Path.Combine(pictures, "notes.txt"), "not a picture");
+
+            new AttachmentImporter(people).ImportPictures();
+
+            Assert.AreEqual("kid@school.org.JPG", _users.Records.GetRecord(student).GetFieldValueS(Usr.DisplayPic));
+            Assert.IsTrue(File.Exists(Path.Combine(new VNDtsAttachments(people, people.Fields.GetField(Usr.DisplayPic), student).UploadPath, "kid@school.org.JPG")));
+            Assert.AreEqual("", _users.Records.GetRecord(teacher).GetFieldValueS(Usr.DisplayPic), "pictures are only found for parents and students");
+        }
     }
 }
