@@ -310,5 +310,33 @@ namespace RecordImporter.Tests
             Assert.IsTrue(File.Exists(Path.Combine(new VNDtsAttachments(people, people.Fields.GetField(Usr.DisplayPic), student).UploadPath, "kid@school.org.JPG")));
             Assert.AreEqual("", _users.Records.GetRecord(teacher).GetFieldValueS(Usr.DisplayPic), "pictures are only found for parents and students");
         }
+    
+        [TestMethod()]
+        public void PowerSchoolStaffExportIsImportedForTheRulesOrganization()
+        {
+            int district = _session.Organizations.Create(new UserAccountBase { Name = "District" }, "");
+            int rule = Rule(ImportRule.ImportEntityType.User, "Unique ID");
+            _config.Records.GetRecord(rule).UpdateField(CI.Organization, district);
+            VNDataStore config = _config.DataStore(VNDataStore.DataStoreType.Records);
+            int mapping = 0;
+            foreach (var map in new[] { new { Column = "First Name", Field = Usr.First_Name }, new { Column = "Last Name", Field = Usr.Last_Name },
+                new { Column = "Email 1", Field = Usr.Email_1 }, new { Column = "Groups", Field = Usr.Groups }, new { Column = "Category", Field = Usr.Category } })
+            {
+                config.ExecuteNonQuery("INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName]) VALUES (@p0, @p1, @p2, @p3)", -1, ++mapping, rule, map.Field.ID, map.Column);
+            }
+            Add(_config, CI.Name, "PowerSchool", CI.EntityType, (int)ImportRule.ImportEntityType.User, CI.SourceType, (int)ImportRule.SourceSystemType.PowerSchool,
+                CI.Enabled, (int)YesNo.Values.Yes, CI.TypesToImport_PowerSchool, "Staff");
+
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("PSTeachersExport.csv", "TEACHERS.ID,TEACHERS.First_Name,TEACHERS.Last_Name,TEACHERS.Email_Addr,TEACHERS.SchoolID,TEACHERS.Status,TEACHERS.StaffStatus\n" +
+                "101,Tom,Hall,tom@school.org,5,1,1\n102,Sue,Gone,sue@school.org,5,2,2\n"));
+
+            UserAccount tom = _session.UserAccounts.FirstWithExternalID_PowerSchool("101s");
+            Assert.IsNotNull(tom, "the rule's unique column with the staff suffix is the PowerSchool ID");
+            Assert.AreEqual("Tom Hall", tom.Name);
+            Assert.AreEqual(district, tom.DtsRecUser.GetFieldValueL(Usr.Organization));
+            CollectionAssert.Contains(tom.Groups, "Teachers");
+            Assert.AreEqual(3, tom.DtsRecUser.GetFieldValueL(Usr.Category), "staff position 1 is a teacher");
+            Assert.IsNull(_session.UserAccounts.FirstWithEmail("sue@school.org"), "inactive staff is left out");
+        }
     }
 }
