@@ -9,6 +9,15 @@ namespace MqCenCore
     public class ConfigurationItem
     {
         /// <summary>
+        /// The kinds of configuration item, each kept in the project of that template.
+        /// </summary>
+        public enum ConfigurationItemType
+        {
+            Oauth2Token = VNProject.ProjTemplate.Oauth2Token,
+            ConfigurationSetup = VNProject.ProjTemplate.ConfigurationSetup
+        }
+
+        /// <summary>
         /// Configuration items the program itself refers to by their record ID.
         /// </summary>
         public static class RecordIDs
@@ -108,6 +117,14 @@ namespace MqCenCore
             public static readonly DeclaredDtsField OnlySyncFields = new DeclaredDtsField(68, "OnlySyncFields");
             public static readonly DeclaredDtsField Domain = new DeclaredDtsField(69, "Domain");
             public static readonly DeclaredDtsField RunNow = new DeclaredDtsField(70, "RunNow");
+            // An HTTP proxy (item 493 of the Oauth2Token items, with Domain), and the IsLocked mark of a
+            // run (ConfigurationSetup).
+            public static readonly DeclaredDtsField Method = new DeclaredDtsField(71, "Method");
+            public static readonly DeclaredDtsField HostName = new DeclaredDtsField(72, "HostName");
+            public static readonly DeclaredDtsField Port = new DeclaredDtsField(73, "Port");
+            public static readonly DeclaredDtsField Username = new DeclaredDtsField(74, "Username");
+            public static readonly DeclaredDtsField Password = new DeclaredDtsField(75, "Password");
+            public static readonly DeclaredDtsField IsLocked = new DeclaredDtsField(76, "IsLocked");
         }
 
         public ConfigurationItem(MqCensusSessionCore session)

@@ -57,27 +57,4 @@ namespace MqCenCore
             return id;
         }
     }
-
-    /// <summary>
-    /// Values of user fields that stand for something other than a user.
-    /// </summary>
-    public static class UserMacros
-    {
-        public class UserMacro
-        {
-            public UserMacro(int id, string name)
-            {
-                ID = id;
-                Name = name;
-            }
-
-            public int ID { get; }
-            public string Name { get; }
-        }
-
-        /// <summary>
-        /// No user.
-        /// </summary>
-        public static readonly UserMacro None = new UserMacro(-1, "None");
-    }
 }
