@@ -84,7 +84,7 @@ namespace MqMailCheck
                 // Assuming at this stage we have a list of emails from UIDs, let the email processor decide whether to enter them into the Persons or add project tasks.
                 if (emailsFromUids != null)
                 {
-                    mailboxProcessor.ProcessEmails(emailsFromUids, blnPullToInbox: false, blnEnableTimestampLogic: true);
+                    mailboxProcessor.ProcessEmails(emailsFromUids, blnEnableTimestampLogic: true, keepHistoryOfEachEmailProcessed: true);
                 }
 
                 if (_imap != null) {
@@ -431,7 +431,7 @@ namespace MqMailCheck
                             uint msgId = msgIdSet.GetId(i);
                             // This costs one header fetch per candidate until a match is found, so
                             // a busy day means many round trips.
-                            Email chilkatEmailHeaders = imap.FetchSingleHeader(msgId, true);
+                            Chilkat.Email chilkatEmailHeaders = imap.FetchSingleHeader(msgId, true);
                             DateTime theDT = chilkatEmailHeaders.EmailDate;
 
                             CkDateTime cdt = chilkatEmailHeaders.GetDt();

@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using MqCenCore;
 using MqRulesNET;
 using MqUtilsNET;
+using MqUtilsNET.VNMail;
 
 namespace MqMailCheck
 {

@@ -78,6 +78,10 @@ namespace MqMailCheck
                         _timer.Elapsed += new ElapsedEventHandler(ExecuteTimer);
                         _timer.Start();
                     }
+                    // The queued mail is sent every SENDTIME minutes.
+                    _timerSend = new System.Timers.Timer(SENDTIME * 60 * 1000);
+                    _timerSend.Elapsed += new ElapsedEventHandler(ExecuteSendTimer);
+                    _timerSend.Start();
                 }
                 session.CloseSession();
             }
@@ -120,9 +124,31 @@ namespace MqMailCheck
             _timer.Start();
         }
 
+        private static void ExecuteSendTimer(object source, ElapsedEventArgs e)
+        {
+            // Stopped during a pass, as the read timer is.
+            _timerSend.Stop();
+            try
+            {
+                MqCensusSessionCore session = new MqCensusSessionCore();
+                VNLogonInfoFile c = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                if (session.OpenTrustedSession(c.User, c.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                {
+                    new SendMail(session).SendAllProjects();
+                }
+                session.CloseSession();
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+            _timerSend.Start();
+        }
+
         protected override void OnStop()
         {
             _timer.Stop();
+            _timerSend.Stop();
             _runningState.Running = false;
         }
 

@@ -506,7 +506,7 @@ namespace MqMailCheck
                         }
                         else
                         {
-                            MqEventLog.LogError($"STMP Fail={_mailman.SmtpFailReason}: {_mailman.LastErrorText}"
+                            MqEventLog.LogError($"STMP Fail={_mailman?.SmtpFailReason}: {_mailman?.LastErrorText}"
                             , MqEventLog.EventLogLevel.ServiceError);
                             break;
                         }

@@ -28,7 +28,9 @@ namespace MqCenCore
             [VNProject.ProjTemplate.Users] = "Users.sql",
             [VNProject.ProjTemplate.Action] = "Actions.sql",
             [VNProject.ProjTemplate.HelpDesk] = "HelpDesk.sql",
-            [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql"
+            [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql",
+            [VNProject.ProjTemplate.Oauth2Token] = "ConfigurationItems.sql",
+            [VNProject.ProjTemplate.ConfigurationSetup] = "ConfigurationItems.sql"
         };
 
         public void Setup(SetupParams setupParams)

@@ -29,9 +29,24 @@ namespace MqCenCore
             /// <summary>Minutes between two mail checks.</summary>
             [DefaultValue("2")]
             RefreshTime,
-            Username,
+            // The SMTP server the mail service sends through (SMTPSettings).
+            Host,
+            [DefaultValue("25")]
             Port,
+            Username,
+            Password,
+            LoginDomain,
+            /// <summary>STARTTLS (Yes/No).</summary>
             EnableTLC,
+            /// <summary>SSL from the start (Yes/No).</summary>
+            EnableSSL,
+            /// <summary>The sender of mail that names none, when Username is no e-mail address.</summary>
+            Sender,
+            /// <summary>Yes stops all sending.</summary>
+            DisableSMTP,
+            /// <summary>The most mails sent in one pass.</summary>
+            [DefaultValue("100")]
+            SendCycle,
             OrganizationMainService,
             PROFILE_FIELD_IDs_SIS,
             UserImportVirtualRecordUniqueFields,
@@ -39,8 +54,23 @@ namespace MqCenCore
             MqEmploymentStatusMode,
             GSuiteIntegration,
             EnginePropertyAzureAutEnabled,
-            MSAZURE_ENABLE
+            MSAZURE_ENABLE,
+            /// <summary>The address users reach the program at, such as https://assets.example.org.</summary>
+            PublicURL
         }
+
+        /// <summary>
+        /// The properties a project can have, stored in tblProperties of its own database.
+        /// </summary>
+        public enum Property
+        {
+            /// <summary>Seconds to wait for an IMAP server to answer a connection.</summary>
+            ConnectTimeoutImap,
+            /// <summary>Seconds to wait for an IMAP server's answer.</summary>
+            ReadTimeoutImap
+        }
+
+        public const string TBL_PROPERTIES = "tblProperties";
 
         private readonly MqCensusSessionCore _session;
 
@@ -60,6 +90,35 @@ namespace MqCenCore
             object value = _session.DataStore(VNDataStore.DataStoreType.VN_GLOBAL_AND_PROJECTS_SETTINGS_DATASTORE)
                 .ExecuteScalar("SELECT [tValue] FROM [" + TBL_SETTINGS + "] WHERE [tName] = @p0", setting.ToString());
             return value == null || value is DBNull ? GetDefaultValue(setting) : MqCenUtils.IfNull(value);
+        }
+
+        /// <summary>
+        /// Stores the setting's value, adding its row when it has none.
+        /// </summary>
+        public void SetSettingValue(Setting setting, string value)
+        {
+            VNDataStore ds = _session.DataStore(VNDataStore.DataStoreType.VN_GLOBAL_AND_PROJECTS_SETTINGS_DATASTORE);
+            if (ds.ExecuteNonQuery("UPDATE [" + TBL_SETTINGS + "] SET [tValue] = @p1 WHERE [tName] = @p0", -1, setting.ToString(), value) == 0)
+            {
+                ds.ExecuteNonQuery("INSERT INTO [" + TBL_SETTINGS + "] ([tName], [tValue]) VALUES (@p0, @p1)", -1, setting.ToString(), value);
+            }
+        }
+
+        /// <summary>
+        /// The value of the project's property, null when the project has none.
+        /// </summary>
+        public object GetPropertyValue(Property property, VNProject project)
+        {
+            object value = project.DataStore(VNDataStore.DataStoreType.Records).ExecuteScalar("SELECT [tValue] FROM [" + TBL_PROPERTIES + "] WHERE [tName] = @p0", property.ToString());
+            return value is DBNull ? null : value;
+        }
+
+        /// <summary>
+        /// The configuration item of that type and ID, null when there is none.
+        /// </summary>
+        public DtsRecord GetRecord(ConfigurationItem.ConfigurationItemType configurationItemType, int configurationItemID)
+        {
+            return _session.Projects.Get((VNProject.ProjTemplate)configurationItemType)?.Records.GetRecord(configurationItemID, true);
         }
 
         public int GetSettingValueL(Setting setting)

@@ -126,6 +126,14 @@ namespace MqCenCore
             _assetTypes = null;
         }
 
+        /// <summary>
+        /// The address at which users reach the program on the web (the setting PublicURL).
+        /// </summary>
+        public string PublicURL()
+        {
+            return Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
+        }
+
         public string GetUserName()
         {
             return _userName;

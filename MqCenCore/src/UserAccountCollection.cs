@@ -165,5 +165,29 @@ namespace MqCenCore
                 null, (int)UserAccount.UserAccountStatus.Inactive, from, to);
             return ids.Select(id => new UserAccount(_session, id)).ToList();
         }
+
+        /// <summary>
+        /// The e-mail address of the user with that ID, as "Full Name &lt;address&gt;"; a macro ID (see
+        /// UserMacros) names no user and gives an empty text. See ResolveEmailAddressFromUserOrMacro.
+        /// </summary>
+        public string ResolveEmailAddressFromUserIDOrMacro(int userID, DtsRecord linkedRecord)
+        {
+            UserAccount user = userID > 0 ? Get(userID) : null;
+            return user == null ? "" : ResolveEmailAddressFromUserOrMacro(user, linkedRecord);
+        }
+
+        /// <summary>
+        /// The user's e-mail address (Email_1), as "Full Name &lt;address&gt;" when he has a name. An
+        /// address that holds macros (%Column%) takes them from the linked record, where there is one.
+        /// </summary>
+        public string ResolveEmailAddressFromUserOrMacro(UserAccount user, DtsRecord linkedRecord)
+        {
+            string address = user.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1);
+            if (linkedRecord != null)
+            {
+                address = MqMacroHelper.Resolve(address, linkedRecord.GetColumnValue, false);
+            }
+            return address == "" || user.Name == "" ? address : user.Name + " <" + address + ">";
+        }
     }
 }

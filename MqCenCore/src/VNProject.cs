@@ -52,6 +52,17 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// What a project is serviced for, named in its row of tblProjects (tFeatures, names separated
+        /// by ';'): IntegrationOutgoingEmail, its mailboxes are read into its records; Mailman, the mail
+        /// it queues is sent.
+        /// </summary>
+        public enum ProjectFeature
+        {
+            IntegrationOutgoingEmail,
+            Mailman
+        }
+
+        /// <summary>
         /// The data store roles that mean the project's own database.
         /// </summary>
         public static readonly VNDataStore.DataStoreType[] ProjectDataStoreTypes =
@@ -74,7 +85,21 @@ namespace MqCenCore
             DatabaseName = row.Get("tDatabase");
             MainDataTable = row.Get("tMainDataTable") == "" ? DEFAULT_MAIN_DATA_TABLE : row.Get("tMainDataTable");
             Records = new DtsRecordCollection(this);
+            Features = row.Get("tFeatures");
         }
+
+        public string Features { get; }
+
+        public bool SupportsFeature(ProjectFeature feature)
+        {
+            return new MultiChoiceValues(Features).Values.Exists(f => string.Equals(f, feature.ToString(), System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The folder for the files the program takes out of the project's data while it works on them
+        /// (such as a mail's attachments), under this machine's temporary folder; it may not exist.
+        /// </summary>
+        public string DataFilesTempLocation => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MqDataFiles", DatabaseName);
 
         public MqCensusSessionCore Session { get; }
         public int ID { get; }

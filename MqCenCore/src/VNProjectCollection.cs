@@ -65,6 +65,14 @@ namespace MqCenCore
             return _projects.FirstOrDefault(p => string.Equals(p.Name, projectName, System.StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The projects that support the feature, in the order of their IDs.
+        /// </summary>
+        public List<VNProject> GetProjectListToService(VNProject.ProjectFeature feature)
+        {
+            return _projects.Where(p => p.SupportsFeature(feature)).ToList();
+        }
+
         public IEnumerator<VNProject> GetEnumerator()
         {
             return _projects.GetEnumerator();

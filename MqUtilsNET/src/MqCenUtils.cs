@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using ADODB;
 using MqDBTools404;
@@ -166,6 +168,28 @@ namespace MqUtilsNET
         {
             string where = "";
             return new CMQADOUtilities().GetMaxID(ref connection, ref tableName, ref fieldName, ref where) + 1;
+        }
+
+        /// <summary>
+        /// A secret the program stored protected (a password of a proxy or of a connection): the text
+        /// protected with the machine's data protection (DPAPI, DataProtectionScope.LocalMachine), in
+        /// base 64. Empty, with the reason logged, when it can't be read that way.
+        /// </summary>
+        public static string Decrypt(string protectedText)
+        {
+            if (string.IsNullOrEmpty(protectedText))
+            {
+                return "";
+            }
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.LocalMachine));
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError("A protected value could not be read: " + ex.Message);
+                return "";
+            }
         }
 
         /// <summary>

@@ -94,5 +94,34 @@ namespace MqUtilsNET
                 // The log must never stop its caller.
             }
         }
+
+        public static void LogInformation(string message, MqRulesNET.EventLogLevel level)
+        {
+            LogInformation(message, (EventLogLevel)level);
+        }
+
+        public static void LogWarning(string message, MqRulesNET.EventLogLevel level)
+        {
+            LogWarning(message, (EventLogLevel)level);
+        }
+
+        public static void LogError(string message, MqRulesNET.EventLogLevel level)
+        {
+            LogError(message, (EventLogLevel)level);
+        }
+    }
+}
+
+namespace MqRulesNET
+{
+    /// <summary>
+    /// The event log's levels as the mail service's rules name them; each has the value of the
+    /// MqEventLog.EventLogLevel of the same name.
+    /// </summary>
+    public enum EventLogLevel
+    {
+        Info = MqUtilsNET.MqEventLog.EventLogLevel.Info,
+        Detailed = MqUtilsNET.MqEventLog.EventLogLevel.Detailed,
+        Debug = MqUtilsNET.MqEventLog.EventLogLevel.Debug
     }
 }

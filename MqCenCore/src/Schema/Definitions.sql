@@ -9,6 +9,9 @@ CREATE TABLE [tblProjects] (
     CONSTRAINT [PK_tblProjects] PRIMARY KEY ([nID])
 )
 GO
+-- The features a project supports (VNProject.ProjectFeature), by name, separated by ';'.
+ALTER TABLE [tblProjects] ADD [tFeatures] [varchar](1000) NULL
+GO
 CREATE TABLE [tblSettings] (
     [tName] [varchar](255) NOT NULL,
     [tValue] [nvarchar](MAX) NULL,

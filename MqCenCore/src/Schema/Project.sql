@@ -39,3 +39,52 @@ CREATE TABLE [tblMailQueue] (
     [bRequireReceipt] [bit] NULL,
     CONSTRAINT [PK_tblMailQueue] PRIMARY KEY ([nID])
 )
+GO
+ALTER TABLE [tblMailQueue] ADD
+    [nRetry] [int] NULL,
+    [dTimestamp] [datetime] NULL,
+    [mBCC] [nvarchar](MAX) NULL
+GO
+-- The mailboxes the mail service reads into the project's records (MqMailIntegration), with the
+-- first mail it reads next: the one after nLastProcessedEmailUID, not older than dTimeStamp (UTC).
+CREATE TABLE [tblMailIntegrations] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NULL,
+    [tEMailAddress] [nvarchar](255) NULL,
+    [tMailbox] [nvarchar](255) NULL,
+    [tPassword] [nvarchar](255) NULL,
+    [tHostname] [nvarchar](255) NULL,
+    [nPort] [int] NULL,
+    [bEnabled] [bit] NULL,
+    [nConfigurationItemID] [int] NULL,
+    [nLastProcessedEmailUID] [int] NULL,
+    [dTimeStamp] [datetime] NULL,
+    CONSTRAINT [PK_tblMailIntegrations] PRIMARY KEY ([nID])
+)
+GO
+-- The mails of each mailbox the service has seen, processed (bProcessed 1) or failed (bProcessed NULL).
+CREATE TABLE [tblMailIntegrationEmails] (
+    [nIntegrationID] [int] NOT NULL,
+    [tUID] [nvarchar](255) NOT NULL,
+    [dMessageDate] [datetime] NULL,
+    [dEmailUTCDate] [datetime] NULL,
+    [bProcessed] [bit] NULL,
+    [dSeen] [datetime] NULL
+)
+GO
+-- The messages the project sends about its records (nMessageID of tblMailQueue), marked once sent.
+CREATE TABLE [tblMailIntegrationQueue] (
+    [nId] [int] NOT NULL,
+    [nRecordID] [int] NULL,
+    [tSubject] [nvarchar](255) NULL,
+    [bSent] [bit] NULL,
+    [dTimeStampProcessed] [datetime] NULL,
+    CONSTRAINT [PK_tblMailIntegrationQueue] PRIMARY KEY ([nId])
+)
+GO
+-- The project's properties (ConfigurationItemManager.Property): a row for each property set.
+CREATE TABLE [tblProperties] (
+    [tName] [varchar](255) NOT NULL,
+    [tValue] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblProperties] PRIMARY KEY ([tName])
+)
