@@ -126,17 +126,18 @@ namespace MqCenCore
             _assetTypes = null;
         }
 
-        /// <summary>
-        /// The address at which users reach the program on the web (the setting PublicURL).
-        /// </summary>
-        public string PublicURL()
-        {
-            return Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
-        }
-
         public string GetUserName()
         {
             return _userName;
+        }
+
+        /// <summary>
+        /// The address the installation's web parts are reached at (the setting PublicURL), ending in /.
+        /// </summary>
+        public string PublicURL()
+        {
+            string url = Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
+            return url == "" || url.EndsWith("/") ? url : url + "/";
         }
 
         /// <summary>
