@@ -70,14 +70,6 @@ namespace MqCenCore
         public string ServerLocation => BRAVOVIOInstallationPaths.ServerFolder();
 
         /// <summary>
-        /// The address users reach the program at (the setting PublicURL).
-        /// </summary>
-        public string PublicURL()
-        {
-            return Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL).TrimEnd('/');
-        }
-
-        /// <summary>
         /// Opens a session for a trusted caller, a service or a server part of the program, without a
         /// password: the caller passes its trusted code. Gives false, with the reason logged, when the
         /// session file can't be read, names no definitions data store, or that database can't be
@@ -149,6 +141,15 @@ namespace MqCenCore
         public string GetUserName()
         {
             return _userName;
+        }
+
+        /// <summary>
+        /// The address the installation's web parts are reached at (the setting PublicURL), ending in /.
+        /// </summary>
+        public string PublicURL()
+        {
+            string url = Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
+            return url == "" || url.EndsWith("/") ? url : url + "/";
         }
 
         /// <summary>
