@@ -18,5 +18,9 @@ namespace CyneZo
         {
             return field.ID;
         }
+        /// <summary>
+        /// The field's global ID, the same in every project: its column name.
+        /// </summary>
+        public string GID => Name;
     }
 }

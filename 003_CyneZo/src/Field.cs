@@ -20,9 +20,9 @@ namespace CyneZo
         public string Name { get; set; } = "";
         public string Caption { get; set; } = "";
         /// <summary>
-        /// The field's global ID, the same in every installation (tGID).
+        /// The field's global ID, the same in every project: its column name.
         /// </summary>
-        public string GID { get; set; } = "";
+        public string GID => Name;
         public DataType DataType { get; set; }
         /// <summary>
         /// Whether the field is shown to users (fVisible; a field that doesn't say is).
@@ -45,5 +45,19 @@ namespace CyneZo
         /// The field's choice table; null when it takes its values from none.
         /// </summary>
         public CyneZo.ChoiceTable ChoiceValues => string.IsNullOrEmpty(ChoiceTable) || DataStores == null ? null : new CyneZo.ChoiceTable(this, DataStores);
+
+        /// <summary>
+        /// The value to store for a single choice field: a choice's name gives its ID; an ID, a name
+        /// that is no choice, and the values of other fields stay as they are.
+        /// </summary>
+        public string ConvertToChoiceIDIfNeeded(string value)
+        {
+            if (DataType != DataType.SingleChoice || string.IsNullOrWhiteSpace(value) || int.TryParse(value.Trim(), out _))
+            {
+                return value;
+            }
+            int id = ChoiceValues?.GetID(value.Trim()) ?? CyneZo.ChoiceTable.ID_NotFound;
+            return id == CyneZo.ChoiceTable.ID_NotFound ? value : id.ToString();
+        }
     }
 }

@@ -24,7 +24,6 @@ namespace CyneZo
                     ID = field.GetL("nID"),
                     Name = field.Get("tName"),
                     Caption = field.Get("tCaption"),
-                    GID = field.Get("tGID"),
                     Visible = field.Get("fVisible") == "" || field.GetB("fVisible"),
                     RelationshipType = (TableRelationshipType)field.GetL("nRelationshipType"),
                     DataType = (DataType)field.GetL("nDataType"),
@@ -63,16 +62,6 @@ namespace CyneZo
         }
 
         /// <summary>
-        /// The field with that global ID or, when alsoByName is set and none has it, that column name;
-        /// null when there is none.
-        /// </summary>
-        public Field GetField(string gid, bool alsoByName)
-        {
-            return List.FirstOrDefault(f => f.GID != "" && string.Equals(f.GID, gid, System.StringComparison.OrdinalIgnoreCase))
-                ?? (alsoByName ? GetFirstField(gid) : null);
-        }
-
-        /// <summary>
         /// The ID of the choice with that name among the choices of the field; ChoiceTable.ID_NotFound
         /// when it has no such choice or is no choice field.
         /// </summary>
@@ -80,6 +69,17 @@ namespace CyneZo
         {
             ChoiceTable choices = GetField(field)?.ChoiceValues;
             return choices == null ? ChoiceTable.ID_NotFound : choices.GetID(choiceName);
+        }
+
+        /// <summary>
+        /// The field with that global ID (byGID), or else with that column name or caption;
+        /// compared without case.
+        /// </summary>
+        public Field GetField(string nameOrGID, bool byGID)
+        {
+            string text = (nameOrGID ?? "").Trim();
+            return byGID ? List.FirstOrDefault(f => string.Equals(f.GID, text, System.StringComparison.OrdinalIgnoreCase))
+                : GetFirstField(text) ?? List.FirstOrDefault(f => string.Equals(f.Caption, text, System.StringComparison.OrdinalIgnoreCase));
         }
 
         public bool Exists(int fieldID)

@@ -27,10 +27,13 @@ namespace MqCenCore
         {
             [VNProject.ProjTemplate.Assets] = "Assets.sql",
             [VNProject.ProjTemplate.Users] = "Users.sql",
+            [VNProject.ProjTemplate.Configurations] = "Configurations.sql",
             [VNProject.ProjTemplate.Action] = "Actions.sql",
             [VNProject.ProjTemplate.HelpDesk] = "HelpDesk.sql",
             [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql",
-            [VNProject.ProjTemplate.Transactions] = "Transactions.sql"
+            [VNProject.ProjTemplate.Transactions] = "Transactions.sql",
+            [VNProject.ProjTemplate.Oauth2Token] = "ConfigurationItems.sql",
+            [VNProject.ProjTemplate.ConfigurationSetup] = "ConfigurationItems.sql"
         };
 
         public void Setup(SetupParams setupParams)

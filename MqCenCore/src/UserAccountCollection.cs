@@ -24,6 +24,8 @@ namespace MqCenCore
 
         private VNProject Project => _session.Projects.GetUsersProject();
 
+        public AccountManager AccountManager => new AccountManager(_session);
+
         private static string Col(DeclaredDtsField field)
         {
             return MqCenUtils.BracketString(field.Name);
@@ -91,6 +93,14 @@ namespace MqCenCore
         public UserAccount FirstWithEmail(string email, params UserAccount.SecurityType[] types)
         {
             return First(email, AnyEquals(Emails), types);
+        }
+
+        /// <summary>
+        /// By any of the user's e-mail addresses (see UserAccountBase.Emails), tried in order.
+        /// </summary>
+        public UserAccount FirstWithEmails(UserAccountBase user)
+        {
+            return user.Emails().Select(email => FirstWithEmail(email)).FirstOrDefault(account => account != null);
         }
 
         public UserAccount FirstWithExternalID(string externalID, params UserAccount.SecurityType[] types)
@@ -164,6 +174,30 @@ namespace MqCenCore
             int[] ids = FindIDs(Col(UserAccount.DtsFields.Status) + " = @p0 AND " + Col(UserAccount.DtsFields.End_Date) + " >= @p1 AND " + Col(UserAccount.DtsFields.End_Date) + " <= @p2",
                 null, (int)UserAccount.UserAccountStatus.Inactive, from, to);
             return ids.Select(id => new UserAccount(_session, id)).ToList();
+        }
+
+        /// <summary>
+        /// The e-mail address of the user with that ID, as "Full Name &lt;address&gt;"; a macro ID (see
+        /// UserMacros) names no user and gives an empty text. See ResolveEmailAddressFromUserOrMacro.
+        /// </summary>
+        public string ResolveEmailAddressFromUserIDOrMacro(int userID, DtsRecord linkedRecord)
+        {
+            UserAccount user = userID > 0 ? Get(userID) : null;
+            return user == null ? "" : ResolveEmailAddressFromUserOrMacro(user, linkedRecord);
+        }
+
+        /// <summary>
+        /// The user's e-mail address (Email_1), as "Full Name &lt;address&gt;" when he has a name. An
+        /// address that holds macros (%Column%) takes them from the linked record, where there is one.
+        /// </summary>
+        public string ResolveEmailAddressFromUserOrMacro(UserAccount user, DtsRecord linkedRecord)
+        {
+            string address = user.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1);
+            if (linkedRecord != null)
+            {
+                address = MqMacroHelper.Resolve(address, linkedRecord.GetColumnValue, false);
+            }
+            return address == "" || user.Name == "" ? address : user.Name + " <" + address + ">";
         }
     }
 }

@@ -19,14 +19,12 @@ namespace MqCenCore
         /// </summary>
         public enum ProjTemplate
         {
-            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1,
+            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1, AssetTeacherDevice = 1,
             Users = 2, User = 2, USER = 2, UserAccounts = 2,
             Configurations = 3, ConfigurationItems = 3, ConfigurationItem = 3,
+            ImportConfigurationV2 = 3, ImportConfigurations = 3, IMPORT_RULES = 3,
             HelpDesk = 4, HelpDeskTickets = 4,
             Action = 5, ActionsProject = 5, TEMPL_VND_MAIN_WORKFLOWS = 5, RequestsProj = 5,
-            ImportConfigurationV2 = 6,
-            ImportConfigurations = 7,
-            IMPORT_RULES = 8,
             ConfigurationSetup = 9,
             Connectors = 10,
             Oauth2Token = 11,
@@ -48,7 +46,6 @@ namespace MqCenCore
             COMPUTER = 30,
             AzureAD_RecentUsers = 31,
             AuEmployeesAzure = 32,
-            AssetTeacherDevice = 33,
             ActionsForGoogleAssetsWarning = 34
         }
 
@@ -59,6 +56,17 @@ namespace MqCenCore
         {
             AssetManGeneric = 1,
             EMPLOYEE_MANAGER = 27
+        }
+
+        /// <summary>
+        /// What a project is serviced for, named in its row of tblProjects (tFeatures, names separated
+        /// by ';'): IntegrationOutgoingEmail, its mailboxes are read into its records; Mailman, the mail
+        /// it queues is sent.
+        /// </summary>
+        public enum ProjectFeature
+        {
+            IntegrationOutgoingEmail,
+            Mailman
         }
 
         /// <summary>
@@ -87,7 +95,21 @@ namespace MqCenCore
             Records = new DtsRecordCollection(this);
             ListLayouts = new ListLayoutCollection(this);
             Queries = new VNQueryCollection(this);
+            Features = row.Get("tFeatures");
         }
+
+        public string Features { get; }
+
+        public bool SupportsFeature(ProjectFeature feature)
+        {
+            return new MultiChoiceValues(Features).Values.Exists(f => string.Equals(f, feature.ToString(), System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The folder for the files the program takes out of the project's data while it works on them
+        /// (such as a mail's attachments), under this machine's temporary folder; it may not exist.
+        /// </summary>
+        public string DataFilesTempLocation => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MqDataFiles", DatabaseName);
 
         public MqCensusSessionCore Session { get; }
         public int ID { get; }
@@ -172,6 +194,23 @@ namespace MqCenCore
         {
             _fields = null;
             _dataStores = null;
+        }
+
+        /// <summary>
+        /// Makes sure the project's fields are read.
+        /// </summary>
+        public void Open()
+        {
+            _ = Fields;
+        }
+
+        /// <summary>
+        /// Reads the project's fields again, after fields were added.
+        /// </summary>
+        public void Reload()
+        {
+            _fields = null;
+            Open();
         }
 
         public FieldValueCollection FieldValuesToSave()

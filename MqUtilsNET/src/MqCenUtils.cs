@@ -1,6 +1,7 @@
 using System;
-using System.Data;
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using ADODB;
 using MqDBTools404;
@@ -97,6 +98,27 @@ namespace MqUtilsNET
             return new DateTime(0);
         }
 
+        /// <summary>
+        /// The date of the value; a text is read in the format given, else as IfNullDate reads it.
+        /// </summary>
+        public static DateTime IfNullDate(object value, string format)
+        {
+            if (value is string s && !string.IsNullOrEmpty(format) &&
+                DateTime.TryParseExact(s.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed))
+            {
+                return parsed;
+            }
+            return IfNullDate(value);
+        }
+
+        /// <summary>
+        /// Whether the text is a number, such as 12 or -3.5.
+        /// </summary>
+        public static bool IsNumeric(this string value)
+        {
+            return double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        }
+
         public static decimal IfNullCurrency(object value)
         {
             try
@@ -170,6 +192,28 @@ namespace MqUtilsNET
         }
 
         /// <summary>
+        /// A secret the program stored protected (a password of a proxy or of a connection): the text
+        /// protected with the machine's data protection (DPAPI, DataProtectionScope.LocalMachine), in
+        /// base 64. Empty, with the reason logged, when it can't be read that way.
+        /// </summary>
+        public static string Decrypt(string protectedText)
+        {
+            if (string.IsNullOrEmpty(protectedText))
+            {
+                return "";
+            }
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.LocalMachine));
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError("A protected value could not be read: " + ex.Message);
+                return "";
+            }
+        }
+
+        /// <summary>
         /// The text with {0}, {1}, ... replaced by the values; other braces stay as they are.
         /// </summary>
         public static string FormatString(string format, string[] values)
@@ -181,27 +225,6 @@ namespace MqUtilsNET
             });
         }
     
-        /// <summary>
-        /// Whether the text is a number.
-        /// </summary>
-        public static bool IsNumeric(this string value)
-        {
-            return decimal.TryParse((value ?? "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal _);
-        }
-
-        /// <summary>
-        /// The row's value of the column as text, "" when it has none or no such column.
-        /// </summary>
-        public static string Get(this DataRow row, string columnName)
-        {
-            return row != null && row.Table.Columns.Contains(columnName) ? IfNull(row[columnName]) : "";
-        }
-
-        public static int GetL(this DataRow row, string columnName)
-        {
-            return IfNullL(row.Get(columnName));
-        }
-
         /// <summary>
         /// The text as the content of a grid's XML cell: markup characters escaped, line breaks as
         /// &lt;br&gt;.

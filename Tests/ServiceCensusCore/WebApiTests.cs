@@ -82,12 +82,12 @@ namespace ServiceCensusCore.Tests
         [TestMethod()]
         public void ChoiceListIsFilteredByTheQueryStringTest()
         {
-            Store("MqUsers").ExecuteNonQuery("INSERT INTO [tblLocations] ([nID], [nChoiceID], [tName]) VALUES (1, 10, 'South'), (2, 20, 'North'), (3, 20, 'East')");
+            Store("MqDef").ExecuteNonQuery("INSERT INTO [tblLocations] ([nID], [nParentID], [tName]) VALUES (1, 10, 'South'), (2, 20, 'North'), (3, 20, 'East')");
             string token = LogOn("ann");
 
             JArray all = JArray.Parse(MvcCall.Run(new VNChoicesController(), "GetValues", query: "Proj=1&FID=12", token: token).Body);
             CollectionAssert.AreEqual(new[] { "East", "North", "South" }, all.Select(c => (string)c["Name"]).ToArray());
-            JObject some = JObject.Parse(MvcCall.Run(new VNChoicesController(), "GetValues", query: "Proj=1&FID=12&nChoiceID=20&TotRows=1", token: token).Body);
+            JObject some = JObject.Parse(MvcCall.Run(new VNChoicesController(), "GetValues", query: "Proj=1&FID=12&nParentID=20&TotRows=1", token: token).Body);
             Assert.AreEqual(2, (int)some["TotalRows"]);
             Assert.AreEqual("East", (string)some["Choices"][0]["Name"]);
 

@@ -9,6 +9,9 @@ CREATE TABLE [tblProjects] (
     CONSTRAINT [PK_tblProjects] PRIMARY KEY ([nID])
 )
 GO
+-- The features a project supports (VNProject.ProjectFeature), by name, separated by ';'.
+ALTER TABLE [tblProjects] ADD [tFeatures] [varchar](1000) NULL
+GO
 CREATE TABLE [tblSettings] (
     [tName] [varchar](255) NOT NULL,
     [tValue] [nvarchar](MAX) NULL,
@@ -31,8 +34,7 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [dTimestamp] [datetime] NULL
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
-    ('tblChargeTypes', 5, 'Charge types'),
-    ('tblLocations', 5, 'Locations')
+    ('tblChargeTypes', 5, 'Charge types')
 GO
 CREATE TABLE [tblNextID] (
     [tName] [varchar](255) NOT NULL,
@@ -52,3 +54,19 @@ CREATE TABLE [tblSystemCustomQueries] (
     [tWhere] [nvarchar](MAX) NULL,
     CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY ([nID])
 )
+GO
+-- The locations (the choices of the Location fields), in a tree from countries down.
+CREATE TABLE [tblLocations] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [tShortName] [nvarchar](255) NULL,
+    [nLevel] [int] NULL,
+    [nParentID] [int] NULL,
+    [tCountry] [nvarchar](255) NULL,
+    [tCity] [nvarchar](255) NULL,
+    [nStatus] [int] NULL,
+    [Alias_1] [nvarchar](255) NULL,
+    [Alias_2] [nvarchar](255) NULL,
+    CONSTRAINT [PK_tblLocations] PRIMARY KEY ([nID])
+)
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblLocations', 1, 'Locations')

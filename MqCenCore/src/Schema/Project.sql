@@ -13,7 +13,6 @@ CREATE TABLE [tblDtsFields] (
     [tChoiceTableIDField] [varchar](255) NULL,
     [tChoiceTableNameField] [varchar](255) NULL,
     [tChoiceTableWhere] [varchar](1000) NULL,
-    [tGID] [varchar](255) NULL,
     [fVisible] [bit] NULL,
     [nRelationshipType] [int] NULL,
     CONSTRAINT [PK_tblDtsFields] PRIMARY KEY ([nID])
@@ -74,4 +73,73 @@ GO
 CREATE TABLE [tblWebViewFields] (
     [nViewID] [int] NOT NULL,
     [nFieldID] [int] NOT NULL
+)
+GO
+-- The history of the records: each value written, when, and the notes given with it.
+CREATE TABLE [tblDtsHistory] (
+    [nRecordID] [int] NOT NULL,
+    [nFieldID] [int] NOT NULL,
+    [dTimestamp] [datetime] NOT NULL,
+    [tValue] [nvarchar](MAX) NULL,
+    [tNotes] [nvarchar](MAX) NULL
+)
+GO
+-- The files attached to the records (see VNAttachment).
+CREATE TABLE [tblAttachments] (
+    [nCompositeID] [int] NOT NULL,
+    [nID] [int] NOT NULL,
+    [nFieldID] [int] NULL,
+    [nCategory] [int] NULL,
+    [tAttachments] [nvarchar](255) NULL,
+    [dCreated] [datetime] NULL,
+    CONSTRAINT [PK_tblAttachments] PRIMARY KEY ([nCompositeID])
+)
+GO
+ALTER TABLE [tblMailQueue] ADD
+    [nRetry] [int] NULL,
+    [dTimestamp] [datetime] NULL,
+    [mBCC] [nvarchar](MAX) NULL
+GO
+-- The mailboxes the mail service reads into the project's records (MqMailIntegration), with the
+-- first mail it reads next: the one after nLastProcessedEmailUID, not older than dTimeStamp (UTC).
+CREATE TABLE [tblMailIntegrations] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NULL,
+    [tEMailAddress] [nvarchar](255) NULL,
+    [tMailbox] [nvarchar](255) NULL,
+    [tPassword] [nvarchar](255) NULL,
+    [tHostname] [nvarchar](255) NULL,
+    [nPort] [int] NULL,
+    [bEnabled] [bit] NULL,
+    [nConfigurationItemID] [int] NULL,
+    [nLastProcessedEmailUID] [int] NULL,
+    [dTimeStamp] [datetime] NULL,
+    CONSTRAINT [PK_tblMailIntegrations] PRIMARY KEY ([nID])
+)
+GO
+-- The mails of each mailbox the service has seen, processed (bProcessed 1) or failed (bProcessed NULL).
+CREATE TABLE [tblMailIntegrationEmails] (
+    [nIntegrationID] [int] NOT NULL,
+    [tUID] [nvarchar](255) NOT NULL,
+    [dMessageDate] [datetime] NULL,
+    [dEmailUTCDate] [datetime] NULL,
+    [bProcessed] [bit] NULL,
+    [dSeen] [datetime] NULL
+)
+GO
+-- The messages the project sends about its records (nMessageID of tblMailQueue), marked once sent.
+CREATE TABLE [tblMailIntegrationQueue] (
+    [nId] [int] NOT NULL,
+    [nRecordID] [int] NULL,
+    [tSubject] [nvarchar](255) NULL,
+    [bSent] [bit] NULL,
+    [dTimeStampProcessed] [datetime] NULL,
+    CONSTRAINT [PK_tblMailIntegrationQueue] PRIMARY KEY ([nId])
+)
+GO
+-- The project's properties (ConfigurationItemManager.Property): a row for each property set.
+CREATE TABLE [tblProperties] (
+    [tName] [varchar](255) NOT NULL,
+    [tValue] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblProperties] PRIMARY KEY ([tName])
 )
