@@ -186,8 +186,8 @@ namespace MqCenCore
 
         /// <summary>
         /// Writes the values as the parameters say: only into empty fields, only the values that
-        /// changed; a single choice field given a choice's name gets its ID. results tells what was
-        /// saved or why nothing could be.
+        /// changed; a single choice field given a choice's name gets its ID. results tells why the
+        /// values couldn't be saved ("" when they were).
         /// </summary>
         public bool Update(FieldValueCollection values, UpdateParams updateParams, out UpdateResults results)
         {
@@ -203,7 +203,7 @@ namespace MqCenCore
                 }
             }
             bool updated = Update(toSave);
-            results.Message = updated ? "Saved " + toSave.Count + " values of record " + ID + "." : "Record " + ID + " of " + Project.Name + " could not be saved.";
+            results.Message = updated ? "" : "Record " + ID + " of " + Project.Name + " could not be saved.";
             return updated;
         }
 

@@ -48,6 +48,14 @@ namespace MqUtilsNET
             return ReadRows(File.ReadAllText(filePath, Encoding.UTF8)).Skip(1).Select(row => row[0].Trim()).ToList();
         }
 
+        /// <summary>
+        /// The values of one CSV line (quotes as in a file).
+        /// </summary>
+        public static string[] SplitLine(string line)
+        {
+            return ReadRows(line ?? "").FirstOrDefault()?.ToArray() ?? new string[0];
+        }
+
         private static List<List<string>> ReadRows(string text)
         {
             List<List<string>> rows = new List<List<string>>();

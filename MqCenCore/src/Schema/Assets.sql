@@ -144,3 +144,29 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTab
 UPDATE [tblDtsFields] SET [tCaption] = 'Asset Type' WHERE [nID] = 3
 UPDATE [tblDtsFields] SET [tCaption] = 'Allocated to Person' WHERE [nID] = 7
 UPDATE [tblDtsFields] SET [tCaption] = 'Serial Number' WHERE [nID] = 12
+GO
+-- The fields the web API writes: audits and the user's confirmation, the full asset type (a choice
+-- among the project's asset type records), how the asset is tracked, where it was last seen, its
+-- address, the key of its acceptance mail and its class.
+ALTER TABLE [tblDts] ADD
+    [LastAudit] [datetime] NULL,
+    [AuditedBy] [nvarchar](255) NULL,
+    [AssetTypeFull] [int] NULL,
+    [Track_As] [int] NULL,
+    [Location_Latitude] [decimal](9, 6) NULL,
+    [Location_Longitude] [decimal](9, 6) NULL,
+    [URL] [nvarchar](255) NULL,
+    [User_Confirmation] [datetime] NULL,
+    [UIDAcceptAsset] [nvarchar](64) NULL,
+    [Asset_Class_ID] [int] NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTable], [nChoiceTableDSType], [tChoiceTableNameField], [tChoiceTableWhere]) VALUES
+    (29, 'LastAudit', 'Last Audit', 2, NULL, NULL, NULL, NULL),
+    (30, 'AuditedBy', 'Audited By', 0, NULL, NULL, NULL, NULL),
+    (31, 'AssetTypeFull', 'Asset Type (full)', 3, 'tblDts', 5, 'Name', '[nUsageType] = 2'),
+    (32, 'Track_As', 'Track As', 1, NULL, NULL, NULL, NULL),
+    (33, 'Location_Latitude', 'Latitude', 1, NULL, NULL, NULL, NULL),
+    (34, 'Location_Longitude', 'Longitude', 1, NULL, NULL, NULL, NULL),
+    (36, 'URL', 'URL', 0, NULL, NULL, NULL, NULL),
+    (75, 'User_Confirmation', 'User Confirmation', 2, NULL, NULL, NULL, NULL),
+    (76, 'UIDAcceptAsset', 'Acceptance Key', 0, NULL, NULL, NULL, NULL),
+    (81, 'Asset_Class_ID', 'Asset Class', 1, NULL, NULL, NULL, NULL)

@@ -34,7 +34,8 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [dTimestamp] [datetime] NULL
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
-    ('tblChargeTypes', 5, 'Charge types')
+    ('tblChargeTypes', 5, 'Charge types'),
+    ('tblDts', 5, 'Records')
 GO
 CREATE TABLE [tblNextID] (
     [tName] [varchar](255) NOT NULL,

@@ -60,6 +60,14 @@ CREATE TABLE [tblListLayoutColumns] (
     [tAlign] [varchar](10) NULL
 )
 GO
+-- The tasks of the project's records (sub-records of their parent nParentID); a template adds the
+-- task fields (tblDtsFields rows whose tTable is tblDtsTasks).
+CREATE TABLE [tblDtsTasks] (
+    [nID] [int] NOT NULL,
+    [nParentID] [int] NOT NULL,
+    CONSTRAINT [PK_tblDtsTasks] PRIMARY KEY ([nID])
+)
+GO
 -- The web views of the project: the fields a web page shows of a record (tblWebViewFields) and the
 -- XML it shows them in, [column] standing for a value.
 CREATE TABLE [tblWebViews] (
