@@ -147,7 +147,7 @@ namespace MqCenCore
             public static readonly DeclaredDtsField AuditedBy = new DeclaredDtsField(30, "AuditedBy");
             public static readonly DeclaredDtsField AssetTypeFull = new DeclaredDtsField(31, "AssetTypeFull");
             public static readonly DeclaredDtsField Track_As = new DeclaredDtsField(32, "Track_As");
-            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(33, "Location_Latitude");
+            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(90, "Location_Latitude");
             public static readonly DeclaredDtsField Location_Longitude = new DeclaredDtsField(34, "Location_Longitude");
             public static readonly DeclaredDtsField Primary_User = new DeclaredDtsField(35, "Primary_User");
             public static readonly DeclaredDtsField URL = new DeclaredDtsField(36, "URL");

@@ -157,7 +157,8 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The record's revision (nRevision, 0 for a record that has none).
+        /// The record's revision (nRevision, 0 for a record that has none): a project with a revision
+        /// field starts its new records at 1.
         /// </summary>
         public int GetRevision()
         {

@@ -77,6 +77,10 @@ namespace MqCenCore
                 {
                     List<KeyValuePair<string, object>> columns = Columns(values);
                     columns.Insert(0, new KeyValuePair<string, object>(FLD_ID, id));
+                    if (_project.Fields.GetFirstField(DtsRecord.FLD_REVISION) != null && !columns.Exists(c => c.Key == DtsRecord.FLD_REVISION))
+                    {
+                        columns.Add(new KeyValuePair<string, object>(DtsRecord.FLD_REVISION, 1));
+                    }
                     string sql = "INSERT INTO " + Table + " (" + string.Join(", ", columns.Select(c => MqCenUtils.BracketString(c.Key))) + ") VALUES (" +
                         string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")";
                     DataStore.ExecuteNonQuery(sql, -1, columns.Select(c => c.Value).ToArray());

@@ -147,7 +147,8 @@ UPDATE [tblDtsFields] SET [tCaption] = 'Serial Number' WHERE [nID] = 12
 GO
 -- The fields the web API writes: audits and the user's confirmation, the full asset type (a choice
 -- among the project's asset type records), how the asset is tracked, where it was last seen, its
--- address, the key of its acceptance mail and its class.
+-- address, the key of its acceptance mail and its class; and the records' revision as field 33,
+-- which the web API counts up.
 ALTER TABLE [tblDts] ADD
     [LastAudit] [datetime] NULL,
     [AuditedBy] [nvarchar](255) NULL,
@@ -164,7 +165,8 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTab
     (30, 'AuditedBy', 'Audited By', 0, NULL, NULL, NULL, NULL),
     (31, 'AssetTypeFull', 'Asset Type (full)', 3, 'tblDts', 5, 'Name', '[nUsageType] = 2'),
     (32, 'Track_As', 'Track As', 1, NULL, NULL, NULL, NULL),
-    (33, 'Location_Latitude', 'Latitude', 1, NULL, NULL, NULL, NULL),
+    (33, 'nRevision', 'Revision', 1, NULL, NULL, NULL, NULL),
+    (90, 'Location_Latitude', 'Latitude', 1, NULL, NULL, NULL, NULL),
     (34, 'Location_Longitude', 'Longitude', 1, NULL, NULL, NULL, NULL),
     (36, 'URL', 'URL', 0, NULL, NULL, NULL, NULL),
     (75, 'User_Confirmation', 'User Confirmation', 2, NULL, NULL, NULL, NULL),

@@ -478,7 +478,7 @@ namespace ServiceCensusCore.Controllers
                     sb.AddEqualCondition(Asset.DtsFields.UIDAcceptAsset, RequestComplete);
                     DataSet ds_ids = proj.VNDataStores.Get(VNDataStore.DataStoreType.MSSQLQuariria).ExecuteQuery(sb);
                     int rowsAffected = 0;
-                    if (ds_ids !=null && ds_ids.Tables.Count == 0)
+                    if (ds_ids !=null && ds_ids.Tables[0].Rows.Count > 0)
                     {
                         DataRow row = ds_ids.Tables[0].Rows[0];
                         int ticketID = VNDataRow.GetL(row, Asset.DtsFields.ID.Name);
@@ -488,6 +488,7 @@ namespace ServiceCensusCore.Controllers
                             sb.Start_Update("tblDts");
                             sb.AddUpdateSet(Asset.DtsFields.User_Confirmation.Name, DateTime.Now);
                             sb.AddUpdateSetToNull(Asset.DtsFields.UIDAcceptAsset.Name);
+                            sb.AddEqualCondition(Asset.DtsFields.ID.Name, ticketID);
                             rowsAffected = proj.DataStore(VNDataStore.DataStoreType.MSSQLQuariria).ExecuteNonQuery(sb);
                         }
                     }
@@ -496,6 +497,7 @@ namespace ServiceCensusCore.Controllers
                         res.Result = true;
                         res.Message = "All Good";
                         res.Redirect = "/Good";
+                        ar = Redirect(res.Redirect);
                     }
                 }
                 else
