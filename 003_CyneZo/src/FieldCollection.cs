@@ -24,6 +24,8 @@ namespace CyneZo
                     ID = field.GetL("nID"),
                     Name = field.Get("tName"),
                     Caption = field.Get("tCaption"),
+                    Visible = field.Get("fVisible") == "" || field.GetB("fVisible"),
+                    RelationshipType = (TableRelationshipType)field.GetL("nRelationshipType"),
                     DataType = (DataType)field.GetL("nDataType"),
                     Table = field.Get("tTable") == "" ? mainDataTable : field.Get("tTable"),
                     TableDSType = field.GetL("nTableDSType") == 0 ? VNDataStore.DataStoreType.Records : (VNDataStore.DataStoreType)field.GetL("nTableDSType"),
@@ -57,6 +59,16 @@ namespace CyneZo
         public Field GetFirstField(string name)
         {
             return List.FirstOrDefault(f => string.Equals(f.Name, name, System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The ID of the choice with that name among the choices of the field; ChoiceTable.ID_NotFound
+        /// when it has no such choice or is no choice field.
+        /// </summary>
+        public int ConvertToChoiceID(DeclaredDtsField field, string choiceName)
+        {
+            ChoiceTable choices = GetField(field)?.ChoiceValues;
+            return choices == null ? ChoiceTable.ID_NotFound : choices.GetID(choiceName);
         }
 
         /// <summary>

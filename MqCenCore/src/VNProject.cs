@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using CyneZo;
 using MqCenX20;
@@ -49,6 +50,15 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The IDs of the standard projects of an installation.
+        /// </summary>
+        public enum VNProjects
+        {
+            AssetManGeneric = 1,
+            EMPLOYEE_MANAGER = 27
+        }
+
+        /// <summary>
         /// What a project is serviced for, named in its row of tblProjects (tFeatures, names separated
         /// by ';'): IntegrationOutgoingEmail, its mailboxes are read into its records; Mailman, the mail
         /// it queues is sent.
@@ -72,6 +82,7 @@ namespace MqCenCore
         private VNDataStoreCollection _dataStores;
         private FieldCollection _fields;
         private CMqProject _mqProject;
+        private List<WebView> _webViews;
 
         public VNProject(MqCensusSessionCore session, VNDataRow row)
         {
@@ -82,6 +93,8 @@ namespace MqCenCore
             DatabaseName = row.Get("tDatabase");
             MainDataTable = row.Get("tMainDataTable") == "" ? DEFAULT_MAIN_DATA_TABLE : row.Get("tMainDataTable");
             Records = new DtsRecordCollection(this);
+            ListLayouts = new ListLayoutCollection(this);
+            Queries = new VNQueryCollection(this);
             Features = row.Get("tFeatures");
         }
 
@@ -105,6 +118,8 @@ namespace MqCenCore
         public string DatabaseName { get; }
         public string MainDataTable { get; }
         public DtsRecordCollection Records { get; }
+        public ListLayoutCollection ListLayouts { get; }
+        public VNQueryCollection Queries { get; }
 
         /// <summary>
         /// The session's data stores, with the project's own database in its roles.
@@ -157,6 +172,29 @@ namespace MqCenCore
         /// The project as the desktop host sees it.
         /// </summary>
         public CMqProject MqProject => _mqProject ?? (_mqProject = new CMqProject(this));
+
+        /// <summary>
+        /// The project's web views, read once for the session.
+        /// </summary>
+        public IEnumerable<WebView> WebViews => _webViews ?? (_webViews = WebView.Load(this));
+
+        /// <summary>
+        /// The field of the records' ID (nID).
+        /// </summary>
+        public Field GetIDField()
+        {
+            return Fields.GetFirstField(DtsRecordCollection.FLD_ID) ?? new Field { ID = 1, Name = DtsRecordCollection.FLD_ID, Caption = "ID", Table = MainDataTable };
+        }
+
+        /// <summary>
+        /// Lets go of what the project has read (its fields and data stores); they are read again
+        /// when next used.
+        /// </summary>
+        public void Close()
+        {
+            _fields = null;
+            _dataStores = null;
+        }
 
         /// <summary>
         /// Makes sure the project's fields are read.

@@ -19,7 +19,7 @@ namespace MqUtilsNET
             return value == null || value is DBNull || value.ToString().Length == 0;
         }
 
-        public static string IfNull(object value)
+        public static string IfNull(this object value)
         {
             if (value == null || value is DBNull)
             {
@@ -28,7 +28,7 @@ namespace MqUtilsNET
             return value.ToString();
         }
 
-        public static int IfNullL(object value)
+        public static int IfNullL(this object value)
         {
             try
             {
@@ -114,7 +114,7 @@ namespace MqUtilsNET
         /// <summary>
         /// Whether the text is a number, such as 12 or -3.5.
         /// </summary>
-        public static bool IsNumeric(string value)
+        public static bool IsNumeric(this string value)
         {
             return double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
         }
@@ -223,6 +223,15 @@ namespace MqUtilsNET
                 int index = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
                 return values != null && index < values.Length ? values[index] : m.Value;
             });
+        }
+    
+        /// <summary>
+        /// The text as the content of a grid's XML cell: markup characters escaped, line breaks as
+        /// &lt;br&gt;.
+        /// </summary>
+        public static string EncodeXMLValueForDataGrid(this string value)
+        {
+            return System.Security.SecurityElement.Escape(VNString.EncodeXMLData(value)).Replace("\r\n", "&lt;br&gt;").Replace("\n", "&lt;br&gt;");
         }
     }
 }

@@ -33,6 +33,9 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [tDependentTable] [varchar](255) NULL,
     [dTimestamp] [datetime] NULL
 )
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
+    ('tblChargeTypes', 5, 'Charge types'),
+    ('tblDts', 5, 'Records')
 GO
 CREATE TABLE [tblNextID] (
     [tName] [varchar](255) NOT NULL,
@@ -41,6 +44,16 @@ CREATE TABLE [tblNextID] (
 GO
 CREATE TABLE [tblNextObjectID] (
     [nNewQueryID] [int] NOT NULL
+)
+GO
+-- The saved queries of the projects: each selects the records of its project that meet its
+-- condition (tWhere, on the columns of the project's main table).
+CREATE TABLE [tblSystemCustomQueries] (
+    [nID] [int] NOT NULL,
+    [nProjectID] [int] NOT NULL,
+    [tName] [varchar](255) NULL,
+    [tWhere] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY ([nID])
 )
 GO
 -- The locations (the choices of the Location fields), in a tree from countries down.
