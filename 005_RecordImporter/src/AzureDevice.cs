@@ -236,7 +236,7 @@ namespace RecordImporter
                             case "createdDateTime":
                                 // Unlike the other keys, createdDateTime has no empty-text check,
                                 // so empty text reaches DateTime.Parse.
-                                assetToImport.AdditionalData.Add(DtsFields.Source_Enrollment_Time, DateTime.Parse(text, new System.Globalization.CultureInfo("En-En")));
+                                assetToImport.AdditionalData.Add(DtsFields.Source_Enrollment_Time, DateTime.Parse(text, new System.Globalization.CultureInfo("en-US")));
                                 continue;
                             case "deviceCategory":
                                 if (string.IsNullOrEmpty(text))
@@ -297,7 +297,7 @@ namespace RecordImporter
                                 {
                                     continue;
                                 }
-                                assetToImport.AdditionalData.Add(DtsFields.Last_Imported_Date, DateTime.Parse(text, new System.Globalization.CultureInfo("En-En")));
+                                assetToImport.AdditionalData.Add(DtsFields.Last_Imported_Date, DateTime.Parse(text, new System.Globalization.CultureInfo("en-US")));
                                 continue;
                             case "extensionAttributes":
                                 if (string.IsNullOrEmpty(text))

@@ -1,6 +1,5 @@
 using MqCenCore;
 using MqUtilsNET;
-using MqUtilsNET.VNMail;
 using Newtonsoft.Json;
 using System;
 using System.Linq;

@@ -64,6 +64,14 @@ namespace MqCenCore
             return value == null || value is DBNull ? GetDefaultValue(setting) : MqCenUtils.IfNull(value);
         }
 
+        /// <summary>
+        /// The configuration item of that type and ID, null when there is none.
+        /// </summary>
+        public DtsRecord GetRecord(ConfigurationItem.ConfigurationItemType configurationItemType, int configurationItemID)
+        {
+            return _session.Projects.Get((VNProject.ProjTemplate)configurationItemType)?.Records.GetRecord(configurationItemID, true);
+        }
+
         public int GetSettingValueL(Setting setting)
         {
             return MqCenUtils.IfNullL(GetSettingValue(setting));

@@ -30,6 +30,40 @@ namespace MqUtilsNET
             return new MqException("Caught in " + (method == null ? "?" : method.DeclaringType?.Name + "." + method.Name) + ": " + ex.Message, ex);
         }
 
+        /// <summary>
+        /// Looks for words in the text of an exception.
+        /// </summary>
+        public static class ExceptionSearch
+        {
+            /// <summary>
+            /// Whether the message of the exception or of any exception inside it (an aggregate's
+            /// exceptions included) holds the token.
+            /// </summary>
+            public static bool ContainsToken(Exception e, string token, StringComparison comparison)
+            {
+                if (e == null || string.IsNullOrEmpty(token))
+                {
+                    return false;
+                }
+                if ((e.Message ?? "").IndexOf(token, comparison) >= 0)
+                {
+                    return true;
+                }
+                if (e is AggregateException aggregate)
+                {
+                    foreach (Exception inner in aggregate.InnerExceptions)
+                    {
+                        if (ContainsToken(inner, token, comparison))
+                        {
+                            return true;
+                        }
+                    }
+                    return false;
+                }
+                return ContainsToken(e.InnerException, token, comparison);
+            }
+        }
+
         public override string ToString()
         {
             return InnerException == null ? base.ToString() : Message + Environment.NewLine + InnerException;

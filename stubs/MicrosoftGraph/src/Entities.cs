@@ -84,6 +84,28 @@ namespace Microsoft.Graph
 
     public class ManagedDevice : Entity
     {
+        public string DeviceName { get; set; }
+
+        public string SerialNumber { get; set; }
+
+        public string Manufacturer { get; set; }
+
+        public string Model { get; set; }
+
+        public string OperatingSystem { get; set; }
+
+        public string OsVersion { get; set; }
+
+        public string WiFiMacAddress { get; set; }
+
+        public DateTimeOffset? EnrolledDateTime { get; set; }
+
+        public DateTimeOffset? LastSyncDateTime { get; set; }
+
+        public string UserId { get; set; }
+
+        public string EmailAddress { get; set; }
+
         public DeviceCategory DeviceCategory { get; set; }
     }
 
