@@ -54,6 +54,9 @@ namespace RecordImporter
                 }
                 request = members.NextPageRequest.GetAsync();
             }
+            // The converter's mappings of user fields stay in the rule's list once a page is
+            // imported; the rule's imports of devices that follow must not apply them to assets.
+            _userImportRule.ImpRuleDefinition.GetMappedFields();
             return request;
         }
     }

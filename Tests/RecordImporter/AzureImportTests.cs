@@ -93,16 +93,24 @@ namespace RecordImporter.Tests
             return _assets.Records.GetRecord(ids[0]);
         }
 
-        [TestMethod()]
-        public void ImportsTheUsersOfTheMappedGroupPageByPage()
+        /// <summary>
+        /// The directory's group Staff, which the rule maps, with the members of its first page.
+        /// </summary>
+        private void Staff(DirectoryObject[] members, IGroupMembersCollectionWithReferencesRequest nextPage = null)
         {
             _graph.Setup(g => g.Groups.Request().Filter("displayName eq 'Staff'").GetAsync(It.IsAny<CancellationToken>()))
                 .ReturnsAsync(Page(new GraphServiceGroupsCollectionPage(), new[] { new Group { Id = "g-staff", DisplayName = "Staff" } }));
+            _graph.Setup(g => g.Groups["g-staff"].Members.Request().GetAsync(It.IsAny<CancellationToken>()))
+                .ReturnsAsync(() => Page(new GroupMembersCollectionWithReferencesPage(), members, nextPage));
+        }
+
+        [TestMethod()]
+        public void ImportsTheUsersOfTheMappedGroupPageByPage()
+        {
             Mock<IGroupMembersCollectionWithReferencesRequest> secondPage = new Mock<IGroupMembersCollectionWithReferencesRequest>();
             secondPage.Setup(r => r.GetAsync(It.IsAny<CancellationToken>()))
                 .ReturnsAsync(Page(new GroupMembersCollectionWithReferencesPage(), new DirectoryObject[] { Member("u-cat", "Cat", "Carter") }));
-            _graph.Setup(g => g.Groups["g-staff"].Members.Request().GetAsync(It.IsAny<CancellationToken>()))
-                .ReturnsAsync(Page(new GroupMembersCollectionWithReferencesPage(), new DirectoryObject[] { Member("u-ann", "Ann", "Archer"), new Group { Id = "g-sub", DisplayName = "Labs" }, Member("u-ben", "Ben", "Baker") }, secondPage.Object));
+            Staff(new DirectoryObject[] { Member("u-ann", "Ann", "Archer"), new Group { Id = "g-sub", DisplayName = "Labs" }, Member("u-ben", "Ben", "Baker") }, secondPage.Object);
 
             Run(VNProject.ProjTemplate.USER);
 
@@ -120,17 +128,18 @@ namespace RecordImporter.Tests
         }
 
         [TestMethod()]
-        public void ImportsIntuneDevicesWithTheirUsersThenUpdatesThem()
+        public void ImportsTheUsersThenIntuneDevicesWithTheirUsersThenUpdatesThem()
         {
-            int ann = ImportTests.Add(_users, Usr.First_Name, "Ann", Usr.Last_Name, "Archer", Usr.ExternalID, "u-ann", Usr.Email_1, "ann.archer@example.org");
+            Staff(new DirectoryObject[] { Member("u-ann", "Ann", "Archer") });
             ManagedDevice laptop = new ManagedDevice { Id = "md-1", DeviceName = "LAPTOP-ANN", SerialNumber = "SN-1", Manufacturer = "Dell Inc.", Model = "Latitude 5440",
                 OperatingSystem = "Windows", OsVersion = "10.0.22631", LastSyncDateTime = new DateTimeOffset(2024, 5, 2, 8, 20, 0, TimeSpan.Zero), UserId = "u-ann", EmailAddress = "ann.archer@example.org" };
             ManagedDevice tablet = new ManagedDevice { Id = "md-2", DeviceName = "TABLET-ZED", SerialNumber = "SN-2", UserId = "u-zed", EmailAddress = "zed@example.org" };
             _graph.Setup(g => g.DeviceManagement.ManagedDevices.Request().Top(100).GetAsync(It.IsAny<CancellationToken>()))
                 .ReturnsAsync(() => Page(new DeviceManagementManagedDevicesCollectionPage(), new[] { laptop, tablet }));
 
-            Run(VNProject.ProjTemplate.COMPUTER);
+            Run(VNProject.ProjTemplate.USER, VNProject.ProjTemplate.COMPUTER);
 
+            int ann = _session.UserAccounts.FirstWithExternalID("u-ann", UserAccount.SecurityType.AllTypes).ID;
             DtsRecord asset = AssetWithExternalID("md-1");
             Assert.AreEqual("LAPTOP-ANN", asset.GetFieldValueS(Res.Name));
             Assert.AreEqual("SN-1", asset.GetFieldValueS(Res.SerialNumber));
