@@ -21,7 +21,7 @@ namespace RecordImporter
         public const int LOG_NUMBER = 1;
         private readonly MqCensusSessionCore _session;
         public bool Debug { get; set; }
-        public List<ImportRule> Rules { get; private set; }
+        public List<ImportRule> Rules { get; set; }
 
         private readonly int NumOfFilesToSplitInto = 10;
         private readonly int BatchSize = 1000;

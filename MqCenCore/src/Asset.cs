@@ -204,6 +204,18 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Top_Console_User = new DeclaredDtsField(87, "Top_Console_User");
             public static readonly DeclaredDtsField LastActiveTime = new DeclaredDtsField(88, "LastActiveTime");
             public static readonly DeclaredDtsField LogonsInformation = new DeclaredDtsField(89, "LogonsInformation");
+            // What assets cost and are worth: an asset type's price, cost, warranty and depreciation
+            // periods (months) and the totals of its assets; an asset's price, purchase date,
+            // warranty end and current value.
+            public static readonly DeclaredDtsField Price = new DeclaredDtsField(91, "Price");
+            public static readonly DeclaredDtsField Cost = new DeclaredDtsField(92, "Cost");
+            public static readonly DeclaredDtsField Warranty_Period = new DeclaredDtsField(93, "Warranty_Period");
+            public static readonly DeclaredDtsField Depreciation_Period = new DeclaredDtsField(94, "Depreciation_Period");
+            public static readonly DeclaredDtsField Total_Assets = new DeclaredDtsField(95, "Total_Assets");
+            public static readonly DeclaredDtsField Total_Cost = new DeclaredDtsField(96, "Total_Cost");
+            public static readonly DeclaredDtsField Purchase_Date = new DeclaredDtsField(97, "Purchase_Date");
+            public static readonly DeclaredDtsField Warranty_Expiry_Date = new DeclaredDtsField(98, "Warranty_Expiry_Date");
+            public static readonly DeclaredDtsField Current_Value = new DeclaredDtsField(99, "Current_Value");
         }
 
         private DtsRecord _record;

@@ -75,5 +75,30 @@ namespace MqCenCore
             MqEventLog.LogInformation("Gave " + changed + " assets the organization of their users.");
             return changed;
         }
+
+        /// <summary>
+        /// Gives each asset type its cost: its price and the prices of the asset types of its bill of
+        /// materials (Required_Assets, their IDs separated by ';'), where that changed.
+        /// </summary>
+        public void SetAssetTypeCost()
+        {
+            VNProject assets = _session.Projects.GetResourcesProject();
+            DataTable types = assets.DataStore(VNDataStore.DataStoreType.Records).ExecuteQuery("SELECT [" + Asset.FLD_ID + "], [" + Asset.DtsFields.Price.Name + "], [" +
+                Asset.DtsFields.Required_Assets.Name + "], [" + Asset.DtsFields.Cost.Name + "] FROM " + MqCenUtils.BracketString(assets.MainDataTable) + " WHERE [" +
+                Asset.DtsFields.UsageType.Name + "] = @p0", (int)Asset.UsageEnum.AssetType).Tables[0];
+            Dictionary<int, decimal> prices = types.Rows.Cast<DataRow>().ToDictionary(r => VNDataRow.GetL(r, Asset.FLD_ID), r => VNDataRow.GetC(r, Asset.DtsFields.Price.Name));
+            int changed = 0;
+            foreach (DataRow type in types.Rows)
+            {
+                decimal cost = VNDataRow.GetC(type, Asset.DtsFields.Price.Name) + new MultiChoiceValues(VNDataRow.Get(type, Asset.DtsFields.Required_Assets.Name)).Values
+                    .Sum(part => prices.TryGetValue(MqCenUtils.IfNullL(part), out decimal price) ? price : 0);
+                if (type[Asset.DtsFields.Cost.Name] is DBNull || VNDataRow.GetC(type, Asset.DtsFields.Cost.Name) != cost)
+                {
+                    assets.Records.GetRecord(VNDataRow.GetL(type, Asset.FLD_ID), false).UpdateField(Asset.DtsFields.Cost, cost, "Its price and its bill of materials");
+                    changed++;
+                }
+            }
+            MqEventLog.LogInformation("Set the cost of " + changed + " asset types.");
+        }
     }
 }

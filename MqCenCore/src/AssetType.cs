@@ -90,5 +90,31 @@ namespace MqCenCore
         {
             return Get(name) != null;
         }
+
+        /// <summary>
+        /// Gives each loaded asset type of the assets project the number of its assets (Total_Assets)
+        /// and what they cost (Total_Cost: the price of each, the type's cost for one without a
+        /// price), the expenses on that type.
+        /// </summary>
+        public void CalculateTotals(VNProject assetsProject)
+        {
+            VNDataStore ds = assetsProject.DataStore(VNDataStore.DataStoreType.Records);
+            foreach (AssetType type in List)
+            {
+                DtsRecord record = assetsProject.Records.GetRecord(type.ID, false);
+                decimal typeCost = record.GetFieldValueC(Asset.DtsFields.Cost);
+                DataTable assets = ds.ExecuteQuery("SELECT [" + Asset.DtsFields.Price.Name + "] FROM " + MqCenUtils.BracketString(assetsProject.MainDataTable) + " WHERE [" +
+                    Asset.DtsFields.UsageType.Name + "] = @p0 AND [" + Asset.DtsFields.AssetType.Name + "] = @p1", (int)Asset.UsageEnum.Asset, type.ID).Tables[0];
+                decimal totalCost = assets.Rows.Cast<DataRow>().Sum(r => r[0] is DBNull ? typeCost : MqCenUtils.IfNullCurrency(r[0]));
+                if (record.GetFieldValueL(Asset.DtsFields.Total_Assets) != assets.Rows.Count || record.GetFieldValueC(Asset.DtsFields.Total_Cost) != totalCost)
+                {
+                    FieldValueCollection values = record.FieldValuesToSave();
+                    values.Add(Asset.DtsFields.Total_Assets, assets.Rows.Count);
+                    values.Add(Asset.DtsFields.Total_Cost, totalCost);
+                    record.Update(values);
+                }
+            }
+            MqEventLog.LogInformation("Calculated the totals of " + List.Count + " asset types.");
+        }
     }
 }

@@ -20,21 +20,21 @@ namespace MqCenCore
         /// <summary>
         /// Configuration items the program itself refers to by their record ID.
         /// </summary>
-        public static class RecordIDs
+        public enum RecordIDs
         {
-            public const int CONFIG_ITEM_FIRST = 1;
-            public const int OtherServicesConfig_OneRoster = 2;
-            public const int LifeCycleActionsExec_Task = 3;
-            public const int ExeSWDisc = 4;
-            public const int MoneyTransactionsImport = 5;
-            public const int CalculateDepreciation = 6;
-            public const int StartReconcileInstallations = 7;
-            public const int RemoveSample = 8;
-            public const int EXT_SCCM = 9;
-            public const int EXT_Solarwinds = 10;
-            public const int EXT_VecDiscovery = 11;
+            CONFIG_ITEM_FIRST = 1,
+            OtherServicesConfig_OneRoster = 2,
+            LifeCycleActionsExec_Task = 3,
+            ExeSWDisc = 4,
+            MoneyTransactionsImport = 5,
+            CalculateDepreciation = 6,
+            StartReconcileInstallations = 7,
+            RemoveSample = 8,
+            EXT_SCCM = 9,
+            EXT_Solarwinds = 10,
+            EXT_VecDiscovery = 11,
             /// <summary>The import of assets from Excel files (ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_ASSETS_FROM_EXCEL).</summary>
-            public const int ASSET_IMPORTER = 34;
+            ASSET_IMPORTER = 34
         }
 
         /// <summary>

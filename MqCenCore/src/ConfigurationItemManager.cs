@@ -139,7 +139,12 @@ namespace MqCenCore
             return ConfigurationProject?.Records.GetRecord(recordID);
         }
 
-        public ScheduledTask GetScheduledTask(int recordID)
+        public DtsRecord GetRecord(ConfigurationItem.RecordIDs recordID)
+        {
+            return GetRecord((int)recordID);
+        }
+
+        public ScheduledTask GetScheduledTask(ConfigurationItem.RecordIDs recordID)
         {
             return new ScheduledTask(ConfigurationProject, recordID);
         }

@@ -52,7 +52,7 @@ namespace MqCenCore
         {
             public const int IMPORT_LOCATIONS_FROM_EXCEL = 28;
             public const int IMPORT_USERS_FROM_EXCEL = 30;
-            public const int IMPORT_ASSETS_FROM_EXCEL = ConfigurationItem.RecordIDs.ASSET_IMPORTER;
+            public const int IMPORT_ASSETS_FROM_EXCEL = (int)ConfigurationItem.RecordIDs.ASSET_IMPORTER;
         }
 
         private readonly VNProject _project;

@@ -204,9 +204,9 @@ namespace MqCenCore
         /// <summary>
         /// The record with that ID, null when there is none.
         /// </summary>
-        public DtsRecord GetRecordByRecordID(int recordID)
+        public DtsRecord GetRecordByRecordID(ConfigurationItem.RecordIDs recordID)
         {
-            return GetRecord(recordID, true);
+            return GetRecord((int)recordID, true);
         }
 
         /// <summary>

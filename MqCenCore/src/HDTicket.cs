@@ -18,6 +18,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Submitted_Date = new DeclaredDtsField(107, "Submitted_Date");
             public static readonly DeclaredDtsField ClosedDate = new DeclaredDtsField(108, "ClosedDate");
             public static readonly DeclaredDtsField ActivityLog = new DeclaredDtsField(109, "ActivityLog");
+            // A repair's charge to its contact (its kind and amount), and the charge made of it once
+            // the ticket is closed (see MoneyTransactionMonitor).
+            public static readonly DeclaredDtsField Charge_Type = new DeclaredDtsField(110, "Charge_Type");
+            public static readonly DeclaredDtsField Charge_Amount = new DeclaredDtsField(111, "Charge_Amount");
+            public static readonly DeclaredDtsField Money_Transaction = new DeclaredDtsField(112, "Money_Transaction");
         }
     }
 

@@ -65,6 +65,12 @@ namespace MqCenCore
         public VIZOREdition Edition => _edition ?? (_edition = VIZOREdition.Load(this));
 
         /// <summary>
+        /// Whether it is now within the working hours of maintenance (WorkingHours.Maintenance), when
+        /// the services leave the heavier work for later and keep their load on other systems low.
+        /// </summary>
+        public bool IsWorkingTime => new WorkingHours(WorkingHours.Type.Maintenance).IsNowWorkingTime();
+
+        /// <summary>
         /// The server's folder (see BRAVOVIOInstallationPaths.ServerFolder).
         /// </summary>
         public string ServerLocation => BRAVOVIOInstallationPaths.ServerFolder();

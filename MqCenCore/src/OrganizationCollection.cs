@@ -116,5 +116,28 @@ namespace MqCenCore
             MqEventLog.LogInformation("Made the organization " + organization.Name + " (" + id + "): " + notes);
             return id;
         }
+
+        /// <summary>
+        /// Gives each organization its KPIs: the number of its users (Number_Of_Users) and of its
+        /// assets (Number_Of_Assets), those whose Organization it is.
+        /// </summary>
+        public void UpdateKPIs()
+        {
+            VNProject users = _session.Projects.GetUsersProject();
+            VNProject assets = _session.Projects.GetResourcesProject();
+            string countUsers = "SELECT COUNT(*) FROM " + MqCenUtils.BracketString(users.MainDataTable) + " WHERE [" + UserAccount.DtsFields.Organization.Name + "] = @p0";
+            string countAssets = "SELECT COUNT(*) FROM " + MqCenUtils.BracketString(assets.MainDataTable) + " WHERE [" + Asset.DtsFields.Organization.Name + "] = @p0 AND [" +
+                Asset.DtsFields.UsageType.Name + "] = @p1";
+            int[] ids = users.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [" + DtsRecordCollection.FLD_ID + "] FROM " + MqCenUtils.BracketString(users.MainDataTable) +
+                " WHERE [" + UserAccount.DtsFields.Security_Type.Name + "] = @p0", (int)UserAccount.SecurityType.Organization);
+            foreach (int id in ids)
+            {
+                FieldValueCollection kpis = users.FieldValuesToSave();
+                kpis.Add(UserAccount.DtsFields.Number_Of_Users, MqCenUtils.IfNullL(users.DataStore(VNDataStore.DataStoreType.Records).ExecuteScalar(countUsers, id)));
+                kpis.Add(UserAccount.DtsFields.Number_Of_Assets, MqCenUtils.IfNullL(assets.DataStore(VNDataStore.DataStoreType.Records).ExecuteScalar(countAssets, id, (int)Asset.UsageEnum.Asset)));
+                users.Records.GetRecord(id, false).Update(kpis);
+            }
+            MqEventLog.LogInformation("Updated the KPIs of " + ids.Length + " organizations.");
+        }
     }
 }

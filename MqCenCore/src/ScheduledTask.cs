@@ -21,6 +21,10 @@ namespace MqCenCore
             DtsRecord = configurationProject.Records.GetRecord(recordID, false);
         }
 
+        public ScheduledTask(VNProject configurationProject, ConfigurationItem.RecordIDs recordID) : this(configurationProject, (int)recordID)
+        {
+        }
+
         public DtsRecord DtsRecord { get; }
 
         public YesNo.Values Enabled => DtsRecord.GetFieldValueYN(ConfigurationItem.DtsFields.Enabled);

@@ -136,6 +136,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField End_Date = new DeclaredDtsField(50, "End_Date");
             public static readonly DeclaredDtsField End_Time = new DeclaredDtsField(51, "End_Time");
             public static readonly DeclaredDtsField Security_Type = new DeclaredDtsField(52, "Security_Type");
+            /// <summary>Yes (1) for a user whose last logon is long past (see UserMaintenance).</summary>
+            public static readonly DeclaredDtsField NeedsAttention_NotSeenRecently = new DeclaredDtsField(53, "NeedsAttention_NotSeenRecently");
+            // An organization's KPIs: its users and its assets.
+            public static readonly DeclaredDtsField Number_Of_Users = new DeclaredDtsField(54, "Number_Of_Users");
+            public static readonly DeclaredDtsField Number_Of_Assets = new DeclaredDtsField(55, "Number_Of_Assets");
         }
 
         public UserAccount(MqCensusSessionCore session, int id)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using CyneZo;
 using MqUtilsNET;
@@ -267,6 +268,41 @@ namespace MqCenCore
         public VNLocation ResolveOrCreateFromPath(string path)
         {
             return FindBestMatchFromExternalLocation(LocationBase.ParseLocation(path), null, true);
+        }
+
+        /// <summary>
+        /// Imports the locations (schools and the places in them) of the CSV files left for the
+        /// configuration item that imports locations (External Imports/28/): each row's levels, in
+        /// the columns LevelColumns names, are found or made. A file is renamed tmp_ while it is
+        /// imported and moved aside (.bak) when done.
+        /// </summary>
+        public void Import()
+        {
+            string folder = Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_LOCATIONS_FROM_EXCEL.ToString());
+            if (!Directory.Exists(folder))
+            {
+                return;
+            }
+            foreach (string file in Directory.GetFiles(folder, "*.csv").Where(f => !Path.GetFileName(f).StartsWith(MqFileUtils.TMP_PREFIX, StringComparison.OrdinalIgnoreCase)))
+            {
+                string path = MqFileUtils.TmpFile(file);
+                try
+                {
+                    DataTable rows = CSV.CSVFileToDataSet(path, true);
+                    string Level(DataRow row, int level) => rows.Columns.Contains(LevelColumns[level]) ? VNDataRow.Get(row, LevelColumns[level]) : "";
+                    int found = rows.Rows.Cast<DataRow>().Count(row => FindBestMatchFromExternalLocation(new LocationBase
+                    {
+                        Country = Level(row, 0), City = Level(row, 1), Building_School = Level(row, 2), Floor = Level(row, 3), Room = Level(row, 4), RoomSubLocation = Level(row, 5)
+                    }, null, true) != null);
+                    MqFileUtils.Backup(path);
+                    MqEventLog.LogInformation("Imported " + found + " of " + rows.Rows.Count + " locations from " + file);
+                }
+                catch (Exception ex)
+                {
+                    MqEventLog.LogError("Importing the locations of " + file + ": " + ex);
+                    MqFileUtils.TmpFile(path, true);
+                }
+            }
         }
 
         /// <summary>

@@ -6,10 +6,11 @@ using System.Threading;
 namespace MqUtilsNET
 {
     /// <summary>
-    /// The machine's processes as the importers see them: how busy the processors are, and where
-    /// the configuration program (VNConfig.exe, which runs one task on one file) is installed.
+    /// The machine's processes as the importers see them: how busy the processors are, where the
+    /// configuration program (VNConfig.exe, which runs one task on one file) is installed, and the
+    /// start of other programs.
     /// </summary>
-    public static class VNProcess
+    public class VNProcess
     {
         public const string VNCONFIG_EXE = "VNConfig.exe";
 
@@ -37,6 +38,41 @@ namespace MqUtilsNET
         public static string GetCurrentVNConfigProcessPath()
         {
             return Path.Combine(BRAVOVIOInstallationPaths.InstallationFolder(), VNCONFIG_EXE);
+        }
+
+        /// <summary>
+        /// Starts the program with the arguments, at the priority given, and with waitForExit waits
+        /// until it ends (at most timeoutMilliseconds when above 0). A program that isn't there is
+        /// not started: false, with that logged.
+        /// </summary>
+        public bool RunCommand(string fileName, string arguments, bool useShellExecute, bool waitForExit, int timeoutMilliseconds = 0,
+            ProcessPriorityClass priority = ProcessPriorityClass.Normal)
+        {
+            if (!File.Exists(fileName))
+            {
+                MqEventLog.LogWarning("The program " + fileName + " is not there; it was not started.");
+                return false;
+            }
+            MqEventLog.LogInformation("Starting " + fileName + " " + arguments);
+            using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = useShellExecute, CreateNoWindow = true }))
+            {
+                if (priority != ProcessPriorityClass.Normal && !process.HasExited)
+                {
+                    process.PriorityClass = priority;
+                }
+                if (waitForExit)
+                {
+                    if (timeoutMilliseconds > 0)
+                    {
+                        process.WaitForExit(timeoutMilliseconds);
+                    }
+                    else
+                    {
+                        process.WaitForExit();
+                    }
+                }
+            }
+            return true;
         }
     }
 

@@ -172,3 +172,30 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTab
     (75, 'User_Confirmation', 'User Confirmation', 2, NULL, NULL, NULL, NULL),
     (76, 'UIDAcceptAsset', 'Acceptance Key', 0, NULL, NULL, NULL, NULL),
     (81, 'Asset_Class_ID', 'Asset Class', 1, NULL, NULL, NULL, NULL)
+GO
+-- What assets cost and are worth (the task service's asset maintenance): an asset type's price, the
+-- asset types it is built from (its bill of materials, their IDs separated by ';'), its cost (its
+-- price and theirs), its warranty and depreciation periods in months and the number and cost of its
+-- assets; an asset's price, purchase date, warranty end and current value.
+ALTER TABLE [tblDts] ADD
+    [Price] [decimal](18, 2) NULL,
+    [Required_Assets] [nvarchar](MAX) NULL,
+    [Cost] [decimal](18, 2) NULL,
+    [Warranty_Period] [int] NULL,
+    [Depreciation_Period] [int] NULL,
+    [Total_Assets] [int] NULL,
+    [Total_Cost] [decimal](18, 2) NULL,
+    [Purchase_Date] [datetime] NULL,
+    [Warranty_Expiry_Date] [datetime] NULL,
+    [Current_Value] [decimal](18, 2) NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType]) VALUES
+    (91, 'Price', 'Price', 1),
+    (80, 'Required_Assets', 'Required Assets', 0),
+    (92, 'Cost', 'Cost', 1),
+    (93, 'Warranty_Period', 'Warranty Period', 1),
+    (94, 'Depreciation_Period', 'Depreciation Period', 1),
+    (95, 'Total_Assets', 'Total Assets', 1),
+    (96, 'Total_Cost', 'Total Cost', 1),
+    (97, 'Purchase_Date', 'Purchase Date', 2),
+    (98, 'Warranty_Expiry_Date', 'Warranty Expiry Date', 2),
+    (99, 'Current_Value', 'Current Value', 1)

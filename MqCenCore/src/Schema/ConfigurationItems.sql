@@ -39,3 +39,18 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
     (73, 'Port', 1),
     (74, 'Username', 0),
     (75, 'Password', 0)
+GO
+-- The task service's scheduled tasks kept here (template Connectors, the same as Oauth2Token): the
+-- connectors' imports and the tasks it runs every so often (see ScheduledTask).
+ALTER TABLE [tblDts] ADD
+    [Enabled] [int] NULL,
+    [Interval] [int] NULL,
+    [IntervalUnits] [int] NULL,
+    [RunNow] [int] NULL,
+    [UseLocalConnector] [int] NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
+    (7, 'Enabled', 1),
+    (8, 'Interval', 1),
+    (9, 'IntervalUnits', 1),
+    (70, 'RunNow', 1),
+    (54, 'UseLocalConnector', 1)

@@ -151,3 +151,6 @@ CREATE TABLE [tblProperties] (
     [tValue] [nvarchar](MAX) NULL,
     CONSTRAINT [PK_tblProperties] PRIMARY KEY ([tName])
 )
+GO
+-- The mark of the sample records an installation comes with (1), which SampleData removes.
+ALTER TABLE [tblDts] ADD [SampleData] [int] NULL

@@ -165,3 +165,15 @@ CREATE TABLE [tblGroupFeatures] (
     [nFeatureID] [int] NOT NULL,
     [tFeatureName] [varchar](255) NULL
 )
+GO
+-- A user not seen recently (see UserMaintenance), an organization's KPIs, and the mark of the sample
+-- records (see SampleData).
+ALTER TABLE [tblUser] ADD
+    [NeedsAttention_NotSeenRecently] [int] NULL,
+    [Number_Of_Users] [int] NULL,
+    [Number_Of_Assets] [int] NULL,
+    [SampleData] [int] NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType]) VALUES
+    (53, 'NeedsAttention_NotSeenRecently', 'Not Seen Recently', 1),
+    (54, 'Number_Of_Users', 'Number of Users', 1),
+    (55, 'Number_Of_Assets', 'Number of Assets', 1)
