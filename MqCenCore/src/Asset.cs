@@ -8,7 +8,7 @@ namespace MqCenCore
     /// An asset: a record of the assets project with the usage type Asset. Its values are read when it
     /// is made; changing them changes this object only, the methods write to the record.
     /// </summary>
-    public class Asset
+    public class Asset : AssetBase
     {
         public const string FLD_ID = "nID";
 
@@ -198,16 +198,10 @@ namespace MqCenCore
 
         private DtsRecord _record;
 
-        public Asset(DtsRecord record)
+        public Asset(DtsRecord record) : base(record, DtsFields.Allocated_To_Person, DtsFields.IntegrationSource)
         {
             _record = record;
             Project = record.Project;
-            ID = record.ID;
-            Name = record.GetFieldValueS(DtsFields.Name);
-            AssetType = record.GetFieldValueL(DtsFields.AssetType);
-            AllocatedToPerson = record.GetFieldValueL(DtsFields.Allocated_To_Person);
-            SerialNumber = record.GetFieldValueS(DtsFields.SerialNumber);
-            ExternalID = record.GetFieldValueS(DtsFields.ExternalID);
             ToDoActions = record.GetFieldValueS(DtsFields.ToDoActions);
         }
 
@@ -218,7 +212,7 @@ namespace MqCenCore
         /// <summary>
         /// From a row of the assets project's main table.
         /// </summary>
-        public Asset(VNProject assetsProject, DataRow row)
+        public Asset(VNProject assetsProject, DataRow row) : base(assetsProject)
         {
             Project = assetsProject;
             ID = VNDataRow.GetL(row, FLD_ID);
@@ -231,12 +225,6 @@ namespace MqCenCore
         }
 
         public VNProject Project { get; }
-        public int ID { get; set; }
-        public string Name { get; set; }
-        public int AssetType { get; set; }
-        public int AllocatedToPerson { get; set; }
-        public string SerialNumber { get; set; }
-        public string ExternalID { get; set; }
         public string ToDoActions { get; set; }
 
         /// <summary>

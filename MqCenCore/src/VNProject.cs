@@ -18,7 +18,7 @@ namespace MqCenCore
         /// </summary>
         public enum ProjTemplate
         {
-            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1, AssetTeacherDevice = 1,
+            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1, AssetTeacherDevice = 1, AssetsGOOGLE = 1, GoogleAssets = 1,
             Users = 2, User = 2, USER = 2, UserAccounts = 2,
             Configurations = 3, ConfigurationItems = 3, ConfigurationItem = 3,
             ImportConfigurationV2 = 3, ImportConfigurations = 3, IMPORT_RULES = 3,
@@ -28,8 +28,6 @@ namespace MqCenCore
             Connectors = 10,
             Oauth2Token = 11,
             CMActions = 12,
-            AssetsGOOGLE = 14,
-            GoogleAssets = 15,
             Transactions = 18,
             SWInventory = 19,
             People = 20,
@@ -61,6 +59,8 @@ namespace MqCenCore
         private VNDataStoreCollection _dataStores;
         private FieldCollection _fields;
         private CMqProject _mqProject;
+        private DtsHistoryManager _historyManager;
+        private DefaultValuesGenerator _defaultValuesGenerator;
 
         public VNProject(MqCensusSessionCore session, VNDataRow row)
         {
@@ -80,6 +80,9 @@ namespace MqCenCore
         public string DatabaseName { get; }
         public string MainDataTable { get; }
         public DtsRecordCollection Records { get; }
+        public VNQueryCollection Queries => new VNQueryCollection(this);
+        public DtsHistoryManager HistoryManager => _historyManager ?? (_historyManager = new DtsHistoryManager(this));
+        public DefaultValuesGenerator DefaultValuesGenerator => _defaultValuesGenerator ?? (_defaultValuesGenerator = new DefaultValuesGenerator(this));
 
         /// <summary>
         /// The session's data stores, with the project's own database in its roles.

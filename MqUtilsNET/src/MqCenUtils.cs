@@ -26,7 +26,7 @@ namespace MqUtilsNET
             return value.ToString();
         }
 
-        public static int IfNullL(object value)
+        public static int IfNullL(this object value)
         {
             try
             {
@@ -77,7 +77,7 @@ namespace MqUtilsNET
             return IfNullL(value) != 0;
         }
 
-        public static DateTime IfNullDate(object value)
+        public static DateTime IfNullDate(this object value)
         {
             switch (value)
             {
@@ -199,6 +199,21 @@ namespace MqUtilsNET
                 int index = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
                 return values != null && index < values.Length ? values[index] : m.Value;
             });
+        }
+
+        /// <summary>
+        /// Whether the recordset has a field (column) of that name, compared without case.
+        /// </summary>
+        public static bool FieldExistsInRec(this Recordset recordset, string fieldName)
+        {
+            foreach (Field field in recordset.Fields)
+            {
+                if (string.Equals(field.Name, fieldName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
     }
 }

@@ -55,3 +55,37 @@ CREATE TABLE [tblLocations] (
     CONSTRAINT [PK_tblLocations] PRIMARY KEY ([nID])
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblLocations', 1, 'Locations')
+GO
+-- The saved queries of the projects: each selects the records of its project that meet its
+-- condition (tWhere, on the columns of the project's main table).
+CREATE TABLE [tblSystemCustomQueries] (
+    [nID] [int] NOT NULL,
+    [nProjectID] [int] NOT NULL,
+    [tName] [varchar](255) NULL,
+    [tWhere] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY ([nID])
+)
+GO
+-- The organizational units of the Google tenants, the manufacturers and the models (each of its
+-- manufacturer) of the devices: the choices of the assets' fields of those names.
+CREATE TABLE [tblOrganizationalUnits] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [Last_Imported_Date] [datetime] NULL,
+    CONSTRAINT [PK_tblOrganizationalUnits] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblManufacturers] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    CONSTRAINT [PK_tblManufacturers] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblModels] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [nDependentFieldID] [int] NULL,
+    CONSTRAINT [PK_tblModels] PRIMARY KEY ([nID])
+)
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
+    ('tblOrganizationalUnits', 1, 'Organizational Units'), ('tblManufacturers', 1, 'Manufacturers'), ('tblModels', 1, 'Models')

@@ -59,3 +59,10 @@ CREATE TABLE [tblAttachments] (
     [dCreated] [datetime] NULL,
     CONSTRAINT [PK_tblAttachments] PRIMARY KEY ([nCompositeID])
 )
+GO
+-- The values new records get for the fields they are made without (nType 1: the value tValue).
+CREATE TABLE [tblDtsFieldDefaultValues] (
+    [nFieldID] [int] NOT NULL,
+    [nType] [int] NOT NULL,
+    [tValue] [nvarchar](MAX) NULL
+)
