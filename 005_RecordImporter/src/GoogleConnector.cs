@@ -2132,7 +2132,7 @@ namespace RecordImporter
                     queryParams += "  ";
                 }
 
-                syncFromTS = syncFromTS.AddDays(-180);
+                syncFromTS = syncFromTS == DateTime.MinValue ? syncFromTS : syncFromTS.AddDays(-180);
 
                 // Produces "status:DEPROVISIONED sync:<from>.." after any custom filter.
                 queryParams += string.Format("{0}:{1} {2}:{3}..", QRY_STATUS, "DEPROVISIONED", QRY_SYNC,
