@@ -14,6 +14,10 @@ namespace CyneZo
         public int ID { get; }
         public string Name { get; }
 
+        public static explicit operator int(DeclaredDtsField field)
+        {
+            return field.ID;
+        }
         /// <summary>
         /// The field's global ID, the same in every project: its column name.
         /// </summary>

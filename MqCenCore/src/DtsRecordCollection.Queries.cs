@@ -14,17 +14,7 @@ namespace MqCenCore
         /// <summary>
         /// How the queries of the records are made.
         /// </summary>
-        public class RecordQueryEngine
-        {
-            /// <summary>
-            /// Whether the queries add the conditions of what the session's user may see. The sessions
-            /// the program's services open are trusted sessions, whose user sees every record, so
-            /// they add none either way.
-            /// </summary>
-            public bool AddAccessibilityContext { get; set; } = true;
-        }
-
-        public RecordQueryEngine QueryEngine { get; } = new RecordQueryEngine();
+        public MqQueryEngine QueryEngine { get; } = new MqQueryEngine();
 
         /// <summary>
         /// The IDs of the records meeting the conditions and the extra WHERE condition (which may
@@ -91,12 +81,8 @@ namespace MqCenCore
         /// </summary>
         public DtsRecord GetRecord(Field field, string value)
         {
-            if (field == null || string.IsNullOrWhiteSpace(value))
-            {
-                return null;
-            }
-            int[] ids = DataStore.Execute_GetIDs("SELECT TOP 1 [" + FLD_ID + "] FROM " + Table + " WHERE " + MqCenUtils.BracketString(field.Name) + " = @p0 ORDER BY [" + FLD_ID + "]", value.Trim());
-            return ids.Length > 0 ? GetRecord(ids[0], false) : null;
+            int id = field == null || string.IsNullOrWhiteSpace(value) ? 0 : GetID(field, value.Trim());
+            return id > 0 ? GetRecord(id, false) : null;
         }
 
         public bool Exists(Field field, string value)
@@ -118,7 +104,7 @@ namespace MqCenCore
         /// </summary>
         public DtsRecord GetRecordWithKeyMatchInField(string key, int fieldID)
         {
-            return GetRecord(_project.Fields.GetField(fieldID), key);
+            return GetRecordWithKeyMatchInField(key, new[] { fieldID });
         }
 
         /// <summary>

@@ -85,14 +85,6 @@ namespace MqCenCore
         public string ServerLocation => BRAVOVIOInstallationPaths.ServerFolder();
 
         /// <summary>
-        /// The address users reach the program at (the setting PublicURL).
-        /// </summary>
-        public string PublicURL()
-        {
-            return Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL).TrimEnd('/');
-        }
-
-        /// <summary>
         /// Opens a session for a trusted caller, a service or a server part of the program, without a
         /// password: the caller passes its trusted code. Gives false, with the reason logged, when the
         /// session file can't be read, names no definitions data store, or that database can't be
@@ -167,6 +159,20 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The features that the session's user may use.
+        /// </summary>
+        public FeatureCollection Features => new FeatureCollection(this);
+
+        /// <summary>
+        /// The address the installation's web parts are reached at (the setting PublicURL), ending in /.
+        /// </summary>
+        public string PublicURL()
+        {
+            string url = Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
+            return url == "" || url.EndsWith("/") ? url : url + "/";
+        }
+
+        /// <summary>
         /// The session's data store of that type. Without its own, the settings data store is the
         /// definitions data store and the groups data store the users data store.
         /// </summary>
@@ -198,14 +204,19 @@ namespace MqCenCore
             return useCache ? Projects?.Get(projectID) : VNProjectCollection.Load(this, projectID, null);
         }
 
+        public VNProject OpenProject(VNProject.VNProjects project)
+        {
+            return Projects?.Get((int)project);
+        }
+
         public VNProject OpenProject(VNProject.ProjTemplate template)
         {
             return Projects?.Get(template);
         }
 
-        public VNProject OpenProject(string projectName, bool useCache = true)
+        public VNProject OpenProject(string project, bool useCache = true)
         {
-            return useCache ? Projects?.Get(projectName) : VNProjectCollection.Load(this, 0, projectName);
+            return useCache ? Projects?.Get(project) : VNProjectCollection.Load(this, 0, project);
         }
     }
 }

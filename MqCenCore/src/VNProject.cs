@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using CyneZo;
 using MqCenX20;
@@ -47,6 +48,26 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The IDs of the standard projects of an installation.
+        /// </summary>
+        public enum VNProjects
+        {
+            AssetManGeneric = 1,
+            EMPLOYEE_MANAGER = 27
+        }
+
+        /// <summary>
+        /// What a project is serviced for, named in its row of tblProjects (tFeatures, names separated
+        /// by ';'): IntegrationOutgoingEmail, its mailboxes are read into its records; Mailman, the mail
+        /// it queues is sent.
+        /// </summary>
+        public enum ProjectFeature
+        {
+            IntegrationOutgoingEmail,
+            Mailman
+        }
+
+        /// <summary>
         /// The data store roles that mean the project's own database.
         /// </summary>
         public static readonly VNDataStore.DataStoreType[] ProjectDataStoreTypes =
@@ -59,6 +80,7 @@ namespace MqCenCore
         private VNDataStoreCollection _dataStores;
         private FieldCollection _fields;
         private CMqProject _mqProject;
+        private List<WebView> _webViews;
         private DtsHistoryManager _historyManager;
         private DefaultValuesGenerator _defaultValuesGenerator;
 
@@ -71,7 +93,23 @@ namespace MqCenCore
             DatabaseName = row.Get("tDatabase");
             MainDataTable = row.Get("tMainDataTable") == "" ? DEFAULT_MAIN_DATA_TABLE : row.Get("tMainDataTable");
             Records = new DtsRecordCollection(this);
+            ListLayouts = new ListLayoutCollection(this);
+            Queries = new VNQueryCollection(this);
+            Features = row.Get("tFeatures");
         }
+
+        public string Features { get; }
+
+        public bool SupportsFeature(ProjectFeature feature)
+        {
+            return new MultiChoiceValues(Features).Values.Exists(f => string.Equals(f, feature.ToString(), System.StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The folder for the files the program takes out of the project's data while it works on them
+        /// (such as a mail's attachments), under this machine's temporary folder; it may not exist.
+        /// </summary>
+        public string DataFilesTempLocation => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MqDataFiles", DatabaseName);
 
         public MqCensusSessionCore Session { get; }
         public int ID { get; }
@@ -80,7 +118,8 @@ namespace MqCenCore
         public string DatabaseName { get; }
         public string MainDataTable { get; }
         public DtsRecordCollection Records { get; }
-        public VNQueryCollection Queries => new VNQueryCollection(this);
+        public ListLayoutCollection ListLayouts { get; }
+        public VNQueryCollection Queries { get; }
         public DtsHistoryManager HistoryManager => _historyManager ?? (_historyManager = new DtsHistoryManager(this));
         public DefaultValuesGenerator DefaultValuesGenerator => _defaultValuesGenerator ?? (_defaultValuesGenerator = new DefaultValuesGenerator(this));
 
@@ -135,6 +174,29 @@ namespace MqCenCore
         /// The project as the desktop host sees it.
         /// </summary>
         public CMqProject MqProject => _mqProject ?? (_mqProject = new CMqProject(this));
+
+        /// <summary>
+        /// The project's web views, read once for the session.
+        /// </summary>
+        public IEnumerable<WebView> WebViews => _webViews ?? (_webViews = WebView.Load(this));
+
+        /// <summary>
+        /// The field of the records' ID (nID).
+        /// </summary>
+        public Field GetIDField()
+        {
+            return Fields.GetFirstField(DtsRecordCollection.FLD_ID) ?? new Field { ID = 1, Name = DtsRecordCollection.FLD_ID, Caption = "ID", Table = MainDataTable };
+        }
+
+        /// <summary>
+        /// Lets go of what the project has read (its fields and data stores); they are read again
+        /// when next used.
+        /// </summary>
+        public void Close()
+        {
+            _fields = null;
+            _dataStores = null;
+        }
 
         /// <summary>
         /// Makes sure the project's fields are read.

@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using ADODB;
 using MqDBTools404;
@@ -17,7 +19,7 @@ namespace MqUtilsNET
             return value == null || value is DBNull || value.ToString().Length == 0;
         }
 
-        public static string IfNull(object value)
+        public static string IfNull(this object value)
         {
             if (value == null || value is DBNull)
             {
@@ -112,7 +114,7 @@ namespace MqUtilsNET
         /// <summary>
         /// Whether the text is a number, such as 12 or -3.5.
         /// </summary>
-        public static bool IsNumeric(string value)
+        public static bool IsNumeric(this string value)
         {
             return double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
         }
@@ -190,6 +192,28 @@ namespace MqUtilsNET
         }
 
         /// <summary>
+        /// A secret the program stored protected (a password of a proxy or of a connection): the text
+        /// protected with the machine's data protection (DPAPI, DataProtectionScope.LocalMachine), in
+        /// base 64. Empty, with the reason logged, when it can't be read that way.
+        /// </summary>
+        public static string Decrypt(string protectedText)
+        {
+            if (string.IsNullOrEmpty(protectedText))
+            {
+                return "";
+            }
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.LocalMachine));
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError("A protected value could not be read: " + ex.Message);
+                return "";
+            }
+        }
+
+        /// <summary>
         /// The text with {0}, {1}, ... replaced by the values; other braces stay as they are.
         /// </summary>
         public static string FormatString(string format, string[] values)
@@ -214,6 +238,15 @@ namespace MqUtilsNET
                 }
             }
             return false;
+        }
+    
+        /// <summary>
+        /// The text as the content of a grid's XML cell: markup characters escaped, line breaks as
+        /// &lt;br&gt;.
+        /// </summary>
+        public static string EncodeXMLValueForDataGrid(this string value)
+        {
+            return System.Security.SecurityElement.Escape(VNString.EncodeXMLData(value)).Replace("\r\n", "&lt;br&gt;").Replace("\n", "&lt;br&gt;");
         }
     }
 }

@@ -38,7 +38,7 @@ namespace RecordImporter.Tests
         /// Google as the test answers it: each request (its method, address and body, kept in
         /// Requests) gets the JSON that Answer gives for it.
         /// </summary>
-        private class Google : HttpClientFactory
+        private class Google : global::Google.Apis.Http.HttpClientFactory
         {
             public Func<HttpRequestMessage, string> Answer = r => "{}";
             public readonly List<string> Requests = new List<string>();

@@ -9,6 +9,9 @@ CREATE TABLE [tblProjects] (
     CONSTRAINT [PK_tblProjects] PRIMARY KEY ([nID])
 )
 GO
+-- The features a project supports (VNProject.ProjectFeature), by name, separated by ';'.
+ALTER TABLE [tblProjects] ADD [tFeatures] [varchar](1000) NULL
+GO
 CREATE TABLE [tblSettings] (
     [tName] [varchar](255) NOT NULL,
     [tValue] [nvarchar](MAX) NULL,
@@ -30,6 +33,9 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [tDependentTable] [varchar](255) NULL,
     [dTimestamp] [datetime] NULL
 )
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
+    ('tblChargeTypes', 5, 'Charge types'),
+    ('tblDts', 5, 'Records')
 GO
 CREATE TABLE [tblNextID] (
     [tName] [varchar](255) NOT NULL,
@@ -38,6 +44,16 @@ CREATE TABLE [tblNextID] (
 GO
 CREATE TABLE [tblNextObjectID] (
     [nNewQueryID] [int] NOT NULL
+)
+GO
+-- The saved queries of the projects: each selects the records of its project that meet its
+-- condition (tWhere, on the columns of the project's main table).
+CREATE TABLE [tblSystemCustomQueries] (
+    [nID] [int] NOT NULL,
+    [nProjectID] [int] NOT NULL,
+    [tName] [varchar](255) NULL,
+    [tWhere] [nvarchar](MAX) NULL,
+    CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY ([nID])
 )
 GO
 -- The locations (the choices of the Location fields), in a tree from countries down.
@@ -55,16 +71,6 @@ CREATE TABLE [tblLocations] (
     CONSTRAINT [PK_tblLocations] PRIMARY KEY ([nID])
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblLocations', 1, 'Locations')
-GO
--- The saved queries of the projects: each selects the records of its project that meet its
--- condition (tWhere, on the columns of the project's main table).
-CREATE TABLE [tblSystemCustomQueries] (
-    [nID] [int] NOT NULL,
-    [nProjectID] [int] NOT NULL,
-    [tName] [varchar](255) NULL,
-    [tWhere] [nvarchar](MAX) NULL,
-    CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY ([nID])
-)
 GO
 -- The organizational units of the Google tenants, the manufacturers and the models (each of its
 -- manufacturer) of the devices: the choices of the assets' fields of those names.

@@ -158,3 +158,10 @@ CREATE TABLE [tblDtsFieldValueTables] (
     [tCaption] [varchar](255) NULL
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblCategories', 2, 'Categories'), ('tblRoles', 2, 'Roles'), ('tblGroups', 2, 'Groups')
+GO
+-- The program's features that each group's users may use.
+CREATE TABLE [tblGroupFeatures] (
+    [nGroupID] [int] NOT NULL,
+    [nFeatureID] [int] NOT NULL,
+    [tFeatureName] [varchar](255) NULL
+)
