@@ -97,3 +97,28 @@ CREATE TABLE [tblDashBoardPreferences] (
     [tSettings] [nvarchar](1000) NULL,
     CONSTRAINT [PK_tblDashBoardPreferences] PRIMARY KEY ([tUserName])
 )
+)
+GO
+-- The organizational units of the Google tenants, the manufacturers and the models (each of its
+-- manufacturer) of the devices: the choices of the assets' fields of those names.
+CREATE TABLE [tblOrganizationalUnits] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [Last_Imported_Date] [datetime] NULL,
+    CONSTRAINT [PK_tblOrganizationalUnits] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblManufacturers] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    CONSTRAINT [PK_tblManufacturers] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblModels] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [nDependentFieldID] [int] NULL,
+    CONSTRAINT [PK_tblModels] PRIMARY KEY ([nID])
+)
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
+    ('tblOrganizationalUnits', 1, 'Organizational Units'), ('tblManufacturers', 1, 'Manufacturers'), ('tblModels', 1, 'Models')
