@@ -8,7 +8,7 @@ namespace MqCenCore
     /// An asset: a record of the assets project with the usage type Asset. Its values are read when it
     /// is made; changing them changes this object only, the methods write to the record.
     /// </summary>
-    public class Asset
+    public class Asset : AssetBase
     {
         public const string FLD_ID = "nID";
 
@@ -147,7 +147,7 @@ namespace MqCenCore
             public static readonly DeclaredDtsField AuditedBy = new DeclaredDtsField(30, "AuditedBy");
             public static readonly DeclaredDtsField AssetTypeFull = new DeclaredDtsField(31, "AssetTypeFull");
             public static readonly DeclaredDtsField Track_As = new DeclaredDtsField(32, "Track_As");
-            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(90, "Location_Latitude");
+            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(93, "Location_Latitude");
             public static readonly DeclaredDtsField Location_Longitude = new DeclaredDtsField(34, "Location_Longitude");
             public static readonly DeclaredDtsField Primary_User = new DeclaredDtsField(35, "Primary_User");
             public static readonly DeclaredDtsField URL = new DeclaredDtsField(36, "URL");
@@ -207,29 +207,23 @@ namespace MqCenCore
             // What assets cost and are worth: an asset type's price, cost, warranty and depreciation
             // periods (months) and the totals of its assets; an asset's price, purchase date,
             // warranty end and current value.
-            public static readonly DeclaredDtsField Price = new DeclaredDtsField(91, "Price");
-            public static readonly DeclaredDtsField Cost = new DeclaredDtsField(92, "Cost");
-            public static readonly DeclaredDtsField Warranty_Period = new DeclaredDtsField(93, "Warranty_Period");
-            public static readonly DeclaredDtsField Depreciation_Period = new DeclaredDtsField(94, "Depreciation_Period");
-            public static readonly DeclaredDtsField Total_Assets = new DeclaredDtsField(95, "Total_Assets");
-            public static readonly DeclaredDtsField Total_Cost = new DeclaredDtsField(96, "Total_Cost");
-            public static readonly DeclaredDtsField Purchase_Date = new DeclaredDtsField(97, "Purchase_Date");
-            public static readonly DeclaredDtsField Warranty_Expiry_Date = new DeclaredDtsField(98, "Warranty_Expiry_Date");
-            public static readonly DeclaredDtsField Current_Value = new DeclaredDtsField(99, "Current_Value");
+            public static readonly DeclaredDtsField Price = new DeclaredDtsField(100, "Price");
+            public static readonly DeclaredDtsField Cost = new DeclaredDtsField(101, "Cost");
+            public static readonly DeclaredDtsField Warranty_Period = new DeclaredDtsField(102, "Warranty_Period");
+            public static readonly DeclaredDtsField Depreciation_Period = new DeclaredDtsField(103, "Depreciation_Period");
+            public static readonly DeclaredDtsField Total_Assets = new DeclaredDtsField(104, "Total_Assets");
+            public static readonly DeclaredDtsField Total_Cost = new DeclaredDtsField(105, "Total_Cost");
+            public static readonly DeclaredDtsField Purchase_Date = new DeclaredDtsField(106, "Purchase_Date");
+            public static readonly DeclaredDtsField Warranty_Expiry_Date = new DeclaredDtsField(107, "Warranty_Expiry_Date");
+            public static readonly DeclaredDtsField Current_Value = new DeclaredDtsField(108, "Current_Value");
         }
 
         private DtsRecord _record;
 
-        public Asset(DtsRecord record)
+        public Asset(DtsRecord record) : base(record, DtsFields.Allocated_To_Person, DtsFields.IntegrationSource)
         {
             _record = record;
             Project = record.Project;
-            ID = record.ID;
-            Name = record.GetFieldValueS(DtsFields.Name);
-            AssetType = record.GetFieldValueL(DtsFields.AssetType);
-            AllocatedToPerson = record.GetFieldValueL(DtsFields.Allocated_To_Person);
-            SerialNumber = record.GetFieldValueS(DtsFields.SerialNumber);
-            ExternalID = record.GetFieldValueS(DtsFields.ExternalID);
             ToDoActions = record.GetFieldValueS(DtsFields.ToDoActions);
         }
 
@@ -240,7 +234,7 @@ namespace MqCenCore
         /// <summary>
         /// From a row of the assets project's main table.
         /// </summary>
-        public Asset(VNProject assetsProject, DataRow row)
+        public Asset(VNProject assetsProject, DataRow row) : base(assetsProject)
         {
             Project = assetsProject;
             ID = VNDataRow.GetL(row, FLD_ID);
@@ -253,12 +247,6 @@ namespace MqCenCore
         }
 
         public VNProject Project { get; }
-        public int ID { get; set; }
-        public string Name { get; set; }
-        public int AssetType { get; set; }
-        public int AllocatedToPerson { get; set; }
-        public string SerialNumber { get; set; }
-        public string ExternalID { get; set; }
         public string ToDoActions { get; set; }
 
         /// <summary>

@@ -92,6 +92,11 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The models of the session's assets, with the asset types their assets have.
+        /// </summary>
+        public AssetModelCollection AssetModels => new AssetModelCollection(_session);
+
+        /// <summary>
         /// Gives each loaded asset type of the assets project the number of its assets (Total_Assets)
         /// and what they cost (Total_Cost: the price of each, the type's cost for one without a
         /// price), the expenses on that type.

@@ -65,6 +65,11 @@ namespace MqCenCore
         public VIZOREdition Edition => _edition ?? (_edition = VIZOREdition.Load(this));
 
         /// <summary>
+        /// The configuration items (settings, scheduled tasks, import rules).
+        /// </summary>
+        public ConfigurationItemManager ConfigurationItems => Settings;
+
+        /// <summary>
         /// Whether it is now within the working hours of maintenance (WorkingHours.Maintenance), when
         /// the services leave the heavier work for later and keep their load on other systems low.
         /// </summary>

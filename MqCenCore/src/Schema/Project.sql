@@ -152,5 +152,12 @@ CREATE TABLE [tblProperties] (
     CONSTRAINT [PK_tblProperties] PRIMARY KEY ([tName])
 )
 GO
+-- The values new records get for the fields they are made without (nType 1: the value tValue).
+CREATE TABLE [tblDtsFieldDefaultValues] (
+    [nFieldID] [int] NOT NULL,
+    [nType] [int] NOT NULL,
+    [tValue] [nvarchar](MAX) NULL
+)
+GO
 -- The mark of the sample records an installation comes with (1), which SampleData removes.
 ALTER TABLE [tblDts] ADD [SampleData] [int] NULL
