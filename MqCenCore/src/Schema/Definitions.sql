@@ -97,7 +97,6 @@ CREATE TABLE [tblDashBoardPreferences] (
     [tSettings] [nvarchar](1000) NULL,
     CONSTRAINT [PK_tblDashBoardPreferences] PRIMARY KEY ([tUserName])
 )
-)
 GO
 -- The organizational units of the Google tenants, the manufacturers and the models (each of its
 -- manufacturer) of the devices: the choices of the assets' fields of those names.
@@ -122,3 +121,8 @@ CREATE TABLE [tblModels] (
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
     ('tblOrganizationalUnits', 1, 'Organizational Units'), ('tblManufacturers', 1, 'Manufacturers'), ('tblModels', 1, 'Models')
+GO
+-- The settings of an organizational unit for the upkeep of its assets (see
+-- OrganizationalUnitCollection): days after a device's last synchronization that it has not been
+-- seen recently.
+ALTER TABLE [tblOrganizationalUnits] ADD [nNotSeenRecentlyDays] [int] NULL
