@@ -17,7 +17,7 @@ namespace MqUtilsNET
             return value == null || value is DBNull || value.ToString().Length == 0;
         }
 
-        public static string IfNull(object value)
+        public static string IfNull(this object value)
         {
             if (value == null || value is DBNull)
             {
@@ -26,7 +26,7 @@ namespace MqUtilsNET
             return value.ToString();
         }
 
-        public static int IfNullL(object value)
+        public static int IfNullL(this object value)
         {
             try
             {
@@ -112,7 +112,7 @@ namespace MqUtilsNET
         /// <summary>
         /// Whether the text is a number, such as 12 or -3.5.
         /// </summary>
-        public static bool IsNumeric(string value)
+        public static bool IsNumeric(this string value)
         {
             return double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
         }
