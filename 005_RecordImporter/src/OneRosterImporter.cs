@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using MqCenCore;
 using MqUtilsNET;
+using MqRulesNET;
 using Newtonsoft.Json;
 using static RecordImporter.Entities.OneRoster;
 using CyneZo;

@@ -40,7 +40,7 @@ namespace RecordImporter.Tests
             _config = _session.Projects.Get(VNProject.ProjTemplate.Configurations);
         }
 
-        private static int Add(VNProject project, params object[] fieldsAndValues)
+        internal static int Add(VNProject project, params object[] fieldsAndValues)
         {
             FieldValueCollection values = project.FieldValuesToSave();
             for (int i = 0; i < fieldsAndValues.Length; i += 2)

@@ -29,7 +29,8 @@ setup)
             -keyout ca.key -out ca.crt
     fi
     openssl req -newkey rsa:2048 -nodes -subj "/CN=${HOSTS%% *}" -keyout server.key -out server.csr
-    printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\n' "$(printf 'DNS:%s,' $HOSTS | sed 's/,$//')" > server.ext
+    # localhost too: the addresses that rules and settings give (JAMF, PowerSchool, OneRoster) point there.
+    printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\n' "$(printf 'DNS:%s,' $HOSTS localhost | sed 's/,$//')" > server.ext
     openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 825 -extfile server.ext -out server.crt
     # Mono reads only the older PKCS#12 encryption.
     openssl pkcs12 -export -inkey server.key -in server.crt -passout pass: \
