@@ -35,5 +35,10 @@ namespace CyneZo
         {
             return VNDataRow.Get(row, columnName);
         }
+
+        public static int GetL(this DataRow row, string columnName)
+        {
+            return VNDataRow.GetL(row, columnName);
+        }
     }
 }

@@ -144,6 +144,11 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The features that the session's user may use.
+        /// </summary>
+        public FeatureCollection Features => new FeatureCollection(this);
+
+        /// <summary>
         /// The address the installation's web parts are reached at (the setting PublicURL), ending in /.
         /// </summary>
         public string PublicURL()
@@ -184,14 +189,19 @@ namespace MqCenCore
             return useCache ? Projects?.Get(projectID) : VNProjectCollection.Load(this, projectID, null);
         }
 
+        public VNProject OpenProject(VNProject.VNProjects project)
+        {
+            return Projects?.Get((int)project);
+        }
+
         public VNProject OpenProject(VNProject.ProjTemplate template)
         {
             return Projects?.Get(template);
         }
 
-        public VNProject OpenProject(string projectName, bool useCache = true)
+        public VNProject OpenProject(string project, bool useCache = true)
         {
-            return useCache ? Projects?.Get(projectName) : VNProjectCollection.Load(this, 0, projectName);
+            return useCache ? Projects?.Get(project) : VNProjectCollection.Load(this, 0, project);
         }
     }
 }

@@ -224,5 +224,14 @@ namespace MqUtilsNET
                 return values != null && index < values.Length ? values[index] : m.Value;
             });
         }
+    
+        /// <summary>
+        /// The text as the content of a grid's XML cell: markup characters escaped, line breaks as
+        /// &lt;br&gt;.
+        /// </summary>
+        public static string EncodeXMLValueForDataGrid(this string value)
+        {
+            return System.Security.SecurityElement.Escape(VNString.EncodeXMLData(value)).Replace("\r\n", "&lt;br&gt;").Replace("\n", "&lt;br&gt;");
+        }
     }
 }
