@@ -43,13 +43,37 @@ namespace Tests
         {
             WriteLogonInfo(server, true);
             Environment.SetEnvironmentVariable("MQ_LOG_FOLDER", Path.Combine(server, "logs"));
-            new ApplicationSetup().Setup(new SetupParams());
-            Store(server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tMainDataTable]) VALUES " + projects);
-            new ApplicationSetup().Setup(new SetupParams());
+            if (!SetUp.TryGetValue(projects, out string setUp))
+            {
+                new ApplicationSetup().Setup(new SetupParams());
+                Store(server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tMainDataTable]) VALUES " + projects);
+                new ApplicationSetup().Setup(new SetupParams());
+                SetUp[projects] = setUp = NewFolder();
+                CopyDatabases(server, setUp);
+            }
+            else
+            {
+                CopyDatabases(setUp, server);
+            }
             MqCensusSessionCore session = new MqCensusSessionCore();
             VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
             Assert.IsTrue(session.OpenTrustedSession(info.User, info.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
             return session;
+        }
+
+        /// <summary>
+        /// The servers already set up for the projects of a session, copied for each test that asks
+        /// for the same projects again.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<string, string> SetUp = new System.Collections.Generic.Dictionary<string, string>();
+
+        private static void CopyDatabases(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from, "*.db*"))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            }
         }
 
         /// <summary>
