@@ -74,7 +74,7 @@ namespace MqCenCore
                             imported++;
                         }
                     }
-                    MqFileUtils.Backup(path);
+                    MqFileUtils.Backup(MqFileUtils.TmpFile(path, true));
                     MqEventLog.LogInformation("Imported " + imported + " of " + rows.Rows.Count + " charges from " + file);
                 }
                 catch (Exception ex)

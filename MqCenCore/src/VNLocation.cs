@@ -296,7 +296,7 @@ namespace MqCenCore
                     {
                         Country = Level(row, 0), City = Level(row, 1), Building_School = Level(row, 2), Floor = Level(row, 3), Room = Level(row, 4), RoomSubLocation = Level(row, 5)
                     }, null, true) != null);
-                    MqFileUtils.Backup(path);
+                    MqFileUtils.Backup(MqFileUtils.TmpFile(path, true));
                     MqEventLog.LogInformation("Imported " + found + " of " + rows.Rows.Count + " locations from " + file);
                 }
                 catch (Exception ex)
