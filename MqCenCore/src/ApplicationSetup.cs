@@ -28,6 +28,7 @@ namespace MqCenCore
             [VNProject.ProjTemplate.Assets] = "Assets.sql",
             [VNProject.ProjTemplate.Users] = "Users.sql",
             [VNProject.ProjTemplate.Configurations] = "Configurations.sql",
+            [VNProject.ProjTemplate.MailServices] = "Configurations.sql",
             [VNProject.ProjTemplate.Action] = "Actions.sql",
             [VNProject.ProjTemplate.HelpDesk] = "HelpDesk.sql",
             [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql",

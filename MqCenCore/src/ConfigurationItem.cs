@@ -38,6 +38,16 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The sign-in services of a mail service's OAuth2 authorization (its SourceType): the import
+        /// sources of Entra ID and Google.
+        /// </summary>
+        public static class ConfigSource
+        {
+            public const int SSO_AZURE = (int)ImportRule.SourceSystemType.BRAVOVIO_CENSUS_WIN_10;
+            public const int SSO_GSUITE = (int)ImportRule.SourceSystemType.GSuite;
+        }
+
+        /// <summary>
         /// IDs of the SyncCustomFields field's choices.
         /// </summary>
         public static class SyncCustomFieldsOptions

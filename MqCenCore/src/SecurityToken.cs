@@ -82,4 +82,52 @@ namespace MqCenCore
         public string UserName { get; set; } = "";
         public Account UserAccount { get; } = new Account();
     }
+
+    /// <summary>
+    /// A log-on through an outside sign-in (Entra ID, Google): the signed-in user is logged on in the
+    /// licence database as the web API's log-on does, and the browser gets the session token's cookie.
+    /// </summary>
+    public class ExternalLogon
+    {
+        private readonly HttpRequestBase _request;
+
+        public ExternalLogon(HttpRequestBase request)
+        {
+            _request = request;
+        }
+
+        /// <summary>
+        /// The web API's log-on page (its root, as /connect/), where a signed-in user is sent on.
+        /// </summary>
+        public static string GetDefaultLogonURL(HttpRequestBase request)
+        {
+            return request.Url.GetLeftPart(UriPartial.Authority) + request.ApplicationPath.TrimEnd('/') + "/";
+        }
+
+        /// <summary>
+        /// Logs the user on (the browser's logon when its token has one, else a new one) and gives
+        /// the browser the session token's cookie; url gets the page, relative to the log-on page,
+        /// that checks the token for the user. False, with the reason logged, when the sign-in gave no
+        /// user name or there is no licence database.
+        /// </summary>
+        public bool SignIn(ExternalLogonInfo info, out string url)
+        {
+            url = "";
+            VNDataStore licDB = ViewSessionMgr.GetLicenseDataStore();
+            if (string.IsNullOrEmpty(info?.UserName) || licDB == null)
+            {
+                MqEventLog.LogWarning("ExternalLogon: no log-on " + (licDB == null ? "without a licence database." : "for a sign-in that gave no user name."));
+                return false;
+            }
+            LogonInfo logon = new LogonInfo { LogonName = info.UserName, Token = SecurityToken.Get(_request) };
+            if (!new ViewSessionMgr().Logon(licDB, logon))
+            {
+                return false;
+            }
+            _request.RequestContext.HttpContext.Response.Cookies.Set(new HttpCookie(SecurityToken.COOKIE_NAME, logon.Token) { HttpOnly = true });
+            url = "Logon/ValidateToken?userName=" + HttpUtility.UrlEncode(info.UserName);
+            MqEventLog.LogInformation("ExternalLogon: " + info.UserName + " signed in.");
+            return true;
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.Configuration;
@@ -7,7 +8,9 @@ using System.Security.Principal;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
+using System.Web.Mvc.Async;
 using System.Web.Routing;
+using Microsoft.Owin;
 using MqCenCore;
 using Moq;
 
@@ -16,7 +19,7 @@ namespace ServiceCensusCore.Tests
     /// <summary>
     /// A request to a controller as MVC makes it: the controller's Execute with route data, the query
     /// string, a form or JSON body, the session token cookie and the request's user; what the action's
-    /// result wrote and the status it set.
+    /// result wrote, the status, the redirect and the cookies it set.
     /// </summary>
     internal class MvcCall
     {
@@ -35,6 +38,8 @@ namespace ServiceCensusCore.Tests
 
         public int Status { get; private set; } = 200;
         public string Body { get; private set; }
+        public string Location { get; private set; }
+        public HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
 
         public static MvcCall Run(IController controller, string action, string httpMethod = "GET", string query = "", string json = null,
             string token = null, IPrincipal user = null, string id = null)
@@ -56,6 +61,10 @@ namespace ServiceCensusCore.Tests
             Mock<HttpRequestBase> request = new Mock<HttpRequestBase>();
             request.Setup(r => r.HttpMethod).Returns(httpMethod);
             request.Setup(r => r.QueryString).Returns(queryString);
+            request.Setup(r => r.Params).Returns(queryString);
+            request.Setup(r => r[It.IsAny<string>()]).Returns<string>(name => queryString[name]);
+            request.Setup(r => r.Url).Returns(new Uri("http://localhost/connect/" + action));
+            request.Setup(r => r.ApplicationPath).Returns("/connect");
             request.Setup(r => r.Form).Returns(form);
             request.Setup(r => r.Unvalidated).Returns(unvalidated.Object);
             request.Setup(r => r.Files).Returns(files.Object);
@@ -71,6 +80,8 @@ namespace ServiceCensusCore.Tests
             response.SetupProperty(r => r.ContentType);
             response.Setup(r => r.Cache).Returns(new Mock<HttpCachePolicyBase>().Object);
             response.Setup(r => r.Write(It.IsAny<string>())).Callback<string>(s => output.Append(s));
+            response.Setup(r => r.Cookies).Returns(call.Cookies);
+            response.Setup(r => r.Redirect(It.IsAny<string>(), It.IsAny<bool>())).Callback<string, bool>((url, end) => call.Location = url);
 
             Mock<HttpContextBase> context = new Mock<HttpContextBase>();
             context.Setup(c => c.Request).Returns(request.Object);
@@ -85,10 +96,14 @@ namespace ServiceCensusCore.Tests
             {
                 routeData.Values["id"] = id;
             }
+            // The request's OWIN context, as the Owin stand-in's module gives each request.
+            Activator.CreateInstance(typeof(OwinContext), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { context.Object, new OwinMiddleware[0] }, null);
             RequestContext requestContext = new RequestContext(context.Object, routeData);
             request.Setup(r => r.RequestContext).Returns(requestContext);
 
-            controller.Execute(requestContext);
+            // As MVC's handler runs a controller: asynchronously, so that Task actions run too.
+            IAsyncController asyncController = (IAsyncController)controller;
+            asyncController.EndExecute(asyncController.BeginExecute(requestContext, null, null));
             call.Status = response.Object.StatusCode;
             call.Body = output.ToString();
             return call;

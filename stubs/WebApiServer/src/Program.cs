@@ -7,6 +7,8 @@
 //   - <path> and <query> are URL-decoded, and a "/" in the query is written "%2F";
 //   - GET has no method part; any other method has it (token.POST.json);
 //   - the file named with the query is looked for first, then the one without it.
+// A GET of a found file with the parameters response_type and redirect_uri is a sign-in at an
+// authorize endpoint (see SignIn): the file names the identity that signs in.
 // A found file is answered with 200 and its text. Without one, a write (POST, PUT, PATCH, DELETE)
 // is answered with 204 and anything else with 404. Each write is recorded as
 // <data>/received/<number>-<METHOD>.http: its method and full address, its headers, a blank line
@@ -24,6 +26,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace WebApiServer
 {
@@ -113,7 +116,10 @@ namespace WebApiServer
                 Record(method, method + " " + address + "\r\n" + string.Join("\r\n", lines.Skip(1)) + "\r\n\r\n", body);
 
             string file = FindFile(host, path, query, method);
-            if (file != null)
+            Dictionary<string, string> parameters = Parameters(mark < 0 ? string.Empty : target.Substring(mark + 1));
+            if (file != null && method == "GET" && parameters.ContainsKey("response_type") && parameters.ContainsKey("redirect_uri"))
+                SignIn(stream, host, path, file, parameters);
+            else if (file != null)
                 Respond(stream, 200, "OK", File.ReadAllBytes(file));
             else if (write)
                 Respond(stream, 204, "No Content", null);
@@ -138,6 +144,60 @@ namespace WebApiServer
                 names.Add(name + "?" + query + suffix);
             names.Add(name + suffix);
             return names.FirstOrDefault(File.Exists);
+        }
+
+        /// <summary>
+        /// The query's parameters, URL-decoded.
+        /// </summary>
+        private static Dictionary<string, string> Parameters(string query)
+        {
+            var parameters = new Dictionary<string, string>();
+            foreach (string pair in query.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] nameValue = pair.Split(new[] { '=' }, 2);
+                parameters[Uri.UnescapeDataString(nameValue[0].Replace('+', ' '))] = nameValue.Length < 2 ? string.Empty : Uri.UnescapeDataString(nameValue[1].Replace('+', ' '));
+            }
+            return parameters;
+        }
+
+        /// <summary>
+        /// Answers an authorize request as the sign-in service does once its user has signed in; the
+        /// file holds the claims of the identity that signs in (a JSON object). For response_type code
+        /// the browser is sent back to redirect_uri with a new code and the state. For id_token a page
+        /// posts the id_token and the state to redirect_uri (response_mode form_post): the file's claims
+        /// with aud (the client_id), iss (https://host/tenant/v2.0 unless the file gives one), the
+        /// nonce, iat, nbf and exp (an hour), unsigned.
+        /// </summary>
+        private static void SignIn(Stream stream, string host, string path, string file, Dictionary<string, string> parameters)
+        {
+            string redirect = parameters["redirect_uri"];
+            string state = parameters.TryGetValue("state", out string value) ? value : string.Empty;
+            if (parameters["response_type"].Split(' ').Contains("code"))
+            {
+                string location = redirect + (redirect.Contains("?") ? "&" : "?") + "code=" + Guid.NewGuid().ToString("N") + "&state=" + Uri.EscapeDataString(state);
+                WriteText(stream, "HTTP/1.1 302 Found\r\nLocation: " + location + "\r\nContent-Length: 0\r\n\r\n");
+                return;
+            }
+            var serializer = new JavaScriptSerializer();
+            var claims = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            claims["aud"] = parameters.TryGetValue("client_id", out value) ? value : string.Empty;
+            if (!claims.ContainsKey("iss"))
+                claims["iss"] = "https://" + host + "/" + path.Split('/')[0] + "/v2.0";
+            if (parameters.TryGetValue("nonce", out value))
+                claims["nonce"] = value;
+            claims["iat"] = claims["nbf"] = now;
+            claims["exp"] = now + 3600;
+            string idToken = Base64Url("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." + Base64Url(serializer.Serialize(claims)) + ".";
+            string page = "<html><body onload=\"document.forms[0].submit()\"><form method=\"post\" action=\"" + WebUtility.HtmlEncode(redirect) + "\">" +
+                "<input type=\"hidden\" name=\"id_token\" value=\"" + idToken + "\"/><input type=\"hidden\" name=\"state\" value=\"" + WebUtility.HtmlEncode(state) + "\"/>" +
+                "</form></body></html>";
+            Respond(stream, 200, "OK", Encoding.UTF8.GetBytes(page), "text/html");
+        }
+
+        private static string Base64Url(string text)
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         private static void Record(string method, string text, byte[] body)
@@ -190,12 +250,12 @@ namespace WebApiServer
             return body;
         }
 
-        private static void Respond(Stream stream, int status, string reason, byte[] body)
+        private static void Respond(Stream stream, int status, string reason, byte[] body, string contentType = "application/json")
         {
             body = body ?? new byte[0];
             var head = new StringBuilder("HTTP/1.1 " + status + " " + reason + "\r\n");
             if (body.Length > 0)
-                head.Append("Content-Type: application/json; charset=utf-8\r\n");
+                head.Append("Content-Type: " + contentType + "; charset=utf-8\r\n");
             if (status != 204)
                 head.Append("Content-Length: " + body.Length + "\r\n");
             WriteText(stream, head.Append("\r\n").ToString());

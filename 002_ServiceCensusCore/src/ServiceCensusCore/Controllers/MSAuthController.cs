@@ -113,7 +113,7 @@ namespace ServiceCensusCore.Controllers
         public async Task<ActionResult> SyncAll()
         {
             StandardResponse responseResult = await Sync();
-            return Json(responseResult);
+            return Json(responseResult, JsonRequestBehavior.AllowGet);
           
         }
         public RedirectResult GetIdentity()
@@ -160,7 +160,7 @@ namespace ServiceCensusCore.Controllers
             bool retval = false;
             try
             {
-                int iEnabled =  MqCenUtils.IfNullL(GlobalVariables.Variables[ConfigurationItemManager.Setting.EnginePropertyAzureAutEnabled.ToString()]);
+                int iEnabled =  MqCenUtils.IfNullL(GlobalVariables.Variables[ConfigurationItemManager.Setting.MSAZURE_ENABLE.ToString()]);
                 MqEventLog.LogInformation("MSAuthController.IsEnabled Getting Azure Auth enabled:" + iEnabled);
                 retval = iEnabled == 1 ? true : false;
             }
