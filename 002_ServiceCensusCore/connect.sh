@@ -6,9 +6,11 @@
 #   connect.sh stop
 # CONNECT_PORT (8002) and CONNECT_FASTCGI_PORT (9002) choose the ports; the nginx config, the pids,
 # the logs (the program's too, unless MQ_LOG_FOLDER names another folder) and nginx's temporary files
-# stay in state/ beside this script (CONNECT_STATE names another folder).
+# stay in state/ beside this script (CONNECT_STATE names another folder). The dashboard's script runs this
+# one for its own folder (WEB_APP_FOLDER) and path (WEB_APP_PATH).
 set -euo pipefail
-HERE="$(cd "$(dirname "$0")" && pwd)"
+HERE="${WEB_APP_FOLDER:-$(cd "$(dirname "$0")" && pwd)}"
+APP_PATH="${WEB_APP_PATH:-/connect}"
 STATE="${CONNECT_STATE:-$HERE/state}"
 PORT="${CONNECT_PORT:-8002}"
 FASTCGI_PORT="${CONNECT_FASTCGI_PORT:-9002}"
@@ -43,10 +45,10 @@ http {
     }
 }
 CONF
-    nohup fastcgi-mono-server4 /applications=/connect:"$HERE"/ /socket=tcp:127.0.0.1:"$FASTCGI_PORT" > "$STATE/logs/fastcgi.log" 2>&1 &
+    nohup fastcgi-mono-server4 /applications=$APP_PATH:"$HERE"/ /socket=tcp:127.0.0.1:"$FASTCGI_PORT" > "$STATE/logs/fastcgi.log" 2>&1 &
     echo $! > "$STATE/fastcgi.pid"
     nginx -p "$STATE" -c "$STATE/nginx.conf"
-    echo "Serving http://127.0.0.1:$PORT/connect/ (logs in $STATE/logs)"
+    echo "Serving http://127.0.0.1:$PORT$APP_PATH/ (logs in $STATE/logs)"
     ;;
 stop)
     if [ -f "$STATE/nginx.pid" ]; then

@@ -52,6 +52,21 @@ namespace Tests
             return session;
         }
 
+        /// <summary>
+        /// Adds a record with the values (field, value, field, value, ...) to the project; its ID.
+        /// </summary>
+        public static int Add(VNProject project, params object[] fieldsAndValues)
+        {
+            FieldValueCollection values = project.FieldValuesToSave();
+            for (int i = 0; i < fieldsAndValues.Length; i += 2)
+            {
+                values.Add((DeclaredDtsField)fieldsAndValues[i], fieldsAndValues[i + 1]);
+            }
+            int id = project.Records.Create(values);
+            Assert.IsTrue(id > 0);
+            return id;
+        }
+
         public static VNDataStore Store(string server, string database, VNDataStore.DataStoreType type)
         {
             return new VNDataStore(new DataStoreInfo { DSType = type, Location = server, Name = database, Provider = VNDataStore.DataStoreProvider.cenSQLServer });

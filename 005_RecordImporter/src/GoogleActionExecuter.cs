@@ -377,7 +377,7 @@ namespace RecordImporter
                     if (!converted)
                     {
                         //2. Try to convert to choice id
-                        actionType_Id = assetsProj.Fields.GetField(Asset.DtsFields.ToDoActions).ConvertToChoiceIDIfNeeded(actionNameOrID);
+                        actionType_Id = assetsProj.Fields.GetField(Asset.DtsFields.ToDoActions).ConvertToChoiceIDIfNeeded(actionNameOrID).IfNullL();
                         MqEventLog.LogInformation($"Converted the action '{actionNameOrID}' to a action id {actionType_Id}.");
                         // A choice lookup that yields 0 ends as action 0 and is rejected below.
                         actionType = (Asset.Action)actionType_Id;

@@ -1491,7 +1491,7 @@ namespace RecordImporter
         /// Builds the users query as: the rule's filter, then "isArchived=false", then an optional
         /// OU, then an optional name or e-mail search. Results are ordered by e-mail, 100 per page.
         /// </summary>
-        private UsersResource.ListRequest GetUsersRequest(string forOrgUnit, ImportProcessParameters parameters, UsersResource.ListRequest.ProjectionEnum projection)
+        internal UsersResource.ListRequest GetUsersRequest(string forOrgUnit, ImportProcessParameters parameters, UsersResource.ListRequest.ProjectionEnum projection)
         {
             UsersResource.ListRequest orgUsersList = null;
             String queryParams = "";
@@ -1928,7 +1928,7 @@ namespace RecordImporter
                 conditions.AddEqualCondition(Asset.DtsFields.IntegrationSource, 5);
                 // 7180	Endpoint Device                
                 conditions.AddEqualCondition(Asset.DtsFields.AssetType, 7180);
-                conditions.AddNotEqualCondition(Asset.DtsFields.Status, Asset.StatusAsInt.RETIRED);
+                conditions.AddNotEqualCondition(Asset.DtsFields.Status, (int)Asset.StatusAsInt.RETIRED);
 
                 var assetsProject = _session.Projects.Get(VNProject.ProjTemplate.ASSETS);
                 int[] assetIDs = assetsProject.Records.GetIDs(conditions, 12000);
@@ -2132,7 +2132,7 @@ namespace RecordImporter
                     queryParams += "  ";
                 }
 
-                syncFromTS = syncFromTS.AddDays(-180);
+                syncFromTS = syncFromTS == DateTime.MinValue ? syncFromTS : syncFromTS.AddDays(-180);
 
                 // Produces "status:DEPROVISIONED sync:<from>.." after any custom filter.
                 queryParams += string.Format("{0}:{1} {2}:{3}..", QRY_STATUS, "DEPROVISIONED", QRY_SYNC,

@@ -5,8 +5,6 @@ using MqUtilsNET;
 using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using MqCenCore;
-using MqRulesNET;
-using System.Text.Json.Serialization;
 
 namespace RecordImporter
 {

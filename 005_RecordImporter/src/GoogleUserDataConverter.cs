@@ -689,5 +689,95 @@ namespace RecordImporter
 
             return res;
         }
+
+        #region The rest of IExternalEntityConverter: the users imported page by page (GoogleUserImporter)
+        private UserImportRule _userImportRule;
+        private Users _page;
+
+        /// <summary>
+        /// The values every user gets: the rule's default values (set when the import starts).
+        /// </summary>
+        public FieldValueCollection AdditionalFieldValues { get; set; }
+
+        /// <summary>
+        /// The users of a page that GoogleConnector asks for.
+        /// </summary>
+        public int PageSize => 100;
+
+        public bool BeforeStartImport(ImportProcess<User, UserAccountBase, object> importProcess)
+        {
+            _page = null;
+            AdditionalFieldValues = _importRule.GetDefaultValues(importProcess.Project);
+            return _directorySvc != null;
+        }
+
+        /// <summary>
+        /// The users of the page (param2, the Users that Google answered).
+        /// </summary>
+        public bool GetPageToImport(object param1, ref object param2, ref IList<User> nextPageToImport)
+        {
+            if (param2 is Users users)
+            {
+                _page = users;
+            }
+            nextPageToImport = _page?.UsersValue;
+            return nextPageToImport != null;
+        }
+
+        /// <summary>
+        /// Users the import can key on: with an ID and a primary e-mail. Which of them are imported is
+        /// decided for each in ValidateAddDataRow.
+        /// </summary>
+        public bool ValidateAdd(User sourceObj, ImportProcess<User, UserAccountBase, object> importProcess)
+        {
+            return !string.IsNullOrEmpty(sourceObj?.Id) && !string.IsNullOrEmpty(sourceObj.PrimaryEmail);
+        }
+
+        /// <summary>
+        /// Adds or updates the user's account through the rule's user import, with this converter.
+        /// </summary>
+        public UserAccountBase ImportOne(User sourceObj, ImportProcess<User, UserAccountBase, object> importProcess)
+        {
+            _userImportRule = _userImportRule ?? new UserImportRule(_session, _importRule) { CustomConverter = this };
+            _userImportRule.SyncPage(new List<User> { sourceObj }, null);
+            return new UserAccountBase { Name = (sourceObj.Name?.GivenName + " " + sourceObj.Name?.FamilyName).Trim(), Email = sourceObj.PrimaryEmail, ExternalID = sourceObj.Id };
+        }
+
+        /// <summary>
+        /// Asks Google for the next page (param1 is the request) into param2; false on the last page or
+        /// when Google refused.
+        /// </summary>
+        public bool AfterPageImport(object param1, ref object param2)
+        {
+            if (string.IsNullOrEmpty(_page?.NextPageToken) || !(param1 is UsersResource.ListRequest request))
+            {
+                return false;
+            }
+            request.PageToken = _page.NextPageToken;
+            param2 = GoogleConnector.ExecuteRequest(request, _importRule, out bool doNotTryAgain);
+            return param2 != null && !doNotTryAgain;
+        }
+
+        /// <summary>
+        /// Google lists the users by their primary e-mail.
+        /// </summary>
+        public string GetCommonID(User sourceEntity)
+        {
+            return sourceEntity.PrimaryEmail;
+        }
+
+        public int GetExternalIDField()
+        {
+            return UserAccount.DtsFields.ExternalID.ID;
+        }
+
+        /// <summary>
+        /// Gives the imported users the groups found for them, when the rule updates groups from the source.
+        /// </summary>
+        public void AfterFinishImport(ImportProcess<User, UserAccountBase, object> importProcess)
+        {
+            _userImportRule?.UpdateGroups(_importRule);
+        }
+        #endregion
     }
 }

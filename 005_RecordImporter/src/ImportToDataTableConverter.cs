@@ -24,6 +24,13 @@ namespace RecordImporter
 		public bool ConvertPropertiesInLowerLevels;
 		public IImportRecordConverter CustomConverter { get; set; }
 
+		/// <summary>
+		/// With no custom converter; the caller sets ConvertPropertiesInLowerLevels and CustomConverter.
+		/// </summary>
+		public ImportToDataTableConverter() : this(null)
+		{
+		}
+
 		public ImportToDataTableConverter(IImportRecordConverter converter)
 		{
 			_dataTable = new DataTable();

@@ -1,4 +1,4 @@
-using JAMFProvider;
+using static RecordImporter.JAMFProvider;
 using MqCenCore;
 using MqUtilsNET;
 using System;

@@ -99,6 +99,21 @@ namespace RecordImporter
         public string Result { get; }
     }
 
+    /// <summary>
+    /// A computer of the import, cloned field by field from the JSON shape.
+    /// </summary>
+    public class JAMFComputer : JAMFComputerObject
+    {
+    }
+
+    /// <summary>
+    /// The computers response: {"computers":[...]}.
+    /// </summary>
+    public class RootComputerList
+    {
+        public List<JAMFComputerObject> computers { get; set; }
+    }
+
     public class RootComputer
     {
         public List<JAMFComputers> computers { get; set; }

@@ -1,4 +1,4 @@
-using JAMFProvider;
+using static RecordImporter.JAMFProvider;
 using MqCenCore;
 using MqUtilsNET;
 using System;
@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static MqUtilsNET.MqEventLog;
 
-using JamfServices = JAMFProvider.Services;
+using JamfServices = RecordImporter.JAMFProvider.Services;
 
 namespace RecordImporter
 {

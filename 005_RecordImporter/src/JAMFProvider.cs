@@ -143,7 +143,7 @@ namespace RecordImporter
                 MqEventLog.LogInformation("Response success");
 
 
-                CultureInfo culture = new CultureInfo("EN-EN");
+                CultureInfo culture = new CultureInfo("en-US");
                 // A trailing "Z" in the expiry, as in the sample above, makes DateTime.Parse
                 // return local time, which is what gets stored.
                 this.Expires = DateTime.Parse(jsonObj.GetValue("expires").ToString(), culture);

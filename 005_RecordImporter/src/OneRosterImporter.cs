@@ -9,7 +9,7 @@ using MqCenCore;
 using MqUtilsNET;
 using MqRulesNET;
 using Newtonsoft.Json;
-using RecordImporter.Entities.OneRoster;
+using static RecordImporter.Entities.OneRoster;
 using CyneZo;
 using ImportRule = MqCenCore.ImportRule;
 using Task = System.Threading.Tasks.Task;

@@ -10,7 +10,7 @@ using CyneZo;
 using System.Threading.Tasks;
 using System.Data;
 using Newtonsoft.Json;
-using RecordImporter.Entities.PowerSchool;
+using static RecordImporter.Entities.PowerSchool;
 
 namespace RecordImporter
 {

@@ -8,7 +8,7 @@ namespace MqCenCore
     /// An asset: a record of the assets project with the usage type Asset. Its values are read when it
     /// is made; changing them changes this object only, the methods write to the record.
     /// </summary>
-    public class Asset
+    public class Asset : AssetBase
     {
         public const string FLD_ID = "nID";
 
@@ -147,7 +147,7 @@ namespace MqCenCore
             public static readonly DeclaredDtsField AuditedBy = new DeclaredDtsField(30, "AuditedBy");
             public static readonly DeclaredDtsField AssetTypeFull = new DeclaredDtsField(31, "AssetTypeFull");
             public static readonly DeclaredDtsField Track_As = new DeclaredDtsField(32, "Track_As");
-            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(90, "Location_Latitude");
+            public static readonly DeclaredDtsField Location_Latitude = new DeclaredDtsField(93, "Location_Latitude");
             public static readonly DeclaredDtsField Location_Longitude = new DeclaredDtsField(34, "Location_Longitude");
             public static readonly DeclaredDtsField Primary_User = new DeclaredDtsField(35, "Primary_User");
             public static readonly DeclaredDtsField URL = new DeclaredDtsField(36, "URL");
@@ -208,16 +208,10 @@ namespace MqCenCore
 
         private DtsRecord _record;
 
-        public Asset(DtsRecord record)
+        public Asset(DtsRecord record) : base(record, DtsFields.Allocated_To_Person, DtsFields.IntegrationSource)
         {
             _record = record;
             Project = record.Project;
-            ID = record.ID;
-            Name = record.GetFieldValueS(DtsFields.Name);
-            AssetType = record.GetFieldValueL(DtsFields.AssetType);
-            AllocatedToPerson = record.GetFieldValueL(DtsFields.Allocated_To_Person);
-            SerialNumber = record.GetFieldValueS(DtsFields.SerialNumber);
-            ExternalID = record.GetFieldValueS(DtsFields.ExternalID);
             ToDoActions = record.GetFieldValueS(DtsFields.ToDoActions);
         }
 
@@ -228,7 +222,7 @@ namespace MqCenCore
         /// <summary>
         /// From a row of the assets project's main table.
         /// </summary>
-        public Asset(VNProject assetsProject, DataRow row)
+        public Asset(VNProject assetsProject, DataRow row) : base(assetsProject)
         {
             Project = assetsProject;
             ID = VNDataRow.GetL(row, FLD_ID);
@@ -241,12 +235,6 @@ namespace MqCenCore
         }
 
         public VNProject Project { get; }
-        public int ID { get; set; }
-        public string Name { get; set; }
-        public int AssetType { get; set; }
-        public int AllocatedToPerson { get; set; }
-        public string SerialNumber { get; set; }
-        public string ExternalID { get; set; }
         public string ToDoActions { get; set; }
 
         /// <summary>

@@ -90,5 +90,10 @@ namespace MqCenCore
         {
             return Get(name) != null;
         }
+
+        /// <summary>
+        /// The models of the session's assets, with the asset types their assets have.
+        /// </summary>
+        public AssetModelCollection AssetModels => new AssetModelCollection(_session);
     }
 }

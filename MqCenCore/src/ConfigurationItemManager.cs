@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using CyneZo;
@@ -147,6 +148,17 @@ namespace MqCenCore
         public YesNo.Values GetSettingValueYN(Setting setting)
         {
             return MqCenUtils.IfNullBoolean(GetSettingValue(setting)) ? YesNo.Values.Yes : YesNo.Values.no;
+        }
+
+        /// <summary>
+        /// The IDs of the Google Workspace integrations: the import rules whose source is Google.
+        /// </summary>
+        public IEnumerable<int> GetGoogleIntegrationIDs()
+        {
+            VNProject project = ConfigurationProject;
+            return project == null ? new int[0] : project.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [" + DtsRecordCollection.FLD_ID + "] FROM " +
+                MqCenUtils.BracketString(project.MainDataTable) + " WHERE [" + ConfigurationItem.DtsFields.SourceType.Name + "] = @p0 ORDER BY [" + DtsRecordCollection.FLD_ID + "]",
+                (int)ImportRule.SourceSystemType.GSuite);
         }
     }
 }

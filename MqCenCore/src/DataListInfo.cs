@@ -18,6 +18,13 @@ namespace MqCenCore
             Name = 2,
             FieldID = 3
         }
+
+        /// <summary>
+        /// Whether the queries of a project's records add the conditions of what the session's user
+        /// may see. The sessions the program's services open are trusted sessions, whose user sees
+        /// every record, so they add none either way.
+        /// </summary>
+        public bool AddAccessibilityContext { get; set; } = true;
     }
 
     /// <summary>

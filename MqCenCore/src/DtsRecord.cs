@@ -209,6 +209,28 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// Writes the values; with checkFieldsChangedBeforeSaving only those that differ from the record's.
+        /// </summary>
+        public bool Update(FieldValueCollection values, bool checkFieldsChangedBeforeSaving)
+        {
+            return Update(values, new UpdateParams { CheckFieldsChangedBeforeSaving = checkFieldsChangedBeforeSaving }, out _);
+        }
+
+        /// <summary>
+        /// Whether the record is one of the query's; no query gives none.
+        /// </summary>
+        public bool InQuery(VNQuery query)
+        {
+            if (query == null)
+            {
+                return false;
+            }
+            ConditionExpressionCollection conditions = query.ConditionExpressions.Clone();
+            conditions.AndEquals(Project.GetIDField(), ID);
+            return Project.Records.GetCount(conditions) > 0;
+        }
+
+        /// <summary>
         /// Shows only these fields on the record (the VisibleFields field of a configuration item).
         /// </summary>
         public bool SetVisibleFields(params int[] fieldIDs)

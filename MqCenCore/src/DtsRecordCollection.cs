@@ -12,7 +12,7 @@ namespace MqCenCore
     /// records take their IDs from the table's pool in tblNextID of the project's database (see
     /// IDGenerator).
     /// </summary>
-    public class DtsRecordCollection
+    public partial class DtsRecordCollection
     {
         public const string FLD_ID = "nID";
         public const string TBL_HISTORY = "tblDtsHistory";
@@ -75,6 +75,8 @@ namespace MqCenCore
                 int id = IDGenerator.GetNextID(_project.MainDataTable, DataStore);
                 if (id > 0)
                 {
+                    values = values.Clone();
+                    _project.DefaultValuesGenerator.AddDefaultValues(values);
                     List<KeyValuePair<string, object>> columns = Columns(values);
                     columns.Insert(0, new KeyValuePair<string, object>(FLD_ID, id));
                     if (_project.Fields.GetFirstField(DtsRecord.FLD_REVISION) != null && !columns.Exists(c => c.Key == DtsRecord.FLD_REVISION))

@@ -65,6 +65,21 @@ namespace MqCenCore
         public VIZOREdition Edition => _edition ?? (_edition = VIZOREdition.Load(this));
 
         /// <summary>
+        /// The configuration items (settings, scheduled tasks, import rules).
+        /// </summary>
+        public ConfigurationItemManager ConfigurationItems => Settings;
+
+        public const int WORKING_DAY_START_HOUR = 7;
+        public const int WORKING_DAY_END_HOUR = 19;
+
+        /// <summary>
+        /// Whether it is working time now (Monday to Friday, from WORKING_DAY_START_HOUR to
+        /// WORKING_DAY_END_HOUR), when the services keep their load on other systems low.
+        /// </summary>
+        public bool IsWorkingTime => DateTime.Now.DayOfWeek != DayOfWeek.Saturday && DateTime.Now.DayOfWeek != DayOfWeek.Sunday &&
+            DateTime.Now.Hour >= WORKING_DAY_START_HOUR && DateTime.Now.Hour < WORKING_DAY_END_HOUR;
+
+        /// <summary>
         /// The server's folder (see BRAVOVIOInstallationPaths.ServerFolder).
         /// </summary>
         public string ServerLocation => BRAVOVIOInstallationPaths.ServerFolder();

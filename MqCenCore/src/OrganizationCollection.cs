@@ -112,6 +112,10 @@ namespace MqCenCore
             {
                 values.Add(UserAccount.DtsFields.ExternalID, organization.ExternalID);
             }
+            if (!string.IsNullOrWhiteSpace(organization.ExternalID_PowerSchool))
+            {
+                values.Add(UserAccount.DtsFields.ExternalID_PowerSchool, organization.ExternalID_PowerSchool);
+            }
             int id = users.Records.Create(values);
             MqEventLog.LogInformation("Made the organization " + organization.Name + " (" + id + "): " + notes);
             return id;

@@ -29,14 +29,23 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The values as they are stored: a single choice field given a choice's name gets the
-        /// choice's ID.
+        /// The value that empties a field (stored as NULL).
+        /// </summary>
+        public const string NULL_VALUE = "<mqnull>";
+
+        /// <summary>
+        /// The values as they are stored: NULL_VALUE is NULL, a single choice field given a choice's
+        /// name gets the choice's ID.
         /// </summary>
         public static FieldValueCollection PrepareValues(VNProject project, FieldValueCollection values)
         {
             FieldValueCollection prepared = values.Clone();
             foreach (FieldValue value in prepared.List)
             {
+                if (value.Value as string == NULL_VALUE)
+                {
+                    value.Value = null;
+                }
                 Field field = project.Fields.GetField(value.ID);
                 if (field != null && field.DataType == DataType.SingleChoice && value.Value is string text)
                 {

@@ -46,14 +46,16 @@ namespace MqCenCore
 
         /// <summary>
         /// The IDs of the accounts meeting the condition (its values are @p0, @p1, ...), of the kinds
-        /// given: none, or AnyUser among them, takes every kind.
+        /// given: none, or AnyUser among them, takes every kind; an account without a kind has no
+        /// security group (Conflict_or_No_Security_Group).
         /// </summary>
         private int[] FindIDs(string condition, UserAccount.SecurityType[] types, params object[] values)
         {
             string sql = "SELECT [" + DtsRecordCollection.FLD_ID + "] FROM " + MqCenUtils.BracketString(Project.MainDataTable) + " WHERE " + condition;
             if (types != null && types.Length > 0 && !types.Contains(UserAccount.SecurityType.AnyUser))
             {
-                sql += " AND " + DtsRecordCollection.InParameters(Col(UserAccount.DtsFields.Security_Type), types.Length, values.Length);
+                sql += " AND (" + DtsRecordCollection.InParameters(Col(UserAccount.DtsFields.Security_Type), types.Length, values.Length) +
+                    (types.Contains(UserAccount.SecurityType.Conflict_or_No_Security_Group) ? " OR " + Col(UserAccount.DtsFields.Security_Type) + " IS NULL)" : ")");
                 values = values.Concat(types.Select(t => (object)(int)t)).ToArray();
             }
             return Project.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs(sql + " ORDER BY [" + DtsRecordCollection.FLD_ID + "]", values);

@@ -9,6 +9,14 @@ using MqUtilsNET;
 namespace MqCenCore
 {
     /// <summary>
+    /// Where an attachment's file is kept.
+    /// </summary>
+    public enum AttachmentSource
+    {
+        FileSystem = 1
+    }
+
+    /// <summary>
     /// A file attached to a record: a row of tblAttachments in the project's database (its
     /// CompositeID, the record's ID, the field, the category and the file's name), the file kept in
     /// the record's folder (see VNDtsAttachments.Folder). A file found in a folder (not stored) has
@@ -21,11 +29,6 @@ namespace MqCenCore
         public const int CATEGORY_FILE = 1;
         public const int CATEGORY_DISPLAY_PICTURE = 2;
         public const int CATEGORY_IMPORT_FILES = 3;
-
-        public enum AttachmentSource
-        {
-            FileSystem = 1
-        }
 
         public VNAttachment(VNProject project)
         {

@@ -85,10 +85,11 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Saves the location as a new one; its new ID.
+        /// Saves the location as a new one (named by its short name when it has no name); its new ID.
         /// </summary>
         public int Add()
         {
+            Name = Name == "" ? ShortName : Name;
             VNDataStore ds = DataStore(_session);
             ID = MqCenUtils.IfNullL(ds.ExecuteScalar("SELECT MAX([nID]) FROM [" + TBL_LOCATIONS + "]")) + 1;
             ds.ExecuteNonQuery("INSERT INTO [" + TBL_LOCATIONS + "] ([nID], [tName], [tShortName], [nLevel], [nParentID], [tCountry], [tCity], [nStatus]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)", -1,
@@ -113,11 +114,12 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The full name of the location with that ID.
+        /// The names from the country down to that level: 3, the schools' level, gives
+        /// USA/Boston/North High for the school and for a room in it.
         /// </summary>
-        public string ResolveFullName(int locationID)
+        public string ResolveFullName(int level)
         {
-            return new VNLocation(_session, locationID).ResolveFullName();
+            return string.Join("/", ResolveFullName().Split('/').Take(level));
         }
 
         /// <summary>

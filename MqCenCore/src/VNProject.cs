@@ -19,7 +19,7 @@ namespace MqCenCore
         /// </summary>
         public enum ProjTemplate
         {
-            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1, AssetTeacherDevice = 1,
+            Assets = 1, ASSETS = 1, ptAssets = 1, AssetsProj = 1, Resources = 1, TEMPL_VND_ASSETS_MAIN = 1, AssetTeacherDevice = 1, AssetsGOOGLE = 1, GoogleAssets = 1,
             Users = 2, User = 2, USER = 2, UserAccounts = 2,
             Configurations = 3, ConfigurationItems = 3, ConfigurationItem = 3,
             ImportConfigurationV2 = 3, ImportConfigurations = 3, IMPORT_RULES = 3,
@@ -29,8 +29,6 @@ namespace MqCenCore
             Connectors = 10,
             Oauth2Token = 11,
             CMActions = 12,
-            AssetsGOOGLE = 14,
-            GoogleAssets = 15,
             Transactions = 18,
             SWInventory = 19,
             People = 20,
@@ -83,6 +81,8 @@ namespace MqCenCore
         private FieldCollection _fields;
         private CMqProject _mqProject;
         private List<WebView> _webViews;
+        private DtsHistoryManager _historyManager;
+        private DefaultValuesGenerator _defaultValuesGenerator;
 
         public VNProject(MqCensusSessionCore session, VNDataRow row)
         {
@@ -120,6 +120,8 @@ namespace MqCenCore
         public DtsRecordCollection Records { get; }
         public ListLayoutCollection ListLayouts { get; }
         public VNQueryCollection Queries { get; }
+        public DtsHistoryManager HistoryManager => _historyManager ?? (_historyManager = new DtsHistoryManager(this));
+        public DefaultValuesGenerator DefaultValuesGenerator => _defaultValuesGenerator ?? (_defaultValuesGenerator = new DefaultValuesGenerator(this));
 
         /// <summary>
         /// The session's data stores, with the project's own database in its roles.

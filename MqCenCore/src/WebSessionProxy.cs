@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.Caching;
 using System.Web.SessionState;
+using CyneZo;
 using MqUtilsNET;
 
 namespace MqCenCore
@@ -17,6 +19,26 @@ namespace MqCenCore
     {
         public const string SESSION_VAR_VEC_SESSION = "VecSessionCore";
         private const string ITEM_SESSION = "MqCenCore.WebSessionProxy.Session";
+
+        /// <summary>
+        /// What a web part does when it starts: brings the databases up to the schema and sets the
+        /// licence database (LicConStr) from the session file that the service logon info file names.
+        /// </summary>
+        public static void StartProgram()
+        {
+            try
+            {
+                new ApplicationSetup().Setup(new SetupParams());
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                VNDataStore licDB = MqCensusSessionCore.ReadDataStores(logonInfo.CenSessionFile).Get(VNDataStore.DataStoreType.License);
+                GlobalVariables.Set(ViewSessionMgr.LIC_CON_STR, licDB?.ConnectionString ?? "");
+                MqEventLog.LogInformation(MqEventLog.Source + " started; licence database: " + (licDB?.DatabaseFullName ?? "none"));
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
 
         /// <summary>
         /// The request's session; null when its token is no valid logon or the session can't be opened.

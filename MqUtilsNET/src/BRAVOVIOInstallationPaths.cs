@@ -29,6 +29,14 @@ namespace MqUtilsNET
         }
 
         /// <summary>
+        /// The root folder of the web site that the web parts (/connect) are under.
+        /// </summary>
+        public static string DefaultVDRootFolder()
+        {
+            return Path.Combine(InstallationFolder(), "wwwroot");
+        }
+
+        /// <summary>
         /// The files attached to configuration items, a folder for each item's ID.
         /// </summary>
         public static string ConfigurationImportsFolder()

@@ -79,7 +79,7 @@ namespace MqUtilsNET
             return IfNullL(value) != 0;
         }
 
-        public static DateTime IfNullDate(object value)
+        public static DateTime IfNullDate(this object value)
         {
             switch (value)
             {
@@ -223,6 +223,21 @@ namespace MqUtilsNET
                 int index = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
                 return values != null && index < values.Length ? values[index] : m.Value;
             });
+        }
+
+        /// <summary>
+        /// Whether the recordset has a field (column) of that name, compared without case.
+        /// </summary>
+        public static bool FieldExistsInRec(this Recordset recordset, string fieldName)
+        {
+            foreach (Field field in recordset.Fields)
+            {
+                if (string.Equals(field.Name, fieldName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
     
         /// <summary>

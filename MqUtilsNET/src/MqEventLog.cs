@@ -92,6 +92,14 @@ namespace MqUtilsNET
             LogError(ex?.ToString(), level);
         }
 
+        /// <summary>
+        /// The error with what was being done when it happened.
+        /// </summary>
+        public static void LogError(Exception ex, string context)
+        {
+            LogError(context + ": " + ex);
+        }
+
         private static void Write(string kind, string message, EventLogLevel level, string file = null)
         {
             if (level > CurrentLogLevel)

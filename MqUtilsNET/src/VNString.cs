@@ -67,6 +67,24 @@ namespace MqUtilsNET
             return "'" + value.Replace("'", "''") + "'";
         }
 
+        /// <summary>
+        /// Surrounds the text with single quotes; with escapeQuotes the quotes inside it are doubled
+        /// as T-SQL needs, without they stay (as other query languages, Google's, want them).
+        /// </summary>
+        public static string SurroundSingleQuote(this string value, bool escapeQuotes)
+        {
+            return escapeQuotes ? SurroundSingleQuote(value) : value == null ? null : "'" + value + "'";
+        }
+
+        /// <summary>
+        /// The first length characters of the text (all of a shorter one); null gives "".
+        /// </summary>
+        public static string Left(string value, int length)
+        {
+            value = value ?? "";
+            return value.Length <= length ? value : value.Substring(0, length);
+        }
+
         public static string AddParentheses(string value)
         {
             return "(" + value + ")";

@@ -9,6 +9,7 @@ using MqCenCore;
 using MqCenX20;
 using MqUtilsNET;
 using Tests;
+using static Tests.TestServer;
 using Act = MqCenCore.VNAction.DtsFields;
 using Res = MqCenCore.Asset.DtsFields;
 using Usr = MqCenCore.UserAccount.DtsFields;
@@ -38,18 +39,6 @@ namespace MqHRITActionExec.Tests
             _assets = _session.Projects.GetResourcesProject();
             _actions = _session.Projects.Get(VNProject.ProjTemplate.Action);
             _helpDesk = _session.Projects.Get(VNProject.ProjTemplate.HelpDesk);
-        }
-
-        private static int Add(VNProject project, params object[] fieldsAndValues)
-        {
-            FieldValueCollection values = project.FieldValuesToSave();
-            for (int i = 0; i < fieldsAndValues.Length; i += 2)
-            {
-                values.Add((DeclaredDtsField)fieldsAndValues[i], fieldsAndValues[i + 1]);
-            }
-            int id = project.Records.Create(values);
-            Assert.IsTrue(id > 0);
-            return id;
         }
 
         private int NewAction(VNAction.ActionTypeEnum type, params object[] fieldsAndValues)

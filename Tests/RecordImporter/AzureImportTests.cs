@@ -47,8 +47,8 @@ namespace RecordImporter.Tests
             _users = _session.Projects.GetUsersProject();
             _assets = _session.Projects.GetResourcesProject();
             _config = _session.Projects.Get(VNProject.ProjTemplate.Configurations);
-            _laptop = ImportTests.Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
-            _rule = ImportTests.Add(_config, CI.Name, "Entra", CI.EntityType, (int)ImportRule.ImportEntityType.COMPUTER, CI.SourceType, (int)ImportRule.SourceSystemType.BRAVOVIO_CENSUS_WIN_10,
+            _laptop = TestServer.Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
+            _rule = TestServer.Add(_config, CI.Name, "Entra", CI.EntityType, (int)ImportRule.ImportEntityType.COMPUTER, CI.SourceType, (int)ImportRule.SourceSystemType.BRAVOVIO_CENSUS_WIN_10,
                 CI.Enabled, (int)YesNo.Values.Yes, CI.TenantID, "a1b2c3d4-0000-4000-8000-00000000e001", CI.ClientID, "client", CI.SecretKey, "secret");
             VNDataStore rules = _config.DataStore(VNDataStore.DataStoreType.Records);
             rules.ExecuteNonQuery("INSERT INTO [tblImp_MappingGroups] ([nID], [tExternalName], [tInternalName]) VALUES (@p0, 'Staff', 'Teachers')", -1, _rule);

@@ -11,6 +11,7 @@ using Microsoft.VisualStudio.TestTools.UnitTesting;
 using MqCenCore;
 using MqUtilsNET;
 using Tests;
+using static Tests.TestServer;
 using CI = MqCenCore.ConfigurationItem.DtsFields;
 using Res = MqCenCore.Asset.DtsFields;
 using Usr = MqCenCore.UserAccount.DtsFields;
@@ -38,18 +39,6 @@ namespace RecordImporter.Tests
             _users = _session.Projects.GetUsersProject();
             _assets = _session.Projects.GetResourcesProject();
             _config = _session.Projects.Get(VNProject.ProjTemplate.Configurations);
-        }
-
-        internal static int Add(VNProject project, params object[] fieldsAndValues)
-        {
-            FieldValueCollection values = project.FieldValuesToSave();
-            for (int i = 0; i < fieldsAndValues.Length; i += 2)
-            {
-                values.Add((DeclaredDtsField)fieldsAndValues[i], fieldsAndValues[i + 1]);
-            }
-            int id = project.Records.Create(values);
-            Assert.IsTrue(id > 0);
-            return id;
         }
 
         private int Rule(ImportRule.ImportEntityType entity, string uniqueFields = "")

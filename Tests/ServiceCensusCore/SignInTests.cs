@@ -17,7 +17,7 @@ using Microsoft.VisualStudio.TestTools.UnitTesting;
 using MqCenCore;
 using MqUtilsNET;
 using Newtonsoft.Json.Linq;
-using RecordImporter.Tests;
+using Tests;
 using ServiceCensusCore.Controllers;
 using CI = MqCenCore.ConfigurationItem.DtsFields;
 
@@ -106,7 +106,7 @@ namespace ServiceCensusCore.Tests
         public void MailboxTokenExchangeIsSavedOnItsRecordTest()
         {
             VNProject config = Configurations();
-            int mailbox = ImportTests.Add(config, CI.Name, "Help desk mailbox", CI.TenantID, TENANT, CI.MailClientID, "mail-client", CI.MailSecret, "mail-secret");
+            int mailbox = TestServer.Add(config, CI.Name, "Help desk mailbox", CI.TenantID, TENANT, CI.MailClientID, "mail-client", CI.MailSecret, "mail-secret");
             WebRequest.RegisterPrefix("https://login.microsoftonline.com/", new TokenEndpoint());
             TokenEndpoint.Answer = "{\"token_type\":\"Bearer\",\"expires_in\":3600,\"access_token\":\"mail-access\",\"refresh_token\":\"mail-refresh\"}";
 
@@ -160,7 +160,7 @@ namespace ServiceCensusCore.Tests
         public void SyncAllImportsTheUsersOfTheDueEntraRulesTest()
         {
             VNProject config = Configurations();
-            int rule = ImportTests.Add(config, CI.Name, "Entra", CI.EntityType, (int)ImportRule.ImportEntityType.COMPUTER, CI.SourceType, (int)ImportRule.SourceSystemType.BRAVOVIO_CENSUS_WIN_10,
+            int rule = TestServer.Add(config, CI.Name, "Entra", CI.EntityType, (int)ImportRule.ImportEntityType.COMPUTER, CI.SourceType, (int)ImportRule.SourceSystemType.BRAVOVIO_CENSUS_WIN_10,
                 CI.Enabled, (int)YesNo.Values.Yes, CI.TenantID, TENANT, CI.ClientID, "client", CI.SecretKey, "secret", CI.EntitiesToSynchronize, "2");
             config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingGroups] ([nID], [tExternalName], [tInternalName]) VALUES (@p0, 'Staff', 'Teachers')", -1, rule);
             // The token goes through Azure's default transport and Graph through the stand-in's shared HttpClient.

@@ -10,7 +10,7 @@ set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
 STATE="$HERE/state"
 # The remote hosts whose addresses the program names.
-HOSTS="login.microsoftonline.com graph.microsoft.com"
+HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com"
 MARK="# WebApiServer stand-in"
 
 unmap_hosts() {
@@ -29,7 +29,8 @@ setup)
             -keyout ca.key -out ca.crt
     fi
     openssl req -newkey rsa:2048 -nodes -subj "/CN=${HOSTS%% *}" -keyout server.key -out server.csr
-    printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\n' "$(printf 'DNS:%s,' $HOSTS | sed 's/,$//')" > server.ext
+    # localhost too: the addresses that rules and settings give (JAMF, PowerSchool, OneRoster) point there.
+    printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\n' "$(printf 'DNS:%s,' $HOSTS localhost | sed 's/,$//')" > server.ext
     openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 825 -extfile server.ext -out server.crt
     # Mono reads only the older PKCS#12 encryption.
     openssl pkcs12 -export -inkey server.key -in server.crt -passout pass: \

@@ -29,18 +29,7 @@ namespace ServiceCensusCore
         /// </summary>
         public static void StartProgram()
         {
-            try
-            {
-                new ApplicationSetup().Setup(new SetupParams());
-                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                VNDataStore licDB = MqCensusSessionCore.ReadDataStores(logonInfo.CenSessionFile).Get(VNDataStore.DataStoreType.License);
-                GlobalVariables.Set(ViewSessionMgr.LIC_CON_STR, licDB?.ConnectionString ?? "");
-                MqEventLog.LogInformation("ServiceCensusCore started; licence database: " + (licDB?.DatabaseFullName ?? "none"));
-            }
-            catch (Exception ex)
-            {
-                MqEventLog.LogError(ex);
-            }
+            WebSessionProxy.StartProgram();
         }
 
         public static void RegisterRoutes(RouteCollection routes)

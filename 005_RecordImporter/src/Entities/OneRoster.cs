@@ -180,6 +180,16 @@ namespace RecordImporter.Entities
             public string dateLastModified { get; set; }
         }
         /// <summary>
+        /// The answer of the token endpoint to the client-credentials grant; expires_in is in
+        /// seconds.
+        /// </summary>
+        public class OneRosterOAuth
+        {
+            public string access_token { get; set; }
+            public string expires_in { get; set; }
+        }
+
+        /// <summary>
         /// Lets a List property take either a JSON array or a lone object. A lone object becomes a
         /// one-item list.
         /// </summary>

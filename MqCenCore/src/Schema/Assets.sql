@@ -166,9 +166,41 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTab
     (31, 'AssetTypeFull', 'Asset Type (full)', 3, 'tblDts', 5, 'Name', '[nUsageType] = 2'),
     (32, 'Track_As', 'Track As', 1, NULL, NULL, NULL, NULL),
     (33, 'nRevision', 'Revision', 1, NULL, NULL, NULL, NULL),
-    (90, 'Location_Latitude', 'Latitude', 1, NULL, NULL, NULL, NULL),
+    (93, 'Location_Latitude', 'Latitude', 1, NULL, NULL, NULL, NULL),
     (34, 'Location_Longitude', 'Longitude', 1, NULL, NULL, NULL, NULL),
     (36, 'URL', 'URL', 0, NULL, NULL, NULL, NULL),
     (75, 'User_Confirmation', 'User Confirmation', 2, NULL, NULL, NULL, NULL),
     (76, 'UIDAcceptAsset', 'Acceptance Key', 0, NULL, NULL, NULL, NULL),
     (81, 'Asset_Class_ID', 'Asset Class', 1, NULL, NULL, NULL, NULL)
+GO
+-- The fields of the Google integration: the devices' organizational units (a text, with the units
+-- as choices in tblOrganizationalUnits), the device's own values and what its admins noted on it;
+-- the manufacturers and models met become choices of those fields.
+ALTER TABLE [tblDts] ADD
+    [Organizational_Unit] [nvarchar](255) NULL,
+    [Bios_Firmware_Version] [nvarchar](255) NULL,
+    [ActiveTimes] [nvarchar](MAX) NULL,
+    [Manufacturer_Discovery] [nvarchar](255) NULL,
+    [SerialNumber_Discovery] [nvarchar](255) NULL,
+    [System_Version] [nvarchar](255) NULL,
+    [IMEI_MEID] [nvarchar](255) NULL,
+    [AutoUpdatesExpirationDate] [datetime] NULL,
+    [ExternalAltID] [nvarchar](255) NULL,
+    [ExternalLocation] [nvarchar](255) NULL,
+    [ExternalUser] [nvarchar](255) NULL,
+    [NeedsAttention_NotSeenRecently] [int] NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [tCaption], [nDataType], [tChoiceTable], [nChoiceTableDSType]) VALUES
+    (56, 'Organizational_Unit', 'Organizational Unit', 0, 'tblOrganizationalUnits', 1),
+    (46, 'Bios_Firmware_Version', 'Firmware Version', 0, NULL, NULL),
+    (50, 'ActiveTimes', 'Active Times', 0, NULL, NULL),
+    (55, 'Manufacturer_Discovery', 'Discovered Manufacturer', 0, NULL, NULL),
+    (57, 'SerialNumber_Discovery', 'Discovered Serial Number', 0, NULL, NULL),
+    (59, 'System_Version', 'System Version', 0, NULL, NULL),
+    (60, 'IMEI_MEID', 'IMEI/MEID', 0, NULL, NULL),
+    (65, 'AutoUpdatesExpirationDate', 'Auto Updates Expiration', 2, NULL, NULL),
+    (66, 'ExternalAltID', 'External Asset ID', 0, NULL, NULL),
+    (67, 'ExternalLocation', 'External Location', 0, NULL, NULL),
+    (68, 'ExternalUser', 'External User', 0, NULL, NULL),
+    (72, 'NeedsAttention_NotSeenRecently', 'Not Seen Recently', 1, NULL, NULL)
+UPDATE [tblDtsFields] SET [tChoiceTable] = 'tblManufacturers', [nChoiceTableDSType] = 1 WHERE [nID] = 79
+UPDATE [tblDtsFields] SET [tChoiceTable] = 'tblModels', [nChoiceTableDSType] = 1 WHERE [nID] = 78

@@ -71,3 +71,54 @@ CREATE TABLE [tblLocations] (
     CONSTRAINT [PK_tblLocations] PRIMARY KEY ([nID])
 )
 INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES ('tblLocations', 1, 'Locations')
+GO
+-- The dashboard's widgets (MqDashBoard): the user control that shows each (tPath, such as
+-- ~/WidgetComponents/WidgetTotal.ascx), whether it is a template that takes the query, field and
+-- view of its row, and whether users may take it off; and each user's dashboard, the widgets of
+-- each column ("column1=1&column2=15,17&column3=").
+CREATE TABLE [tblDashBoardWidgets] (
+    [nID] [int] NOT NULL,
+    [tTitle] [nvarchar](255) NULL,
+    [tSubTitle] [nvarchar](255) NULL,
+    [tDescription] [nvarchar](1000) NULL,
+    [tPath] [varchar](255) NOT NULL,
+    [tLibraryImage] [varchar](255) NULL,
+    [bTemplateWidget] [bit] NULL,
+    [bOptional] [bit] NULL,
+    [nQueryID] [int] NULL,
+    [nSecondaryQueryID] [int] NULL,
+    [nFieldID] [int] NULL,
+    [nViewID] [int] NULL,
+    CONSTRAINT [PK_tblDashBoardWidgets] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblDashBoardPreferences] (
+    [tUserName] [nvarchar](255) NOT NULL,
+    [tSettings] [nvarchar](1000) NULL,
+    CONSTRAINT [PK_tblDashBoardPreferences] PRIMARY KEY ([tUserName])
+)
+)
+GO
+-- The organizational units of the Google tenants, the manufacturers and the models (each of its
+-- manufacturer) of the devices: the choices of the assets' fields of those names.
+CREATE TABLE [tblOrganizationalUnits] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [Last_Imported_Date] [datetime] NULL,
+    CONSTRAINT [PK_tblOrganizationalUnits] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblManufacturers] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    CONSTRAINT [PK_tblManufacturers] PRIMARY KEY ([nID])
+)
+GO
+CREATE TABLE [tblModels] (
+    [nID] [int] NOT NULL,
+    [tName] [nvarchar](255) NOT NULL,
+    [nDependentFieldID] [int] NULL,
+    CONSTRAINT [PK_tblModels] PRIMARY KEY ([nID])
+)
+INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption]) VALUES
+    ('tblOrganizationalUnits', 1, 'Organizational Units'), ('tblManufacturers', 1, 'Manufacturers'), ('tblModels', 1, 'Models')

@@ -151,3 +151,10 @@ CREATE TABLE [tblProperties] (
     [tValue] [nvarchar](MAX) NULL,
     CONSTRAINT [PK_tblProperties] PRIMARY KEY ([tName])
 )
+GO
+-- The values new records get for the fields they are made without (nType 1: the value tValue).
+CREATE TABLE [tblDtsFieldDefaultValues] (
+    [nFieldID] [int] NOT NULL,
+    [nType] [int] NOT NULL,
+    [tValue] [nvarchar](MAX) NULL
+)

@@ -12,12 +12,13 @@
 // A found file is answered with 200 and its text. Without one, a write (POST, PUT, PATCH, DELETE)
 // is answered with 204 and anything else with 404. Each write is recorded as
 // <data>/received/<number>-<METHOD>.http: its method and full address, its headers, a blank line
-// and its body.
+// and its body (uncompressed when the client sent it gzip-compressed).
 //
 // Usage: mono WebApiServer.exe <data folder> <server certificate .pfx without a password>
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
@@ -112,6 +113,8 @@ namespace WebApiServer
             string path = Uri.UnescapeDataString(mark < 0 ? target : target.Substring(0, mark)).Trim('/');
             string query = mark < 0 ? string.Empty : Uri.UnescapeDataString(target.Substring(mark + 1)).Replace("/", "%2F");
             bool write = method == "POST" || method == "PUT" || method == "PATCH" || method == "DELETE";
+            if (headers.TryGetValue("Content-Encoding", out string encoding) && encoding.Equals("gzip", StringComparison.OrdinalIgnoreCase))
+                body = Gunzip(body);
             if (write)
                 Record(method, method + " " + address + "\r\n" + string.Join("\r\n", lines.Skip(1)) + "\r\n\r\n", body);
 
@@ -248,6 +251,19 @@ namespace WebApiServer
                 read += count;
             }
             return body;
+        }
+
+        /// <summary>
+        /// A body the client compressed (Google's client libraries do), as it was before.
+        /// </summary>
+        private static byte[] Gunzip(byte[] body)
+        {
+            using (var unzipped = new MemoryStream())
+            {
+                using (var gzip = new GZipStream(new MemoryStream(body), CompressionMode.Decompress))
+                    gzip.CopyTo(unzipped);
+                return unzipped.ToArray();
+            }
         }
 
         private static void Respond(Stream stream, int status, string reason, byte[] body, string contentType = "application/json")

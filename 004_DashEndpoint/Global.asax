@@ -1,0 +1,1 @@
+<%@ Application Inherits="DashEndpoint.Global" Language="C#" %>
