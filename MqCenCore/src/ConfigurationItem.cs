@@ -48,6 +48,22 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// Kinds of configuration item (its Type).
+        /// </summary>
+        public enum ConfigurationType
+        {
+            GSuiteIntegration = ImportRule.SourceSystemType.GSuite
+        }
+
+        /// <summary>
+        /// The sources of configuration items (SourceType), as the import rules' sources.
+        /// </summary>
+        public enum SourceSystemType
+        {
+            GSuite = ImportRule.SourceSystemType.GSuite
+        }
+
+        /// <summary>
         /// IDs of the SyncCustomFields field's choices.
         /// </summary>
         public static class SyncCustomFieldsOptions

@@ -30,6 +30,16 @@ namespace MqUtilsNET
         }
 
         /// <summary>
+        /// The first label of a host with three or more ("acme" of acme.example.org); "" for a shorter
+        /// host or an IP address.
+        /// </summary>
+        public static string GetSubDomain(string host)
+        {
+            string[] labels = (host ?? "").Split('.');
+            return labels.Length < 3 || System.Net.IPAddress.TryParse(host, out _) ? "" : labels[0];
+        }
+
+        /// <summary>
         /// The two parts joined by one slash: Combine("https://host/connect/", "/MSAuth") gives
         /// https://host/connect/MSAuth.
         /// </summary>

@@ -61,9 +61,21 @@ namespace MqUtilsNET
         /// </summary>
         public bool RunWithFileArgument(string filePath)
         {
+            return Start("/task:" + TaskID + " /file:\"" + filePath + "\"" + (Debug ? " /debug" : ""));
+        }
+
+        /// <summary>
+        /// Starts the program for its task alone: VNConfig.exe /task:&lt;TaskID&gt; [/debug].
+        /// </summary>
+        public bool Run()
+        {
+            return Start("/task:" + TaskID + (Debug ? " /debug" : ""));
+        }
+
+        private bool Start(string arguments)
+        {
             try
             {
-                string arguments = "/task:" + TaskID + " /file:\"" + filePath + "\"" + (Debug ? " /debug" : "");
                 MqEventLog.LogInformation("Starting " + _exePath + " " + arguments);
                 return Process.Start(new ProcessStartInfo(_exePath, arguments) { UseShellExecute = false }) != null;
             }

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,8 +25,8 @@ using CI = MqCenCore.ConfigurationItem.DtsFields;
 namespace ServiceCensusCore.Tests
 {
     /// <summary>
-    /// The sign-ins, the mailbox and application tokens and the Entra sync of the web API, with Entra ID
-    /// and Graph answered in memory by the test.
+    /// The sign-ins, the mailbox tokens and the Entra sync of the web API, with Entra ID and Graph
+    /// answered in memory by the test.
     /// </summary>
     public partial class WebApiTests
     {
@@ -135,6 +136,35 @@ namespace ServiceCensusCore.Tests
             string token = call.Cookies[SecurityToken.COOKIE_NAME].Value;
             Assert.AreEqual("ann.archer@example.org", Store("Licenses_mdb").ExecuteScalar("SELECT [tLogonName] FROM [tblLogon] WHERE [tToken] = @p0", token));
             Assert.AreEqual(401, MvcCall.Run(new MSAuthController(), "GetIdentity").Status, "no sign-in");
+        }
+
+        private static string Base64Url(byte[] bytes)
+        {
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        [TestMethod()]
+        public void GoogleLogOnRefusesATokenForAnotherAudienceTest()
+        {
+            VNProject config = Configurations();
+            Store("MqDef").ExecuteNonQuery("INSERT INTO [tblSettings] ([tName], [tValue]) VALUES ('GSuiteIntegration', '1')");
+            TestServer.Add(config, CI.Name, "Google users", CI.EntityType, (int)ImportRule.ImportEntityType.Users, CI.SourceType, (int)ImportRule.SourceSystemType.GSuite,
+                CI.Enabled, (int)YesNo.Values.Yes, CI.SyncUsers, (int)YesNo.Values.Yes, CI.ClientID, "our-client");
+            MvcApplication.StartProgram();
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string signed = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\"}")) + "." + Base64Url(Encoding.UTF8.GetBytes(
+                "{\"iss\":\"https://accounts.google.com\",\"aud\":\"other-client\",\"sub\":\"1\",\"email\":\"ann@example.org\",\"iat\":" + now + ",\"exp\":" + (now + 3600) + "}"));
+            using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048))
+            {
+                signed += "." + Base64Url(key.SignData(Encoding.ASCII.GetBytes(signed), CryptoConfig.MapNameToOID("SHA256")));
+            }
+
+            MvcCall call = MvcCall.Run(new GSuiteController(), "Logon", "POST", query: "credential=" + signed);
+
+            Assert.AreEqual("http://localhost/connect/", call.Location, "back to the log-on page");
+            Assert.IsNull(call.Cookies[SecurityToken.COOKIE_NAME]);
+            Assert.AreEqual(0, MqCenUtils.IfNullL(Store("Licenses_mdb").ExecuteScalar("SELECT COUNT(*) FROM [tblLogon]")));
+            StringAssert.Contains(File.ReadAllText(MqEventLog.LogFile), "JWT contains untrusted 'aud' claim", "refused for its audience");
         }
 
         /// <summary>

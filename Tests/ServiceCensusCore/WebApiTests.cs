@@ -117,5 +117,19 @@ namespace ServiceCensusCore.Tests
             Assert.AreEqual("True", MvcCall.Run(new InTouchController(), "Update", "POST", json: "{\"chargeUpdates\":[{\"fineId\":1,\"amountPaid\":10,\"reference\":\"R1\"}]}", user: caller).Body);
             Assert.AreEqual(2.5m, MqCenUtils.IfNullCurrency(Store("MqFines").ExecuteScalar("SELECT [Balance] FROM [tblDts] WHERE [nID] = 1")));
         }
+
+        [TestMethod()]
+        public void SystemQueryShowsTheMailQueuesTest()
+        {
+            Store("MqAssets").ExecuteNonQuery("INSERT INTO [tblMailQueue] ([nID], [tRecipients], [tSubject]) VALUES (1, 'ann@example.org', 'Your laptop <A-5> is ready')");
+            string token = LogOn("ann");
+
+            string queues = MvcCall.Run(new VNConfigController(), "RunSystemQuery", query: "queryName=MailQueue&secKey=%3CSYSTEM_QUERY_KEY%3E", token: token).Body;
+
+            StringAssert.Contains(queues, "<hr>Mails to send for Assets<table><tr><th>nID</th>");
+            StringAssert.Contains(queues, "<td>ann@example.org</td><td></td><td>Your laptop &lt;A-5&gt; is ready</td>");
+            Assert.AreEqual("", MvcCall.Run(new VNConfigController(), "RunSystemQuery", query: "queryName=MailQueue&secKey=guess", token: token).Body);
+            StringAssert.StartsWith(MvcCall.Run(new VNConfigController(), "RunTask", id: "1", token: token).Body, "Google:\n", "the health checks, run here without the configuration program");
+        }
     }
 }

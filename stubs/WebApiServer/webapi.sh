@@ -10,7 +10,7 @@ set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
 STATE="$HERE/state"
 # The remote hosts whose addresses the program names.
-HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com"
+HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com accounts.google.com"
 MARK="# WebApiServer stand-in"
 
 unmap_hosts() {

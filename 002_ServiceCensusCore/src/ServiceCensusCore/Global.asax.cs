@@ -1,4 +1,5 @@
 using System;
+using GSuiteAPI;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -25,11 +26,18 @@ namespace ServiceCensusCore
 
         /// <summary>
         /// Brings the databases up to the schema and sets the licence database (LicConStr) from the
-        /// session file that the service logon info file names.
+        /// session file that the service logon info file names; then the Google sign-in's client IDs.
         /// </summary>
         public static void StartProgram()
         {
             WebSessionProxy.StartProgram();
+            VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, LogonInfo.TRUSTED_CODE))
+            {
+                new GSuiteClient(session).ConfigureAuthentication();
+                session.CloseSession();
+            }
         }
 
         public static void RegisterRoutes(RouteCollection routes)

@@ -32,7 +32,7 @@ namespace ServiceCensusCore.Controllers
         public const string USER_NAME_PARAMETER = "UserName";
         const string MICROSOFT_LOGIN = "https://login.microsoftonline.com/{0}/oauth2/v2.0/";
         const string API_SECRET = "YOUR_API_SECRET";
-        private static bool ExchangeCodeForToken(string uri,string body, Chilkat.JsonObject jsonToken)
+        internal static bool ExchangeCodeForToken(string uri,string body, Chilkat.JsonObject jsonToken)
         {
             bool retval = false;
             try
