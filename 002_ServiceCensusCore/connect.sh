@@ -47,6 +47,11 @@ http {
 CONF
     nohup fastcgi-mono-server4 /applications=$APP_PATH:"$HERE"/ /socket=tcp:127.0.0.1:"$FASTCGI_PORT" > "$STATE/logs/fastcgi.log" 2>&1 &
     echo $! > "$STATE/fastcgi.pid"
+    # The FastCGI server takes a few seconds to listen; nginx answers 502 until it does.
+    for _ in $(seq 50); do
+        (echo > /dev/tcp/127.0.0.1/"$FASTCGI_PORT") 2> /dev/null && break
+        sleep 0.2
+    done
     nginx -p "$STATE" -c "$STATE/nginx.conf"
     echo "Serving http://127.0.0.1:$PORT$APP_PATH/ (logs in $STATE/logs)"
     ;;
@@ -55,7 +60,10 @@ stop)
         nginx -p "$STATE" -c "$STATE/nginx.conf" -s stop || true
     fi
     if [ -f "$STATE/fastcgi.pid" ]; then
-        kill "$(cat "$STATE/fastcgi.pid")" 2>/dev/null || true
+        PID="$(cat "$STATE/fastcgi.pid")"
+        kill "$PID" 2>/dev/null || true
+        # Wait until it has ended, so that a start right after finds its port free.
+        for _ in $(seq 50); do kill -0 "$PID" 2> /dev/null || break; sleep 0.2; done
         rm -f "$STATE/fastcgi.pid"
     fi
     ;;

@@ -55,7 +55,10 @@ start)
     ;;
 stop)
     if [ -f "$STATE/server.pid" ]; then
-        kill "$(cat "$STATE/server.pid")" 2> /dev/null || true
+        PID="$(cat "$STATE/server.pid")"
+        kill "$PID" 2> /dev/null || true
+        # Wait until it has ended, so that a start right after finds port 443 free.
+        for _ in $(seq 50); do kill -0 "$PID" 2> /dev/null || break; sleep 0.2; done
         rm "$STATE/server.pid"
     fi
     mkdir -p "$STATE"
