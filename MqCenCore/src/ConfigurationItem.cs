@@ -38,6 +38,32 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The sign-in services of a mail service's OAuth2 authorization (its SourceType): the import
+        /// sources of Entra ID and Google.
+        /// </summary>
+        public static class ConfigSource
+        {
+            public const int SSO_AZURE = (int)ImportRule.SourceSystemType.BRAVOVIO_CENSUS_WIN_10;
+            public const int SSO_GSUITE = (int)ImportRule.SourceSystemType.GSuite;
+        }
+
+        /// <summary>
+        /// Kinds of configuration item (its Type).
+        /// </summary>
+        public enum ConfigurationType
+        {
+            GSuiteIntegration = ImportRule.SourceSystemType.GSuite
+        }
+
+        /// <summary>
+        /// The sources of configuration items (SourceType), as the import rules' sources.
+        /// </summary>
+        public enum SourceSystemType
+        {
+            GSuite = ImportRule.SourceSystemType.GSuite
+        }
+
+        /// <summary>
         /// IDs of the SyncCustomFields field's choices.
         /// </summary>
         public static class SyncCustomFieldsOptions

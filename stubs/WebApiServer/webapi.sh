@@ -10,7 +10,7 @@ set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
 STATE="$HERE/state"
 # The remote hosts whose addresses the program names.
-HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com"
+HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com accounts.google.com"
 MARK="# WebApiServer stand-in"
 
 unmap_hosts() {
@@ -55,7 +55,10 @@ start)
     ;;
 stop)
     if [ -f "$STATE/server.pid" ]; then
-        kill "$(cat "$STATE/server.pid")" 2> /dev/null || true
+        PID="$(cat "$STATE/server.pid")"
+        kill "$PID" 2> /dev/null || true
+        # Wait until it has ended, so that a start right after finds port 443 free.
+        for _ in $(seq 50); do kill -0 "$PID" 2> /dev/null || break; sleep 0.2; done
         rm "$STATE/server.pid"
     fi
     mkdir -p "$STATE"

@@ -32,7 +32,7 @@ namespace ServiceCensusCore.Controllers
         public const string USER_NAME_PARAMETER = "UserName";
         const string MICROSOFT_LOGIN = "https://login.microsoftonline.com/{0}/oauth2/v2.0/";
         const string API_SECRET = "YOUR_API_SECRET";
-        private static bool ExchangeCodeForToken(string uri,string body, Chilkat.JsonObject jsonToken)
+        internal static bool ExchangeCodeForToken(string uri,string body, Chilkat.JsonObject jsonToken)
         {
             bool retval = false;
             try
@@ -113,7 +113,7 @@ namespace ServiceCensusCore.Controllers
         public async Task<ActionResult> SyncAll()
         {
             StandardResponse responseResult = await Sync();
-            return Json(responseResult);
+            return Json(responseResult, JsonRequestBehavior.AllowGet);
           
         }
         public RedirectResult GetIdentity()
@@ -160,7 +160,7 @@ namespace ServiceCensusCore.Controllers
             bool retval = false;
             try
             {
-                int iEnabled =  MqCenUtils.IfNullL(GlobalVariables.Variables[ConfigurationItemManager.Setting.EnginePropertyAzureAutEnabled.ToString()]);
+                int iEnabled =  MqCenUtils.IfNullL(GlobalVariables.Variables[ConfigurationItemManager.Setting.MSAZURE_ENABLE.ToString()]);
                 MqEventLog.LogInformation("MSAuthController.IsEnabled Getting Azure Auth enabled:" + iEnabled);
                 retval = iEnabled == 1 ? true : false;
             }
