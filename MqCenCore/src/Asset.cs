@@ -204,6 +204,18 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Top_Console_User = new DeclaredDtsField(87, "Top_Console_User");
             public static readonly DeclaredDtsField LastActiveTime = new DeclaredDtsField(88, "LastActiveTime");
             public static readonly DeclaredDtsField LogonsInformation = new DeclaredDtsField(89, "LogonsInformation");
+            // What assets cost and are worth: an asset type's price, cost, warranty and depreciation
+            // periods (months) and the totals of its assets; an asset's price, purchase date,
+            // warranty end and current value.
+            public static readonly DeclaredDtsField Price = new DeclaredDtsField(100, "Price");
+            public static readonly DeclaredDtsField Cost = new DeclaredDtsField(101, "Cost");
+            public static readonly DeclaredDtsField Warranty_Period = new DeclaredDtsField(102, "Warranty_Period");
+            public static readonly DeclaredDtsField Depreciation_Period = new DeclaredDtsField(103, "Depreciation_Period");
+            public static readonly DeclaredDtsField Total_Assets = new DeclaredDtsField(104, "Total_Assets");
+            public static readonly DeclaredDtsField Total_Cost = new DeclaredDtsField(105, "Total_Cost");
+            public static readonly DeclaredDtsField Purchase_Date = new DeclaredDtsField(106, "Purchase_Date");
+            public static readonly DeclaredDtsField Warranty_Expiry_Date = new DeclaredDtsField(107, "Warranty_Expiry_Date");
+            public static readonly DeclaredDtsField Current_Value = new DeclaredDtsField(108, "Current_Value");
         }
 
         private DtsRecord _record;

@@ -69,15 +69,11 @@ namespace MqCenCore
         /// </summary>
         public ConfigurationItemManager ConfigurationItems => Settings;
 
-        public const int WORKING_DAY_START_HOUR = 7;
-        public const int WORKING_DAY_END_HOUR = 19;
-
         /// <summary>
-        /// Whether it is working time now (Monday to Friday, from WORKING_DAY_START_HOUR to
-        /// WORKING_DAY_END_HOUR), when the services keep their load on other systems low.
+        /// Whether it is now within the working hours of maintenance (WorkingHours.Maintenance), when
+        /// the services leave the heavier work for later and keep their load on other systems low.
         /// </summary>
-        public bool IsWorkingTime => DateTime.Now.DayOfWeek != DayOfWeek.Saturday && DateTime.Now.DayOfWeek != DayOfWeek.Sunday &&
-            DateTime.Now.Hour >= WORKING_DAY_START_HOUR && DateTime.Now.Hour < WORKING_DAY_END_HOUR;
+        public bool IsWorkingTime => new WorkingHours(WorkingHours.Type.Maintenance).IsNowWorkingTime();
 
         /// <summary>
         /// The server's folder (see BRAVOVIOInstallationPaths.ServerFolder).

@@ -158,3 +158,6 @@ CREATE TABLE [tblDtsFieldDefaultValues] (
     [nType] [int] NOT NULL,
     [tValue] [nvarchar](MAX) NULL
 )
+GO
+-- The mark of the sample records an installation comes with (1), which SampleData removes.
+ALTER TABLE [tblDts] ADD [SampleData] [int] NULL
