@@ -6,7 +6,7 @@ namespace MqCenCore
 {
     /// <summary>
     /// The hours in which people work with the program, when background work of a kind goes slower so
-    /// as not to load it: Monday to Friday, from the first hour to the last that the application
+    /// as not to load it: each day, from the first hour to the last that the application
     /// setting "WorkingHours.{kind}" gives as "from-to" ("8-18", its default, is 8:00 to 18:00); a
     /// setting without two hours, such as an empty one, gives no working hours.
     /// </summary>
@@ -36,7 +36,7 @@ namespace MqCenCore
         public bool IsNowWorkingTime()
         {
             DateTime now = DateTime.Now;
-            return now.DayOfWeek != DayOfWeek.Saturday && now.DayOfWeek != DayOfWeek.Sunday && now.Hour >= _from && now.Hour < _to;
+            return now.Hour >= _from && now.Hour < _to;
         }
     }
 }

@@ -175,10 +175,6 @@ namespace RalmeVik.Tests
         [TestMethod()]
         public void InsideWorkingTimeTheOutsideOnlyStepsDontRunTest()
         {
-            if (DateTime.Today.DayOfWeek == DayOfWeek.Saturday || DateTime.Today.DayOfWeek == DayOfWeek.Sunday)
-            {
-                Assert.Inconclusive("Working hours are Monday to Friday: there is no working time today.");
-            }
             int laptopType = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType, Res.Price, 1000m, Res.Depreciation_Period, 10);
             int laptop = Add(_assets, Res.Name, "Laptop 1", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.AssetType, laptopType, Res.Price, 1000m, Res.Purchase_Date, DateTime.Today.AddMonths(-5));
             int sample = Add(_assets, Res.Name, "Sample laptop", Res.UsageType, (int)Asset.UsageEnum.Asset);
