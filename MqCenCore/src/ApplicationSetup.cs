@@ -34,7 +34,6 @@ namespace MqCenCore
             [VNProject.ProjTemplate.CMActions] = "ChangeRequests.sql",
             [VNProject.ProjTemplate.Transactions] = "Transactions.sql",
             [VNProject.ProjTemplate.SWInventory] = "SWInventory.sql",
-            [VNProject.ProjTemplate.Oauth2Token] = "ConfigurationItems.sql",
             [VNProject.ProjTemplate.ConfigurationSetup] = "ConfigurationItems.sql"
         };
 

@@ -33,7 +33,7 @@ namespace RalmeVik.Tests
         {
             _server = NewFolder();
             _session = OpenSession(_server, "(1, 'Users', 2, 'MqUsers', 'tblUser'), (2, 'Assets', 1, 'MqAssets', NULL), (3, 'Configurations', 3, 'MqConfig', NULL), " +
-                "(4, 'Help desk', 4, 'MqHelpDesk', NULL), (5, 'Actions', 5, 'MqActions', NULL), (6, 'Connectors', 11, 'MqConnectors', NULL), (7, 'Fines', 18, 'MqFines', NULL), " +
+                "(4, 'Help desk', 4, 'MqHelpDesk', NULL), (5, 'Actions', 5, 'MqActions', NULL), (7, 'Fines', 18, 'MqFines', NULL), " +
                 "(8, 'Software', 19, 'MqSoftware', NULL)");
             WriteLogonInfo(_server, true, true);
             ApplicationSetup.ApplyScript(Licences, "Licenses.sql");

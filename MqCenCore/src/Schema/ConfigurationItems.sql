@@ -1,4 +1,4 @@
--- A project of configuration items of the mail service (templates Oauth2Token and ConfigurationSetup):
+-- A project of configuration items of the mail service (template ConfigurationSetup):
 -- the fields it reads and writes (ConfigurationItem.DtsFields): OAuth2 tokens, the HTTP proxy, the
 -- counts of a run.
 ALTER TABLE [tblDts] ADD
@@ -39,18 +39,3 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
     (73, 'Port', 1),
     (74, 'Username', 0),
     (75, 'Password', 0)
-GO
--- The task service's scheduled tasks kept here (template Connectors, the same as Oauth2Token): the
--- connectors' imports and the tasks it runs every so often (see ScheduledTask).
-ALTER TABLE [tblDts] ADD
-    [Enabled] [int] NULL,
-    [Interval] [int] NULL,
-    [IntervalUnits] [int] NULL,
-    [RunNow] [int] NULL,
-    [UseLocalConnector] [int] NULL
-INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
-    (7, 'Enabled', 1),
-    (8, 'Interval', 1),
-    (9, 'IntervalUnits', 1),
-    (70, 'RunNow', 1),
-    (54, 'UseLocalConnector', 1)

@@ -141,6 +141,18 @@ INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
     (69, 'Domain', 0),
     (70, 'RunNow', 1)
 GO
+-- An HTTP proxy item (with Domain): its user name and password are the columns UserName and PassWord.
+ALTER TABLE [tblDts] ADD
+    [Method] [nvarchar](255) NULL,
+    [HostName] [nvarchar](255) NULL,
+    [Port] [int] NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
+    (71, 'Method', 0),
+    (72, 'HostName', 0),
+    (73, 'Port', 1),
+    (74, 'Username', 0),
+    (75, 'Password', 0)
+GO
 CREATE TABLE [tblImp_MappingField] (
     [nMappingID] [int] NOT NULL,
     [nID] [int] NOT NULL,
