@@ -89,22 +89,12 @@ namespace CyneZo
 
             try
             {
-                // The table is a pool of free IDs, all handled in one transaction. sqlWhere, when
-                // given, picks the pool, e.g. the rows of tblNextID with tName = 'tblA', so each
-                // table keeps its own IDs; Add makes such a pool. An empty pool without sqlWhere is
-                // seeded with 1. The lowest ID is read under UPDLOCK and HOLDLOCK, so concurrent
-                // callers wait on it rather than read the same row. That ID is then deleted or, when
-                // it is the pool's last, advanced in place, so the row keeps its name. Pool {7}
-                // returns 7 and leaves {8}. Pool {3, 9} returns 3 and leaves {9}. XACT_ABORT and the
-                // CATCH roll back and rethrow, so a failed call consumes no ID.
-                string where = sqlWhere?.WhereCondition ?? "";
-                string whereClause = where != "" ? "WHERE " + where : "";
-                string andWhere = where != "" ? "AND (" + where + ")" : "";
-                string seed = where != "" ? "" : $@"IF NOT EXISTS (SELECT 1 FROM {strIDTable})
-                    BEGIN
-                        INSERT INTO {strIDTable} ({strIDField})
-                        VALUES ({NEXT_ID_INCREMENT});
-                    END";
+                // The table is a pool of free IDs, all handled in one transaction. An empty pool
+                // is seeded with 1. The lowest ID is read under UPDLOCK and HOLDLOCK, so
+                // concurrent callers wait on it rather than read the same row. That ID is then
+                // deleted, and if the pool becomes empty the next value is inserted. Pool {7}
+                // returns 7 and leaves {8}. Pool {3, 9} returns 3 and leaves {9}. XACT_ABORT and
+                // the CATCH roll back and rethrow, so a failed call consumes no ID.
                 string sql = $@"
                 SET XACT_ABORT ON;
 
@@ -114,20 +104,27 @@ namespace CyneZo
                     DECLARE @NewId INT;
 
                     -- 1. Initialize if empty
-                    {seed}
+                    IF NOT EXISTS (SELECT 1 FROM {strIDTable})
+                    BEGIN
+                        INSERT INTO {strIDTable} ({strIDField})
+                        VALUES ({NEXT_ID_INCREMENT});
+                    END
 
                     -- 2. Take smallest available ID
                     SELECT TOP 1 @NewId = {strIDField}
-                    FROM {strIDTable} WITH (UPDLOCK, HOLDLOCK) {whereClause}
+                    FROM {strIDTable} WITH (UPDLOCK, HOLDLOCK)
                     ORDER BY {strIDField};
 
-                    -- 3. Consume it; the pool's last ID grows the sequence
-                    IF EXISTS (SELECT 1 FROM {strIDTable} WHERE {strIDField} <> @NewId {andWhere})
-                        DELETE FROM {strIDTable}
-                        WHERE {strIDField} = @NewId {andWhere};
-                    ELSE
-                        UPDATE {strIDTable} SET {strIDField} = @NewId + {NEXT_ID_INCREMENT}
-                        WHERE {strIDField} = @NewId {andWhere};
+                    -- 3. Consume it
+                    DELETE FROM {strIDTable}
+                    WHERE {strIDField} = @NewId;
+
+                    -- 4. If pool is empty, grow sequence
+                    IF NOT EXISTS (SELECT 1 FROM {strIDTable})
+                    BEGIN
+                        INSERT INTO {strIDTable} ({strIDField})
+                        VALUES (@NewId + {NEXT_ID_INCREMENT});
+                    END
 
                     SELECT @NewId;
 

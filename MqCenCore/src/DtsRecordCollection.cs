@@ -9,7 +9,7 @@ namespace MqCenCore
 {
     /// <summary>
     /// The records of a project: rows of its main table, one column for each field, keyed by nID. New
-    /// records take their IDs from the table's pool in tblNextID of the project's database (see
+    /// records take their IDs from the pool in tblNextID of the project's database (see
     /// IDGenerator).
     /// </summary>
     public partial class DtsRecordCollection

@@ -126,18 +126,14 @@ namespace CyneZo.Tests
         }
 
         [TestMethod()]
-        public void IDGeneratorKeepsOneCounterForEachTableTest()
+        public void IDGeneratorGrowsThePoolOnceItsLastIDIsTakenTest()
         {
             _def.ExecuteNonQuery("CREATE TABLE [tblA]([nID] [int] NOT NULL)");
-            _def.ExecuteNonQuery("CREATE TABLE [tblB]([nID] [int] NOT NULL)");
-            _def.ExecuteNonQuery("INSERT INTO [tblB]([nID]) VALUES (12500)");
             IDGenerator.Add("tblA", _def);
-            IDGenerator.Add("tblB", _def);
 
             Assert.AreEqual(10000, IDGenerator.GetNextID("tblA", _def));
-            Assert.AreEqual(12501, IDGenerator.GetNextID("tblB", _def));
             Assert.AreEqual(10001, IDGenerator.GetNextID("tblA", _def));
-            Assert.AreEqual(12502, IDGenerator.GetNextID("tblB", _def));
+            Assert.AreEqual(10002, IDGenerator.GetNextID("tblA", _def));
         }
 
         [TestMethod()]

@@ -38,7 +38,7 @@ INSERT INTO [tblDtsFieldValueTables] ([tSourceTableName], [nDSType], [tCaption])
     ('tblDts', 5, 'Records')
 GO
 CREATE TABLE [tblNextID] (
-    [tName] [varchar](255) NOT NULL,
+    [tName] [varchar](255) NULL,
     [nID] [int] NOT NULL
 )
 GO

@@ -24,8 +24,9 @@ CREATE TABLE [tblDts] (
     CONSTRAINT [PK_tblDts] PRIMARY KEY ([nID])
 )
 GO
+-- The pool of record IDs (see IDGenerator): the row it adds when the pool runs out has no name.
 CREATE TABLE [tblNextID] (
-    [tName] [varchar](255) NOT NULL,
+    [tName] [varchar](255) NULL,
     [nID] [int] NOT NULL
 )
 GO
