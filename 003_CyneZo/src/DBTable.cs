@@ -21,8 +21,6 @@ namespace CyneZo
             _tableName = tableName;
         }
 
-        public string Name => _tableName;
-
         private string Bracketed => MqCenUtils.BracketString(_tableName);
 
         private static string AndWhere(string where)

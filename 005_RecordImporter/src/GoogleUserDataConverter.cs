@@ -699,11 +699,6 @@ namespace RecordImporter
         /// </summary>
         public FieldValueCollection AdditionalFieldValues { get; set; }
 
-        /// <summary>
-        /// The users of a page that GoogleConnector asks for.
-        /// </summary>
-        public int PageSize => 100;
-
         public bool BeforeStartImport(ImportProcess<User, UserAccountBase, object> importProcess)
         {
             _page = null;

@@ -19,8 +19,6 @@ namespace RecordImporter
         /// </summary>
         FieldValueCollection AdditionalFieldValues { get; }
 
-        int PageSize { get; }
-
         bool FillSpecificData(S sourceObj, T targetObject);
 
         /// <summary>

@@ -86,8 +86,6 @@ namespace MqCenCore
                 _asset = asset;
             }
 
-            public List<string> Values => new MultiChoiceValues(_asset.Get(Asset.DtsFields.RecentUsers)).Values;
-
             public void Add(string user)
             {
                 MultiChoiceValues users = new MultiChoiceValues(_asset.Get(Asset.DtsFields.RecentUsers));

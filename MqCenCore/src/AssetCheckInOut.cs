@@ -89,18 +89,6 @@ namespace MqCenCore
         }
 
         public DtsRecord Record { get; }
-
-        public int[] GetContentIDs()
-        {
-            return Record.Project.Records.GetIDs(ContentCondition());
-        }
-
-        private SQLStatementBuilder ContentCondition()
-        {
-            SQLStatementBuilder where = new SQLStatementBuilder();
-            where.AddEqualCondition(Asset.DtsFields.CartContainer, Record.ID);
-            return where;
-        }
     }
 
     public static class CuratorTemplate

@@ -54,7 +54,6 @@ namespace MqCenCore
             MqActionsMode,
             MqEmploymentStatusMode,
             GSuiteIntegration,
-            EnginePropertyAzureAutEnabled,
             MSAZURE_ENABLE,
             /// <summary>The address users reach the program at, such as https://assets.example.org.</summary>
             PublicURL

@@ -21,17 +21,6 @@ namespace MqCenCore
             _record = record;
             _field = field;
         }
-
-        /// <summary>
-        /// The sub-records' IDs; none when the project has no such field in a table of its own.
-        /// </summary>
-        public int[] GetIDs()
-        {
-            Field field = _record.Project.Fields.GetField(_field);
-            return field == null || field.Table == _record.Project.MainDataTable ? new int[0]
-                : _record.Project.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM " + MqCenUtils.BracketString(field.Table) +
-                    " WHERE [" + FLD_PARENT_ID + "] = @p0 ORDER BY [nID]", _record.ID);
-        }
     }
 
     /// <summary>

@@ -11,10 +11,6 @@ namespace MqUtilsNET
     /// </summary>
     public class MqException : Exception
     {
-        public MqException(string message) : base(message)
-        {
-        }
-
         public MqException(string message, Exception innerException) : base(message, innerException)
         {
         }
