@@ -103,7 +103,10 @@ namespace MqCenCore
             SaveToken(accessToken, refreshToken, record, null);
         }
 
-        private static void SaveToken(string accessToken, string refreshToken, DtsRecord record, DateTime? expires)
+        /// <summary>
+        /// Stores the tokens and their expiry in the record; false when it was not saved.
+        /// </summary>
+        public static bool SaveToken(string accessToken, string refreshToken, DtsRecord record, DateTime? expires)
         {
             FieldValueCollection values = record.FieldValuesToSave();
             values.Add(Fields.AccessToken, accessToken);
@@ -112,7 +115,7 @@ namespace MqCenCore
             {
                 values.Add(Fields.ExpirationDate, expires.Value);
             }
-            record.Update(values);
+            return record.Update(values);
         }
 
         /// <summary>

@@ -64,16 +64,10 @@ namespace ServiceCensusCore.Controllers
                 string body = "client_id=" + WebUtility.UrlEncode(service.GetValueS(Fields.MailClientID)) + "&client_secret=" + WebUtility.UrlEncode(service.GetValueS(Fields.MailSecret)) +
                     "&code=" + WebUtility.UrlEncode(code) + "&grant_type=authorization_code&redirect_uri=" + WebUtility.UrlEncode(session.PublicURL() + "GSuite/mail_step2/");
                 Chilkat.JsonObject token = new Chilkat.JsonObject();
-                if (MSAuthController.ExchangeCodeForToken(service.GetValueS(Fields.TokenEnd), body, token))
+                if (MSAuthController.ExchangeCodeForToken(service.GetValueS(Fields.TokenEnd), body, token) &&
+                    Oauth2.SaveToken(token.StringOf("access_token"), token.StringOf("refresh_token"), record, DateTime.Now.AddSeconds(MqCenUtils.IfNullL(token.StringOf("expires_in")))))
                 {
-                    FieldValueCollection values = record.FieldValuesToSave();
-                    values.Add(Fields.AccessToken, token.StringOf("access_token"));
-                    values.Add(Fields.RefreshToken, token.StringOf("refresh_token"));
-                    values.Add(Fields.ExpirationDate, DateTime.Now.AddSeconds(MqCenUtils.IfNullL(token.StringOf("expires_in"))));
-                    if (record.Update(values))
-                    {
-                        result = Redirect("/connect/Success.html");
-                    }
+                    result = Redirect("/connect/Success.html");
                 }
             }
             catch (Exception ex)
