@@ -173,6 +173,21 @@ namespace RalmeVik.Tests
         }
 
         [TestMethod()]
+        public void PassLeavesTheKPIsWithoutALicenceTest()
+        {
+            int vendor = Add(_users, Usr.Full_Name, "Vector Networks", Usr.Security_Type, (int)UserAccount.SecurityType.Organization);
+            Add(_users, Usr.Full_Name, "Ann Member", Usr.Organization, vendor);
+            Add(_assets, Res.Name, "Laptop 1", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.Organization, vendor);
+
+            new ServiceTasksExecuter().ExecuteAll();
+            Assert.AreEqual(0, Get(_users, vendor).GetFieldValueL(Usr.Number_Of_Users));
+
+            _session.Organizations.UpdateKPIs();
+            Assert.AreEqual(1, Get(_users, vendor).GetFieldValueL(Usr.Number_Of_Users));
+            Assert.AreEqual(1, Get(_users, vendor).GetFieldValueL(Usr.Number_Of_Assets));
+        }
+
+        [TestMethod()]
         public void InsideWorkingTimeTheOutsideOnlyStepsDontRunTest()
         {
             int laptopType = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType, Res.Price, 1000m, Res.Depreciation_Period, 10);

@@ -7,10 +7,3 @@ CREATE TABLE [tblLogon] (
     [dTimeLoggedIn] [datetime] NOT NULL,
     CONSTRAINT [PK_tblLogon] PRIMARY KEY ([nID])
 )
-GO
--- The edition of the program that the licence gives, and its options separated by ';' (see
--- VIZOREdition): without a row, the edition is None.
-CREATE TABLE [tblEdition] (
-    [tEdition] [varchar](50) NOT NULL,
-    [tOptions] [varchar](255) NULL
-)
