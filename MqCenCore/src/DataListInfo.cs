@@ -77,7 +77,7 @@ namespace MqCenCore
         /// </summary>
         public DataTable GetDataTable(bool allRows)
         {
-            List<Field> fields = Layout.GetFieldIDs().Select(id => _project.Fields.GetField(id))
+            List<Field> fields = Layout.GetFieldIDs().Select(id => _project.Fields.GetField(id) ?? (id == 1 ? _project.GetIDField() : null))
                 .Where(f => f != null && string.Equals(f.Table, _project.MainDataTable, System.StringComparison.OrdinalIgnoreCase)).ToList();
             int top = allRows ? 0 : _limit > 0 ? _offset + _limit : TopN > 0 ? _offset + TopN : 0;
             VNQuery query = _project.Queries.Get(_queryID);

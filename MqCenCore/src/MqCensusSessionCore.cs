@@ -212,7 +212,8 @@ namespace MqCenCore
 
         public VNProject OpenProject(string project, bool useCache = true)
         {
-            return useCache ? Projects?.Get(project) : VNProjectCollection.Load(this, 0, project);
+            return int.TryParse(project, out int projectID) ? OpenProject(projectID, useCache)
+                : useCache ? Projects?.Get(project) : VNProjectCollection.Load(this, 0, project);
         }
     }
 }

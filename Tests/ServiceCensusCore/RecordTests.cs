@@ -1,4 +1,8 @@
+using System;
 using System.Linq;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using MqUtilsNET;
 using Newtonsoft.Json.Linq;
@@ -50,6 +54,48 @@ namespace ServiceCensusCore.Tests
             JObject deleted = JObject.Parse(MvcCall.Run(new ServiceCoreController(), "DeleteBatch", "POST", json: "{\"Project\":\"Users\",\"RecordIDs\":[" + id + "]}", token: token).Body);
             Assert.IsTrue((bool)deleted["Result"]);
             Assert.AreEqual(0, MqCenUtils.IfNullL(Store("MqUsers").ExecuteScalar("SELECT COUNT(*) FROM [tblUser]")));
+        }
+
+        [TestMethod()]
+        public void FirstUpdateOfARecordOfAnyProjectIsSavedTest()
+        {
+            Store("MqUsers").ExecuteNonQuery("INSERT INTO [tblUser] ([nID], [Full_Name]) VALUES (8, 'Bob')");
+            string token = LogOn("ann");
+
+            JObject updated = JObject.Parse(MvcCall.Run(new ServiceCoreController(), "UpdateFields", "POST", json: "{\"ProjectID\":1,\"FieldValues\":\"31=555-0100\",\"RecordIDs\":[8]}", token: token).Body);
+            Assert.IsTrue((bool)updated["Result"]);
+            Assert.AreEqual("555-0100", Store("MqUsers").ExecuteScalar("SELECT [Phone_1] FROM [tblUser] WHERE [nID] = 8"));
+            Assert.AreEqual("-1", Store("MqUsers").ExecuteScalar("SELECT [tShowInSummary] FROM [tblUser] WHERE [nID] = 8"));
+        }
+
+        [TestMethod()]
+        public void ListWithoutItsLayoutHasTheIDColumnTest()
+        {
+            Store("MqAssets").ExecuteNonQuery("INSERT INTO [tblDts] ([nID], [Name], [nUsageType]) VALUES (5, 'Laptop 5', 1), (6, 'Laptop', 2)");
+            Store("MqDef").ExecuteNonQuery("INSERT INTO [tblSystemCustomQueries] ([nID], [nProjectID], [tName], [tWhere]) VALUES (1, 2, 'Assets', '[nUsageType] = 1')");
+            ClaimsPrincipal caller = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "ann") }, "Bearer"));
+
+            Assert.AreEqual("[{\"ID\":5}]", MvcCall.Run(new ServiceCoreController(), "GetList", query: "project=Assets&QueryID=1&LayoutID=7", token: LogOn("ann"), user: caller).Body);
+        }
+
+        [TestMethod()]
+        public void ProtectedValueReadFromTheProjectByIDOrNameTest()
+        {
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("the key"));
+                byte[] pin = Encoding.UTF8.GetBytes("PIN 1234");
+                string stored = Convert.ToBase64String(aes.IV.Concat(aes.CreateEncryptor().TransformFinalBlock(pin, 0, pin.Length)).ToArray());
+                Store("MqAssets").ExecuteNonQuery("INSERT INTO [tblDts] ([nID], [Name], [SerialNumber]) VALUES (8, 'Safe', @p0)", -1, stored);
+            }
+            string token = LogOn("ann");
+
+            foreach (string project in new[] { "2", "Assets" })
+            {
+                JObject read = JObject.Parse(MvcCall.Run(new ServiceCoreController(), "GetPData", "POST", token: token,
+                    json: "{\"ProjectIDOrName\":\"" + project + "\",\"RecordID\":8,\"FieldsToGet\":[12],\"Key\":\"the key\"}").Body);
+                Assert.AreEqual("PIN 1234", (string)read["Data"], project);
+            }
         }
 
         [TestMethod()]

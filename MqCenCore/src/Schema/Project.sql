@@ -162,3 +162,7 @@ CREATE TABLE [tblDtsFieldDefaultValues] (
 GO
 -- The mark of the sample records an installation comes with (1), which SampleData removes.
 ALTER TABLE [tblDts] ADD [SampleData] [int] NULL
+GO
+-- Whether a record shows in the summaries (-1): the web API sets it on a record's first update.
+ALTER TABLE [tblDts] ADD [tShowInSummary] [varchar](10) NULL
+INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES (900, 'tShowInSummary', 0)

@@ -25,6 +25,7 @@ CREATE TABLE [tblUser] (
     [End_Date] [datetime] NULL,
     [End_Time] [time] NULL,
     [Security_Type] [int] NULL,
+    [tShowInSummary] [varchar](10) NULL,
     CONSTRAINT [PK_tblUser] PRIMARY KEY ([nID])
 )
 INSERT INTO [tblDtsFields] ([nID], [tName], [nDataType]) VALUES
