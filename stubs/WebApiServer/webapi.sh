@@ -9,8 +9,8 @@
 set -euo pipefail
 HERE="$(cd "$(dirname "$0")" && pwd)"
 STATE="$HERE/state"
-# The remote hosts whose addresses the program names.
-HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com accounts.google.com"
+# The remote hosts whose addresses the program and Google's library (its ID tokens' keys) name.
+HOSTS="login.microsoftonline.com graph.microsoft.com oauth2.googleapis.com admin.googleapis.com accounts.google.com www.googleapis.com"
 MARK="# WebApiServer stand-in"
 
 unmap_hosts() {
