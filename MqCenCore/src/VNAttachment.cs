@@ -208,13 +208,30 @@ namespace MqCenCore
         /// </summary>
         public int AddDisplayPicture_LocalFile(string fileName)
         {
-            int compositeID = MqCenUtils.IfNullL(DataStore.ExecuteScalar("SELECT MAX([nCompositeID]) FROM [" + VNAttachment.TBL_ATTACHMENTS + "]")) + 1;
-            DataStore.ExecuteNonQuery("INSERT INTO [" + VNAttachment.TBL_ATTACHMENTS + "] ([nCompositeID], [nID], [nFieldID], [nCategory], [tAttachments], [dCreated]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", -1,
-                compositeID, _recordID, _field?.ID ?? 0, VNAttachment.CATEGORY_DISPLAY_PICTURE, fileName, DateTime.Now);
+            int compositeID = Add(VNAttachment.CATEGORY_DISPLAY_PICTURE, fileName);
             if (_field != null)
             {
                 _project.Records.GetRecord(_recordID, false).UpdateField(_field.ID, fileName, "Display picture " + fileName);
             }
+            return compositeID;
+        }
+
+        /// <summary>
+        /// Copies the file into UploadPath and stores it, under its file name, as a file attached to the record.
+        /// </summary>
+        public int AddFile(string filePath)
+        {
+            string fileName = System.IO.Path.GetFileName(filePath);
+            Directory.CreateDirectory(UploadPath);
+            File.Copy(filePath, System.IO.Path.Combine(UploadPath, fileName), true);
+            return Add(VNAttachment.CATEGORY_FILE, fileName);
+        }
+
+        private int Add(int category, string fileName)
+        {
+            int compositeID = MqCenUtils.IfNullL(DataStore.ExecuteScalar("SELECT MAX([nCompositeID]) FROM [" + VNAttachment.TBL_ATTACHMENTS + "]")) + 1;
+            DataStore.ExecuteNonQuery("INSERT INTO [" + VNAttachment.TBL_ATTACHMENTS + "] ([nCompositeID], [nID], [nFieldID], [nCategory], [tAttachments], [dCreated]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", -1,
+                compositeID, _recordID, _field?.ID ?? 0, category, fileName, DateTime.Now);
             return compositeID;
         }
 

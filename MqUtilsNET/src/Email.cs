@@ -22,11 +22,14 @@ namespace MqUtilsNET
         }
 
         /// <summary>
-        /// Whether the text is one e-mail address (name@domain.tld) and nothing else.
+        /// Whether the text is one e-mail address (name@domain.tld), alone or with a display name
+        /// ("Display Name &lt;address&gt;"), and nothing else.
         /// </summary>
         public static bool IsValidEmailAddressText(string text)
         {
-            return !string.IsNullOrEmpty(text) && Address.IsMatch(text.Trim());
+            string display = "", address = "";
+            Parse(text, ref display, ref address);
+            return Address.IsMatch(address);
         }
 
         /// <summary>

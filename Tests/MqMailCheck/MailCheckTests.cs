@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using CyneZo;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using MqCenCore;
 using MqRulesNET;
 using Tests;
+using Usr = MqCenCore.UserAccount.DtsFields;
 
 namespace MqMailCheck.Tests
 {
@@ -27,11 +29,11 @@ namespace MqMailCheck.Tests
         public void Install()
         {
             _server = TestServer.NewFolder();
-            TestServer.WriteLogonInfo(_server);
+            TestServer.WriteLogonInfo(_server, true);
             Environment.SetEnvironmentVariable("MQ_LOG_FOLDER", Path.Combine(_server, "logs"));
             new ApplicationSetup().Setup(new SetupParams());
-            TestServer.Store(_server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tFeatures]) VALUES " +
-                "(1, 'Help desk', 4, 'MqHelpDesk', 'IntegrationOutgoingEmail;Mailman'), (2, 'Setup', 9, 'MqSetup', NULL)");
+            TestServer.Store(_server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase], [tFeatures], [tMainDataTable]) VALUES " +
+                "(1, 'Help desk', 4, 'MqHelpDesk', 'IntegrationOutgoingEmail;Mailman', NULL), (2, 'Setup', 9, 'MqSetup', NULL, NULL), (3, 'Users', 2, 'MqUsers', NULL, 'tblUser')");
             new ApplicationSetup().Setup(new SetupParams());
             _session = new MqCensusSessionCore();
             VNLogonInfoFile info = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
@@ -54,11 +56,11 @@ namespace MqMailCheck.Tests
         /// <summary>
         /// A mail as the mailbox gives it: an .eml file loaded into a Chilkat Email, then into an MqEMail.
         /// </summary>
-        private MqEMail Mail(uint uid, string messageID, string date, string subject)
+        private MqEMail Mail(uint uid, string messageID, string date, string subject, string content = null)
         {
             string eml = Path.Combine(_server, uid + ".eml");
             File.WriteAllText(eml, "From: Ann Smith <ann@example.org>\r\nTo: help@example.org\r\nSubject: " + subject + "\r\nDate: " + date +
-                "\r\nMessage-ID: " + messageID + "\r\nX-Imap-Uid: " + uid + "\r\nContent-Type: text/plain\r\n\r\n" + subject + ", please help.\r\n");
+                "\r\nMessage-ID: " + messageID + "\r\nX-Imap-Uid: " + uid + "\r\n" + (content ?? "Content-Type: text/plain\r\n\r\n" + subject + ", please help.\r\n"));
             Chilkat.Email email = new Chilkat.Email();
             Assert.IsTrue(email.LoadEml(eml));
             MqEMail mail = new MqEMail();
@@ -115,6 +117,34 @@ namespace MqMailCheck.Tests
             MqMailIntegration integration = Integration();
             CollectionAssert.AreEqual(new[] { "21", "22" }, integration.GetUnprocessedEmails().ToArray());
             Assert.AreEqual(22, integration.LastProcessedEmailUID);
+        }
+
+        [TestMethod()]
+        public void AttachmentsOfAMailAreAttachedToItsTicketTest()
+        {
+            Environment.SetEnvironmentVariable("MQ_INSTALL_FOLDER", Path.Combine(_server, "install"));
+            Process(Mail(30, "<m30@example.org>", "Thu, 03 Jul 2025 09:00:00 +0000", "Screen broken", "Content-Type: multipart/mixed; boundary=b\r\n\r\n" +
+                "--b\r\nContent-Type: text/plain\r\n\r\nSee the photo and the log.\r\n--b\r\nContent-Type: image/png\r\nContent-Disposition: attachment; filename=screen.png\r\n" +
+                "Content-Transfer-Encoding: base64\r\n\r\nUE5HIGRhdGE=\r\n--b\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"error log.txt\"\r\n\r\nE42\r\n--b--\r\n"));
+
+            VNAttachmentCollection files = new VNAttachmentCollection(_helpDesk);
+            files.Load(Convert.ToInt32(Tickets()[0]["nID"]), VNAttachment.CATEGORY_FILE);
+            CollectionAssert.AreEqual(new[] { "screen.png", "error log.txt" }, files.Items.Select(a => a.Name).ToArray());
+            Assert.AreEqual("PNG data", File.ReadAllText(files.Items[0].FilePath));
+            Assert.AreEqual("E42", File.ReadAllText(files.Items[1].FilePath));
+        }
+
+        [TestMethod()]
+        public void RecipientsNamedByUserTest()
+        {
+            VNProject users = _session.Projects.GetUsersProject();
+            int bob = TestServer.Add(users, Usr.Full_Name, "Bob Jones", Usr.UserName, "bob", Usr.Email_1, "bob@springfield.edu");
+            TestServer.Add(users, Usr.Full_Name, "Ann Smith", Usr.UserName, "ann", Usr.Email_1, "ann@springfield.edu");
+            Store().ExecuteNonQuery("INSERT INTO [tblMailQueue] ([nID], [tFrom], [tRecipients], [tSubject], [mBodyText], [bHTMLBody]) VALUES (1, 'hr@example.org', @p0, 'Welcome', 'Hello', 0)", -1, bob + ";ann");
+
+            Chilkat.Email email = new ChilkatMailBuilder(_session, new SMTPSettings(_session)).CreateMail(new OutgoingMailQueue(_helpDesk).List[0]);
+
+            CollectionAssert.AreEqual(new[] { "Bob Jones <bob@springfield.edu>", "Ann Smith <ann@springfield.edu>" }, Enumerable.Range(0, email.NumTo).Select(email.GetTo).ToArray());
         }
 
         [TestMethod()]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -11,26 +12,30 @@ namespace MqRulesNET
 {
     /// <summary>
     /// A mail read from a mailbox, as the mail service turns it into a record: taken from the Chilkat
-    /// Email that IMAP, POP3 or an .eml file gave. Dates are in UTC.
+    /// Email that IMAP, POP3 or an .eml file gave, or from Outlook (see VNMSOffice.MAPIClient). Dates
+    /// are in UTC.
     /// </summary>
     public class MqEMail
     {
-        /// <summary>The mailbox's ID of the mail: its IMAP UID, or its POP3 UIDL.</summary>
-        public string UID { get; private set; } = "";
-        public string MessageIDHeader { get; private set; } = "";
+        /// <summary>The mailbox's ID of the mail: its IMAP UID, its POP3 UIDL, or its Outlook EntryID.</summary>
+        public string UID { get; internal set; } = "";
+        public string MessageIDHeader { get; internal set; } = "";
         /// <summary>The sender's address.</summary>
-        public string From { get; private set; } = "";
-        public string FromName { get; private set; } = "";
+        public string From { get; internal set; } = "";
+        public string FromName { get; internal set; } = "";
         /// <summary>The To addresses, separated by ';'.</summary>
-        public string Recipients { get; private set; } = "";
-        public string CC { get; private set; } = "";
-        public string Subject { get; private set; } = "";
+        public string Recipients { get; internal set; } = "";
+        public string CC { get; internal set; } = "";
+        public string Subject { get; internal set; } = "";
         /// <summary>The text of the mail: its plain-text body, else its HTML body (as text when tidied).</summary>
-        public string Body { get; private set; } = "";
+        public string Body { get; internal set; } = "";
         /// <summary>When the mail was written (its Date header).</summary>
-        public DateTime MessageDate { get; private set; }
+        public DateTime MessageDate { get; internal set; }
         /// <summary>When the mail reached the mailbox (its newest Received header), else MessageDate.</summary>
-        public DateTime EmailUTCDate { get; private set; }
+        public DateTime EmailUTCDate { get; internal set; }
+        /// <summary>The paths of the mail's attached files, saved in a folder of its own in the project's
+        /// DataFilesTempLocation.</summary>
+        public List<string> Attachments { get; } = new List<string>();
 
         /// <summary>
         /// Takes the mail's parts; with useTidyDLL an HTML-only body is reduced to its text. False, with
@@ -51,6 +56,15 @@ namespace MqRulesNET
                 Body = email.HasPlainTextBody() ? email.GetPlainTextBody() : useTidyDLL ? HtmlToText(email.GetHtmlBody()) : email.GetHtmlBody();
                 MessageDate = email.EmailDate;
                 EmailUTCDate = ReceivedDate(email.GetHeaderField("Received")) ?? MessageDate;
+                string folder = Path.Combine(project?.DataFilesTempLocation ?? "", Guid.NewGuid().ToString("N"));
+                for (int i = 0; i < email.NumAttachments; i++)
+                {
+                    if (!email.SaveAttachedFile(i, folder))
+                    {
+                        throw new IOException(email.LastErrorText);
+                    }
+                    Attachments.Add(Path.Combine(folder, Path.GetFileName(email.GetAttachmentFilename(i))));
+                }
                 if (blnLog)
                 {
                     MqEventLog.LogInformation("Read the mail " + this + " for project " + project?.Name, MqEventLog.EventLogLevel.Verbose);

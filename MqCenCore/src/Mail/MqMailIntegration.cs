@@ -57,8 +57,8 @@ namespace MqRulesNET
         /// Makes a help desk ticket of the mail: its subject the summary, its sender's user the contact,
         /// and with keepHistoryOfEachEmailProcessed the mail itself in the activity log. The ticket keeps
         /// the mailbox and the mail's Message-ID (CreatedFromExtEntity, "address;;Message-ID"), so the mail
-        /// is not made into a ticket twice. With blnEnableTimestampLogic the mailbox's time stamp moves on
-        /// to the mail's date. False when no ticket was made.
+        /// is not made into a ticket twice, and the mail's attached files. With blnEnableTimestampLogic the
+        /// mailbox's time stamp moves on to the mail's date. False when no ticket was made.
         /// </summary>
         public bool ProcessMail(MqEMail mail, bool blnEnableTimestampLogic, bool keepHistoryOfEachEmailProcessed)
         {
@@ -83,6 +83,10 @@ namespace MqRulesNET
                 return false;
             }
             MqEventLog.LogInformation("Made ticket " + ticket + " of project " + Project.Name + " from the mail " + mail);
+            foreach (string file in mail.Attachments)
+            {
+                new VNDtsAttachments(Project, null, ticket).AddFile(file);
+            }
             if (blnEnableTimestampLogic && mail.MessageDate > TimeStamp)
             {
                 TimeStamp = mail.MessageDate;
