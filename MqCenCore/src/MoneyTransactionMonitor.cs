@@ -6,7 +6,7 @@ namespace MqCenCore
 {
     /// <summary>
     /// Makes the charges (receipts) of repairs: a help desk ticket with an amount to charge
-    /// (Charge_Amount), once closed, gets a charge to its contact in the transactions project, with
+    /// (Charge_Amount) and a contact, once closed, gets a charge to him in the transactions project, with
     /// its summary, kind of charge and closing date; the ticket keeps the charge's ID
     /// (Money_Transaction), so that it is charged once.
     /// </summary>
@@ -17,7 +17,7 @@ namespace MqCenCore
             VNProject helpDesk = session.Projects.Get(VNProject.ProjTemplate.HelpDesk);
             VNProject transactions = session.Projects.Get(VNProject.ProjTemplate.Transactions);
             DataTable repairs = helpDesk.DataStore(VNDataStore.DataStoreType.Records).ExecuteQuery("SELECT * FROM " + MqCenUtils.BracketString(helpDesk.MainDataTable) + " WHERE [" +
-                HDTicket.DtsFields.Charge_Amount.Name + "] > @p0 AND [" + HDTicket.DtsFields.ClosedDate.Name + "] IS NOT NULL AND [" + HDTicket.DtsFields.Money_Transaction.Name + "] IS NULL", 0).Tables[0];
+                HDTicket.DtsFields.Charge_Amount.Name + "] > @p0 AND [" + HDTicket.DtsFields.Contact.Name + "] > @p0 AND [" + HDTicket.DtsFields.ClosedDate.Name + "] IS NOT NULL AND [" + HDTicket.DtsFields.Money_Transaction.Name + "] IS NULL", 0).Tables[0];
             foreach (DataRow repair in repairs.Rows)
             {
                 FieldValueCollection charge = transactions.FieldValuesToSave();

@@ -169,12 +169,17 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The users made Inactive whose end date lies between from and to.
+        /// The users made Inactive whose end date lies between from and to: in tblUser with the setting
+        /// MqEmploymentStatusMode 1, else in tblUser_Employment.
         /// </summary>
         public List<UserAccount> GetTerminated(DateTime from, DateTime to)
         {
-            int[] ids = FindIDs(Col(UserAccount.DtsFields.Status) + " = @p0 AND " + Col(UserAccount.DtsFields.End_Date) + " >= @p1 AND " + Col(UserAccount.DtsFields.End_Date) + " <= @p2",
-                null, (int)UserAccount.UserAccountStatus.Inactive, from, to);
+            string ended = Col(UserAccount.DtsFields.End_Date) + " >= @p1 AND " + Col(UserAccount.DtsFields.End_Date) + " <= @p2";
+            if (_session.Settings.GetSettingValue(ConfigurationItemManager.Setting.MqEmploymentStatusMode) != "1")
+            {
+                ended = "[" + DtsRecordCollection.FLD_ID + "] IN (SELECT [" + DtsRecordCollection.FLD_ID + "] FROM [tblUser_Employment] WHERE " + ended + ")";
+            }
+            int[] ids = FindIDs(Col(UserAccount.DtsFields.Status) + " = @p0 AND " + ended, null, (int)UserAccount.UserAccountStatus.Inactive, from, to);
             return ids.Select(id => new UserAccount(_session, id)).ToList();
         }
 

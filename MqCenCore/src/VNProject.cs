@@ -136,7 +136,7 @@ namespace MqCenCore
                         VNDataStore ds = Session.DataStore(type);
                         if (ds != null)
                         {
-                            stores.Add(ds);
+                            stores.Add(ds.DSType == type ? ds : new VNDataStore(ds.ConnectionString, ds.DatabaseName) { DSType = type });
                         }
                     }
                     VNDataStore def = Session.DataStore(VNDataStore.DataStoreType.cenDef);

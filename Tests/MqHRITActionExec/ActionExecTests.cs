@@ -167,6 +167,7 @@ namespace MqHRITActionExec.Tests
                 ConfigurationItemManager.Setting.MqActionsMode.ToString(), ((int)ExecutableActions.ExecuteMode.LogOnly).ToString());
             int mail = NewAction(VNAction.ActionTypeEnum.Email, Act.EmailTo, "ann@example.org", Act.EmailFrom, "hr@example.org", Act.EmailSubject, "Hello");
             int desk = NewAction(VNAction.ActionTypeEnum.HelpDesk, Act.TicketDefaultValues, "102=A desk");
+            int disable = NewAction(VNAction.ActionTypeEnum.ADTask, Act.ADTask, global::MqHRITActionExec.Constants.ACTION_TASK_DISABLE_ACCOUNT, Act.EmployeeID, 5);
 
             Pass();
 
@@ -174,9 +175,55 @@ namespace MqHRITActionExec.Tests
             Assert.AreEqual(0, Store(_helpDesk).Execute_GetIDs("SELECT [nID] FROM [tblDts]").Length);
             Assert.AreEqual(Status.CompleteSuccess, ExecStatus(mail));
             Assert.AreEqual(Status.CompleteSuccess, ExecStatus(desk));
+            Assert.AreEqual(Status.CompleteSuccess, ExecStatus(disable));
             string log = File.ReadAllText(global::MqHRITActionExec.MqLogToFile.LogFile);
             StringAssert.Contains(log, "Email would have been sent to ann@example.org");
             StringAssert.Contains(log, "Ticket would have been created in HD project with 102=A desk");
+            StringAssert.Contains(log, "directory task 2 for the employee 5 would have been sent to the directory server");
+        }
+
+        [TestMethod()]
+        public void DirectoryTaskWithoutItsDirectoryFailsTest()
+        {
+            int employee = Add(_users, Usr.Full_Name, "Ivy Joiner", Usr.UserName, "ivy");
+            int create = NewAction(VNAction.ActionTypeEnum.ADTask, Act.ADTask, global::MqHRITActionExec.Constants.ACTION_TASK_CREATE_ACCOUNT, Act.EmployeeID, employee);
+            int mail = NewAction(VNAction.ActionTypeEnum.Email, Act.PrevAction, create, Act.EmailTo, "ivy@example.org", Act.EmailFrom, "hr@example.org", Act.EmailSubject, "Your account");
+
+            Pass();
+
+            Assert.AreEqual(Status.NewAction, ExecStatus(create));
+            Assert.AreEqual(Status.NewAction, ExecStatus(mail));
+            StringAssert.Contains(File.ReadAllText(MqEventLog.LogFile), "LdapException");
+        }
+
+        [TestMethod()]
+        public void HiringApprovalsDoneQueueTheProvisioningActionsTest()
+        {
+            int employee = Add(_users, Usr.Full_Name, "Jo Hire");
+            Template(VNAction.ActionTypeEnum.Manual, VNAction.EventTypeEnum.Provisioning, Act.Name, "Create the account");
+            int approval = NewAction(VNAction.ActionTypeEnum.Approval, Act.EmployeeID, employee, Act.EventType, (int)VNAction.EventTypeEnum.hiring, Act.State, (int)VNAction.StateEnum.Done);
+            SetExecStatus(approval, Status.InProgress);
+
+            Pass();
+
+            Assert.AreEqual(Status.CompleteSuccess, ExecStatus(approval));
+            int[] queued = ActionsOf(employee, VNAction.EventTypeEnum.Provisioning);
+            Assert.AreEqual(1, queued.Length);
+            Assert.AreEqual("Create the account", Get(_actions, queued[0], Act.Name));
+        }
+
+        [TestMethod()]
+        public void UserEndedInHisEmploymentIsTerminatedTest()
+        {
+            int leaver = Add(_users, Usr.Full_Name, "Kim Leaver", Usr.Status, (int)UserAccount.Status.Active, Usr.Can_Log_In, 1);
+            Store(_users).ExecuteNonQuery("INSERT INTO [tblUser_Employment] ([nID], [End_Date], [Employment_Status]) VALUES (@p0, @p1, @p2)", -1, leaver, Yesterday, (int)UserAccount.Status.Active);
+            Template(VNAction.ActionTypeEnum.Manual, VNAction.EventTypeEnum.termination, Act.Name, "Collect the badge");
+
+            Pass();
+
+            Assert.AreEqual((int)UserAccount.Status.Inactive, GetL(_users, leaver, Usr.Status));
+            Assert.AreEqual(0, GetL(_users, leaver, Usr.Can_Log_In));
+            Assert.AreEqual(1, ActionsOf(leaver, VNAction.EventTypeEnum.termination).Length);
         }
 
         [TestMethod()]

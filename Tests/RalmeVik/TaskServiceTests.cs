@@ -173,6 +173,19 @@ namespace RalmeVik.Tests
         }
 
         [TestMethod()]
+        public void RepairWithoutContactIsNoChargeTest()
+        {
+            int repair = Add(_helpDesk, HDTicket.DtsFields.Summary, "Screen replaced", HDTicket.DtsFields.Charge_Amount, 45m, HDTicket.DtsFields.ClosedDate, DateTime.Today);
+
+            new ServiceTasksExecuter().ExecuteAll();
+
+            Assert.AreEqual(0, Get(_helpDesk, repair).GetFieldValueL(HDTicket.DtsFields.Money_Transaction));
+            MoneyTransactionCollection charges = new MoneyTransactionCollection(_session);
+            charges.Load();
+            Assert.AreEqual(0, charges.Count());
+        }
+
+        [TestMethod()]
         public void InsideWorkingTimeTheOutsideOnlyStepsDontRunTest()
         {
             int laptopType = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType, Res.Price, 1000m, Res.Depreciation_Period, 10);
