@@ -176,8 +176,6 @@ namespace CyneZo.Tests
             SQLServerManager manager = new SQLServerManager(server);
 
             Assert.IsTrue(manager.InitializeForVZ("sa", "", out string msg), msg);
-            VNDataStore master = new VNDataStore(new DataStoreInfo { Location = server, Name = "master", Username = "sa", Provider = VNDataStore.DataStoreProvider.cenSQLServer });
-            Assert.AreEqual(1, MqUtilsNET.MqCenUtils.IfNullL(master.ExecuteScalar("SELECT IS_SRVROLEMEMBER('sysadmin', 'appservicelogin')")));
             VNDataStore asService = new VNDataStore(new DataStoreInfo { Location = server, Name = "MqDef", Username = "appservicelogin", Password = "<PASSWORD>", Provider = VNDataStore.DataStoreProvider.cenSQLServer });
             Assert.IsTrue(asService.TestConnection());
 

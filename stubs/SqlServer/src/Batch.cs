@@ -20,15 +20,13 @@ namespace SqlServerStandIn
     internal sealed class Batch
     {
         private sealed class Variable { public string Type; public Type Clr; public object Value = DBNull.Value; }
-        private sealed class ReturnSignal : Exception { }
 
         internal readonly SqlServerStandInConnection Conn;
         private readonly SqlServerStandInParameterCollection parameters;
         private readonly Dictionary<string, Variable> vars = new Dictionary<string, Variable>();
         internal readonly List<ResultSet> Sets = new List<ResultSet>();
         internal int Affected = -1;
-        internal long RowCount;
-        private bool xactAbort, noCount;
+        private bool xactAbort;
         private SqlServerStandInException caught;
 
         public Batch(SqlServerStandInConnection conn, SqlServerStandInParameterCollection parameters) { Conn = conn; this.parameters = parameters; }
@@ -56,7 +54,6 @@ namespace SqlServerStandIn
                 start = i + 1;
                 vars.Clear();
                 try { Exec(new Parser(tokens).All()); }
-                catch (ReturnSignal) { }
                 catch (SqlServerStandInException)
                 {
                     if (xactAbort && Conn.TranCount > 0) Conn.RollbackTran();
@@ -95,9 +92,6 @@ namespace SqlServerStandIn
                 case "BEGIN": Conn.BeginTran(); return; // BEGIN TRAN[SACTION]
                 case "COMMIT": Conn.CommitTran(); return;
                 case "ROLLBACK": Conn.RollbackTran(); return;
-                case "PRINT": return;
-                case "RETURN": throw new ReturnSignal();
-                case "USE": Conn.ChangeDatabase(t[1].Text); return;
                 case "EXEC": case "EXECUTE": Schema.Procedure(this, t, 1); return;
                 case "THROW":
                     if (t.Count == 1) throw caught ?? new SqlServerStandInException("THROW without parameters should be inside a CATCH block.", 10704, null);
@@ -115,9 +109,8 @@ namespace SqlServerStandIn
             }
             var tr = new Translator(this);
             var rs = Query(tr.Statement(t), tr.Catalog, out int changes);
-            RowCount = rs?.Rows.Count ?? Math.Max(0, changes);
             if (rs != null) Sets.Add(rs);
-            else if (!noCount && (w == "INSERT" || w == "UPDATE" || w == "DELETE")) Affected = Math.Max(0, Affected) + Math.Max(0, changes);
+            else if ((w == "INSERT" || w == "UPDATE" || w == "DELETE")) Affected = Math.Max(0, Affected) + Math.Max(0, changes);
         }
 
         /// <summary>Runs translated tokens on SQLite, binding @variables and the command's parameters.</summary>
@@ -184,13 +177,12 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>SET @a = expr; SET XACT_ABORT / NOCOUNT ON|OFF; other SET options do nothing.</summary>
+        /// <summary>SET @a = expr; SET XACT_ABORT ON|OFF; other SET options do nothing.</summary>
         private void Set(List<Tok> t)
         {
             bool on = t[t.Count - 1].Is("ON");
             if (t[1].Kind == TK.Var && t.Count > 2 && t[2].IsOp("=")) Assign(t[1].Text, Eval(t, 3, t.Count));
             else if (t[1].Is("XACT_ABORT")) xactAbort = on;
-            else if (t[1].Is("NOCOUNT")) noCount = on;
         }
 
         /// <summary>SELECT [TOP n] @a = x, @b = y [FROM ...]: each row assigns; no row leaves the variables as they were.</summary>
@@ -207,7 +199,6 @@ namespace SqlServerStandIn
             var rs = Query(tr.Statement(o), tr.Catalog, out _);
             foreach (var row in rs.Rows)
                 for (int n = 0; n < items.Count; n++) Assign(items[n][0].Text, row[n]);
-            RowCount = rs.Rows.Count;
             return true;
         }
 
@@ -228,7 +219,6 @@ namespace SqlServerStandIn
             }
             rs.Rows.Add(row);
             Sets.Add(rs);
-            RowCount = 1;
             return true;
         }
 
@@ -313,7 +303,7 @@ namespace SqlServerStandIn
                     else if (k.Is("VALUES")) sawRows = true;
                     else if (k.Is("SELECT")) { if (!first.Is("INSERT") || sawRows) return; sawRows = true; }
                     else if (k.Is("SET")) { if (!first.Is("UPDATE") || sawSet) return; sawSet = true; }
-                    else if (k.Is("DROP") || k.Is("ALTER")) { if (!first.Is("ALTER") || next == "TABLE" || next == "VIEW" || next == "INDEX" || next == "DATABASE") return; }
+                    else if (k.Is("DROP") || k.Is("ALTER")) { if (!first.Is("ALTER") || next == "TABLE" || next == "VIEW" || next == "INDEX") return; }
                     else if (k.Is("IF")) { if (!prev.Is("TABLE") && !prev.Is("VIEW") && !prev.Is("INDEX") && !prev.Is("COLUMN") && !prev.Is("CONSTRAINT")) return; }
                     else if (k.Is("INSERT") || k.Is("UPDATE") || k.Is("DELETE")) { if (!prev.Is("ON")) return; }
                     else if (StatementWords.Contains(k.Upper) || (k.Upper.StartsWith("SP_") && !prev.Is("EXEC") && !prev.Is("EXECUTE"))) return;
@@ -322,7 +312,7 @@ namespace SqlServerStandIn
 
             private static readonly HashSet<string> StatementWords = new HashSet<string>
             {
-                "CREATE", "DECLARE", "BEGIN", "COMMIT", "ROLLBACK", "THROW", "EXEC", "EXECUTE", "USE", "PRINT", "RETURN", "TRUNCATE", "WHILE", "RAISERROR",
+                "CREATE", "DECLARE", "BEGIN", "COMMIT", "ROLLBACK", "THROW", "EXEC", "EXECUTE", "TRUNCATE", "WHILE", "RAISERROR",
             };
         }
     }

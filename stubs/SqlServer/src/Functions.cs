@@ -1,6 +1,6 @@
 // SQL Server stand-in (a replacement for the real server that runs T-SQL on SQLite): the T-SQL
 // functions SQLite lacks, registered as SQLite user functions (LIKE with T-SQL patterns, LEN,
-// CHARINDEX, PATINDEX, NEWID, GETDATE, CONVERT, ...), and the value conversions the stand-in shares.
+// PATINDEX, NEWID, CONVERT, ...), and the value conversions the stand-in shares.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -149,17 +149,8 @@ namespace SqlServerStandIn
                 return !TryDate(v, style, out DateTime d) ? DBNull.Value : bt == "date" ? d.ToString("yyyy-MM-dd", Inv) : bt == "time" ? d.ToString("HH:mm:ss", Inv) : (object)FormatDate(d);
             if (ClrType(bt) != typeof(string)) return v;
             string s = Str(v);
-            if (style > 0 && v is string && Regex.IsMatch(s, @"^\d{4}-\d\d-\d\d") && TryDate(v, 0, out DateTime dt) && DateStyles.TryGetValue(style, out string f)) s = dt.ToString(f, Inv);
             return len > 0 && s.Length > len ? s.Substring(0, len) : s;
         }
-
-        private static readonly Dictionary<int, string> DateStyles = new Dictionary<int, string>
-        {
-            [1] = "MM/dd/yy", [101] = "MM/dd/yyyy", [3] = "dd/MM/yy", [103] = "dd/MM/yyyy", [4] = "dd.MM.yy", [104] = "dd.MM.yyyy", [5] = "dd-MM-yy", [105] = "dd-MM-yyyy",
-            [10] = "MM-dd-yy", [110] = "MM-dd-yyyy", [11] = "yy/MM/dd", [111] = "yyyy/MM/dd", [12] = "yyMMdd", [112] = "yyyyMMdd", [8] = "HH:mm:ss", [108] = "HH:mm:ss",
-            [20] = "yyyy-MM-dd HH:mm:ss", [120] = "yyyy-MM-dd HH:mm:ss", [21] = "yyyy-MM-dd HH:mm:ss.fff", [121] = "yyyy-MM-dd HH:mm:ss.fff", [23] = "yyyy-MM-dd",
-            [126] = "yyyy-MM-ddTHH:mm:ss.fff", [0] = "MMM d yyyy h:mmtt", [100] = "MMM d yyyy h:mmtt", [106] = "dd MMM yyyy", [107] = "MMM dd, yyyy",
-        };
     }
 
     [SqliteFunction(Name = "like", Arguments = -1, FuncType = FunctionType.Scalar)]
@@ -171,18 +162,6 @@ namespace SqlServerStandIn
 
     [SqliteFunction(Name = "len", Arguments = 1, FuncType = FunctionType.Scalar)]
     public sealed class LenFunction : SqliteFunction { public override object Invoke(object[] a) => TSql.Null(a[0]) ? DBNull.Value : (object)(long)TSql.Str(a[0]).TrimEnd(' ').Length; }
-
-    [SqliteFunction(Name = "charindex", Arguments = -1, FuncType = FunctionType.Scalar)]
-    public sealed class CharIndexFunction : SqliteFunction
-    {
-        public override object Invoke(object[] a)
-        {
-            if (TSql.Null(a[0]) || TSql.Null(a[1])) return DBNull.Value;
-            string find = TSql.Str(a[0]), s = TSql.Str(a[1]);
-            int start = a.Length > 2 && !TSql.Null(a[2]) ? Math.Max(1, Convert.ToInt32(a[2], TSql.Inv)) : 1;
-            return find.Length == 0 || start > s.Length ? 0L : (long)(s.IndexOf(find, start - 1, StringComparison.OrdinalIgnoreCase) + 1);
-        }
-    }
 
     [SqliteFunction(Name = "patindex", Arguments = 2, FuncType = FunctionType.Scalar)]
     public sealed class PatIndexFunction : SqliteFunction
@@ -201,12 +180,6 @@ namespace SqlServerStandIn
 
     [SqliteFunction(Name = "newid", Arguments = 0, FuncType = FunctionType.Scalar)]
     public sealed class NewIdFunction : SqliteFunction { public override object Invoke(object[] a) => Guid.NewGuid().ToString().ToUpperInvariant(); }
-
-    [SqliteFunction(Name = "getdate", Arguments = 0, FuncType = FunctionType.Scalar)]
-    public sealed class GetDateFunction : SqliteFunction { public override object Invoke(object[] a) => TSql.FormatDate(DateTime.Now); }
-
-    [SqliteFunction(Name = "getutcdate", Arguments = 0, FuncType = FunctionType.Scalar)]
-    public sealed class GetUtcDateFunction : SqliteFunction { public override object Invoke(object[] a) => TSql.FormatDate(DateTime.UtcNow); }
 
     /// <summary>__convert('type', value, style): CAST/CONVERT to date, time, bit and sized text types.</summary>
     [SqliteFunction(Name = "__convert", Arguments = 3, FuncType = FunctionType.Scalar)]

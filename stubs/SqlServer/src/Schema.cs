@@ -1,5 +1,5 @@
 // SQL Server stand-in (a replacement for the real server that runs T-SQL on SQLite): DDL (CREATE /
-// ALTER / DROP of tables, indexes and views, CREATE DATABASE), the catalogue views sys.objects,
+// ALTER / DROP of tables, indexes and views), the catalogue views sys.objects,
 // sys.columns, ... (temp tables filled from SQLite's schema), and the logins kept in master.db.
 using System;
 using System.Collections.Generic;
@@ -71,13 +71,6 @@ namespace SqlServerStandIn
             return (ty.Name, ty.Id, len, prec, bt == "money" || bt == "smallmoney" ? 4 : args.Length > 1 ? args[1] : 0);
         }
 
-        public static string DatabaseCollation(SqlServerStandInConnection c, string db)
-        {
-            const string sql = "SELECT collation FROM __standin_collations WHERE tbl = '' AND col = ''";
-            if (Same(db, c.Database)) return Db.Scalar(c.Inner, sql) as string ?? DefaultCollation;
-            using (var o = Db.Open(c.DatabaseFile(db))) return Db.Scalar(o, sql) as string ?? DefaultCollation;
-        }
-
         private static void SetCollation(SqliteConnection c, string table, string col, string collation) =>
             Db.Exec(c, "INSERT OR REPLACE INTO __standin_collations VALUES (@t, @c, @v)", "@t", table, "@c", col, "@v", collation);
 
@@ -127,12 +120,6 @@ namespace SqlServerStandIn
                             : Db.Rows(c.Inner, "SELECT name FROM sqlite_master WHERE type = 'index'").Select(r => (string)r[0]).FirstOrDefault(n => n.EndsWith("." + names[0], StringComparison.OrdinalIgnoreCase)) ?? names[0];
                         Db.Exec(c.Inner, "DROP INDEX " + (ifExists ? "IF EXISTS " : "") + Q(name));
                     }
-                    return true;
-                case "CREATE DATABASE": case "ALTER DATABASE": // [COLLATE name] sets the default collation of later text columns
-                    string db = t[i].Is("CURRENT") ? c.Database : t[i].Text;
-                    if (what == "CREATE DATABASE" && System.IO.File.Exists(c.DatabaseFile(db))) throw new SqlServerStandInException("Database '" + db + "' already exists. Choose a different database name.", 1801, null);
-                    using (var n = Db.Open(c.DatabaseFile(db)))
-                        if (i + 2 < t.Count && t[i + 1].Is("COLLATE")) SetCollation(Same(db, c.Database) ? c.Inner : n, "", "", t[i + 2].Text);
                     return true;
                 default: return false;
             }
@@ -186,7 +173,7 @@ namespace SqlServerStandIn
                 }
                 else if (k.IsOp("(")) i = Lexer.Match(t, i - 1) + 1; // CHECK (..), REFERENCES t (..)
             }
-            if (HasCollation(c.Type) && c.Collation == null) c.Collation = DatabaseCollation(b.Conn, b.Conn.Database);
+            if (HasCollation(c.Type) && c.Collation == null) c.Collation = DefaultCollation;
             return c;
         }
 
@@ -353,13 +340,11 @@ namespace SqlServerStandIn
         private static readonly string[] CatalogDdl =
         {
             "CREATE TEMP TABLE sys_objects(object_id int, name nvarchar(128) COLLATE NOCASE, schema_id int, parent_object_id int, type char(2) COLLATE NOCASE, type_desc nvarchar(60) COLLATE NOCASE, create_date datetime, modify_date datetime)",
-            "CREATE TEMP VIEW sys_tables AS SELECT * FROM sys_objects WHERE type = 'U'",
             "CREATE TEMP VIEW sys_views AS SELECT * FROM sys_objects WHERE type = 'V'",
             "CREATE TEMP TABLE sys_columns(object_id int, name nvarchar(128) COLLATE NOCASE, column_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, collation_name nvarchar(128) COLLATE NOCASE, is_nullable bit, is_identity bit)",
             "CREATE TEMP TABLE sys_types(name nvarchar(128) COLLATE NOCASE, system_type_id tinyint, user_type_id int, schema_id int, max_length smallint, precision tinyint, scale tinyint, collation_name nvarchar(128) COLLATE NOCASE, is_nullable bit, is_user_defined bit)",
             "CREATE TEMP TABLE sys_indexes(object_id int, name nvarchar(128) COLLATE NOCASE, index_id int, type tinyint, type_desc nvarchar(60) COLLATE NOCASE, is_unique bit, is_primary_key bit)",
             "CREATE TEMP TABLE sys_index_columns(object_id int, index_id int, index_column_id int, column_id int, key_ordinal tinyint, is_descending_key bit, is_included_column bit)",
-            "CREATE TEMP TABLE sys_server_principals(name nvarchar(128) COLLATE NOCASE, principal_id int, type char(1) COLLATE NOCASE, type_desc nvarchar(60) COLLATE NOCASE, is_disabled bit)",
         };
 
         /// <summary>A stable object_id per name.</summary>
@@ -379,20 +364,13 @@ namespace SqlServerStandIn
             c.CatalogVersion = -1;
             Db.Atomic(s, () =>
             {
-                if (version != before && views.Any(v => v != "types" && v != "server_principals"))
+                if (version != before && views.Any(v => v != "types"))
                 {
                     foreach (var table in new[] { "sys_objects", "sys_columns", "sys_indexes", "sys_index_columns" }) Db.Exec(s, "DELETE FROM " + table);
                     foreach (var r in Db.Rows(s, "SELECT name, type FROM main.sqlite_master WHERE type IN ('table', 'view') ORDER BY rowid"))
                         if (!((string)r[0]).StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase) && !((string)r[0]).StartsWith("__standin", StringComparison.OrdinalIgnoreCase))
                             AddObject(c, (string)r[0], (string)r[1] == "table");
                     before = version;
-                }
-                if (views.Contains("server_principals"))
-                {
-                    Db.Exec(s, "DELETE FROM sys_server_principals");
-                    var logins = new[] { "sa" }.Concat(WithMaster(c, m => Db.Rows(m, "SELECT name FROM __standin_logins ORDER BY rowid").Select(r => (string)r[0]).ToList()));
-                    foreach (var (login, n) in logins.Select((l, n) => (l, n))) Insert(s, "sys_server_principals", login, n == 0 ? 1 : 255 + n, "S", "SQL_LOGIN", 0);
-                    Insert(s, "sys_server_principals", "sysadmin", 3, "R", "SERVER_ROLE", 0);
                 }
             });
             c.CatalogVersion = before;
@@ -450,14 +428,6 @@ namespace SqlServerStandIn
 
         public static string LoginPassword(SqlServerStandInConnection c, string login) =>
             WithMaster(c, m => Db.Scalar(m, "SELECT password FROM __standin_logins WHERE name = @n", "@n", login) as string);
-
-        /// <summary>IS_SRVROLEMEMBER: 1 or 0; null for an unknown login. sa (and integrated security) is sysadmin.</summary>
-        public static int? IsRoleMember(SqlServerStandInConnection c, string role, string login)
-        {
-            if (login == null || Same(login, "sa")) return 1;
-            var v = WithMaster(c, m => Db.Scalar(m, "SELECT sysadmin FROM __standin_logins WHERE name = @n", "@n", login));
-            return v == null ? (int?)null : Same(role, "public") || (Same(role, "sysadmin") && Convert.ToInt64(v) != 0) ? 1 : 0;
-        }
 
         /// <summary>sp_addlogin login, password / sp_password old, new, login / sp_addsrvrolemember login, role (positional or @name = value).</summary>
         public static void Procedure(Batch b, List<Tok> t, int i)

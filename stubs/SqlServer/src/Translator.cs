@@ -1,6 +1,6 @@
 // SQL Server stand-in (a replacement for the real server that runs T-SQL on SQLite): translation of
 // one T-SQL query or expression into SQLite: TOP / OFFSET-FETCH to LIMIT, dbo. and three-part names,
-// table hints, ISNULL, CAST/CONVERT, OBJECT_ID, catalogue views (sys.x -> temp table sys_x), @@ values
+// table hints, ISNULL, CAST/CONVERT, OBJECT_ID, catalogue views (sys.x -> temp table sys_x), @@TRANCOUNT
 // and '+' string concatenation to '||'.
 using System;
 using System.Collections.Generic;
@@ -18,7 +18,7 @@ namespace SqlServerStandIn
 
         private static readonly HashSet<string> Hints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "NOLOCK", "UPDLOCK", "HOLDLOCK", "ROWLOCK", "PAGLOCK", "TABLOCK", "TABLOCKX", "READPAST", "READUNCOMMITTED", "READCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "XLOCK", "NOWAIT", "INDEX",
+            "UPDLOCK", "HOLDLOCK",
         };
 
         private static readonly HashSet<string> TextFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -34,25 +34,12 @@ namespace SqlServerStandIn
         {
             t = new List<Tok>(t);
             if (t[0].Is("INSERT") && t.Count > 1 && !t[1].Is("INTO")) t.Insert(1, Tok.W("INTO"));
-            if ((t[0].Is("DELETE") || t[0].Is("UPDATE")) && t.Count > 2 && t[1].Is("TOP")) t = TopDml(t);
-            else if (t[0].Is("DELETE") && t.Count > 1 && !t[1].Is("FROM")) t.Insert(1, Tok.W("FROM"));
+            if (t[0].Is("DELETE") && t.Count > 1 && !t[1].Is("FROM")) t.Insert(1, Tok.W("FROM"));
             return Finish(Scope(t, 0, t.Count));
         }
 
         /// <summary>An expression (IF condition, SET value, DEFAULT).</summary>
         public List<Tok> Expr(List<Tok> t, int a, int e) => Finish(Scope(t, a, e));
-
-        /// <summary>DELETE TOP (n) [FROM] t WHERE c / UPDATE TOP (n) t SET .. WHERE c: the n rows are picked by rowid.</summary>
-        private static List<Tok> TopDml(List<Tok> t)
-        {
-            int i = t[2].IsOp("(") ? Lexer.Match(t, 2) + 1 : 3;
-            var n = t[2].IsOp("(") ? t.GetRange(3, i - 4) : t.GetRange(2, 1);
-            bool delete = t[0].Is("DELETE");
-            if (delete && t[i].Is("FROM")) i++;
-            int where = Depth0(t, i, "WHERE"), tableEnd = delete ? where : Depth0(t, i, "SET");
-            var table = t.GetRange(i, tableEnd - i);
-            return Join(t[0], delete ? "FROM" : "", t.GetRange(i, where - i), "WHERE rowid IN (SELECT rowid FROM", table, t.Skip(where), "LIMIT", n, ")");
-        }
 
         private static int Depth0(List<Tok> t, int from, string word)
         {
@@ -74,8 +61,6 @@ namespace SqlServerStandIn
                 {
                     if (next.IsOp("(")) { int m = Lexer.Match(t, i + 1); limit = Scope(t, i + 2, m); i = m; }
                     else limit = new List<Tok> { t[++i] };
-                    if (i + 1 < e && t[i + 1].Is("PERCENT")) i++;
-                    if (i + 2 < e && t[i + 1].Is("WITH") && t[i + 2].Is("TIES")) i += 2;
                 }
                 else if (k.Is("OFFSET") && i + 2 < e && (t[i + 2].Is("ROWS") || t[i + 2].Is("ROW"))) // OFFSET a ROWS [FETCH NEXT b ROWS ONLY]
                 {
@@ -89,10 +74,9 @@ namespace SqlServerStandIn
                     }
                 }
                 else if (k.Is("WITH") && next.IsOp("(") && i + 2 < e && Hints.Contains(t[i + 2].Text)) i = Lexer.Match(t, i + 1);
-                else if (k.IsOp("(") && next.Kind == TK.Word && Hints.Contains(next.Text) && last.IsName) i = Lexer.Match(t, i);
                 else if (k.Is("COLLATE") && next.IsName) o.AddRange(new[] { k, Tok.W(Schema.SqliteCollation(t[++i].Text)) });
                 else if (k.Is("AS") && next.Kind == TK.Str) o.AddRange(new[] { k, Tok.I(t[++i].Text) }); // AS 'alias'
-                else if (k.Kind == TK.Var && k.Text.StartsWith("@@")) o.AddRange(Global(k.Upper));
+                else if (k.Kind == TK.Var && k.Upper == "@@TRANCOUNT") o.Add(Tok.N(b.Conn.TranCount));
                 else if (k.IsName && next.IsOp(".")) i = Name(t, i, e, o);
                 else if (k.Kind == TK.Word && next.IsOp("(") && Function(t, ref i, o)) { }
                 else if (k.IsOp("("))
@@ -135,16 +119,7 @@ namespace SqlServerStandIn
             return j;
         }
 
-        private IEnumerable<Tok> Global(string name) => name switch
-        {
-            "@@TRANCOUNT" => new[] { Tok.N(b.Conn.TranCount) },
-            "@@ROWCOUNT" => new[] { Tok.N(b.RowCount) },
-            "@@ERROR" => new[] { Tok.N(0) },
-            "@@IDENTITY" => Lexer.Lex("last_insert_rowid()"),
-            _ => new[] { Tok.W("NULL") },
-        };
-
-        /// <summary>Functions rewritten here; LEN, CHARINDEX, PATINDEX, NEWID, GETDATE, ... are SQLite user functions.</summary>
+        /// <summary>Functions rewritten here; LEN, PATINDEX, NEWID, ... are SQLite user functions.</summary>
         private bool Function(List<Tok> t, ref int i, List<Tok> o)
         {
             int m = Lexer.Match(t, i + 1);
@@ -160,18 +135,12 @@ namespace SqlServerStandIn
                     break;
                 case "CONVERT": o.AddRange(Cast(Arg(1), args[0], args.Count > 2 ? Arg(2) : null)); break;
                 case "DB_NAME": o.Add(Tok.S(b.Conn.Database)); break;
-                case "SCOPE_IDENTITY": o.AddRange(Lexer.Lex("last_insert_rowid()")); break;
                 case "OBJECT_ID": // OBJECT_ID(N'[dbo].[name]'[, type])
                     Catalog.Add("objects");
                     o.AddRange(Join("(SELECT object_id FROM sys_objects WHERE name = __objname(", Arg(0), ")", args.Count > 1 ? Join("AND type =", Arg(1)) : null, ")"));
                     break;
                 case "DATABASEPROPERTYEX":
-                    string db = args[0].Count == 3 && args[0][0].Is("DB_NAME") ? b.Conn.Database : Literal(0) ?? b.Conn.Database;
-                    o.Add(string.Equals(Literal(1), "Collation", StringComparison.OrdinalIgnoreCase) ? Tok.S(Schema.DatabaseCollation(b.Conn, db)) : Tok.W("NULL"));
-                    break;
-                case "IS_SRVROLEMEMBER":
-                    int? member = Schema.IsRoleMember(b.Conn, Literal(0), args.Count > 1 ? Literal(1) : b.Conn.Login);
-                    o.Add(member.HasValue ? Tok.N(member.Value) : Tok.W("NULL"));
+                    o.Add(string.Equals(Literal(1), "Collation", StringComparison.OrdinalIgnoreCase) ? Tok.S(Schema.DefaultCollation) : Tok.W("NULL"));
                     break;
                 default: return false;
             }
