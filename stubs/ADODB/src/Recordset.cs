@@ -25,10 +25,6 @@ namespace ADODB
 
         public bool EOF => _table == null || _position >= _table.Rows.Count;
 
-        public bool BOF => _table == null || _position < 0 || _table.Rows.Count == 0;
-
-        public int RecordCount => _table?.Rows.Count ?? 0;
-
         public void Open(object Source, object ActiveConnection, CursorTypeEnum CursorType = CursorTypeEnum.adOpenUnspecified,
             LockTypeEnum LockType = LockTypeEnum.adLockUnspecified, int Options = -1)
         {
@@ -70,11 +66,6 @@ namespace ADODB
         public void MoveNext()
         {
             _position++;
-        }
-
-        public void MoveFirst()
-        {
-            _position = 0;
         }
 
         /// <summary>
