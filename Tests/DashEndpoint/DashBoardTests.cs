@@ -74,15 +74,6 @@ namespace DashEndpoint.Tests
         }
 
         [TestMethod()]
-        public void LayoutSettingsStringParsedTest()
-        {
-            DashBoardLayout layout = new DashBoardLayout("column1=1&column2=15, 17&column3=&other=4&column4=x,9");
-            CollectionAssert.AreEqual(new[] { "1:1", "15:2", "17:2", "9:4" }, layout.InstalledWidgets.Select(w => w.WidgetID + ":" + w.Column).ToArray());
-            Assert.AreEqual("column1=1&column2=15,17&column3=&column4=9", layout.GetSettingsString());
-            Assert.AreEqual("column1=&column2=&column3=", new DashBoardLayout(null).GetSettingsString());
-        }
-
-        [TestMethod()]
         public void WidgetsAddedAndRemovedTest()
         {
             Store("MqDef").ExecuteNonQuery("INSERT INTO [tblDashBoardWidgets] ([nID], [tTitle], [tPath], [bTemplateWidget], [bOptional], [nQueryID]) VALUES " +

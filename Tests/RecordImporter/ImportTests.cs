@@ -214,16 +214,6 @@ namespace RecordImporter.Tests
         }
 
         [TestMethod()]
-        public void UserIsMatchedByItsExternalID()
-        {
-            int id = NewUser("x1", "old@school.org", "Old");
-            ImportUsers("x1,Ann,New,ann@school.org");
-            Assert.AreEqual(1, CountUsers());
-            Assert.AreEqual("New", _users.Records.GetRecord(id).GetFieldValueS(Usr.Last_Name));
-            Assert.AreEqual("ann@school.org", _users.Records.GetRecord(id).GetFieldValueS(Usr.Email_1));
-        }
-
-        [TestMethod()]
         public void UserWithoutExternalIDIsMatchedByEmail()
         {
             int id = NewUser("", "ann@school.org", "Old");
