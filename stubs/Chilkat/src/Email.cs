@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using MimeKit;
 
 namespace Chilkat
@@ -23,8 +22,6 @@ namespace Chilkat
         public string LastErrorText { get; private set; } = "";
 
         public bool LoadEml(string emlPath) => Load(nameof(LoadEml), () => MimeMessage.Load(emlPath));
-
-        public bool SetFromMimeText(string mimeText) => Load(nameof(SetFromMimeText), () => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(mimeText ?? ""))));
 
         private bool Load(string method, Func<MimeMessage> load)
         {
@@ -109,20 +106,11 @@ namespace Chilkat
 
         public int NumTo => _message.To.Mailboxes.Count();
 
-        /// <summary>The index-th To recipient as "name &lt;address&gt;"; null past the last.</summary>
-        public string GetTo(int index) => Format(_message.To.Mailboxes.ElementAtOrDefault(index));
-
         public string GetToAddr(int index) => _message.To.Mailboxes.ElementAtOrDefault(index)?.Address;
-
-        public string GetToName(int index) => _message.To.Mailboxes.ElementAtOrDefault(index)?.Name;
 
         public int NumCC => _message.Cc.Mailboxes.Count();
 
-        public string GetCC(int index) => Format(_message.Cc.Mailboxes.ElementAtOrDefault(index));
-
         public string GetCcAddr(int index) => _message.Cc.Mailboxes.ElementAtOrDefault(index)?.Address;
-
-        public string GetCcName(int index) => _message.Cc.Mailboxes.ElementAtOrDefault(index)?.Name;
 
         /// <summary>"name &lt;address&gt;", the name quoted only where it holds a character that
         /// separates addresses; the address alone when there is no name.</summary>
@@ -179,8 +167,6 @@ namespace Chilkat
 
         public void SetHtmlBody(string html) => _htmlBody = html;
 
-        public bool HasHtmlBody() => _htmlBody != null;
-
         public string GetHtmlBody() => _htmlBody ?? "";
 
         public bool HasPlainTextBody() => _textBody != null;
@@ -219,8 +205,6 @@ namespace Chilkat
             string name = (attachment as MimePart)?.FileName ?? attachment.ContentDisposition?.FileName ?? attachment.ContentType.Name;
             return string.IsNullOrWhiteSpace(name) ? "attachment" + (index + 1) : name;
         }
-
-        public string GetAttachmentContentType(int index) => _attachments[index].ContentType.MimeType;
 
         /// <summary>The attachment's decoded content; an attached mail as its MIME text.</summary>
         public byte[] GetAttachmentData(int index)

@@ -68,11 +68,5 @@ namespace Chilkat
         public int Count => _ids.Count;
 
         public uint GetId(int index) => _ids[index];
-
-        public void InsertId(uint id)
-        {
-            if (!_ids.Contains(id))
-                _ids.Add(id);
-        }
     }
 }

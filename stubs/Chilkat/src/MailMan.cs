@@ -81,11 +81,5 @@ namespace Chilkat
         public int Count => _strings.Count;
 
         public string GetString(int index) => _strings[index];
-
-        public bool Append(string str)
-        {
-            _strings.Add(str);
-            return true;
-        }
     }
 }
