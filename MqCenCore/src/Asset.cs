@@ -119,7 +119,6 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(2, "Name");
             public static readonly DeclaredDtsField AssetType = new DeclaredDtsField(3, "AssetType");
             public static readonly DeclaredDtsField UsageType = new DeclaredDtsField(4, "nUsageType");
-            public static readonly DeclaredDtsField ShowInSummary = new DeclaredDtsField(900, "tShowInSummary");
             public static readonly DeclaredDtsField Asset_Sub_status = new DeclaredDtsField(6, "Asset_Sub_status");
             public static readonly DeclaredDtsField Allocated_To_Person = new DeclaredDtsField(7, "Allocated_To_Person");
             public static readonly DeclaredDtsField ProvisioningStatus = new DeclaredDtsField(8, "ProvisioningStatus");

@@ -102,7 +102,8 @@ namespace MqHRITActionExec.Tests
         {
             int leaver = Add(_users, Usr.Full_Name, "Ann Leaver", Usr.Status, (int)UserAccount.Status.Active, Usr.End_Date, Yesterday, Usr.Can_Log_In, 1);
             Store(_users).ExecuteNonQuery("INSERT INTO [tblUser_Employment] ([nID], [End_Date], [Employment_Status]) VALUES (@p0, @p1, @p2)", -1, leaver, Yesterday, (int)UserAccount.Status.Active);
-            int laptop = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.ShowInSummary, "-1", Res.Allocated_To_Person, leaver);
+            int laptop = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.Allocated_To_Person, leaver);
+            Store(_assets).ExecuteNonQuery("UPDATE [tblDts] SET [tShowInSummary] = '-1' WHERE [nID] = @p0", -1, laptop);
             Link("tblEmpRes", leaver, laptop);
             Template(VNAction.ActionTypeEnum.Manual, VNAction.EventTypeEnum.termination, Act.Name, "Collect the badge");
 

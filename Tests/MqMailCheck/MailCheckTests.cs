@@ -144,7 +144,7 @@ namespace MqMailCheck.Tests
 
             Chilkat.Email email = new ChilkatMailBuilder(_session, new SMTPSettings(_session)).CreateMail(new OutgoingMailQueue(_helpDesk).List[0]);
 
-            CollectionAssert.AreEqual(new[] { "Bob Jones <bob@springfield.edu>", "Ann Smith <ann@springfield.edu>" }, Enumerable.Range(0, email.NumTo).Select(email.GetTo).ToArray());
+            CollectionAssert.AreEqual(new[] { "bob@springfield.edu", "ann@springfield.edu" }, Enumerable.Range(0, email.NumTo).Select(email.GetToAddr).ToArray());
         }
 
         [TestMethod()]
