@@ -64,6 +64,10 @@ namespace RalmeVik
                             //Import from OneRoster
                             MqEventLog.LogInformation("Importing from OneRoster");
                             ImportOneRosterUsers(session);
+                            ImportPowerSchoolUsers(session);
+                            ImportJAMF(session);
+                            ImportExcelUsers();
+                            ImportExcelAssets();
 
                             //Run SCCM Imports
                             MqEventLog.LogInformation("Running the SCCM Imports");

@@ -173,6 +173,29 @@ namespace RalmeVik.Tests
         }
 
         [TestMethod()]
+        public void PassImportsTheUsersFileOfTheExcelUsersRuleTest()
+        {
+            int rule = ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_USERS_FROM_EXCEL;
+            Item(_config, (ConfigurationItem.RecordIDs)rule, CI.Name, "Import users from Excel", CI.EntityType, (int)ImportRule.ImportEntityType.UserAccount,
+                CI.SourceType, (int)ImportRule.SourceSystemType.Excel, CI.Enabled, (int)YesNo.Values.Yes);
+            string folder = VNDtsAttachments.Folder(_config, CI.ImportFiles.GID, rule);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "users.csv"), "Unique ID,First Name,Last Name,Email 1\nu1,Ann,Lee,ann@school.org\n");
+            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblAttachments] ([nCompositeID], [nID], [nFieldID], [nCategory], [tAttachments], [dCreated]) " +
+                "VALUES (1, @p0, @p1, @p2, 'users.csv', @p3)", -1, rule, CI.ImportFiles.ID, VNAttachment.CATEGORY_IMPORT_FILES, DateTime.Now);
+
+            new ServiceTasksExecuter().ExecuteAll();
+
+            // The pass imports the files in the background, on a session of its own.
+            UserAccount ann = null;
+            for (int i = 0; i < 600 && (ann = _session.UserAccounts.FirstWithExternalID_Excel("u1")) == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.AreEqual("Ann Lee", ann?.Name);
+        }
+
+        [TestMethod()]
         public void InsideWorkingTimeTheOutsideOnlyStepsDontRunTest()
         {
             int laptopType = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType, Res.Price, 1000m, Res.Depreciation_Period, 10);
