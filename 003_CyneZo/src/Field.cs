@@ -47,8 +47,8 @@ namespace CyneZo
         public CyneZo.ChoiceTable ChoiceValues => string.IsNullOrEmpty(ChoiceTable) || DataStores == null ? null : new CyneZo.ChoiceTable(this, DataStores);
 
         /// <summary>
-        /// The value to store for a single choice field: a choice's name gives its ID; an ID, a name
-        /// that is no choice, and the values of other fields stay as they are.
+        /// The value to store for a single choice field: a choice's name gives its ID, a name that is
+        /// no choice null (the field holds IDs); an ID and the values of other fields stay as they are.
         /// </summary>
         public string ConvertToChoiceIDIfNeeded(string value)
         {
@@ -57,7 +57,7 @@ namespace CyneZo
                 return value;
             }
             int id = ChoiceValues?.GetID(value.Trim()) ?? CyneZo.ChoiceTable.ID_NotFound;
-            return id == CyneZo.ChoiceTable.ID_NotFound ? value : id.ToString();
+            return id == CyneZo.ChoiceTable.ID_NotFound ? null : id.ToString();
         }
     }
 }

@@ -105,11 +105,6 @@ namespace RecordImporter
             requiredMappedFields.Add(mf);
 
             mf = new MappedField(_session, _importRule.ID);
-            mf.ExternalFieldName = "Department";
-            mf.FieldID = UserAccount.DtsFields.Department.ID;
-            requiredMappedFields.Add(mf);
-
-            mf = new MappedField(_session, _importRule.ID);
             mf.ExternalFieldName = UserAccount.DtsFields.PostalCode.Name;
             mf.FieldID = UserAccount.DtsFields.PostalCode.ID;
             requiredMappedFields.Add(mf);
@@ -220,7 +215,7 @@ namespace RecordImporter
                     // Reading a column that is not in the row's table throws here. That skips
                     // every conversion below for this field.
                     MqEventLog.LogInformation($"Before convert,[{mappedField.ExternalFieldName}] value:" + MqCenUtils.IfNull(mappedRecord.VNDataRow.DataRow[mappedField.ExternalFieldName]), MqEventLog.EventLogLevel.Debugging);
-                    // Fields whose FieldID matches none of these branches pass through unchanged.
+                    // The fields of these branches first, then every field through the shared user conversion.
                     if (mappedField.FieldID == UserAccount.DtsFields.Location.ID)
                     {
                         ConvertRecordField_Location(col, mappedRecord, mappedField, _importRule);
@@ -243,6 +238,7 @@ namespace RecordImporter
                     {
                         ConvertRecordField_UserName(col, mappedRecord, mappedField, _importRule);
                     }
+                    _userDataConverter.ConvertMappedDataRowColumn(col, mappedRecord, mappedField);
                     
                     MqEventLog.LogInformation($"After convert,[{mappedField.ExternalFieldName}] value:" + MqCenUtils.IfNull(mappedRecord.VNDataRow.DataRow[mappedField.ExternalFieldName]), MqEventLog.EventLogLevel.Debugging);
                 }

@@ -128,6 +128,27 @@ namespace RecordImporter.Tests
         }
 
         [TestMethod()]
+        public void UsersGetTheIDsOfTheirChoicesMadeAsTheConverterMapsThem()
+        {
+            User ann = Member("u-ann", "Ann", "Archer");
+            ann.JobTitle = "Teacher";
+            ann.OfficeLocation = "Main building";
+            ann.Department = "Science";
+            Staff(new DirectoryObject[] { ann });
+
+            Run(VNProject.ProjTemplate.USER);
+
+            DtsRecord account = _session.UserAccounts.FirstWithExternalID("u-ann", UserAccount.SecurityType.AllTypes).DtsRecUser;
+            Assert.AreEqual(_session.Locations.FirstWithAnyKey("Main building").ID, account.GetFieldValueL(Usr.Location), "the location made");
+            Assert.AreEqual(MqCenUtils.IfNullL(_users.ExecuteScalar("SELECT [nID] FROM [tblRoles] WHERE [nType] = 2 AND [tName] = 'Teacher'")), account.GetFieldValueL(Usr.JobTitle), "the job made");
+            Assert.AreEqual("", account.GetFieldValueS(Usr.Department), "a department is made only when the rule adds new ones");
+
+            _config.Records.GetRecord(_rule).UpdateField(CI.AddNewUserDepts, 1);
+            Run(VNProject.ProjTemplate.USER);
+            Assert.AreEqual(MqCenUtils.IfNullL(_users.ExecuteScalar("SELECT [nID] FROM [tblRoles] WHERE [nType] = 1 AND [tName] = 'Science'")), _users.Records.GetRecord(account.ID).GetFieldValueL(Usr.Department));
+        }
+
+        [TestMethod()]
         public void ImportsTheUsersThenIntuneDevicesWithTheirUsersThenUpdatesThem()
         {
             Staff(new DirectoryObject[] { Member("u-ann", "Ann", "Archer") });
@@ -151,6 +172,8 @@ namespace RecordImporter.Tests
             DtsRecord unmatched = AssetWithExternalID("md-2");
             Assert.AreEqual("", unmatched.GetFieldValueS(Res.Primary_User), "a user that matches no account");
             Assert.AreEqual("zed@example.org", unmatched.GetFieldValueS(Res.RecentUsers));
+            Assert.AreEqual(2, _config.Records.GetRecord(_rule).GetFieldValueL(CI.Total_Added2), "the devices' totals, without the user's");
+            Assert.AreEqual(2, _config.Records.GetRecord(_rule).GetFieldValueL(CI.Total_Processed2));
 
             laptop.OsVersion = "10.0.26100";
             Run(VNProject.ProjTemplate.COMPUTER);
