@@ -303,6 +303,7 @@ namespace RecordImporter
             {
                 if (assetSrc != null)
                 {
+                    ImpRuleDefinition.TotalProcessed++;
                     assetToImport = new AssetBase(_projectAssets);
                     SetConverterSpecificData(assetToImport, assetSrc, importProcess, _projectAssets);
                     MqEventLog.LogInformationDebug("Processed (after) SetConverterSpecificData asset with name:" + assetToImport.Name);

@@ -373,6 +373,7 @@ namespace RecordImporter
                     ImportUsers(this.AssetImporter.Rule);
                 }
 
+                AssetImporter.Rule.InitializeImport(false);
                 if (entities.Contains((int)ProjTemplate.COMPUTER))
                 {
                     AssetImporter.ImportDevices(Connector);
@@ -381,6 +382,11 @@ namespace RecordImporter
                 if (entities.Contains((int)ProjTemplate.ENTRA_DEVICE))
                 {
                     AssetImporter.ImportEntraDevices(Connector);
+                }
+
+                if (entities.Contains((int)ProjTemplate.COMPUTER) || entities.Contains((int)ProjTemplate.ENTRA_DEVICE))
+                {
+                    AssetImporter.Rule.FinalizeImport(2);
                 }
             }
         }
