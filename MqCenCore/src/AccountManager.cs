@@ -106,10 +106,17 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Saves the values into the account; false, with the reason in results, when that failed.
+        /// Saves the values into the account, with the full name of its names when they give one of
+        /// them and no full name; false, with the reason in results, when that failed.
         /// </summary>
         public bool UpdateUser(UserAccount user, FieldValueCollection values, out UpdatableDtsRecord.UpdateResults results)
         {
+            string first = values.GetValueS(UserAccount.DtsFields.First_Name), last = values.GetValueS(UserAccount.DtsFields.Last_Name);
+            if (first + last != "")
+            {
+                AddIfMissing(values, UserAccount.DtsFields.Full_Name, ((first != "" ? first : user.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.First_Name)) + " " +
+                    (last != "" ? last : user.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name))).Trim());
+            }
             return user.DtsRecUser.Update(values, new UpdatableDtsRecord.UpdateParams(), out results);
         }
     }

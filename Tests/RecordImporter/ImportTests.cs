@@ -118,6 +118,7 @@ namespace RecordImporter.Tests
             Assert.AreEqual(2, CountUsers());
             Assert.AreEqual(ann.ID, UserWithExcelID("u1").ID);
             Assert.AreEqual("Smith", UserWithExcelID("u1").DtsRecUser.GetFieldValueS(Usr.Last_Name));
+            Assert.AreEqual("Ann Smith", UserWithExcelID("u1").Name);
             Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Synchronized));
         }
 
@@ -143,6 +144,7 @@ namespace RecordImporter.Tests
             Assert.AreEqual("Laptop One", _assets.Records.GetRecord(ids[0]).GetFieldValueS(Res.Name));
             Assert.AreEqual(2, MqCenUtils.IfNullL(_assets.ExecuteScalar("SELECT COUNT(*) FROM [tblDts] WHERE [nUsageType] = 1")));
             Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Synchronized));
+            Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Processed));
         }
 
         [TestMethod()]
