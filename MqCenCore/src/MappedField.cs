@@ -21,6 +21,7 @@ namespace MqCenCore
             RuleID = ruleID;
         }
 
+        [Newtonsoft.Json.JsonIgnore]
         public MqCensusSessionCore Session { get; }
         public int RuleID { get; }
         public string ExternalFieldName { get; set; } = "";
