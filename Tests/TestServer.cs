@@ -69,6 +69,10 @@ namespace Tests
 
         private static void CopyDatabases(string from, string to)
         {
+            // A connection that was not closed holds its database's -shm and -wal files until it is
+            // finalized: done first, so that no file goes while it is copied.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from, "*.db*"))
             {
