@@ -1064,7 +1064,7 @@ namespace RecordImporter
 
             // The Asset location field is the default. A UserAccounts project uses its own
             // Location field instead, and the caption is null when the field is missing.
-            if (project.ID == (int)VNProject.ProjTemplate.UserAccounts)
+            if (project.TemplateID == VNProject.ProjTemplate.UserAccounts)
                 locationField = project.Fields.GetField(UserAccount.DtsFields.Location);
 
             return VNLocationCollection.CreateLocationColumnInDataTable(assetData,

@@ -29,6 +29,7 @@ namespace RecordImporter
         {
             _session = session;
             _assetProject = _session.Projects.Get(VNProject.ProjTemplate.HardwareAssetManagement);
+            IsEnabled = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.JAMF_Pro, session).Count > 0;
         }
 
         public bool IsEnabled { get; set; }

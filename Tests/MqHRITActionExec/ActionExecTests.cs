@@ -100,7 +100,7 @@ namespace MqHRITActionExec.Tests
         [TestMethod()]
         public void ScheduledPassDoesEachStepTest()
         {
-            int leaver = Add(_users, Usr.Full_Name, "Ann Leaver", Usr.Status, (int)UserAccount.Status.Active, Usr.End_Date, Yesterday, Usr.Can_Log_In, 1);
+            int leaver = Add(_users, Usr.Full_Name, "Ann Leaver", Usr.Status, (int)UserAccount.Status.Active, Usr.Can_Log_In, 1);
             Store(_users).ExecuteNonQuery("INSERT INTO [tblUser_Employment] ([nID], [End_Date], [Employment_Status]) VALUES (@p0, @p1, @p2)", -1, leaver, Yesterday, (int)UserAccount.Status.Active);
             int laptop = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.Allocated_To_Person, leaver);
             Store(_assets).ExecuteNonQuery("UPDATE [tblDts] SET [tShowInSummary] = '-1' WHERE [nID] = @p0", -1, laptop);
@@ -211,20 +211,6 @@ namespace MqHRITActionExec.Tests
             int[] queued = ActionsOf(employee, VNAction.EventTypeEnum.Provisioning);
             Assert.AreEqual(1, queued.Length);
             Assert.AreEqual("Create the account", Get(_actions, queued[0], Act.Name));
-        }
-
-        [TestMethod()]
-        public void UserEndedInHisEmploymentIsTerminatedTest()
-        {
-            int leaver = Add(_users, Usr.Full_Name, "Kim Leaver", Usr.Status, (int)UserAccount.Status.Active, Usr.Can_Log_In, 1);
-            Store(_users).ExecuteNonQuery("INSERT INTO [tblUser_Employment] ([nID], [End_Date], [Employment_Status]) VALUES (@p0, @p1, @p2)", -1, leaver, Yesterday, (int)UserAccount.Status.Active);
-            Template(VNAction.ActionTypeEnum.Manual, VNAction.EventTypeEnum.termination, Act.Name, "Collect the badge");
-
-            Pass();
-
-            Assert.AreEqual((int)UserAccount.Status.Inactive, GetL(_users, leaver, Usr.Status));
-            Assert.AreEqual(0, GetL(_users, leaver, Usr.Can_Log_In));
-            Assert.AreEqual(1, ActionsOf(leaver, VNAction.EventTypeEnum.termination).Length);
         }
 
         [TestMethod()]

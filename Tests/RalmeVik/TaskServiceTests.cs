@@ -61,6 +61,18 @@ namespace RalmeVik.Tests
             project.Records.GetRecord((int)id, false).Update(values);
         }
 
+        /// <summary>
+        /// The file, with that text, attached to the rule as a user attaches it in the web API.
+        /// </summary>
+        private void Attach(int rule, string name, string text)
+        {
+            string folder = VNDtsAttachments.Folder(_config, CI.ImportFiles.GID, rule);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name), text);
+            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblAttachments] ([nCompositeID], [nID], [nFieldID], [nCategory], [tAttachments], [dCreated]) " +
+                "VALUES (1, @p0, @p1, @p2, @p3, @p4)", -1, rule, CI.ImportFiles.ID, VNAttachment.CATEGORY_IMPORT_FILES, name, DateTime.Now);
+        }
+
         private VNDataStore Licences => Store(_server, "Licenses_mdb", VNDataStore.DataStoreType.License);
 
         private void AddLogon(string token, DateTime timeLoggedIn)
@@ -206,11 +218,7 @@ namespace RalmeVik.Tests
             int rule = ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_USERS_FROM_EXCEL;
             Item(_config, (ConfigurationItem.RecordIDs)rule, CI.Name, "Import users from Excel", CI.EntityType, (int)ImportRule.ImportEntityType.UserAccount,
                 CI.SourceType, (int)ImportRule.SourceSystemType.Excel, CI.Enabled, (int)YesNo.Values.Yes);
-            string folder = VNDtsAttachments.Folder(_config, CI.ImportFiles.GID, rule);
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "users.csv"), "Unique ID,First Name,Last Name,Email 1\nu1,Ann,Lee,ann@school.org\n");
-            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblAttachments] ([nCompositeID], [nID], [nFieldID], [nCategory], [tAttachments], [dCreated]) " +
-                "VALUES (1, @p0, @p1, @p2, 'users.csv', @p3)", -1, rule, CI.ImportFiles.ID, VNAttachment.CATEGORY_IMPORT_FILES, DateTime.Now);
+            Attach(rule, "users.csv", "Unique ID,First Name,Last Name,Email 1\nu1,Ann,Lee,ann@school.org\n");
 
             new ServiceTasksExecuter().ExecuteAll();
 
@@ -221,6 +229,19 @@ namespace RalmeVik.Tests
                 System.Threading.Thread.Sleep(100);
             }
             Assert.AreEqual("Ann Lee", ann?.Name);
+        }
+
+        [TestMethod()]
+        public void PassImportsTheAssetsOfAnEnabledJAMFRuleTest()
+        {
+            Store(_server, "MqDef", VNDataStore.DataStoreType.cenDef).ExecuteNonQuery("INSERT INTO [tblProjects] ([nID], [tName], [nTemplateID], [tDatabase]) VALUES (9, 'Hardware', 24, 'MqAssets')");
+            int rule = Add(_config, CI.Name, "JAMF School", CI.EntityType, (int)ImportRule.ImportEntityType.Assets, CI.SourceType, (int)ImportRule.SourceSystemType.JAMF_Pro,
+                CI.Enabled, (int)YesNo.Values.Yes, CI.UserName, "api", CI.SecretKey, "key", CI.EntitiesToSynchronize, "Desktop");
+            Attach(rule, "jamf.json", "{\"computers\":[{\"id\":1,\"name\":\"Lab iMac\",\"udid\":\"C-1\",\"serial_number\":\"SNC1\",\"managed\":true,\"model\":\"iMac 24-inch\"}]}");
+
+            new ServiceTasksExecuter().ExecuteAll();
+
+            Assert.AreEqual("Lab iMac", MqCenUtils.IfNull(_assets.ExecuteScalar("SELECT [Name] FROM [tblDts] WHERE [ExternalID] = 'C-1'")));
         }
 
         [TestMethod()]

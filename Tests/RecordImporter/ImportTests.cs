@@ -20,8 +20,9 @@ namespace RecordImporter.Tests
 {
     /// <summary>
     /// The Excel/CSV importers, the file validator, the logon activity report and the matching of
-    /// imported users, on a fresh database of the SQL Server stand-in with an assets, a users and a
-    /// configurations project, and on files the tests write.
+    /// imported users, on a fresh database of the SQL Server stand-in with a users, an assets and a
+    /// configurations project, laid out as the README's (IDs that are not their templates'), and on
+    /// files the tests write.
     /// </summary>
     [TestClass()]
     public class ImportTests
@@ -35,7 +36,7 @@ namespace RecordImporter.Tests
         {
             _server = TestServer.NewFolder();
             Environment.SetEnvironmentVariable("MQ_INSTALL_FOLDER", Path.Combine(_server, "install"));
-            _session = TestServer.OpenSession(_server, "(1, 'Assets', 1, 'MqAssets', NULL), (2, 'Users', 2, 'MqUsers', 'tblUser'), (3, 'Configuration', 3, 'MqConfig', NULL)");
+            _session = TestServer.OpenSession(_server, "(1, 'Users', 2, 'MqUsers', 'tblUser'), (2, 'Assets', 1, 'MqAssets', NULL), (3, 'Configuration', 3, 'MqConfig', NULL)");
             _users = _session.Projects.GetUsersProject();
             _assets = _session.Projects.GetResourcesProject();
             _config = _session.Projects.Get(VNProject.ProjTemplate.Configurations);
@@ -145,6 +146,24 @@ namespace RecordImporter.Tests
             Assert.AreEqual(2, MqCenUtils.IfNullL(_assets.ExecuteScalar("SELECT COUNT(*) FROM [tblDts] WHERE [nUsageType] = 1")));
             Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Synchronized));
             Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Processed));
+        }
+
+        [TestMethod()]
+        public void LocationColumnsGiveTheAssetAndTheUserTheLocationOfTheirPath()
+        {
+            Rule(ImportRule.ImportEntityType.Asset, "Unique ID");
+            int users = Rule(ImportRule.ImportEntityType.UserAccount);
+            Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
+            string levels = "Country,City,Building\n";
+            // The users' rule makes the location that its mapping allows; the assets' finds it, as it makes none.
+            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName], [bCreateChoiceValIfMissing]) VALUES (1, @p0, @p1, 'Location', 1)", -1, users, Usr.Location.ID);
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name," + levels + "u1,Ann,Lee,USA,Salem,East Middle\n"));
+            new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type," + levels + "a7,Lab Laptop,Laptop,USA,Salem,East Middle\n")).Wait();
+
+            DtsRecord asset = _assets.Records.GetRecord(_assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = 'a7'").Single());
+            Assert.AreEqual("", asset.GetFieldValueS(Res.SerialNumber));
+            Assert.AreEqual("USA/Salem/East Middle", new VNLocation(_session, asset.GetFieldValueL(Res.Location)).ResolveFullName(), "the asset");
+            Assert.AreEqual("USA/Salem/East Middle", new VNLocation(_session, UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location)).ResolveFullName(), "the user");
         }
 
         [TestMethod()]

@@ -18,7 +18,6 @@ namespace VNMSOffice
         private const int OL_FOLDER_INBOX = 6;
         private const int OL_MAIL = 43;
         private const int OL_TO = 1;
-        private const int OL_CC = 2;
         private const string PR_INTERNET_MESSAGE_ID = "http://schemas.microsoft.com/mapi/proptag/0x1035001F";
 
         private readonly MqMailIntegration _integration;
@@ -85,7 +84,6 @@ namespace VNMSOffice
                 From = Address(item.Sender),
                 FromName = item.SenderName,
                 Recipients = Addresses(item.Recipients, OL_TO),
-                CC = Addresses(item.Recipients, OL_CC),
                 Subject = item.Subject ?? "",
                 Body = item.Body ?? "",
                 MessageDate = ((DateTime)item.SentOn).ToUniversalTime(),

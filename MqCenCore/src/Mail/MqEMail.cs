@@ -25,7 +25,6 @@ namespace MqRulesNET
         public string FromName { get; internal set; } = "";
         /// <summary>The To addresses, separated by ';'.</summary>
         public string Recipients { get; internal set; } = "";
-        public string CC { get; internal set; } = "";
         public string Subject { get; internal set; } = "";
         /// <summary>The text of the mail: its plain-text body, else its HTML body (as text when tidied).</summary>
         public string Body { get; internal set; } = "";
@@ -51,7 +50,6 @@ namespace MqRulesNET
                 From = email.FromAddress;
                 FromName = email.FromName;
                 Recipients = string.Join(";", Enumerable.Range(0, email.NumTo).Select(email.GetToAddr));
-                CC = string.Join(";", Enumerable.Range(0, email.NumCC).Select(email.GetCcAddr));
                 Subject = email.Subject;
                 Body = email.HasPlainTextBody() ? email.GetPlainTextBody() : useTidyDLL ? HtmlToText(email.GetHtmlBody()) : email.GetHtmlBody();
                 MessageDate = email.EmailDate;

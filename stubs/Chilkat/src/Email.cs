@@ -108,10 +108,6 @@ namespace Chilkat
 
         public string GetToAddr(int index) => _message.To.Mailboxes.ElementAtOrDefault(index)?.Address;
 
-        public int NumCC => _message.Cc.Mailboxes.Count();
-
-        public string GetCcAddr(int index) => _message.Cc.Mailboxes.ElementAtOrDefault(index)?.Address;
-
         /// <summary>"name &lt;address&gt;", the name quoted only where it holds a character that
         /// separates addresses; the address alone when there is no name.</summary>
         private static string Format(MailboxAddress mailbox)

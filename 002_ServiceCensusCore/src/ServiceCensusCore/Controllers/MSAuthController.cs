@@ -422,7 +422,7 @@ namespace ServiceCensusCore.Controllers
                 DtsRecord dtsRecord = importRule.DtsRecord;
                 FieldValueCollection fvc = new FieldValueCollection(project);
                 fvc.Add(WhereTosave, token.Token);
-                fvc.Add(ConfigurationItem.DtsFields.ExpirationDate, token.ExpiresOn.DateTime);
+                fvc.Add(ConfigurationItem.DtsFields.ExpirationDate, token.ExpiresOn.LocalDateTime);
                
                 if (dtsRecord.Update(fvc))
                 {
