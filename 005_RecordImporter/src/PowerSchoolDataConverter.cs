@@ -18,7 +18,7 @@ namespace RecordImporter
             ImportDefaultValueField locationDefault = rule.DefaultValues.List.FirstOrDefault(v => v.FieldID == UserAccount.DtsFields.Location.ID);
             if (location == null && locationDefault != null && !locationDefault.DefaultValue.IsNumeric())
             {
-                VNLocation named = session.Locations.FindBestMatchFromExternalLocation(LocationBase.ParseLocation(locationDefault.DefaultValue), null);
+                VNLocation named = session.Locations.FirstWithAnyKey(locationDefault.DefaultValue);
                 if (named != null)
                 {
                     rule.AddDefaultValue(UserAccount.DtsFields.Location, named.ID.ToString());

@@ -150,7 +150,7 @@ namespace MqCenCore
     }
 
     /// <summary>
-    /// The locations of a session, found by their keys (ID, name, short name or alias, compared
+    /// The locations of a session, found by their keys (ID, name, short name, alias or path, compared
     /// without case) and made from paths.
     /// </summary>
     public class VNLocationCollection
@@ -193,7 +193,8 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// By ID, name, short name or alias; null when none matches.
+        /// By ID, name, short name, alias or full path (USA/Boston/North High, among the locations
+        /// of its last name); null when none matches.
         /// </summary>
         public VNLocation FirstWithAnyKey(string key)
         {
@@ -202,7 +203,8 @@ namespace MqCenCore
             {
                 return null;
             }
-            return (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault();
+            return (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault()
+                ?? Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase));
         }
 
         public VNLocation GetByShortName(string shortName, VNLocation parent)

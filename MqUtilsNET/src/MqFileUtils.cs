@@ -93,11 +93,12 @@ namespace MqUtilsNET
         }
 
         /// <summary>
-        /// Renames (moves) the file, replacing a file that has the new name.
+        /// Renames (moves) the file, replacing a file that has the new name (kept when the file to
+        /// rename is missing).
         /// </summary>
         public static void RenameFile(string from, string to)
         {
-            if (File.Exists(to))
+            if (File.Exists(to) && File.Exists(from))
             {
                 File.Delete(to);
             }

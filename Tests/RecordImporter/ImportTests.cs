@@ -155,15 +155,21 @@ namespace RecordImporter.Tests
             int users = Rule(ImportRule.ImportEntityType.UserAccount);
             Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
             string levels = "Country,City,Building\n";
-            // The users' rule makes the location that its mapping allows; the assets' finds it, as it makes none.
-            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName], [bCreateChoiceValIfMissing]) VALUES (1, @p0, @p1, 'Location', 1)", -1, users, Usr.Location.ID);
-            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name," + levels + "u1,Ann,Lee,USA,Salem,East Middle\n"));
-            new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type," + levels + "a7,Lab Laptop,Laptop,USA,Salem,East Middle\n")).Wait();
+            // Two countries of one name, as a roster makes one per school; only the second has Boston.
+            VNLocation Usa() { VNLocation usa = new VNLocation(_session) { Name = "USA", Level = VNLocation.LevelEnum.Country }; usa.Add(); return usa; }
+            _session.Locations.FindMatchOrCreateInLevel("Springfield", Usa(), null, true);
+            VNLocation school = _session.Locations.FindMatchOrCreateInLevel("North High", _session.Locations.FindMatchOrCreateInLevel("Boston", Usa(), null, true), null, true);
+            // Neither rule makes a location: the users' mapping doesn't allow it, the assets' converter makes none.
+            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName], [bCreateChoiceValIfMissing]) VALUES (1, @p0, @p1, 'Location', 0)", -1, users, Usr.Location.ID);
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name," + levels + "u1,Hal,Lee,USA,Boston,North High\nu2,Ivy,Lee,USA,Boston,\n"));
+            new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type," + levels + "a7,Lab Laptop,Laptop,USA,Boston,North High\n")).Wait();
 
             DtsRecord asset = _assets.Records.GetRecord(_assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = 'a7'").Single());
             Assert.AreEqual("", asset.GetFieldValueS(Res.SerialNumber));
-            Assert.AreEqual("USA/Salem/East Middle", new VNLocation(_session, asset.GetFieldValueL(Res.Location)).ResolveFullName(), "the asset");
-            Assert.AreEqual("USA/Salem/East Middle", new VNLocation(_session, UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location)).ResolveFullName(), "the user");
+            Assert.AreEqual(school.ID, asset.GetFieldValueL(Res.Location), "the asset");
+            Assert.AreEqual(school.ID, UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location), "the user of the school");
+            Assert.AreEqual(school.ParentID, UserWithExcelID("u2").DtsRecUser.GetFieldValueL(Usr.Location), "the user of the city");
+            Assert.AreEqual(3, MqCenUtils.IfNullL(_session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT COUNT(*) FROM [tblLocations] WHERE [nParentID] > 0")), "no location made");
         }
 
         [TestMethod()]
