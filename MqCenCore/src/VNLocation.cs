@@ -204,7 +204,7 @@ namespace MqCenCore
                 return null;
             }
             return (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault()
-                ?? Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase));
+                ?? (text.Contains("/") ? Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase)) : null);
         }
 
         public VNLocation GetByShortName(string shortName, VNLocation parent)
