@@ -261,6 +261,15 @@ namespace RecordImporter
             mf.FieldID = UserAccount.DtsFields.Comments.ID;
             res.Add(mf);
 
+            // ConvertGoogleUserLocations writes the Location column when the rule maps the Location field.
+            if (this._importRule.MappedFields.Any(f => f.FieldID == UserAccount.DtsFields.Location.ID))
+            {
+                mf = new MappedField(this._session, this._importRule.ID);
+                mf.ExternalFieldName = UserAccount.DtsFields.Location.Name;
+                mf.FieldID = UserAccount.DtsFields.Location.ID;
+                res.Add(mf);
+            }
+
             return res;
         }
 

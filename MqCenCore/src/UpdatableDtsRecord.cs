@@ -35,7 +35,7 @@ namespace MqCenCore
 
         /// <summary>
         /// The values as they are stored: NULL_VALUE is NULL, a single choice field given a choice's
-        /// name gets the choice's ID.
+        /// name gets the choice's ID (a location's also by its full path).
         /// </summary>
         public static FieldValueCollection PrepareValues(VNProject project, FieldValueCollection values)
         {
@@ -49,7 +49,7 @@ namespace MqCenCore
                 Field field = project.Fields.GetField(value.ID);
                 if (field != null && field.DataType == DataType.SingleChoice && value.Value is string text)
                 {
-                    value.Value = field.ConvertToChoiceIDIfNeeded(text);
+                    value.Value = field.ChoiceTable == VNLocation.TBL_LOCATIONS && text.Contains("/") ? project.Session.Locations.FirstWithAnyKey(text)?.ID.ToString() : field.ConvertToChoiceIDIfNeeded(text);
                 }
             }
             return prepared;

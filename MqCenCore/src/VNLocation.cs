@@ -213,24 +213,32 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The location of that name (or alias) under the parent (anywhere without one); when there is
-        /// none and create is set, a new one is made one level below the parent (a location of level
-        /// LEVEL_LOCATION without one). The field is the one the location is for.
+        /// The locations of that name (or alias) under the parent (anywhere without one).
         /// </summary>
-        public VNLocation FindMatchOrCreateInLevel(string name, VNLocation parent, Field field, bool create, bool activeOnly = false)
+        private IEnumerable<VNLocation> FindInLevel(string name, VNLocation parent, bool activeOnly = false)
+        {
+            return Find(AnyName("@p0") + (parent != null ? " AND [nParentID] = @p1" : "") + (activeOnly ? " AND [nStatus] = @p2" : ""), (name ?? "").Trim(), parent?.ID ?? 0, (int)Role.Status.Active);
+        }
+
+        /// <summary>
+        /// The location of that name (or alias) under the parent (anywhere without one); when there is
+        /// none and create is set, a new one is made at the level given, else one level below the
+        /// parent (a location of level LEVEL_LOCATION without one). The field is the one the location is for.
+        /// </summary>
+        public VNLocation FindMatchOrCreateInLevel(string name, VNLocation parent, Field field, bool create, bool activeOnly = false, VNLocation.LevelEnum? level = null)
         {
             string text = (name ?? "").Trim();
             if (text == "")
             {
                 return null;
             }
-            VNLocation match = Find(AnyName("@p0") + (parent != null ? " AND [nParentID] = @p1" : "") + (activeOnly ? " AND [nStatus] = @p2" : ""), text, parent?.ID ?? 0, (int)Role.Status.Active).FirstOrDefault();
+            VNLocation match = FindInLevel(text, parent, activeOnly).FirstOrDefault();
             if (match == null && create)
             {
                 match = new VNLocation(_session)
                 {
                     Name = text,
-                    Level = parent != null ? parent.Level + 1 : VNLocation.LevelEnum.LEVEL_LOCATION,
+                    Level = level ?? (parent != null ? parent.Level + 1 : VNLocation.LevelEnum.LEVEL_LOCATION),
                     Country = parent?.Level == VNLocation.LevelEnum.Country ? parent.Name : parent?.Country ?? "",
                     City = parent?.Level == VNLocation.LevelEnum.LEVEL_CITY ? parent.Name : parent?.City ?? ""
                 };
@@ -242,9 +250,10 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The deepest of the location's levels that is found, going down from the country; a
-        /// location that names a building only is looked for anywhere. Missing levels are made when
-        /// create is set.
+        /// The deepest of the location's levels that is found, going down from the country (where a
+        /// name is there more than once, down the one that holds the most of the next levels); a
+        /// location that names a building only is looked for anywhere. Missing levels are made below
+        /// it when create is set, each at its column's level (a country at 1, a building at 3).
         /// </summary>
         public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool create = false)
         {
@@ -253,15 +262,31 @@ namespace MqCenCore
             {
                 return FirstWithAnyKey(location.Building_School) ?? FindMatchOrCreateInLevel(location.Building_School, null, field, create);
             }
-            VNLocation best = null;
-            foreach (string level in levels.Where(l => !string.IsNullOrWhiteSpace(l)))
+            int[] named = Enumerable.Range(0, levels.Length).Where(i => !string.IsNullOrWhiteSpace(levels[i])).ToArray();
+            VNLocation best = Deepest(named.Select(i => levels[i]).ToArray(), 0, null, out int depth);
+            for (; create && depth < named.Length; depth++)
             {
-                VNLocation match = FindMatchOrCreateInLevel(level, best, field, create);
-                if (match == null)
+                best = FindMatchOrCreateInLevel(levels[named[depth]], best, field, true, level: (VNLocation.LevelEnum)(named[depth] + 1));
+            }
+            return best;
+        }
+
+        /// <summary>
+        /// The deepest location that the names from index on find, each under the one before (the
+        /// first under the parent, anywhere without one); depth is how many names it found.
+        /// </summary>
+        private VNLocation Deepest(string[] names, int index, VNLocation parent, out int depth)
+        {
+            depth = index;
+            VNLocation best = parent;
+            foreach (VNLocation match in index < names.Length ? FindInLevel(names[index], parent) : Enumerable.Empty<VNLocation>())
+            {
+                VNLocation found = Deepest(names, index + 1, match, out int matched);
+                if (matched > depth)
                 {
-                    break;
+                    best = found;
+                    depth = matched;
                 }
-                best = match;
             }
             return best;
         }

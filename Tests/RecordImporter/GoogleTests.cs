@@ -159,5 +159,36 @@ namespace RecordImporter.Tests
             StringAssert.Contains(stale, "... NOT OK");
             StringAssert.Contains(stale, "NOT great (0%)");
         }
+
+        [TestMethod()]
+        public void SyncedUsersGetTheLocationOfTheirBuilding()
+        {
+            // Two countries of one name; only the second has Boston > North High.
+            VNLocation Usa() { VNLocation usa = new VNLocation(_session) { Name = "USA", Level = VNLocation.LevelEnum.Country }; usa.Add(); return usa; }
+            Usa();
+            VNLocation school = _session.Locations.FindMatchOrCreateInLevel("North High", _session.Locations.FindMatchOrCreateInLevel("Boston", Usa(), null, true), null, true);
+            string User(string id, string building) => "{\"id\":\"" + id + "\",\"primaryEmail\":\"" + id + "@school.org\",\"name\":{\"givenName\":\"Ann\",\"familyName\":\"" + id +
+                "\"},\"orgUnitPath\":\"/Staff\",\"locations\":[{\"type\":\"desk\",\"area\":\"Boston\",\"buildingId\":\"" + building + "\"}]}";
+            Google google = new Google();
+            google.Answer = r => r.RequestUri.AbsolutePath.EndsWith("/users") ? "{\"users\":[" + User("u-1", "North High") + "," + User("u-2", "Old Mill") + "]}" : "{}";
+            VNProject users = _session.Projects.GetUsersProject();
+            void AssertLocations(ImportRule rule, string how)
+            {
+                users.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("UPDATE [tblUser] SET [Location] = NULL", -1);
+                new GoogleUserImporter(google.Service, _session, rule).Sync(new ImportProcessParameters());
+                Assert.AreEqual(school.ID, users.Records.GetRecordWithExternalID("u-1").GetFieldValueL(UserAccount.DtsFields.Location), how);
+                Assert.AreEqual(school.ParentID, users.Records.GetRecordWithExternalID("u-2").GetFieldValueL(UserAccount.DtsFields.Location), how + ", an unknown building: its area");
+            }
+
+            ImportRule UsersRule(string mapping, params object[] fieldsAndValues)
+            {
+                int id = Rule(fieldsAndValues).ID;
+                _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingGroups] ([nID], [tExternalName], [tInternalName]) VALUES (@p0, '/Staff', 'Employees')" + mapping, -1, id, UserAccount.DtsFields.Location.ID);
+                return ImportRuleCollection.Get(id, _session);
+            }
+
+            AssertLocations(UsersRule("", CI.ImportLocations, (int)YesNo.Values.Yes), "ImportLocations");
+            AssertLocations(UsersRule("; INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName], [bCreateChoiceValIfMissing]) VALUES (1, @p0, @p1, 'Locations', 0)"), "the rule's Location mapping");
+        }
     }
 }

@@ -148,19 +148,28 @@ namespace RecordImporter.Tests
             Assert.AreEqual(1, _config.Records.GetRecord(rule).GetFieldValueL(CI.Total_Processed));
         }
 
-        [TestMethod()]
-        public void LocationColumnsGiveTheAssetAndTheUserTheLocationOfTheirPath()
+        /// <summary>
+        /// Two countries of one name, as a roster makes one per school: USA > Springfield, and
+        /// USA > Boston > North High (the school given); an asset rule, a users' rule whose Location
+        /// mapping makes missing locations or not, and an asset type.
+        /// </summary>
+        private VNLocation TwoCountriesOfOneName(bool create)
         {
             Rule(ImportRule.ImportEntityType.Asset, "Unique ID");
             int users = Rule(ImportRule.ImportEntityType.UserAccount);
             Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.AssetType);
-            string levels = "Country,City,Building\n";
-            // Two countries of one name, as a roster makes one per school; only the second has Boston.
             VNLocation Usa() { VNLocation usa = new VNLocation(_session) { Name = "USA", Level = VNLocation.LevelEnum.Country }; usa.Add(); return usa; }
             _session.Locations.FindMatchOrCreateInLevel("Springfield", Usa(), null, true);
-            VNLocation school = _session.Locations.FindMatchOrCreateInLevel("North High", _session.Locations.FindMatchOrCreateInLevel("Boston", Usa(), null, true), null, true);
+            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName], [bCreateChoiceValIfMissing]) VALUES (1, @p0, @p1, 'Location', @p2)", -1, users, Usr.Location.ID, create ? 1 : 0);
+            return _session.Locations.FindMatchOrCreateInLevel("North High", _session.Locations.FindMatchOrCreateInLevel("Boston", Usa(), null, true), null, true);
+        }
+
+        [TestMethod()]
+        public void LocationColumnsGiveTheAssetAndTheUserTheLocationOfTheirPath()
+        {
+            string levels = "Country,City,Building\n";
             // Neither rule makes a location: the users' mapping doesn't allow it, the assets' converter makes none.
-            _config.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("INSERT INTO [tblImp_MappingField] ([nMappingID], [nID], [nFieldID], [tExternalFieldName], [bCreateChoiceValIfMissing]) VALUES (1, @p0, @p1, 'Location', 0)", -1, users, Usr.Location.ID);
+            VNLocation school = TwoCountriesOfOneName(false);
             new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name," + levels + "u1,Hal,Lee,USA,Boston,North High\nu2,Ivy,Lee,USA,Boston,\n"));
             new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type," + levels + "a7,Lab Laptop,Laptop,USA,Boston,North High\n")).Wait();
 
@@ -170,6 +179,22 @@ namespace RecordImporter.Tests
             Assert.AreEqual(school.ID, UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location), "the user of the school");
             Assert.AreEqual(school.ParentID, UserWithExcelID("u2").DtsRecUser.GetFieldValueL(Usr.Location), "the user of the city");
             Assert.AreEqual(3, MqCenUtils.IfNullL(_session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT COUNT(*) FROM [tblLocations] WHERE [nParentID] > 0")), "no location made");
+        }
+
+        [TestMethod()]
+        public void MissingLevelsOfAPathAreMadeOnceUnderTheCountryThatHoldsItsOtherLevels()
+        {
+            VNLocation boston = new VNLocation(_session, TwoCountriesOfOneName(true).ParentID);
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name,Country,City,Building\nu1,Hal,Lee,USA,Boston,New School\nu2,Ivy,Lee,USA,Boston,New School\n"));
+            new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type,Location\na7,Lab Laptop,Laptop,USA/Boston/South High\n")).Wait();
+
+            VNLocation school = new VNLocation(_session, (int)UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location));
+            Assert.AreEqual("USA/Boston/New School", school.ResolveFullName());
+            Assert.AreEqual(boston.ID, school.ParentID);
+            Assert.AreEqual(VNLocation.LevelEnum.LEVEL_LOCATION, school.Level);
+            Assert.AreEqual(school.ID, UserWithExcelID("u2").DtsRecUser.GetFieldValueL(Usr.Location), "made once");
+            Assert.AreEqual(6, MqCenUtils.IfNullL(_session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT COUNT(*) FROM [tblLocations]")), "no second Boston");
+            Assert.AreEqual(boston.ID, _assets.Records.GetRecord(_assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = 'a7'").Single()).GetFieldValueL(Res.Location), "the asset, its city");
         }
 
         [TestMethod()]
