@@ -159,7 +159,7 @@ namespace MqHRITActionExec
                     h.AddActionsToBeExecuted(this._actionsProject.DataStore(VNDataStore.DataStoreType.VN_GLOBAL_AND_PROJECTS_SETTINGS_DATASTORE).MQDataStore,
                                 this._actionsProject.DataStore(VNDataStore.DataStoreType.VN_PROJ_WORKFLOW_DATASTORE).MQDataStore, employeeID, actionEventType.provisioning, this._session.CenSessionApp);
 
-                    CMqRecordsMgr _MqWFMgr = (CMqRecordsMgr)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("D6B91A67-536F-49FB-9ABA-40DD9537857E")));
+                    CMqRecordsMgr _MqWFMgr = this._actionsProject.MqProject.Record;
 
 
                     this.SetEmployeeActive(employeeID, this._session.CenSessionApp);

@@ -250,10 +250,11 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The deepest of the location's levels that is found, going down from the country (where a
-        /// name is there more than once, down the one that holds the most of the next levels); a
-        /// location that names a building only is looked for anywhere. Missing levels are made below
-        /// it when create is set, each at its column's level (a country at 1, a building at 3).
+        /// The deepest of the location's levels that is found, going down from the country, which is
+        /// looked for among the roots (where a name is there more than once, down the one that holds
+        /// the most of the next levels); a first level below the country, or a location that names a
+        /// building only, is looked for anywhere. Missing levels are made below it when create is set,
+        /// each at its column's level (a country at 1, a building at 3).
         /// </summary>
         public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool create = false)
         {
@@ -263,25 +264,31 @@ namespace MqCenCore
                 return FirstWithAnyKey(location.Building_School) ?? FindMatchOrCreateInLevel(location.Building_School, null, field, create);
             }
             int[] named = Enumerable.Range(0, levels.Length).Where(i => !string.IsNullOrWhiteSpace(levels[i])).ToArray();
-            VNLocation best = Deepest(named.Select(i => levels[i]).ToArray(), 0, null, out int depth);
+            VNLocation best = Deepest(levels, named, 0, null, out int depth);
             for (; create && depth < named.Length; depth++)
             {
-                best = FindMatchOrCreateInLevel(levels[named[depth]], best, field, true, level: (VNLocation.LevelEnum)(named[depth] + 1));
+                // A country not found is made among the roots (under no location's ID), not matched to a city of its name.
+                best = FindMatchOrCreateInLevel(levels[named[depth]], best ?? (named[0] == 0 ? new VNLocation(_session) : null), field, true, level: (VNLocation.LevelEnum)(named[depth] + 1));
             }
             return best;
         }
 
         /// <summary>
-        /// The deepest location that the names from index on find, each under the one before (the
-        /// first under the parent, anywhere without one); depth is how many names it found.
+        /// The deepest location that the named levels from index on find, each right under the one
+        /// before, or anywhere below it after a blank level (the first: a country among the roots,
+        /// another level anywhere); depth is how many names it found.
         /// </summary>
-        private VNLocation Deepest(string[] names, int index, VNLocation parent, out int depth)
+        private VNLocation Deepest(string[] levels, int[] named, int index, VNLocation parent, out int depth)
         {
             depth = index;
             VNLocation best = parent;
-            foreach (VNLocation match in index < names.Length ? FindInLevel(names[index], parent) : Enumerable.Empty<VNLocation>())
+            IEnumerable<VNLocation> matches = index == named.Length ? Enumerable.Empty<VNLocation>()
+                : parent == null ? FindInLevel(levels[named[index]], null).Where(m => named[index] > 0 || m.ParentID == 0)
+                : named[index] > named[index - 1] + 1 ? FindInLevel(levels[named[index]], null).Where(m => IsBelow(m, parent))
+                : FindInLevel(levels[named[index]], parent);
+            foreach (VNLocation match in matches)
             {
-                VNLocation found = Deepest(names, index + 1, match, out int matched);
+                VNLocation found = Deepest(levels, named, index + 1, match, out int matched);
                 if (matched > depth)
                 {
                     best = found;
@@ -289,6 +296,19 @@ namespace MqCenCore
                 }
             }
             return best;
+        }
+
+        private bool IsBelow(VNLocation location, VNLocation ancestor)
+        {
+            for (int depth = 0; location.ParentID > 0 && depth < 10; depth++)
+            {
+                location = new VNLocation(_session, location.ParentID);
+                if (location.ID == ancestor.ID)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>

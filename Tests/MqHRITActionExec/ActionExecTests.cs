@@ -211,6 +211,7 @@ namespace MqHRITActionExec.Tests
             int[] queued = ActionsOf(employee, VNAction.EventTypeEnum.Provisioning);
             Assert.AreEqual(1, queued.Length);
             Assert.AreEqual("Create the account", Get(_actions, queued[0], Act.Name));
+            Assert.AreEqual((int)UserAccount.Status.Active, GetL(_users, employee, Usr.Status));
         }
 
         [TestMethod()]

@@ -167,10 +167,10 @@ namespace RecordImporter.Tests
             VNLocation Usa() { VNLocation usa = new VNLocation(_session) { Name = "USA", Level = VNLocation.LevelEnum.Country }; usa.Add(); return usa; }
             Usa();
             VNLocation school = _session.Locations.FindMatchOrCreateInLevel("North High", _session.Locations.FindMatchOrCreateInLevel("Boston", Usa(), null, true), null, true);
-            string User(string id, string building) => "{\"id\":\"" + id + "\",\"primaryEmail\":\"" + id + "@school.org\",\"name\":{\"givenName\":\"Ann\",\"familyName\":\"" + id +
-                "\"},\"orgUnitPath\":\"/Staff\",\"locations\":[{\"type\":\"desk\",\"area\":\"Boston\",\"buildingId\":\"" + building + "\"}]}";
+            string User(string id, string area, string building) => "{\"id\":\"" + id + "\",\"primaryEmail\":\"" + id + "@school.org\",\"name\":{\"givenName\":\"Ann\",\"familyName\":\"" + id +
+                "\"},\"orgUnitPath\":\"/Staff\",\"locations\":[{\"type\":\"desk\",\"area\":\"" + area + "\",\"buildingId\":\"" + building + "\"}]}";
             Google google = new Google();
-            google.Answer = r => r.RequestUri.AbsolutePath.EndsWith("/users") ? "{\"users\":[" + User("u-1", "North High") + "," + User("u-2", "Old Mill") + "]}" : "{}";
+            google.Answer = r => r.RequestUri.AbsolutePath.EndsWith("/users") ? "{\"users\":[" + User("u-1", "Boston", "North High") + "," + User("u-2", "Boston", "Old Mill") + "," + User("u-3", "desk", "North High") + "]}" : "{}";
             VNProject users = _session.Projects.GetUsersProject();
             void AssertLocations(ImportRule rule, string how)
             {
@@ -178,6 +178,7 @@ namespace RecordImporter.Tests
                 new GoogleUserImporter(google.Service, _session, rule).Sync(new ImportProcessParameters());
                 Assert.AreEqual(school.ID, users.Records.GetRecordWithExternalID("u-1").GetFieldValueL(UserAccount.DtsFields.Location), how);
                 Assert.AreEqual(school.ParentID, users.Records.GetRecordWithExternalID("u-2").GetFieldValueL(UserAccount.DtsFields.Location), how + ", an unknown building: its area");
+                Assert.AreEqual(school.ID, users.Records.GetRecordWithExternalID("u-3").GetFieldValueL(UserAccount.DtsFields.Location), how + ", a desk in a building of a city");
             }
 
             ImportRule UsersRule(string mapping, params object[] fieldsAndValues)

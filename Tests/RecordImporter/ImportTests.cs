@@ -185,7 +185,7 @@ namespace RecordImporter.Tests
         public void MissingLevelsOfAPathAreMadeOnceUnderTheCountryThatHoldsItsOtherLevels()
         {
             VNLocation boston = new VNLocation(_session, TwoCountriesOfOneName(true).ParentID);
-            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name,Country,City,Building\nu1,Hal,Lee,USA,Boston,New School\nu2,Ivy,Lee,USA,Boston,New School\n"));
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name,Country,City,Building\nu1,Hal,Lee,USA,Boston,New School\nu2,Ivy,Lee,USA,Boston,New School\nu3,Joe,Lee,Springfield,Beirut,American School\n"));
             new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type,Location\na7,Lab Laptop,Laptop,USA/Boston/South High\n")).Wait();
 
             VNLocation school = new VNLocation(_session, (int)UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location));
@@ -193,7 +193,8 @@ namespace RecordImporter.Tests
             Assert.AreEqual(boston.ID, school.ParentID);
             Assert.AreEqual(VNLocation.LevelEnum.LEVEL_LOCATION, school.Level);
             Assert.AreEqual(school.ID, UserWithExcelID("u2").DtsRecUser.GetFieldValueL(Usr.Location), "made once");
-            Assert.AreEqual(6, MqCenUtils.IfNullL(_session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT COUNT(*) FROM [tblLocations]")), "no second Boston");
+            Assert.AreEqual(9, MqCenUtils.IfNullL(_session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT COUNT(*) FROM [tblLocations]")), "no second Boston");
+            Assert.AreEqual("Springfield/Beirut/American School", new VNLocation(_session, (int)UserWithExcelID("u3").DtsRecUser.GetFieldValueL(Usr.Location)).ResolveFullName(), "a country is no city of its name");
             Assert.AreEqual(boston.ID, _assets.Records.GetRecord(_assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = 'a7'").Single()).GetFieldValueL(Res.Location), "the asset, its city");
         }
 
