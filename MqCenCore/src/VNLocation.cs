@@ -283,7 +283,7 @@ namespace MqCenCore
             depth = index;
             VNLocation best = parent;
             IEnumerable<VNLocation> matches = index == named.Length ? Enumerable.Empty<VNLocation>()
-                : parent == null ? FindInLevel(levels[named[index]], null).Where(m => named[index] > 0 || m.ParentID == 0)
+                : parent == null ? FindInLevel(levels[named[index]], named[index] == 0 ? new VNLocation(_session) : null)
                 : named[index] > named[index - 1] + 1 ? FindInLevel(levels[named[index]], null).Where(m => IsBelow(m, parent))
                 : FindInLevel(levels[named[index]], parent);
             foreach (VNLocation match in matches)
@@ -298,6 +298,9 @@ namespace MqCenCore
             return best;
         }
 
+        /// <summary>
+        /// True when the ancestor is above the location, at any level.
+        /// </summary>
         private bool IsBelow(VNLocation location, VNLocation ancestor)
         {
             for (int depth = 0; location.ParentID > 0 && depth < 10; depth++)
