@@ -194,7 +194,8 @@ namespace MqCenCore
 
         /// <summary>
         /// By ID, name, short name, alias or full path (USA/Boston/North High, among the locations
-        /// of its last name); null when none matches.
+        /// of its last name); a path with a blank level (USA//North High) gives the location of its
+        /// last named level, walked as FindBestMatchFromExternalLocation walks it. Null when none matches.
         /// </summary>
         public VNLocation FirstWithAnyKey(string key)
         {
@@ -203,8 +204,16 @@ namespace MqCenCore
             {
                 return null;
             }
-            return (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault()
-                ?? (text.Contains("/") ? Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase)) : null);
+            VNLocation match = (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault();
+            if (match != null || !text.Contains("//"))
+            {
+                return match ?? (text.Contains("/") ? Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase)) : null);
+            }
+            LocationBase path = LocationBase.ParseLocation(text);
+            string[] levels = { path.Country, path.City, path.Building_School, path.Floor, path.Room, path.RoomSubLocation };
+            int[] named = Enumerable.Range(0, levels.Length).Where(i => !string.IsNullOrWhiteSpace(levels[i])).ToArray();
+            match = Deepest(levels, named, 0, null, out int depth);
+            return depth == named.Length ? match : null;
         }
 
         public VNLocation GetByShortName(string shortName, VNLocation parent)
