@@ -205,13 +205,15 @@ namespace MqCenCore
                 return null;
             }
             VNLocation match = (int.TryParse(text, out int id) ? Get(id) : null) ?? Find(AnyName("@p0"), text).FirstOrDefault();
-            if (match != null || !text.Contains("//"))
+            if (match != null || !text.Contains("/"))
             {
-                return match ?? (text.Contains("/") ? Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase)) : null);
+                return match;
             }
-            LocationBase path = LocationBase.ParseLocation(text);
-            string[] levels = { path.Country, path.City, path.Building_School, path.Floor, path.Room, path.RoomSubLocation };
-            int[] named = Enumerable.Range(0, levels.Length).Where(i => !string.IsNullOrWhiteSpace(levels[i])).ToArray();
+            if (!text.Contains("//"))
+            {
+                return Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase));
+            }
+            string[] levels = Levels(LocationBase.ParseLocation(text), out int[] named);
             match = Deepest(levels, named, 0, null, out int depth);
             return depth == named.Length ? match : null;
         }
@@ -267,12 +269,11 @@ namespace MqCenCore
         /// </summary>
         public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool create = false)
         {
-            string[] levels = { location.Country, location.City, location.Building_School, location.Floor, location.Room, location.RoomSubLocation };
-            if (levels.Count(l => !string.IsNullOrWhiteSpace(l)) == 1 && !string.IsNullOrWhiteSpace(location.Building_School))
+            string[] levels = Levels(location, out int[] named);
+            if (named.Length == 1 && !string.IsNullOrWhiteSpace(location.Building_School))
             {
                 return FirstWithAnyKey(location.Building_School) ?? FindMatchOrCreateInLevel(location.Building_School, null, field, create);
             }
-            int[] named = Enumerable.Range(0, levels.Length).Where(i => !string.IsNullOrWhiteSpace(levels[i])).ToArray();
             VNLocation best = Deepest(levels, named, 0, null, out int depth);
             for (; create && depth < named.Length; depth++)
             {
@@ -280,6 +281,16 @@ namespace MqCenCore
                 best = FindMatchOrCreateInLevel(levels[named[depth]], best ?? (named[0] == 0 ? new VNLocation(_session) : null), field, true, level: (VNLocation.LevelEnum)(named[depth] + 1));
             }
             return best;
+        }
+
+        /// <summary>
+        /// The location's levels, from the country down; named gives the indexes of those that aren't blank.
+        /// </summary>
+        private static string[] Levels(LocationBase location, out int[] named)
+        {
+            string[] levels = { location.Country, location.City, location.Building_School, location.Floor, location.Room, location.RoomSubLocation };
+            named = Enumerable.Range(0, levels.Length).Where(i => !string.IsNullOrWhiteSpace(levels[i])).ToArray();
+            return levels;
         }
 
         /// <summary>
