@@ -194,7 +194,7 @@ namespace MqCenCore
 
         /// <summary>
         /// By ID, name, short name, alias or full path (USA/Boston/North High, among the locations
-        /// of its last name); a path with a blank level (USA//North High) gives the location of its
+        /// of its last name); a path with a blank level (USA//North High, /Boston/North High) gives the location of its
         /// last named level, walked as FindBestMatchFromExternalLocation walks it. Null when none matches.
         /// </summary>
         public VNLocation FirstWithAnyKey(string key)
@@ -209,7 +209,7 @@ namespace MqCenCore
             {
                 return match;
             }
-            if (!text.Contains("//"))
+            if (!text.Contains("//") && !text.StartsWith("/"))
             {
                 return Find(AnyName("@p0"), text.Split('/').Last().Trim()).FirstOrDefault(l => string.Equals(l.ResolveFullName(), text, StringComparison.OrdinalIgnoreCase));
             }

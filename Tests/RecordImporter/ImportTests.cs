@@ -170,7 +170,7 @@ namespace RecordImporter.Tests
             string levels = "Country,City,Building\n";
             // Neither rule makes a location: the users' mapping doesn't allow it, the assets' converter makes none.
             VNLocation school = TwoCountriesOfOneName(false);
-            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name," + levels + "u1,Hal,Lee,USA,Boston,North High\nu2,Ivy,Lee,USA,Boston,\nu3,Joe,Lee,USA,,North High\n"));
+            new ExcelImporter(_session).ImportUsers(true, WriteFile("users.csv", "Unique ID,First Name,Last Name," + levels + "u1,Hal,Lee,USA,Boston,North High\nu2,Ivy,Lee,USA,Boston,\nu3,Joe,Lee,USA,,North High\nu4,Kay,Lee,,Boston,North High\n"));
             new ExcelImporter(_session).ImportAssets(true, WriteFile("assets.csv", "Unique ID,Name,Asset Type," + levels + "a7,Lab Laptop,Laptop,USA,Boston,North High\n")).Wait();
 
             DtsRecord asset = _assets.Records.GetRecord(_assets.DataStore(VNDataStore.DataStoreType.Records).Execute_GetIDs("SELECT [nID] FROM [tblDts] WHERE [ExternalID_Excel] = 'a7'").Single());
@@ -179,6 +179,7 @@ namespace RecordImporter.Tests
             Assert.AreEqual(school.ID, UserWithExcelID("u1").DtsRecUser.GetFieldValueL(Usr.Location), "the user of the school");
             Assert.AreEqual(school.ParentID, UserWithExcelID("u2").DtsRecUser.GetFieldValueL(Usr.Location), "the user of the city");
             Assert.AreEqual(school.ID, UserWithExcelID("u3").DtsRecUser.GetFieldValueL(Usr.Location), "a path with a blank level");
+            Assert.AreEqual(school.ID, UserWithExcelID("u4").DtsRecUser.GetFieldValueL(Usr.Location), "a path with a blank country");
             Assert.AreEqual(3, MqCenUtils.IfNullL(_session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteScalar("SELECT COUNT(*) FROM [tblLocations] WHERE [nParentID] > 0")), "no location made");
         }
 
