@@ -194,8 +194,9 @@ namespace MqCenCore
 
         /// <summary>
         /// By ID, name, short name, alias or full path (USA/Boston/North High, among the locations
-        /// of its last name); a path with a blank level (USA//North High, /Boston/North High) gives the location of its
-        /// last named level, walked as FindBestMatchFromExternalLocation walks it. Null when none matches.
+        /// of its last name); a path with a blank level (USA//North High, /Boston/North High) gives the
+        /// location of its last named level, walked as FindBestMatchFromExternalLocation walks it. Null
+        /// when none matches.
         /// </summary>
         public VNLocation FirstWithAnyKey(string key)
         {
