@@ -40,7 +40,7 @@ namespace MqMailCheck
                     {
                         MqEventLog.LogInformation("Processing message " + counter + " of " + messageUIDList.Count + " with UID: " + messageUID);
                         MqEMail emailMessage = GetEmail(messageUID, imap, integrParams);
-                        // UIDs that fail to fetch are dropped here, so the result can be shorter
+                        // UIDs that fail to fetch or load are dropped here, so the result can be shorter
                         // than the input and no longer lines up with it by index.
                         if (emailMessage != null)
                         {
@@ -104,6 +104,7 @@ namespace MqMailCheck
                     if (!emailLoaded)
                     {
                         MqEventLog.LogWarning("The MqEmail representation of the message was null.");
+                        mqEmailMessage = null;
                         //Set Processed to null so it is included next round
                         if (_mailIntegration != null && !integrParams.Debug)
                         {
@@ -139,6 +140,7 @@ namespace MqMailCheck
                     if (!emailLoaded)
                     {
                         MqEventLog.LogWarning("The MqEmail representation of the message was null.");
+                        mqEmailMessage = null;
                         //Set Processed to null so it is included next round
                         if (_mailIntegration != null && !integrParams.Debug)
                         {
