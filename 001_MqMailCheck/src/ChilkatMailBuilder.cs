@@ -173,7 +173,7 @@ namespace MqMailCheck
                 cleaned = cleaned.Replace('\u00A0', ' ');
 
                 // Remove weird/unprintable control characters, except common whitespace
-                cleaned = Regex.Replace(cleaned, @"[\p{C}-[\r\n\t]]", "");
+                cleaned = Regex.Replace(cleaned, @"[\p{C}-[\r\n\t\p{Cs}]]", "");
 
                 // Normalize some curly quotes and dashes that break XML
                 cleaned = cleaned
