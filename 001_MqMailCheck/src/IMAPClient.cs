@@ -70,8 +70,8 @@ namespace MqMailCheck
                     if (!string.IsNullOrWhiteSpace(mailBox))
                     {
                         MqEventLog.LogInformationDebug($"Found a mailbox to use {mailBox}");
-                        // The configured mailbox is selected after GetMessagesUIDS has already
-                        // searched and selected Inbox.
+                        // GetMessagesUIDS has already selected and searched this same configured
+                        // mailbox, so this selects it again.
                         _imap.SelectMailbox(mailBox);
                     }
                 }
@@ -142,8 +142,10 @@ namespace MqMailCheck
                     }
                     else
                     {
-                        MqEventLog.LogInformation("IMAPClient.GetMessages, logged in to mailbox: " + _integration.Mailbox + ", now opening Inbox.");
-                        operationSucceeded = _imap.SelectMailbox(MAILBOX);
+                        var configuredMailBox = _session.Settings.GetSettingValue(Setting.InboundMailBoxFull);
+                        string mailBoxToOpen = string.IsNullOrWhiteSpace(configuredMailBox) ? MAILBOX : configuredMailBox;
+                        MqEventLog.LogInformation("IMAPClient.GetMessages, logged in to mailbox: " + _integration.Mailbox + ", now opening " + mailBoxToOpen + ".");
+                        operationSucceeded = _imap.SelectMailbox(mailBoxToOpen);
                         if (!operationSucceeded)
                         {
                             MqEventLog.LogError(_imap.LastErrorText);
