@@ -111,7 +111,7 @@ namespace ServiceCensusCore.Tests
             Assert.IsTrue(((JArray)settings["AllPossibleUniqueFields"]).Any(f => (string)f["Caption"] == "Serial Number"));
 
             JObject saved = JObject.Parse(MvcCall.Run(new ConfigurationController(), "Save", "POST", id: "32", token: token,
-                json: "{\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Name\"},{\"ID\":12,\"Caption\":\"Serial Number\"}],\"AllPossibleUniqueFields\":[{\"ID\":12,\"Caption\":\"Serial Number\"}]}").Body);
+                json: "{\"SelectedPossibleFields\":[{\"ID\":2,\"Caption\":\"Name\"},{\"ID\":12,\"Caption\":\"Serial Number\"}],\"AllPossibleUniqueFields\":[{\"ID\":2,\"Caption\":\"Name\"},{\"ID\":12,\"Caption\":\"Serial Number\"}],\"SelectedUniqueFields\":[{\"ID\":12,\"Caption\":\"Serial Number\"}]}").Body);
             Assert.IsTrue((bool)saved["Result"]);
             settings = JObject.Parse(MvcCall.Run(new ConfigurationController(), "Get", id: "32", token: token).Body);
             CollectionAssert.AreEqual(new[] { "Name", "Serial Number" }, ((JArray)settings["SelectedPossibleFields"]).Select(f => (string)f["Caption"]).ToArray());

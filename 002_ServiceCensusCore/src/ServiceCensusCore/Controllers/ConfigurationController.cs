@@ -202,9 +202,9 @@ namespace ServiceCensusCore.Controllers
                 }
 
                 MultiChoiceValues valsUnique = new MultiChoiceValues();
-                if (request.AllPossibleUniqueFields != null)
+                if (request.SelectedUniqueFields != null)
                 {
-                    foreach (FieldSimple fld in request.AllPossibleUniqueFields)
+                    foreach (FieldSimple fld in request.SelectedUniqueFields)
                     {
                         valsUnique.Values.Add(fld.Caption);
                     }
