@@ -111,6 +111,7 @@ namespace ServiceCensusCore.Tests
             WebRequest.RegisterPrefix("https://login.microsoftonline.com/", new TokenEndpoint());
             TokenEndpoint.Answer = "{\"token_type\":\"Bearer\",\"expires_in\":3600,\"access_token\":\"mail-access\",\"refresh_token\":\"mail-refresh\"}";
 
+            StringAssert.StartsWith(MvcCall.Run(new MSAuthController(), "Mail", id: mailbox.ToString()).Location, "https://login.microsoftonline.com/" + TENANT + "/oauth2/v2.0/authorize?");
             MvcCall call = MvcCall.Run(new MSAuthController(), "Mail_step2", query: "code=the-code&state=" + mailbox);
 
             Assert.AreEqual("/connect/Success.html", call.Location);

@@ -229,7 +229,7 @@ namespace ServiceCensusCore.Controllers
                         oauthReq.AddParam("scope", "openid profile offline_access https://outlook.office.com/IMAP.AccessAsUser.All  https://outlook.office.com/SMTP.Send");
                         string state = id.ToString();
                         oauthReq.AddParam("state", state);
-                        string auth_url = string.Format(MICROSOFT_LOGIN, fv.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "/authorize?" + oauthReq.GetUrlEncodedParams();
+                        string auth_url = string.Format(MICROSOFT_LOGIN, fv.GetValueS(ConfigurationItem.DtsFields.TenantID)) + "authorize?" + oauthReq.GetUrlEncodedParams();
 
                         MqEventLog.LogInformation("using auth_url:" + auth_url);
                         res = Redirect(auth_url);
