@@ -57,7 +57,7 @@ namespace ServiceCensusCore
                 {
                     redirectUrl += "MSAuth";
 					tenant = fvc.GetValueS(MqCenCore.ConfigurationItem.DtsFields.TenantID);
-					endPoint = string.Format(fvc.GetValueS(MqCenCore.ConfigurationItem.DtsFields.TokenEnd), fvc.GetValueS(MqCenCore.ConfigurationItem.DtsFields.TenantID));
+					endPoint = string.Format(fvc.GetValueS(MqCenCore.ConfigurationItem.DtsFields.AuthEndPoint), fvc.GetValueS(MqCenCore.ConfigurationItem.DtsFields.TenantID)) + "?";
                 }
                 if (source == MqCenCore.ConfigurationItem.ConfigSource.SSO_GSUITE)
                 {
