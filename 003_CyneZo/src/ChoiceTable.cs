@@ -331,6 +331,10 @@ namespace CyneZo
             valueIsID = true;
           }
         }
+        else
+        {
+          result = false;
+        }
         if (!result)
         {
           if (!ValueExistsWithName(valueToCheck))
