@@ -95,10 +95,10 @@ namespace CyneZo
         {
             get
             {
-                // Every upper-case WHERE is replaced with a space, not only the leading keyword.
+                // Only the leading WHERE keyword is removed, in any letter case.
                 var whereClause = _where;
                 if (!string.IsNullOrWhiteSpace(whereClause))
-                    whereClause = whereClause.Replace("WHERE".Trim(), " ");
+                    whereClause = RemoveStringFromExpStringStart(whereClause, " WHERE ");
                 return whereClause;
             }
         }
@@ -227,9 +227,9 @@ namespace CyneZo
                 }
                 sql += "\n" + From;
                 sql += "\n" + Where;
-                sql += "\n" + Union;
                 sql += "\n" + GroupBy;
                 sql += "\n" + Having;
+                sql += "\n" + Union;
                 sql += "\n" + OrderBy;
                 sql += " " + Paging;
             }
