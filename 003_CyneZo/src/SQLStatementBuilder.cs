@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using MqUtilsNET;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.Web;
 
 namespace CyneZo
@@ -561,7 +562,7 @@ namespace CyneZo
 
         public void AddEqualCondition(string field, decimal value)
         {
-            AndToWhere_Simple(BracketColumn(field) + " = " + value);
+            AndToWhere_Simple(BracketColumn(field) + " = " + value.ToString(CultureInfo.InvariantCulture));
         }
 
         public void AddEqualCondition(string field, bool value)
@@ -587,7 +588,7 @@ namespace CyneZo
 
         public void AddEqualConditionOR(string field, decimal value)
         {
-            OrToWhere_Simple(BracketColumn(field) + " = " + value);
+            OrToWhere_Simple(BracketColumn(field) + " = " + value.ToString(CultureInfo.InvariantCulture));
         }
 
         public void AddEqualConditionOR(DeclaredDtsField field, string name)
@@ -861,7 +862,7 @@ namespace CyneZo
 
         public void AddInsertField(string field, decimal value)
         {
-            AddInsertFieldCommon(field, value.ToString());
+            AddInsertFieldCommon(field, value.ToString(CultureInfo.InvariantCulture));
         }
 
         public void AddInsertField(string field, DateTime value)
@@ -928,7 +929,7 @@ namespace CyneZo
 
                     if (value is decimal)
                     {
-                        _value = ((decimal)value).ToString();
+                        _value = ((decimal)value).ToString(CultureInfo.InvariantCulture);
                     }
 
                     if (value is bool)
@@ -1115,7 +1116,7 @@ namespace CyneZo
         public void AddUpdateSet(string field, decimal value)
         {
             PrepareSetClause();
-            _set += BracketColumn(field) + " = " + value;
+            _set += BracketColumn(field) + " = " + value.ToString(CultureInfo.InvariantCulture);
         }
 
         private bool ShouldAddField(string field, string[] validFields)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using CyneZo;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
@@ -42,13 +43,23 @@ namespace CyneZo.Tests
         [TestMethod()]
         public void InsertValuesWriteDecimalsAndBoolsTest()
         {
-            SQLStatementBuilder sb = new SQLStatementBuilder();
-            sb.Start_Insert("tblDock");
-            sb.AddInsertFields("[nID]", "[tName]", "[nLength]", "[bFree]");
-            sb.AddInsertFieldValues(20, "Dock", 45.5m, true);
-            sb.FinishInsertMultipleRecords();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                // A comma-decimal culture doesn't change the SQL.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                SQLStatementBuilder sb = new SQLStatementBuilder();
+                sb.Start_Insert("tblDock");
+                sb.AddInsertFields("[nID]", "[tName]", "[nLength]", "[bFree]");
+                sb.AddInsertFieldValues(20, "Dock", 45.5m, true);
+                sb.FinishInsertMultipleRecords();
 
-            StringAssert.Contains(sb.ToString(), "VALUES (20, 'Dock', 45.5, 1)");
+                StringAssert.Contains(sb.ToString(), "VALUES (20, 'Dock', 45.5, 1)");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [TestMethod()]
