@@ -11,7 +11,7 @@ namespace DashEndpoint
     {
         /// <summary>
         /// Without a web session the user goes to /connect. Otherwise the target is built from the
-        /// query string. RedirectPermanent sends a 301, which browsers may cache.
+        /// query string. Redirect sends a temporary 302, so browsers do not keep it.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -34,7 +34,7 @@ namespace DashEndpoint
                     sNavUrl = "/connect";
                 }
                 MqEventLog.LogInformation(String.Format("redirecting to: {0} ", sNavUrl));
-                Response.RedirectPermanent(sNavUrl);
+                Response.Redirect(sNavUrl);
             }
             catch (Exception ex)
             {
