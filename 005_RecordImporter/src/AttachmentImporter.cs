@@ -42,6 +42,7 @@ namespace RecordImporter
                 {
                     ImportOneFile(file, fieldDispPic);
                 }
+                pass = true;
             }
             catch (Exception ex)
             {
