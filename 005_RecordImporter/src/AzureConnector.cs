@@ -244,6 +244,8 @@ namespace RecordImporter
                             {
                                 results = nextPageRequest.Result;
                             }
+                            else
+                                break;
                         }
                     }
                 }
@@ -327,6 +329,8 @@ namespace RecordImporter
                     {
                         break;
                     }
+                    // A wait that ran out also ends the loop; the task is returned as it is.
+                    break;
                 }
                 catch (Exception e)
                 {
@@ -463,6 +467,7 @@ namespace RecordImporter
                     if (chilkatOk > 0)
                     {
                         string token = new MqCenCore.Oauth2(configID, session, true).AccessToken;
+                        ok = !string.IsNullOrEmpty(token);
 
                         // Only "none" or "REDACTED" is logged, never the token itself.
                         MqEventLog.LogInformation("Token:" + (string.IsNullOrEmpty(token) ? "none" : "REDACTED"), MqEventLog.EventLogLevel.DEBUG, "RefreshToken", "V:\\2.5.2.319 SP11\\Dlls\\RecordImporter\\AzureConnector.cs");
@@ -495,6 +500,7 @@ namespace RecordImporter
                     {
                         Oauth2 oauth = new Oauth2(configId, session, true);
                         bool result = oauth.Acquire();
+                        ok = result;
                         if (result)
                             MqEventLog.LogInformation("Token:" + (string.IsNullOrEmpty(oauth.AccessToken) ? "none" : "REDACTED"), MqEventLog.EventLogLevel.DEBUG, "GetToken", "V:\\2.5.2.319 SP11\\Dlls\\RecordImporter\\AzureConnector.cs");
                     }
