@@ -123,7 +123,7 @@ namespace RecordImporter
             requiredMappedFields.Add(mf);
 
             mf = new MappedField(_session, _importRule.ID);
-            mf.ExternalFieldName = "buninessPhones";
+            mf.ExternalFieldName = "businessPhones";
             mf.FieldID = UserAccount.DtsFields.Phone_1.ID;
             requiredMappedFields.Add(mf);
             mf = new MappedField(_session, _importRule.ID);
@@ -198,8 +198,9 @@ namespace RecordImporter
             requiredMappedFields.Add(mf);
 
             mf = new MappedField(_session, _importRule.ID);
-            mf.ExternalFieldName = "Notes";
+            mf.ExternalFieldName = UserAccount.DtsFields.Organizational_Unit.GID;
             mf.FieldID = UserAccount.DtsFields.Organizational_Unit.ID;
+            mf.CreateChoiceValIfMissing = true;
             requiredMappedFields.Add(mf);
             return requiredMappedFields;
         }
@@ -237,6 +238,10 @@ namespace RecordImporter
                     if (mappedField.FieldID == UserAccount.DtsFields.UserName.ID)
                     {
                         ConvertRecordField_UserName(col, mappedRecord, mappedField, _importRule);
+                    }
+                    if (mappedField.FieldID == UserAccount.DtsFields.Organizational_Unit.ID)
+                    {
+                        ConvertRecordField_OU(col, mappedRecord, mappedField, _importRule);
                     }
                     _userDataConverter.ConvertMappedDataRowColumn(col, mappedRecord, mappedField);
                     

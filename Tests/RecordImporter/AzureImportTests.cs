@@ -134,6 +134,7 @@ namespace RecordImporter.Tests
             ann.JobTitle = "Teacher";
             ann.OfficeLocation = "Main building";
             ann.Department = "Science";
+            ann.BusinessPhones = new[] { "555-0100" };
             Staff(new DirectoryObject[] { ann });
 
             Run(VNProject.ProjTemplate.USER);
@@ -142,6 +143,7 @@ namespace RecordImporter.Tests
             Assert.AreEqual(_session.Locations.FirstWithAnyKey("Main building").ID, account.GetFieldValueL(Usr.Location), "the location made");
             Assert.AreEqual(MqCenUtils.IfNullL(_users.ExecuteScalar("SELECT [nID] FROM [tblRoles] WHERE [nType] = 2 AND [tName] = 'Teacher'")), account.GetFieldValueL(Usr.JobTitle), "the job made");
             Assert.AreEqual("", account.GetFieldValueS(Usr.Department), "a department is made only when the rule adds new ones");
+            Assert.AreEqual("555-0100", account.GetFieldValueS(Usr.Phone_1));
 
             _config.Records.GetRecord(_rule).UpdateField(CI.AddNewUserDepts, 1);
             Run(VNProject.ProjTemplate.USER);
