@@ -24,6 +24,9 @@ namespace RecordImporter
 
         // Connector TimeOut
         public static readonly int Max_Waiting = 300000; // In milliseconds
+
+        // Single client reused by every request so connections are pooled
+        private static readonly HttpClient SharedHttpClient = new HttpClient();
         #endregion
 
         // Constructor
@@ -75,38 +78,41 @@ namespace RecordImporter
             // Construir URL y request
             string url = new StringBuilder().Append(serviceURL).Append(apiEndPoint).Append(append).ToString();
 
-            var req = new HttpRequestMessage(HttpMethod.Get, url);
-            // Added without validation so the caller's value is sent as given, for example the
-            // BEARER scheme followed by a token.
-            req.Headers.TryAddWithoutValidation(AUTHORIZATION, authorization);
-            req.Headers.TryAddWithoutValidation(ACCEPT, accept);
-
-            var httpClient = new HttpClient();
-
-            // Envía el request (no lanza por status ≠ 2xx)
-            var resp = await httpClient.SendAsync(req, ct).ConfigureAwait(false);
-
-            // Lee el contenido como string (puede ser JSON u otro)
-            string content = await resp.Content.ReadAsStringAsync();
-
-            // Mapea a tu DTO
-            var dto = new HttpResponseDto
+            using (var req = new HttpRequestMessage(HttpMethod.Get, url))
             {
-                StatusCode = (int)resp.StatusCode,
-                ReasonPhrase = resp.ReasonPhrase,
-                ResponseUri = resp.RequestMessage?.RequestUri?.ToString(),
-                Content = content
-            };
+                // Added without validation so the caller's value is sent as given, for example the
+                // BEARER scheme followed by a token.
+                req.Headers.TryAddWithoutValidation(AUTHORIZATION, authorization);
+                req.Headers.TryAddWithoutValidation(ACCEPT, accept);
 
-            // Copia headers (response + content)
-            foreach (var h in resp.Headers)
-                dto.Headers[h.Key] = string.Join(",", h.Value);
-            // Content headers are copied after response headers, so a content header with the same
-            // key overwrites the earlier value.
-            foreach (var h in resp.Content.Headers)
-                dto.Headers[h.Key] = string.Join(",", h.Value);
+                var httpClient = SharedHttpClient;
 
-            return dto;
+                // Envía el request (no lanza por status ≠ 2xx)
+                using (var resp = await httpClient.SendAsync(req, ct).ConfigureAwait(false))
+                {
+                    // Lee el contenido como string (puede ser JSON u otro)
+                    string content = await resp.Content.ReadAsStringAsync();
+
+                    // Mapea a tu DTO
+                    var dto = new HttpResponseDto
+                    {
+                        StatusCode = (int)resp.StatusCode,
+                        ReasonPhrase = resp.ReasonPhrase,
+                        ResponseUri = resp.RequestMessage?.RequestUri?.ToString(),
+                        Content = content
+                    };
+
+                    // Copia headers (response + content)
+                    foreach (var h in resp.Headers)
+                        dto.Headers[h.Key] = string.Join(",", h.Value);
+                    // Content headers are copied after response headers, so a content header with the same
+                    // key overwrites the earlier value.
+                    foreach (var h in resp.Content.Headers)
+                        dto.Headers[h.Key] = string.Join(",", h.Value);
+
+                    return dto;
+                }
+            }
         }
         #region Helper Class/Functon
 
