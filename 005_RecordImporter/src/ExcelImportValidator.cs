@@ -642,9 +642,11 @@ namespace RecordImporter
             {
                 if (column.ColumnName.Contains(DATE))
                 {
-                    // Cells that the reader typed as DateTime come through ToString() in the
-                    // current culture before being parsed against _formats.
-                    string columnValue = row[column].ToString();
+                    // Cells that the reader typed as DateTime are written with a fixed invariant
+                    // pattern before being parsed against _formats.
+                    string columnValue = row[column] is DateTime typedDate
+                        ? typedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                        : row[column].ToString();
                     if (!string.IsNullOrWhiteSpace(columnValue) &&
                         !ValidateDate(columnValue))
                     {
