@@ -413,7 +413,7 @@ namespace RecordImporter
             if (!hasChanged)
             {
                 //Check last active time
-                if (device.ActiveTimeRanges != null)
+                if (device.ActiveTimeRanges != null && device.ActiveTimeRanges.Count > 0)
                 {
                     // The last entry of ActiveTimeRanges is taken as the most recent activity. A
                     // null entry leaves lastActiveTime at DateTime.MinValue, which is never at or
