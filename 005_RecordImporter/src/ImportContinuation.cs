@@ -150,7 +150,7 @@ namespace RecordImporter
 		{
 			if (_lastFullRun == DateTime.MinValue)
 			{
-				_importRule.GetLastCompletedImportTS(_projectImportedTo);
+				_lastFullRun = _importRule.GetLastCompletedImportTS(_projectImportedTo);
 			}
 
 			return _lastFullRun;
