@@ -87,7 +87,7 @@ namespace RecordImporter
 					}
 
 					// A limit of zero or less means no limit.
-					if (i >= maxItems && maxItems > 0)
+					if (i > maxItems && maxItems > 0)
 					{
 						MqEventLog.LogInformation("Exiting the import because there's a limit of " +  maxItems);
 						break;
@@ -148,7 +148,7 @@ namespace RecordImporter
 				if (!hasBeenInjected)
 				{
 					//Not Injected - process normally:
-					if (prop.PropertyType != typeof(string) && this.ConvertPropertiesInLowerLevels)
+					if (prop.PropertyType != typeof(string) && prop.PropertyType != typeof(DateTime) && this.ConvertPropertiesInLowerLevels)
 					{
 						PropertyInfo[] innerProps = prop.PropertyType.GetProperties();
 						if (innerProps != null)
@@ -266,7 +266,7 @@ namespace RecordImporter
 
 					// A non-string property with no public properties adds no column at all when
 					// lower-level conversion is on.
-					if (prop.PropertyType != typeof(string) && this.ConvertPropertiesInLowerLevels)
+					if (prop.PropertyType != typeof(string) && prop.PropertyType != typeof(DateTime) && this.ConvertPropertiesInLowerLevels)
 					{
 						PropertyInfo[] innerProps = prop.PropertyType.GetProperties();
 						if (innerProps != null)
