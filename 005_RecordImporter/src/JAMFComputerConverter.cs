@@ -98,6 +98,7 @@ namespace RecordImporter
             catch (Exception exc)
             {
                 MqEventLog.LogError(exc, MqEventLog.EventLogLevel.Information);
+                bRet = false;
             }
             return bRet;
         }
