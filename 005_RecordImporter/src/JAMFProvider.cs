@@ -188,8 +188,8 @@ namespace RecordImporter
                     values.Add(ConfigurationItem.DtsFields.AccessToken, token);
 
                     // An empty expiry becomes today's date, so the field is never blank. With the
-                    // check in CheckandSetToken, a school credential saved today is reused until
-                    // tomorrow.
+                    // check in CheckandSetToken, a school credential is rebuilt when it is next
+                    // checked.
                     if(string.IsNullOrEmpty(expireDate))
                         expireDate = DateTime.Today.ToString();
 
@@ -340,7 +340,7 @@ namespace RecordImporter
             try
             {
                 //setting the request
-                string tokenCredential = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_rule.UserName}:{_rule.PassWord}"));
+                string tokenCredential = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_rule.UserName}:{_apikey}"));
 
                 var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, _rule.ServiceURL + entitie);
@@ -537,10 +537,9 @@ namespace RecordImporter
             {
                 DateTime refresh = _rule.DtsRecord.GetFieldValueD(ConfigurationItem.DtsFields.ExpirationDate);
                 this.Token = _rule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken);
-                // The token is renewed only when none is stored or the stored expiry is before
-                // midnight today. An expiry of 09:00 today still counts as current at 15:00, so
-                // the saved token is reused until the date rolls over.
-                if (String.IsNullOrEmpty(this.Token) || refresh.CompareTo(DateTime.Today) < 0)
+                // The token is renewed when none is stored or the stored expiry has already
+                // passed.
+                if (String.IsNullOrEmpty(this.Token) || refresh.CompareTo(DateTime.Now) < 0)
                 {
                     success = StartAuth();
                     return success;
