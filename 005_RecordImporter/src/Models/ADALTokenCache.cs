@@ -37,9 +37,12 @@ namespace RecordImporter.Models
         //initialize db context for querying and saving data
         public ADALTokenCache()
         {
-            // Assigns a fresh empty list to the shared static property, which replaces the entries
-            // every other instance reads.
-            ApplicationDbContext.UserTokenCacheList = new System.Collections.Generic.List<UserTokenCache>();
+            // Assigns a fresh empty list to the shared static property only when none exists yet,
+            // so the entries every other instance reads are kept.
+            if (ApplicationDbContext.UserTokenCacheList == null)
+            {
+                ApplicationDbContext.UserTokenCacheList = new System.Collections.Generic.List<UserTokenCache>();
+            }
         }
         public ADALTokenCache(string user)
         {
@@ -99,11 +102,13 @@ namespace RecordImporter.Models
                 Cache = new UserTokenCache
                 {
                     webUserUniqueId = User,
+                    cacheBits = Serialize(),
                     LastWrite = DateTime.Now
                 };
                if (Cache.UserTokenCacheId==0)
                     {                        
                     //Add the UserTokenCache for a specific SSO user
+                    ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
                     ApplicationDbContext.UserTokenCacheList.Add(Cache);
                 }
                 else
