@@ -17,7 +17,7 @@ using Task = System.Threading.Tasks.Task;
 namespace RecordImporter
 {
     /// <summary>
-    /// Holds one bearer token and its expiry, shared by every HTTP client this importer builds.
+    /// Holds one bearer token and its expiry, set on the one HTTP client this importer keeps.
     /// </summary>
     public class OneRosterImporter
     {
@@ -30,6 +30,7 @@ namespace RecordImporter
         /// </summary>
         private int _totalStudents = 0;
         private int _totalStaff = 0;
+        private HttpClient _client;
         
         public OneRosterImporter(UserImportRule importRule, MqCenCore.MqCensusSessionCore session)
         {
@@ -239,7 +240,7 @@ namespace RecordImporter
 
         /// <summary>
         /// Tries to match the school by name first. If there is no match and metadata exists, it
-        /// adds a country, a city under it and the school under the city, linked by the returned
+        /// finds or adds a country, a city under it and adds the school under the city, linked by the
         /// IDs. Returns null when there is no metadata, when the school add gives no positive ID,
         /// or on error.
         /// </summary>
@@ -272,7 +273,8 @@ namespace RecordImporter
                         VNLocation countryLoc = new VNLocation(_session) { ShortName = country, Level = VNLocation.LevelEnum.LEVEL_COUNTRY, Status = Role.Status.Active };
                         // Parent 0 makes the country a top-level location.
                         countryLoc.SetParentID(0);
-                        int countryid = countryLoc.Add();
+                        VNLocation foundCountry = _session.Locations.FindMatchOrCreateInLevel(country, new VNLocation(_session), locationField, false, true);
+                        int countryid = foundCountry != null ? foundCountry.ID : countryLoc.Add();
 
                         string strCity = school.metadata.city;
                         // Falls back to the address block when the plain city is empty.
@@ -282,7 +284,8 @@ namespace RecordImporter
                         }
                         VNLocation cityLoc = new VNLocation(_session) { ShortName = strCity, Level = VNLocation.LevelEnum.LEVEL_CITY, Country = country, Status = Role.Status.Active };
                         cityLoc.SetParentID(countryid);
-                        int cityid = cityLoc.Add();
+                        VNLocation foundCity = foundCountry != null ? _session.Locations.FindMatchOrCreateInLevel(strCity, foundCountry, locationField, false, true) : null;
+                        int cityid = foundCity != null ? foundCity.ID : cityLoc.Add();
 
                         VNLocation schoolLoc = new VNLocation(_session) { ShortName = school.name, Level = VNLocation.LevelEnum.LEVEL_LOCATION_UNASSIGNED, Country = country, City = strCity, Status = Role.Status.Active };
                         schoolLoc.SetParentID(cityid);
@@ -760,11 +763,16 @@ namespace RecordImporter
                 }
             }
             
-            HttpClient client = new HttpClient();
-            client.BaseAddress = new Uri(_importRule.ImpRuleDefinition.ServiceURL);
-            client.DefaultRequestHeaders.Accept.Clear();
-            client.DefaultRequestHeaders.Accept.Add(
-                new MediaTypeWithQualityHeaderValue("application/json"));
+            if (_client == null)
+            {
+                _client = new HttpClient();
+                _client.BaseAddress = new Uri(_importRule.ImpRuleDefinition.ServiceURL);
+                _client.DefaultRequestHeaders.Accept.Clear();
+                _client.DefaultRequestHeaders.Accept.Add(
+                    new MediaTypeWithQualityHeaderValue("application/json"));
+            }
+            HttpClient client = _client;
+            client.DefaultRequestHeaders.Remove("Authorization");
             client.DefaultRequestHeaders.TryAddWithoutValidation(
                 "Authorization", string.Format("Bearer {0}", _authToken));
 

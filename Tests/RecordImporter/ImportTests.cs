@@ -149,7 +149,7 @@ namespace RecordImporter.Tests
         }
 
         /// <summary>
-        /// Two countries of one name, as a roster makes one per school: USA > Springfield, and
+        /// Two countries of one name, as a roster made one per school: USA > Springfield, and
         /// USA > Boston > North High (the school given); an asset rule, a users' rule whose Location
         /// mapping makes missing locations or not, and an asset type.
         /// </summary>

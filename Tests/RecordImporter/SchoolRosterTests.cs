@@ -127,6 +127,9 @@ namespace RecordImporter.Tests
                 "{\"orgs\":[],\"schools\":[{\"sourcedId\":\"s1\",\"name\":\"North High\",\"metadata\":{\"ic_address\":{\"city\":\"Boston\"}}}]}").schools.Single();
             VNLocation school = (VNLocation)Call(importer, "AddLocation", north);
             Assert.AreEqual("USA/Boston/North High", school.ResolveFullName(), "the city from the school's address block");
+            VNLocation south = (VNLocation)Call(new OneRosterImporter(rule, _session), "AddLocation", JsonConvert.DeserializeObject<OneRoster.OneRosterSchoolContainer>(
+                "{\"orgs\":[],\"schools\":[{\"sourcedId\":\"s2\",\"name\":\"South High\",\"metadata\":{\"ic_address\":{\"city\":\"Boston\"}}}]}").schools.Single());
+            Assert.AreEqual(school.ParentID, south.ParentID, "a second school of the city goes under the same city");
 
             List<OneRoster.OneRosterStaffDetail> teachers = JsonConvert.DeserializeObject<OneRoster.OneRosterStaffContainer>(
                 "{\"users\":{\"sourcedId\":\"t1\",\"givenName\":\"Tom\",\"familyName\":\"Hall\",\"email\":\"Tom@North.org\",\"role\":\"teacher\"}}").users;
