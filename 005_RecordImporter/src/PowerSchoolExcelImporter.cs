@@ -325,8 +325,8 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// The first row for each value of columnName is kept. HashSet accepts one null, so among
-        /// rows with an empty key only the first survives. Field&lt;string&gt; throws on a
+        /// The first row for each value of columnName is kept. Rows with an empty or missing key
+        /// are all kept. Field&lt;string&gt; throws on a
         /// non-string column; in that case the input is returned unchanged.
         /// </summary>
         private static DataTable RemoveDuplicates(DataTable users, string columnName)
@@ -339,7 +339,11 @@ namespace RecordImporter
                     HashSet<string?> seenKeys = new();
 
                     List<DataRow> filteredDistinctRows = users.AsEnumerable()
-                        .Where(row => seenKeys.Add(row.Field<string>(columnName))).ToList();
+                        .Where(row =>
+                        {
+                            string? key = row.Field<string>(columnName);
+                            return string.IsNullOrEmpty(key) || seenKeys.Add(key);
+                        }).ToList();
 
                     int removedDuplicates = users.Rows.Count - filteredDistinctRows.Count;
                     if (removedDuplicates > 0)

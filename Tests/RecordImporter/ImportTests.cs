@@ -362,7 +362,7 @@ namespace RecordImporter.Tests
                 CI.Enabled, (int)YesNo.Values.Yes, CI.TypesToImport_PowerSchool, "Staff");
 
             new ExcelImporter(_session).ImportUsers(true, WriteFile("PSTeachersExport.csv", "TEACHERS.ID,TEACHERS.First_Name,TEACHERS.Last_Name,TEACHERS.Email_Addr,TEACHERS.SchoolID,TEACHERS.Status,TEACHERS.StaffStatus\n" +
-                "101,Tom,Hall,tom@school.org,5,1,1\n102,Sue,Gone,sue@school.org,5,2,2\n"));
+                "101,Tom,Hall,tom@school.org,5,1,1\n102,Sue,Gone,sue@school.org,5,2,2\n103,Ann,Noor,,5,1,1\n104,Bob,Noor,,5,1,1\n"));
 
             UserAccount tom = _session.UserAccounts.FirstWithExternalID_PowerSchool("101s");
             Assert.IsNotNull(tom, "the rule's unique column with the staff suffix is the PowerSchool ID");
@@ -371,6 +371,7 @@ namespace RecordImporter.Tests
             CollectionAssert.Contains(tom.Groups, "Teachers");
             Assert.AreEqual(3, tom.DtsRecUser.GetFieldValueL(Usr.Category), "staff position 1 is a teacher");
             Assert.IsNull(_session.UserAccounts.FirstWithEmail("sue@school.org"), "inactive staff is left out");
+            Assert.IsNotNull(_session.UserAccounts.FirstWithExternalID_PowerSchool("104s"), "staff without e-mail addresses are all kept");
         }
     }
 }
