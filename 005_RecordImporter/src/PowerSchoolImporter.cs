@@ -200,9 +200,9 @@ namespace RecordImporter
                                     var boolMoreRecords = true;
                                     schoolCount += 1;
                                     MqEventLog.LogInformation("Getting Students for " + school.name);
-                                    // Paging ends only when a successful response carries a null
-                                    // student list. A failed page is logged and the loop moves on
-                                    // to the next page number.
+                                    // Paging ends when a successful response carries a null
+                                    // student list. A failed page is logged and ends the paging
+                                    // for this school.
                                     while (boolMoreRecords)
                                     {
                                         intCurrentPage += 1;
@@ -235,6 +235,7 @@ namespace RecordImporter
                                         else
                                         {
                                             MqEventLog.LogError(response.StatusCode.ToString());
+                                            boolMoreRecords = false;
                                         }
                                     }
 
@@ -387,6 +388,7 @@ namespace RecordImporter
                     else
                     {
                         MqEventLog.LogError(response.StatusCode.ToString());
+                        boolMoreRecords = false;
                     }
                 }
 
@@ -462,7 +464,7 @@ namespace RecordImporter
 
         /// <summary>
         /// Looks up the school by name at the top level first. When nothing is found and a physical
-        /// address exists, it adds a country, a city under it and the school under the city. Each
+        /// address exists, it finds or adds a country, a city under it and adds the school under the city. Each
         /// Add returns the parent ID for the next step. Returns null on error or when the final Add
         /// gives no positive ID.
         /// </summary>
@@ -489,7 +491,8 @@ namespace RecordImporter
                         locCountry.Level = VNLocation.LevelEnum.LEVEL_COUNTRY;
                         locCountry.Status = Role.Status.ACTIVE;
                         locCountry.SetParentID(0);
-                        var countryID = locCountry.Add();
+                        var foundCountry = _session.Locations.FindMatchOrCreateInLevel(defaultCountry, new VNLocation(_session), locationField, false, true);
+                        var countryID = foundCountry != null ? foundCountry.ID : locCountry.Add();
 
                         // Create the City next
                         var locCity = new VNLocation(_session);
@@ -498,7 +501,8 @@ namespace RecordImporter
                         locCity.Country = defaultCountry;
                         locCity.Status = Role.Status.ACTIVE;
                         locCity.SetParentID(countryID);
-                        var cityID = locCity.Add();
+                        var foundCity = foundCountry != null ? _session.Locations.FindMatchOrCreateInLevel(school.addresses.physical.city, foundCountry, locationField, false, true) : null;
+                        var cityID = foundCity != null ? foundCity.ID : locCity.Add();
 
                         // Create the location finally
                         var locItem = new VNLocation(_session);
@@ -604,6 +608,7 @@ namespace RecordImporter
                     else
                     {
                         MqEventLog.LogError(response.StatusCode.ToString());
+                        boolMoreRecords = false;
                     }
                 }
                 // importRule is the definition passed in, which Import passes as
@@ -692,6 +697,7 @@ namespace RecordImporter
                     else
                     {
                         MqEventLog.LogError(response.StatusCode.ToString());
+                        boolMoreRecords = false;
                     }
                 }
                 importRule.SetLastRunData(1);
@@ -930,17 +936,24 @@ namespace RecordImporter
             return doFilter;
         }
 
+        private HttpClient _httpClient;
+
         private HttpClient GetHttpClient()
         {
+            if (_httpClient != null)
+            {
+                return _httpClient;
+            }
             HttpClient client = new HttpClient();
             // Relative paths such as "ws/v1/district" resolve against ServiceURL by standard URI
-            // rules, so a base whose path lacks a trailing slash loses its last segment. A new
-            // client is built on every call, including once per student in FillStudentExtensions.
+            // rules, so a base whose path lacks a trailing slash loses its last segment. One
+            // client is built per instance and shared by every later call.
             client.BaseAddress = new Uri(_importRule.ImpRuleDefinition.ServiceURL);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             // TryAddWithoutValidation passes the header through without parsing the token.
             client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", String.Format("Bearer {0}", _authToken));
+            _httpClient = client;
             return client;
         }
 

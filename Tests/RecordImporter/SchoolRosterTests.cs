@@ -89,6 +89,9 @@ namespace RecordImporter.Tests
             VNLocation school = (VNLocation)Call(importer, "AddLocation", central);
             Assert.AreEqual("USA/Springfield/Central High", school.ResolveFullName());
             Assert.AreEqual(school.ID, ((VNLocation)Call(importer, "AddLocation", central)).ID, "the school is found again by its name");
+            VNLocation west = (VNLocation)Call(new PowerSchoolImporter(rule, _session, "token"), "AddLocation", JsonConvert.DeserializeObject<PowerSchool.PowerSchoolSchoolContainer>(
+                "{\"schools\":{\"school\":{\"id\":\"6\",\"name\":\"West High\",\"addresses\":{\"physical\":{\"city\":\"Springfield\"}}}}}").schools.school.Single());
+            Assert.AreEqual(school.ParentID, west.ParentID, "a second school of the city goes under the same city");
 
             rule.ImpRuleDefinition.AddDefaultValue(Usr.Organization, district.ToString());
             List<PowerSchool.PowerSchoolStudentDetail> students = JsonConvert.DeserializeObject<PowerSchool.PowerSchoolStudentContainer>("{\"students\":{\"student\":[{\"id\":\"2001\"," +
