@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 
 
@@ -17,12 +18,12 @@ namespace RecordImporter
 
         /// <summary>
         /// Builds names like "MqLogonsMar2024.csv" for March 2024. The month text comes from the
-        /// current culture's "MMM" pattern, while ParseDateFromFileName reads the name back by
+        /// invariant culture's "MMM" pattern, while ParseDateFromFileName reads the name back by
         /// fixed character positions.
         /// </summary>
         public string GenerateLogonFileName(DateTime date)
         {
-            var monthName = date.ToString("MMM");
+            var monthName = date.ToString("MMM", CultureInfo.InvariantCulture);
             var year = date.Year;
             return $"MqLogons{monthName}{year:D4}.csv";
         }
