@@ -55,8 +55,8 @@ namespace MqHRITActionExec
         {
             try
             {
-                Regex argreg = new Regex(@"\"".*?\""", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                Match match = argreg.Match(commandLine);
+                Regex argreg = new Regex(@"\A\"".*?\""", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                Match match = argreg.Match(commandLine.TrimStart());
 
                 string filename;
                 string args;
@@ -85,10 +85,12 @@ namespace MqHRITActionExec
                 ps.StartInfo.CreateNoWindow = true;
                 ps.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 ps.Start();
+                ps.BeginOutputReadLine();
             }
             catch (Exception x)
             {
                 MqUtilsNET.MqEventLog.LogError(MqUtilsNET.MqException.Wrap(x));
+                throw;
             }
         }
 

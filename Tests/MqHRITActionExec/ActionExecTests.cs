@@ -283,15 +283,19 @@ namespace MqHRITActionExec.Tests
         {
             string made = Path.Combine(_server, "made-by-command");
             int command = NewAction(VNAction.ActionTypeEnum.Command, Act.Command, "touch " + made);
+            string quoted = Path.Combine(_server, "made by command");
+            int quotedCommand = NewAction(VNAction.ActionTypeEnum.Command, Act.Command, "touch \"" + quoted + "\"");
 
             Pass();
 
-            for (int i = 0; i < 100 && !File.Exists(made); i++)
+            for (int i = 0; i < 100 && !(File.Exists(made) && File.Exists(quoted)); i++)
             {
                 Thread.Sleep(100);
             }
             Assert.IsTrue(File.Exists(made));
             Assert.AreEqual(Status.CompleteSuccess, ExecStatus(command));
+            Assert.IsTrue(File.Exists(quoted), "a quoted argument is an argument, not the program");
+            Assert.AreEqual(Status.CompleteSuccess, ExecStatus(quotedCommand));
         }
 
         [TestMethod()]
