@@ -123,7 +123,7 @@ namespace MqHRITActionExec
                 MqUtilsNET.MqEventLog.LogInformation("Setting the Assets for action event type=" + type);
                 VNProject assetsProject = session.Projects.Get(VNProject.ProjTemplate.TEMPL_VND_ASSETS_MAIN);
                 string where = "";
-                Asset.ProvisioningStatus provStatus = Asset.ProvisioningStatus.Deprovisioned;
+                Asset.ProvisioningStatus provStatus = Asset.ProvisioningStatus.Provisioned;
 
                 if (type == VNAction.EventTypeEnum.termination)
                 {

@@ -105,6 +105,8 @@ namespace MqHRITActionExec.Tests
             int laptop = Add(_assets, Res.Name, "Laptop", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.Allocated_To_Person, leaver);
             Store(_assets).ExecuteNonQuery("UPDATE [tblDts] SET [tShowInSummary] = '-1' WHERE [nID] = @p0", -1, laptop);
             Link("tblEmpRes", leaver, laptop);
+            int printer = Add(_assets, Res.Name, "Printer", Res.UsageType, (int)Asset.UsageEnum.Asset);
+            Store(_assets).ExecuteNonQuery("UPDATE [tblDts] SET [tShowInSummary] = '-1' WHERE [nID] = @p0", -1, printer);
             Template(VNAction.ActionTypeEnum.Manual, VNAction.EventTypeEnum.termination, Act.Name, "Collect the badge");
 
             int phoneType = Add(_assets, Res.Name, "Phone", Res.UsageType, (int)Asset.UsageEnum.AssetType);
@@ -135,6 +137,7 @@ namespace MqHRITActionExec.Tests
             Assert.AreEqual(Status.InProgress, ExecStatus(leaverActions[0]));
             Assert.AreEqual(0, GetL(_assets, laptop, Res.Allocated_To_Person));
             Assert.AreEqual((int)Asset.ProvisioningStatus.Deprovisioning, GetL(_assets, laptop, Res.ProvisioningStatus));
+            Assert.AreEqual((int)Asset.ProvisioningStatus.Provisioned, GetL(_assets, printer, Res.ProvisioningStatus), "an asset in use with no actions to run");
 
             int[] phoneActions = Store(_assets).Execute_GetIDs("SELECT [nActID] FROM [tblActRes] WHERE [nResID] = @p0", phone);
             Assert.AreEqual(1, phoneActions.Length);
