@@ -25,6 +25,7 @@ namespace MqHRITActionExec
             if (_session != null)
             {
                 _session.CloseSession();
+                _session = null;
             }
         }
 
@@ -209,6 +210,7 @@ namespace MqHRITActionExec
             catch (Exception x)
             {
                 MqEventLog.LogError(x);
+                throw;
             }
         }
 
@@ -257,6 +259,7 @@ namespace MqHRITActionExec
             catch (Exception x)
             {
                 MqEventLog.LogError(x);
+                throw;
             }
 
             return retVal;

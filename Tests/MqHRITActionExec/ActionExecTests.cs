@@ -349,7 +349,8 @@ namespace MqHRITActionExec.Tests
                 Res.Approval_Needed_For, (int)AssetType.ApprovalNeededFor.AssetRequest, Res.Allocation_Rule, (int)AssetType.RequestAllocationRuleType.RequestApproved, Res.Minimum_Approvers_Required, 1);
             int wanted = Add(_assets, Res.Name, "A phone for Eve", Res.UsageType, (int)Asset.UsageEnum.Asset, Res.AssetType, phoneType, Res.Submitter, boss, Res.Allocated_To_Person, requester);
 
-            int request = new VNAssetMgr().GenerateRequestAction(phoneType, wanted, Store(_assets).MQDataStore, _actions.MqProject, assetRequestType.request);
+            VNAssetMgr manager = new VNAssetMgr();
+            int request = manager.GenerateRequestAction(phoneType, wanted, Store(_assets).MQDataStore, _actions.MqProject, assetRequestType.request);
 
             Assert.IsTrue(request > 0);
             Assert.AreEqual((int)VNAction.UsageEnum.PAM, GetL(_actions, request, Act.UsageType));
@@ -359,6 +360,7 @@ namespace MqHRITActionExec.Tests
             Assert.AreEqual(boss, GetL(_actions, request, Act.Owner));
             Assert.AreEqual(requester, GetL(_actions, request, Act.EmployeeID));
             Assert.AreEqual(wanted, GetL(_actions, request, Act.Asset_Request_ID));
+            Assert.IsTrue(manager.GenerateRequestAction(phoneType, wanted, Store(_assets).MQDataStore, _actions.MqProject, assetRequestType.request) > request, "a second request by the same manager");
         }
 
         [TestMethod()]
