@@ -49,9 +49,9 @@ namespace RecordImporter.Tests
             )).Verifiable();
 
             var devices = mockClient.Object.Devices;
-            var d = await devices.Request().GetAsync(CancellationToken.None);
-            // Index 1 is the second entry of the current page.
-            var t = d.CurrentPage[1];
+            var d = await devices["1"].Request().GetAsync(CancellationToken.None);
+            // The keyed request returns the single mocked device.
+            var t = d;
             Assert.AreEqual("40", t.Id);
         }
     }
