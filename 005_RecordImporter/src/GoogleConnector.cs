@@ -1899,7 +1899,7 @@ namespace RecordImporter
                     {
                         SyncDevice(asset, parameters);
                         count++;
-                        if (_importRule.MaxToProcess > 0 && count > _importRule.MaxToProcess)
+                        if (_importRule.MaxToProcess > 0 && count >= _importRule.MaxToProcess)
                         {
                             break;
                         }
