@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace RecordImporter
 {
     /// <summary>
-    /// A client of the installation's own web API (002, at /connect/ under the address given, or the
+    /// A client of the installation's own web API (ServiceCensusCore, at /connect/ under the address given, or the
     /// session's PublicURL when none is).
     /// </summary>
     public class BRAVOVIOWebAPIClient

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts and stops the web API (002) on this machine: Mono's FastCGI server runs the application of
+# Starts and stops the web API on this machine: Mono's FastCGI server runs the application of
 # this folder (Global.asax, Web.config, bin/) at /connect, behind nginx on 127.0.0.1 with a config of
 # its own. Build first (dotnet build Program.sln).
 #   connect.sh start [<service logon info file>]   serves http://127.0.0.1:$CONNECT_PORT/connect/
