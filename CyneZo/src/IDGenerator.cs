@@ -176,7 +176,7 @@ namespace CyneZo
                     }
                     else
                     {
-                        nextID = tblMax + 1;
+                        nextID = tblMax + NEXT_ID_INCREMENT;
                     }
                     SQLStatementBuilder sqlInsert = new SQLStatementBuilder();
                     sqlInsert.Start_Insert(TBL_NEXT_ID);

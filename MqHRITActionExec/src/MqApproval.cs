@@ -117,11 +117,11 @@ namespace MqHRITActionExec
             try
             {
                 bool needsCheckApprovalStatus = false;
-                if (this._actionsProject.Records.GetRecord(actTemp.ID, false).GetFieldValueL(VNAction.DtsFields.State) == 2)
+                if (this._actionsProject.Records.GetRecord(actTemp.ID, false).GetFieldValueL(VNAction.DtsFields.State) == (int)VNAction.StateEnum.Done)
                 {
                     actTemp.ExecStatus = ExecutableActionBase.ExecutionStatusEnum.SUCCESS;
                     actTemp.ExecEnd = DateTime.Now;
-                    needsCheckApprovalStatus = actTemp.EventType == 3;
+                    needsCheckApprovalStatus = actTemp.EventType == (int)VNAction.EventTypeEnum.hiring;
                 }
 
                 bool saveActionResult = actTemp.Save(this._actionsProject.DataStore(VNDataStore.DataStoreType.VN_PROJ_WORKFLOW_DATASTORE).MQDataStore);
@@ -227,7 +227,7 @@ namespace MqHRITActionExec
             try
             {
                 string sApprovals = "";
-                string sqlSelect = "SELECT [nID] FROM [tblDts] WHERE [Employee_ID]=" + employeeID + " AND [nUsageType]=1 AND [Event_Type]=" + 3;
+                string sqlSelect = "SELECT [nID] FROM [tblDts] WHERE [Employee_ID]=" + employeeID + " AND [nUsageType]=1 AND [Event_Type]=" + (int)VNAction.EventTypeEnum.hiring;
                 object recordEff;
                 cenDSConnectionReturnEnum cenConn = cenDSConnectionReturnEnum.cenDSEnsureOpenConnection;
                 Recordset rs = actionsDat.GetConnection(ref cenConn).Execute(sqlSelect, out recordEff, 0);

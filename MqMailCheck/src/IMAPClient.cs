@@ -263,12 +263,12 @@ namespace MqMailCheck
                         if (SMTPSettings.IsMicrosoftEmail(hostName))
                         {
                             //microsoft
-                            oauth2CIID = 5;
+                            oauth2CIID = SMTPSettings.MICROSOFT_OAUTH2_ITEM;
                         }
                         else if (SMTPSettings.IsGoogleEmail(hostName))
                         {
                             //Gmail
-                            oauth2CIID = 15;
+                            oauth2CIID = SMTPSettings.GOOGLE_OAUTH2_ITEM;
                         }
                     }
 
@@ -291,7 +291,7 @@ namespace MqMailCheck
                     // the same rule.
                     if (connectionTimeOut == 0)
                     {
-                        connectionTimeOut = 15;
+                        connectionTimeOut = MailboxProcessor.CONNECTION_TIMEOUT_DEFAULT;
                     }
 
                     _imap.ConnectTimeout = connectionTimeOut;
@@ -299,7 +299,7 @@ namespace MqMailCheck
                     int readTimeOut = MqCenUtils.IfNullL(_session.Settings.GetPropertyValue(Property.ReadTimeoutImap, project));
                     if (readTimeOut == 0)
                     {
-                        readTimeOut = 15;
+                        readTimeOut = MailboxProcessor.READ_TIMEOUT_DEFAULT;
                     }
 
                     _imap.ReadTimeout = readTimeOut;

@@ -71,7 +71,7 @@ namespace MqMailCheck
                 // Port 110, 995 is POP3.  IMAP is 143 and 993.
                 // Note, in the DB, the port property is an int.
 
-                if (_mailIntegration.Port == 110 || _mailIntegration.Port == 995)
+                if (_mailIntegration.Port == POPClient.POPPORT || _mailIntegration.Port == POPClient.POPSECUREPORT)
                 {
                     emailProtocol = EmailProtocol.POP;
                 }
@@ -370,7 +370,7 @@ namespace MqMailCheck
                     sqlTicket.AddLikeCondition(HDTicket.DtsFields.CreatedFromExtEntity, "%;;" + mqEmail.MessageIDHeader, false);
                     int hdId = _project.Records.GetID(sqlTicket);
                     // hdId  will be -5555, if there were no records found
-                    if (hdId != -5555)
+                    if (hdId != CyneZo.ChoiceTable.ID_NotFound)
                     {
                         blnShouldProcessEmail = false;
                         MqEventLog.LogWarning(
