@@ -365,7 +365,7 @@ namespace ServiceCensusCore.Controllers
                 MqEventLog.LogInformation("assetType=" + assetTypeFull, MqEventLog.EventLogLevel.Debug);
                 int iAssetType = assetsProject.Fields.ConvertToChoiceID(Asset.DtsFields.AssetTypeFull, assetTypeFull);
                 MqEventLog.LogInformation("iAssetType=" + iAssetType, MqEventLog.EventLogLevel.Debug);
-                if (iAssetType == -5555 && assetTypeFull.IsNumeric())
+                if (iAssetType == ChoiceTable.ID_NotFound && assetTypeFull.IsNumeric())
                 {
                     iAssetType = assetTypeFull.IfNullL();
                 }
