@@ -131,16 +131,16 @@ namespace CyneZo
           _dsColl = dsColl;
           ChoicesDataStore = dsColl.Get((int)fld.ChoiceTable_DSType);
 
-          SQLStatementBuilder sqlTknr = new SQLStatementBuilder();
-          sqlTknr.SelectAll(TBL_DTS_FIELD_VALUE_TABLES);
-          sqlTknr.AddEqualCondition(FLD_SRC_TBL_NAME, fld.ChoiceTable);
-          sqlTknr.AddEqualCondition(FLD_DS_TYPE, (int)fld.ChoiceTable_DSType);
+          SQLStatementBuilder sqlSel = new SQLStatementBuilder();
+          sqlSel.SelectAll(TBL_DTS_FIELD_VALUE_TABLES);
+          sqlSel.AddEqualCondition(FLD_SRC_TBL_NAME, fld.ChoiceTable);
+          sqlSel.AddEqualCondition(FLD_DS_TYPE, (int)fld.ChoiceTable_DSType);
           // User-store tables are registered in the users database, so the def database is
           // searched only for other store types.
           if (fld.ChoiceTable_DSType != VNDataStore.DataStoreType.cenUsers)
           {
             // Check in the defDS first
-            row = dsColl.Get(VNDataStore.DataStoreType.cenDef).GetRow(sqlTknr);
+            row = dsColl.Get(VNDataStore.DataStoreType.cenDef).GetRow(sqlSel);
             if (row != null)
             {
               // Found this ChoiceTable in the defDb
@@ -152,7 +152,7 @@ namespace CyneZo
           {
             // Not found in the defDB, maybe it's in the user db
             // This will be the case anyway unless the source data store is a user data store
-            row = dsColl.Get(VNDataStore.DataStoreType.cenUsers).GetRow(sqlTknr);
+            row = dsColl.Get(VNDataStore.DataStoreType.cenUsers).GetRow(sqlSel);
             if (row != null)
             {
               LoadFromDataRow(row);
@@ -166,7 +166,7 @@ namespace CyneZo
               if (!LoadSpecial(fld))
               {
                 // Unknown choice table
-                MqEventLog.LogInformation("ChoiceTable not loaded with SQL " + sqlTknr + " in " + dsColl.Get(VNDataStore.DataStoreType.cenDef).DatabaseName + " or " + dsColl.Get(VNDataStore.DataStoreType.cenUsers).DatabaseName);
+                MqEventLog.LogInformation("ChoiceTable not loaded with SQL " + sqlSel + " in " + dsColl.Get(VNDataStore.DataStoreType.cenDef).DatabaseName + " or " + dsColl.Get(VNDataStore.DataStoreType.cenUsers).DatabaseName);
               }
             }
           }
@@ -379,15 +379,15 @@ namespace CyneZo
 
     public int GetDependentValueID(int valueID)
     {
-      int nameID = ID_NotFound;
+      int depValueID = ID_NotFound;
       ChoiceValue found = GetChoice(valueID);
       // A dependent value of 0 is reported as ID_NotFound here, while the name overload below
       // returns 0 as stored.
       if ((found != null) && (found.DependentValue != 0))
       {
-        nameID = found.DependentValue;
+        depValueID = found.DependentValue;
       }
-      return nameID;
+      return depValueID;
     }
 
     public int GetDependentValueID(string name)
@@ -404,7 +404,7 @@ namespace CyneZo
 
     public int GetAnyValueFromName(string nameToMatch, string getTheValueFromFieldName)
     {
-      int nameID = ID_NotFound;
+      int valueID = ID_NotFound;
       if (!string.IsNullOrWhiteSpace(nameToMatch) && !string.IsNullOrWhiteSpace(getTheValueFromFieldName))
       {
         // Nothing is queried unless the column exists; the match uses NameField and ignores Where.
@@ -413,10 +413,10 @@ namespace CyneZo
           SQLStatementBuilder sqlSel = new SQLStatementBuilder();
           sqlSel.Select(getTheValueFromFieldName, SourceTableName);
           sqlSel.AddEqualCondition(NameField, nameToMatch);
-          nameID = _choicesDS.Execute_GetID(sqlSel.GetSQL());
+          valueID = _choicesDS.Execute_GetID(sqlSel.GetSQL());
         }
       }
-      return nameID;
+      return valueID;
     }
 
     public void AddChoicesToDB(IEnumerable<string> newChoiceNames, bool timeStampUpdates = false)
@@ -833,7 +833,7 @@ namespace CyneZo
 
     public string FirstNameFromAlias(string nameOrAliasToSearch, out int validFoundChoiceID)
     {
-      string allFieldsReplaced = "";
+      string foundName = "";
       // A direct name match wins; alias columns are searched only when it fails.
       validFoundChoiceID = GetID(nameOrAliasToSearch);
       if (!string.IsNullOrWhiteSpace(nameOrAliasToSearch))
@@ -850,16 +850,16 @@ namespace CyneZo
           if (validFoundChoiceID != 0 && validFoundChoiceID != ID_NotFound)
           {
             // On an alias hit, the stored name is returned rather than the alias text.
-            allFieldsReplaced = GetName(validFoundChoiceID);
+            foundName = GetName(validFoundChoiceID);
           }
         }
         else
         {
-          allFieldsReplaced = nameOrAliasToSearch;
+          foundName = nameOrAliasToSearch;
         }
       }
-      MqEventLog.LogInformation("Checked if the name [" + nameOrAliasToSearch + "] is an alias of a choice value.\nResult: " + allFieldsReplaced);
-      return allFieldsReplaced;
+      MqEventLog.LogInformation("Checked if the name [" + nameOrAliasToSearch + "] is an alias of a choice value.\nResult: " + foundName);
+      return foundName;
     }
 
     public DBTable Table

@@ -276,14 +276,14 @@ namespace CyneZo
             var rangeFetch = Clone();
             fromRow--;
             toRow--;
-            var oRder = sortColumn + " OFFSET " + fromRow + " ROWS FETCH NEXT " + (toRow - fromRow + 1) + " ROWS ONLY";
+            var fetchRange = sortColumn + " OFFSET " + fromRow + " ROWS FETCH NEXT " + (toRow - fromRow + 1) + " ROWS ONLY";
             if (string.IsNullOrEmpty(rangeFetch.OrderBy))
             {
-                rangeFetch.OrderBy = oRder;
+                rangeFetch.OrderBy = fetchRange;
             }
             else
             {
-                rangeFetch.OrderBy += ", " + oRder;
+                rangeFetch.OrderBy += ", " + fetchRange;
             }
             return rangeFetch;
         }

@@ -18,7 +18,7 @@ namespace MqCenCore
         /// <summary>
         /// Why the server refused a mail, as the mail sender names it.
         /// </summary>
-        public enum STMPErrors
+        public enum SMTPErrors
         {
             None,
             MailAddressRejected,

@@ -248,10 +248,10 @@ namespace MqHRITActionExec
                     if (!ApprovalNotRequired(iRequestedForID, notApproveFor))
                     {
                         //Resolve macros for any field refs
-                        MqCenCore.MultiChoiceValues assetL1apprvls = new MqCenCore.MultiChoiceValues(groupVal);
+                        MqCenCore.MultiChoiceValues approvers = new MqCenCore.MultiChoiceValues(groupVal);
                         MqCenCore.DtsRecord assetRecord = new MqCenCore.DtsRecord(_session, _session.OpenProject(MqCenCore.VNProject.ProjTemplate.AssetsProj), iRequestedAsset);
-                        assetL1apprvls.ResolveMacros(assetRecord);
-                        fieldVals.Add(reqActionVoterField, assetL1apprvls.GetValue());
+                        approvers.ResolveMacros(assetRecord);
+                        fieldVals.Add(reqActionVoterField, approvers.GetValue());
                         retVal = true;
                     }
                 }

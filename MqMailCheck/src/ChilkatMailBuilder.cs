@@ -108,13 +108,13 @@ namespace MqMailCheck
         /// Each ';'-separated piece is parsed into display name and address and added as is. Unlike
         /// recipients, there is no validity or demo-address check here.
         /// </summary>
-        private void SetCC(Chilkat.Email NewEmail, MqBaseMail cc)
+        private void SetCC(Chilkat.Email NewEmail, MqBaseMail mail)
         {
             try
             {
-                if (!string.IsNullOrEmpty(cc.CC))
+                if (!string.IsNullOrEmpty(mail.CC))
                 {
-                    foreach (string p in cc.CC.Split(';'))
+                    foreach (string p in mail.CC.Split(';'))
                     {
                         string address = string.Empty;
                         string display = string.Empty;
@@ -236,9 +236,9 @@ namespace MqMailCheck
                 {
                     foreach (string p in mail.BCC.Split(';'))
                     {
-                        MqUtilsNET.Email.Parse(p, ref address, ref display);
+                        MqUtilsNET.Email.Parse(p, ref display, ref address);
 
-                        newEmail.AddBcc(address, display);
+                        newEmail.AddBcc(display, address);
                     }
                 }
             }

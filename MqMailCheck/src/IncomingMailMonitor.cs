@@ -193,9 +193,9 @@ namespace MqMailCheck
         private MailIntegrationParameters GetGlobalMailIntegParams(MqCensusSessionCore session)
         {
             MailIntegrationParameters integrParams = new MailIntegrationParameters();
-            int bundelSize = 0;
+            int bundleSize = 0;
 
-            if (bundelSize > 0) integrParams.BundleSize = bundelSize;
+            if (bundleSize > 0) integrParams.BundleSize = bundleSize;
 
             // Tidy is turned on only when the setting reads exactly 1. Any other value turns it
             // off.

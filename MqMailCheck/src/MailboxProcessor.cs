@@ -392,21 +392,21 @@ namespace MqMailCheck
                     else
                     {
                         // There's a problem...
-                        string sI18NMessageIIFAdjusted = "Message is earlier than the integration timestamp. If IMAP, this may indicate a problem or that you are testing with old emails.";
+                        string sOlderThanTimestampMessage = "Message is earlier than the integration timestamp. If IMAP, this may indicate a problem or that you are testing with old emails.";
                         // Since we're not regurgitating the internationalized message back up the 
                         // calling stack, this will get logged but not shown to the user on the client.
-                        sI18NMessageIIFAdjusted += "\nMessage Date: " + mqEmail.MessageDate.ToString() + "\nIntegration timestamp UTC '" + _mailIntegration.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss") + mqEmail.ToString();
+                        sOlderThanTimestampMessage += "\nMessage Date: " + mqEmail.MessageDate.ToString() + "\nIntegration timestamp UTC '" + _mailIntegration.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss") + mqEmail.ToString();
 
                         // Older mail is rejected only when timestamp logic is on. Otherwise it is
                         // logged as a warning and still processed.
                         if (blnEnableTimestampLogic)
                         {
                             blnShouldProcessEmail = false;
-                            MqEventLog.LogWarning(sI18NMessageIIFAdjusted, EventLogLevel.Info);
+                            MqEventLog.LogWarning(sOlderThanTimestampMessage, EventLogLevel.Info);
                         }
                         else
                         {
-                            MqEventLog.LogWarning(sI18NMessageIIFAdjusted);
+                            MqEventLog.LogWarning(sOlderThanTimestampMessage);
                         }
                     }
                 }

@@ -28,7 +28,7 @@ namespace MqMailCheck
         /// in KeepSending.
         /// </summary>
         const string LOCALHOST = @"localhost";
-        const string UNDELIRABLE = "undeliverable";
+        const string UNDELIVERABLE = "undeliverable";
         /// <summary>
         /// A backlog of this many or more stops sending for the run and sends a notification.
         /// </summary>
@@ -36,7 +36,7 @@ namespace MqMailCheck
         /// <summary>
         /// A backlog above this, but below MAXWAITINGTOBESEND, only sends a warning notification.
         /// </summary>
-        const int WARNINGSEDN = 200;
+        const int WARNINGSEND = 200;
         #endregion
 
         #region Variables and Objects
@@ -139,7 +139,7 @@ namespace MqMailCheck
                 _mailQueues = new List<OutgoingMailQueue>();
                 // True only when the table was missing and was created during this load; that
                 // value is passed to every Maintenance_MailQueue call.
-                _unSendable = CheckTblUnDelirable();
+                _unSendable = CheckTblUndeliverable();
             }
             catch (Exception ex)
             {
@@ -147,12 +147,12 @@ namespace MqMailCheck
             }
         }
 
-        bool CheckTblUnDelirable() // Creates the undeliverable table when missing; returns true if it was created
+        bool CheckTblUndeliverable() // Creates the undeliverable table when missing; returns true if it was created
         {
             bool result = false;
             var dataSource = _session.DataStores.Get(VNDataStore.DataStoreType.License);
             // Short-circuit: the CREATE runs only when the table is missing.
-            if (!new DBTable(dataSource, UNDELIRABLE).Exists() && CreateTableOnLicenses(dataSource))
+            if (!new DBTable(dataSource, UNDELIVERABLE).Exists() && CreateTableOnLicenses(dataSource))
             {
                 result = true;
             }
@@ -186,7 +186,7 @@ namespace MqMailCheck
                 ds.ExecuteNonQuery(statementCreateUnDeliverable, 0);
 
                 //Double check it exists
-                var tableLicensesUnDeliverable = ds.GetTable(UNDELIRABLE);
+                var tableLicensesUnDeliverable = ds.GetTable(UNDELIVERABLE);
                 // Success is judged by the table existing afterwards, not by ExecuteNonQuery's
                 // result.
                 if (tableLicensesUnDeliverable.Exists())
@@ -218,9 +218,9 @@ namespace MqMailCheck
                     title = $"More than {MAXWAITINGTOBESEND} notifications waiting in {_session.PublicURL()}";
                     body = $"Stopped sending, found {_pendingMails} mails in the queue.";
                 }
-                else if (_pendingMails > WARNINGSEDN)
+                else if (_pendingMails > WARNINGSEND)
                 {
-                    title = $"More than {WARNINGSEDN} notifications waiting in {_session.PublicURL()}";
+                    title = $"More than {WARNINGSEND} notifications waiting in {_session.PublicURL()}";
                     body = $"Before sending mails, found {_pendingMails} mails in the queue.";
                 }
                 // An empty body means neither threshold was passed, so no notification is sent.
@@ -403,7 +403,7 @@ namespace MqMailCheck
                         ErrorCatching(_mailman.LastErrorText);
                         // SmtpFailReason is a string, so it is compared with the enum member's
                         // name.
-                        if (_mailman.SmtpFailReason == STMPErrors.MailAddressRejected.ToString())
+                        if (_mailman.SmtpFailReason == SMTPErrors.MailAddressRejected.ToString())
                         {
                             _wrongRecipients.AddWrongMailRecipient(mail);
                             MqEventLog.LogInformationDebug($"FAIL REASON, Bad Recipients:{mail.Recipients}, {_mailman.LastErrorText}");
@@ -468,12 +468,12 @@ namespace MqMailCheck
             if (!_registeredError)
             {
                 MqEventLog.LogError("Mailman error "+lastErrorText+" Project:"+_vnproject.Name, MqEventLog.EventLogLevel.Normal);
-                if (_mailman.SmtpFailReason != STMPErrors.None.ToString())
+                if (_mailman.SmtpFailReason != SMTPErrors.None.ToString())
                 {
                     _registeredError = true;
                 }
                 // DiskFull stops sending only if no earlier error has been registered.
-                if (_mailman.SmtpFailReason == STMPErrors.DiskFull.ToString())
+                if (_mailman.SmtpFailReason == SMTPErrors.DiskFull.ToString())
                 {
                     _keepSending = false;
                 }

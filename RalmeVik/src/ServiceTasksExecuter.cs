@@ -301,10 +301,10 @@ namespace RalmeVik
         {
             try
             {
-                JAMFImporter excelImporter = new JAMFImporter(session);
-                if (excelImporter.IsEnabled)
+                JAMFImporter jamfImporter = new JAMFImporter(session);
+                if (jamfImporter.IsEnabled)
                 {
-                    excelImporter.SyncAll(false);
+                    jamfImporter.SyncAll(false);
                 }
             }
             catch (Exception ex)
