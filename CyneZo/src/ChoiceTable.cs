@@ -1076,7 +1076,7 @@ namespace CyneZo
           {
             // String defaults get IDs from Take_Next_ID; enum and dictionary defaults keep their
             // own IDs.
-            newTable.AddChoicesToDB((IEnumerable<string>)tblDef.DefaultChoices, false);
+            newTable.AddChoicesToDB(tblDef.DefaultChoices, false);
           }
           if (tblDef.DefaultChoicesEnum != null)
           {

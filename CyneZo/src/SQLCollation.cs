@@ -40,8 +40,7 @@ namespace CyneZo
                     strCreateScripts += "-- " + db.DatabaseName + " START --\n";
                     List<string> lstDropScripts = new List<string>();
                     List<string> lstCreateScripts = new List<string>();
-                    List<string> DBTables = db.DataTables();
-                    foreach (string table in DBTables)
+                    foreach (string table in db.DataTables())
                     {
                         List<SQLCollationFieldInfo> lstFields = GetFieldsWithoutDefaultCollation(db, table);
                         if (lstFields.Count > 0)

@@ -519,8 +519,7 @@ namespace CyneZo
 
         public void AddCondition_MCFieldHasValue(string field, string value)
         {
-            string compareCondition = GetCondition_MultiChoiceHasValue(field, value);
-            AndToWhere_Simple(compareCondition);
+            AndToWhere_Simple(GetCondition_MultiChoiceHasValue(field, value));
         }
 
         public void AddEqualCondition(string field, string value, bool caseInsensitiveMatch)
@@ -867,8 +866,7 @@ namespace CyneZo
 
         public void AddInsertField(string field, DateTime value)
         {
-            string valueToAdd = FormatDate(value);
-            AddInsertFieldCommon(field, valueToAdd);
+            AddInsertFieldCommon(field, FormatDate(value));
         }
 
         void AddInsertFieldCommon(string field, string value)
@@ -1148,8 +1146,7 @@ namespace CyneZo
         public void AddUpdateSet(string field, DateTime value)
         {
             PrepareSetClause();
-            string formattedDate = FormatDate(value);
-            _set += BracketColumn(field) + " = " + formattedDate;
+            _set += BracketColumn(field) + " = " + FormatDate(value);
         }
 
         public void AddUpdateSet(string field, bool value)

@@ -49,7 +49,7 @@ namespace MqHRITActionExec
 
                 actTemp.ExecStart = DateTime.Now;
 
-                IMqRecordsMgr recordMgr = (IMqRecordsMgr)actionsProject.Record;
+                IMqRecordsMgr recordMgr = actionsProject.Record;
 
                 string recordFieldValues = recordMgr.GetInfo(ref recordId, ref recordFieldName, null, Type.Missing);
 

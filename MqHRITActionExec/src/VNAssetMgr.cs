@@ -368,7 +368,7 @@ namespace MqHRITActionExec
         {
             try
             {
-                return ((IMqERecordsMgr)objProject.Record).GetValueOfField(iRecID, sFieldName);
+                return objProject.Record.GetValueOfField(iRecID, sFieldName);
             }
             catch (Exception x)
             {
@@ -385,7 +385,7 @@ namespace MqHRITActionExec
 
                 if (iEmployeeID > 0 && sGroups != "")
                 {
-                    IMqGroupMgr groupMgr = (IMqGroupMgr)(new CMqGroupMgr());
+                    IMqGroupMgr groupMgr = new CMqGroupMgr();
                     groupMgr.Initialize(_session.DataStore(CyneZo.VNDataStore.DataStoreType.Groups).MQDataStore);
 
                     object missing = Type.Missing;
