@@ -7,7 +7,7 @@ using System.Web.Mvc;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Web;
-using Google2.Apis.Auth.OAuth2.Mvc;
+using Google.Apis.Auth.OAuth2.Mvc;
 
 namespace GSuiteAPI
 {

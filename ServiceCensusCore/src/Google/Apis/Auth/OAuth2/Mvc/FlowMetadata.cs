@@ -6,7 +6,7 @@ using CyneZo;
 using MqUtilsNET;
 using MqCenCore;
 
-namespace Google2.Apis.Auth.OAuth2.Mvc
+namespace Google.Apis.Auth.OAuth2.Mvc
 {
     /// <summary>
     /// Base class for class that handles authentication using ASP.NET MVC.
