@@ -26,8 +26,8 @@ namespace DashEndpoint
                 // Enum.Parse is case-sensitive and throws on a null or unknown name. A numeric
                 // string also parses, even one with no matching member. All of these end in the
                 // catch below and give a null result.
-                MqDashBoard.DashBoardDataProvider Dashboard = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
-                xResult = Dashboard.GetPercentage(TotalProjectName, TotalQueryID, SubsetProjectName, SubsetQueryID);
+                MqDashBoard.DashBoardDataProvider dataProvider = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
+                xResult = dataProvider.GetPercentage(TotalProjectName, TotalQueryID, SubsetProjectName, SubsetQueryID);
             }
             catch (Exception ex)
             {
@@ -44,8 +44,8 @@ namespace DashEndpoint
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Dashboard.asmx GetCountGroupBy called");
-                MqDashBoard.DashBoardDataProvider Dashboard = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
-                xResult = Dashboard.GetCountGroupBy(ProjectName, QueryID, GroupByFieldID);
+                MqDashBoard.DashBoardDataProvider dataProvider = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
+                xResult = dataProvider.GetCountGroupBy(ProjectName, QueryID, GroupByFieldID);
             }
             catch (Exception ex)
             {
@@ -62,8 +62,8 @@ namespace DashEndpoint
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Dashboard.asmx GetCountGroupByTop called");
-                MqDashBoard.DashBoardDataProvider Dashboard = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
-                xResult = Dashboard.GetCountGroupByTop(ProjectName, QueryID, GroupByFieldID, TopRecordsLimit , ShowOtherColumn);
+                MqDashBoard.DashBoardDataProvider dataProvider = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
+                xResult = dataProvider.GetCountGroupByTop(ProjectName, QueryID, GroupByFieldID, TopRecordsLimit , ShowOtherColumn);
             }
             catch (Exception ex)
             {
@@ -80,10 +80,10 @@ namespace DashEndpoint
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Dashboard.asmx GetCount called");
-                MqDashBoard.DashBoardDataProvider Dashboard = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), provider), MqCenCore.WebSessionProxy.Get(Context.Request));
+                MqDashBoard.DashBoardDataProvider dataProvider = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), provider), MqCenCore.WebSessionProxy.Get(Context.Request));
                 // If the provider returns null, xCount.ToString() throws and the method returns
                 // null.
-                XElement xCount = Dashboard.GetCount(projectName, queryID);
+                XElement xCount = dataProvider.GetCount(projectName, queryID);
                 // The whole result XML is logged on every call.
                 MqUtilsNET.MqEventLog.LogInformation(xCount.ToString());
                 xResult = xCount;
@@ -103,8 +103,8 @@ namespace DashEndpoint
             try
             {
                 MqUtilsNET.MqEventLog.LogInformation("Dashboard.asmx GetData called"); 
-                MqDashBoard.DashBoardDataProvider Dashboard = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
-                xResult = Dashboard.GetData(ProjectName, QueryID);
+                MqDashBoard.DashBoardDataProvider dataProvider = MqDashBoard.DashBoardFactory.CreateDashBoardDataProvider((MqDashBoard.DashBoardProvider)Enum.Parse(typeof(MqDashBoard.DashBoardProvider), Provider), MqCenCore.WebSessionProxy.Get(Context.Request));
+                xResult = dataProvider.GetData(ProjectName, QueryID);
             }
             catch (Exception ex)
             {

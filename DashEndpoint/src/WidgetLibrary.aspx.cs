@@ -59,7 +59,7 @@ namespace DashEndpoint
                 }
 
                 //Puts Data in Alphbetical Order
-                var Table = from item in xAvailableWidgets.Descendants("UserWidget")
+                var libraryWidgets = from item in xAvailableWidgets.Descendants("UserWidget")
                             orderby item.Element("Title").Value
                             select new {title = item.Element("Title").Value,
                                         imgsrc =item.Element("LibraryImage").Value,
@@ -72,7 +72,7 @@ namespace DashEndpoint
                 
                 // The Title sort runs after the tagging loop, so every item already has the button
                 // elements that the projection reads.
-                rptLibraryWidgets.DataSource = Table.ToList();
+                rptLibraryWidgets.DataSource = libraryWidgets.ToList();
                 rptLibraryWidgets.DataBind();
 
                 MqCenCore.WebSessionProxy.OnEndRequest(this.Context.Request);

@@ -115,7 +115,7 @@ namespace GSuiteAPI {
         /// </summary>
         public static ExternalLogonInfo GetLogonInfo(string token, HttpRequestBase request)
         {
-            ExternalLogonInfo LogonInfo = new ExternalLogonInfo();
+            ExternalLogonInfo logonInfo = new ExternalLogonInfo();
             try
             {
                 MqEventLog.LogInformation("GetLogonInfo. token received.");
@@ -123,21 +123,21 @@ namespace GSuiteAPI {
                 if (IsValidToken(token, request,ref results))
                 {
                     MqEventLog.LogInformation("GetLogonInfo. token is valid. User ID:"+results.Subject);
-                    LogonInfo.UserName = results.Email;
-                    LogonInfo.UserAccount.UserName = LogonInfo.UserName;
-                    LogonInfo.UserAccount.Email = results.Email;
-                    LogonInfo.UserAccount.FirstName = results.GivenName;
-                    LogonInfo.UserAccount.LastName = results.FamilyName;
-                    LogonInfo.UserAccount.PictureURL = results.Picture;
-                    LogonInfo.UserAccount.ExternalID = results.Subject;
-                    LogonInfo.UserAccount.Authentication = 99;
-                    LogonInfo.UserAccount.Groups = new string[] { MqCenCore.UserGroup.BuiltinGroups.Employees.Name};
+                    logonInfo.UserName = results.Email;
+                    logonInfo.UserAccount.UserName = logonInfo.UserName;
+                    logonInfo.UserAccount.Email = results.Email;
+                    logonInfo.UserAccount.FirstName = results.GivenName;
+                    logonInfo.UserAccount.LastName = results.FamilyName;
+                    logonInfo.UserAccount.PictureURL = results.Picture;
+                    logonInfo.UserAccount.ExternalID = results.Subject;
+                    logonInfo.UserAccount.Authentication = 99;
+                    logonInfo.UserAccount.Groups = new string[] { MqCenCore.UserGroup.BuiltinGroups.Employees.Name};
                 }
             }
             catch (Exception ex) {
                 MqEventLog.LogError(ex);
             }
-            return LogonInfo;
+            return logonInfo;
         }
 
         /// <summary>
@@ -179,10 +179,10 @@ namespace GSuiteAPI {
                     MqEventLog.LogInformation("Trying with token validated method 2");
 
 
-                    string domain = MqUtilsNET.GlobalVariables.Get(GSuiteClient.GLOBAL_GOOGLE_CLIENTID);
+                    string clientId = MqUtilsNET.GlobalVariables.Get(GSuiteClient.GLOBAL_GOOGLE_CLIENTID);
 
                     GoogleJsonWebSignature.ValidationSettings settings = new GoogleJsonWebSignature.ValidationSettings();
-                    settings.Audience = new List<string>() { domain + ".apps.googleusercontent.com" };
+                    settings.Audience = new List<string>() { clientId + ".apps.googleusercontent.com" };
                     var t = GoogleJsonWebSignature.ValidateAsync(token, settings);
                     if (t.Wait(MAX_WAITING)) {
                         MqEventLog.LogInformation("token validated with result:"+t.Result);
@@ -208,11 +208,11 @@ namespace GSuiteAPI {
         /// </summary>
         public void ConfigureAuthentication() {
             try {
-                YesNo.Values ymbambooIntegrationSetting = _session.Settings.GetSettingValueYN(ConfigurationItemManager.Setting.GSuiteIntegration);
-                MqEventLog.LogInformation("Initializing Authentication in BRAVOVIO via Google. Should enable?:" + ymbambooIntegrationSetting);
-                GlobalVariables.Set(ConfigurationItemManager.Setting.GSuiteIntegration.ToString(), (int)ymbambooIntegrationSetting);
+                YesNo.Values gSuiteIntegrationSetting = _session.Settings.GetSettingValueYN(ConfigurationItemManager.Setting.GSuiteIntegration);
+                MqEventLog.LogInformation("Initializing Authentication in BRAVOVIO via Google. Should enable?:" + gSuiteIntegrationSetting);
+                GlobalVariables.Set(ConfigurationItemManager.Setting.GSuiteIntegration.ToString(), (int)gSuiteIntegrationSetting);
 
-                if (ymbambooIntegrationSetting == YesNo.Values.Yes) {
+                if (gSuiteIntegrationSetting == YesNo.Values.Yes) {
 
                     //Get all ImportRules for this BRAVOVIO.
                     List<ImportRule> gSuiteInteg = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.GSuite, _session);

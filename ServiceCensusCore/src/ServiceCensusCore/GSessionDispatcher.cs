@@ -53,8 +53,8 @@ namespace ServiceCensusCore
 						});
 
 						//save the credentials - emulating the way the connector does it.
-						MqCenCore.Oauth2 ok = new Oauth2(importRule.ID, importRule.Session, false);
-						ok.SaveToken(result.Credential.Token.AccessToken, result.Credential.Token.RefreshToken, importRule.DtsRecord);
+						MqCenCore.Oauth2 oauthToken = new Oauth2(importRule.ID, importRule.Session, false);
+						oauthToken.SaveToken(result.Credential.Token.AccessToken, result.Credential.Token.RefreshToken, importRule.DtsRecord);
 
 						//Pass this to the GoogleConnector
 						response.Result = true;

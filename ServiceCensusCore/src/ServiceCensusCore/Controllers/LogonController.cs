@@ -23,13 +23,13 @@ namespace ServiceCensusCore.Controllers
         {
             string ret = "";
             // security check
-            string Saccesstoken = "";
+            string callerToken = "";
             if(!string.IsNullOrEmpty(s))
             {
-                Saccesstoken = s;
+                callerToken = s;
             }
 
-            if (Saccesstoken == "CALLER_ACCESS_TOKEN_PLACEHOLDER")
+            if (callerToken == "CALLER_ACCESS_TOKEN_PLACEHOLDER")
             {
                 string logonUser = "";
                 if (!string.IsNullOrEmpty(UN))

@@ -87,8 +87,8 @@ namespace ServiceCensusCore.Controllers
             {
                 MqEventLog.LogInformation("Synchronizing devices or users for Azure.");
                 MqCensusSessionCore cenlogon = new MqCensusSessionCore();
-                VNLogonInfoFile lastlogonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (cenlogon.OpenTrustedSession(lastlogonFile.User, lastlogonFile.CenSessionFile, API_SECRET))
+                VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                if (cenlogon.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile, API_SECRET))
                 {
                     AzureImporter azImporter = new AzureImporter(cenlogon);
                     bool res=azImporter.SyncAll();
@@ -197,8 +197,8 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 MqCensusSessionCore cenlogon = new MqCensusSessionCore();
-                VNLogonInfoFile lastlogonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (cenlogon.OpenTrustedSession(lastlogonFile.User, lastlogonFile.CenSessionFile, API_SECRET))
+                VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                if (cenlogon.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile, API_SECRET))
                 {
                     
                     string path = cenlogon.PublicURL();
@@ -269,8 +269,8 @@ namespace ServiceCensusCore.Controllers
                 {
 
                     MqCensusSessionCore cenlogon = new MqCensusSessionCore();
-                    VNLogonInfoFile lastlogonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (cenlogon.OpenTrustedSession(lastlogonFile.User, lastlogonFile.CenSessionFile, API_SECRET))
+                    VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                    if (cenlogon.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile, API_SECRET))
                     {
                         string path = cenlogon.PublicURL();
                         if (!path.Contains("connect"))
@@ -335,8 +335,8 @@ namespace ServiceCensusCore.Controllers
             try
             {
                 MqCensusSessionCore cenlogon = new MqCensusSessionCore();
-                VNLogonInfoFile lastlogonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (cenlogon.OpenTrustedSession(lastlogonFile.User, lastlogonFile.CenSessionFile, API_SECRET))
+                VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                if (cenlogon.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile, API_SECRET))
                 {
                     VNProject project = cenlogon.Projects.Get(VNProject.ProjTemplate.ConfigurationItem);
                     DtsRecord configurationItem = project.Records.GetRecord(id);
@@ -411,17 +411,17 @@ namespace ServiceCensusCore.Controllers
             }
             return res;
         }
-        private ActionResult SaveToken(int id, Azure.Core.AccessToken token, VNProject project, StandardResponse contentResult, DeclaredDtsField WhereTosave)
+        private ActionResult SaveToken(int id, Azure.Core.AccessToken token, VNProject project, StandardResponse contentResult, DeclaredDtsField fieldToSave)
         {
             // Save data in access token field
             try
             {
                 ImportRule importRule = ImportRuleCollection.Get(id, project.Session);
-                MqEventLog.LogInformation("Saving to " + WhereTosave.Name);
+                MqEventLog.LogInformation("Saving to " + fieldToSave.Name);
                 
                 DtsRecord dtsRecord = importRule.DtsRecord;
                 FieldValueCollection fvc = new FieldValueCollection(project);
-                fvc.Add(WhereTosave, token.Token);
+                fvc.Add(fieldToSave, token.Token);
                 fvc.Add(ConfigurationItem.DtsFields.ExpirationDate, token.ExpiresOn.LocalDateTime);
                
                 if (dtsRecord.Update(fvc))
@@ -449,7 +449,7 @@ namespace ServiceCensusCore.Controllers
             }
             return null;
         }
-        private bool GetUDIToken(DtsRecord configItemOaut, out Azure.Core.AccessToken token)
+        private bool GetUDIToken(DtsRecord configurationItem, out Azure.Core.AccessToken token)
         {
             bool retval = false;
             token = default(Azure.Core.AccessToken);
@@ -464,11 +464,11 @@ namespace ServiceCensusCore.Controllers
                 string[] Scopes = new[] { "https://graph.microsoft.com/.default" };
                 MqEventLog.LogInformation("We are  using  scopes for :" + Scopes[0] +
                     "\ntennant:" + 
-                    configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID) +
-                    "\nClient:" + configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID)
+                    configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID) +
+                    "\nClient:" + configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID)
                 );
 
-                ClientSecretCredential clientSecretCredential = new ClientSecretCredential(configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID), configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID), configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey.ID), options);
+                ClientSecretCredential clientSecretCredential = new ClientSecretCredential(configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID), configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.ClientID.ID), configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.SecretKey.ID), options);
                 var tokenRequestContext = new TokenRequestContext(Scopes);
                 token = clientSecretCredential.GetToken(tokenRequestContext);
                 retval = true;
@@ -480,7 +480,7 @@ namespace ServiceCensusCore.Controllers
             return retval;
         }
 
-        private bool GetMailToken(DtsRecord configItemOaut, out Azure.Core.AccessToken token)
+        private bool GetMailToken(DtsRecord configurationItem, out Azure.Core.AccessToken token)
         {
             bool retval = false;
             token = default(Azure.Core.AccessToken);
@@ -489,15 +489,15 @@ namespace ServiceCensusCore.Controllers
 
                 var options = new DeviceCodeCredentialOptions
                 {
-                    ClientId = configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID),
-                    TenantId = configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID)
+                    ClientId = configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID),
+                    TenantId = configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID)
                 };
                 MqEventLog.LogInformation("TokenCredentials ok");
 
 
                 var Scopes = new[] { "https://outlook.office.com/IMAP.AccessAsUser.All", "https://outlook.office.com/SMTP.Send" };
-                MqEventLog.LogInformation("We want scopes for mail:" + Scopes.Length + " from:" + configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.Scope.ID));
-                ClientSecretCredential mailSecretCredential = new ClientSecretCredential(configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID), configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID.ID), configItemOaut.GetFieldValueS(ConfigurationItem.DtsFields.MailSecret.ID));
+                MqEventLog.LogInformation("We want scopes for mail:" + Scopes.Length + " from:" + configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.Scope.ID));
+                ClientSecretCredential mailSecretCredential = new ClientSecretCredential(configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.TenantID.ID), configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.MailClientID.ID), configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.MailSecret.ID));
                
                 MqEventLog.LogInformation("Starting Azure Interaction");
                 var tokenRequestContext = new TokenRequestContext(Scopes);

@@ -1073,27 +1073,27 @@ namespace ServiceCensusCore.Controllers
                 MqCensusSessionCore session = WebSessionProxy.Get(Request);
                 VNProject proj = session.OpenProject(request.ProjID, false);
 
-                var ids_same = new int[0];
+                var matchingIDs = new int[0];
                 MqEventLog.LogInformation("GetData " + request.Srch + " in fields " + string.Join(",", request.SrchFlds), MqEventLog.EventLogLevel.Debug);
                 if (!string.IsNullOrEmpty(request.Srch) && request.SrchFlds.Length != 0)
                 {
-                    ids_same = proj.Records.GetIDs(request.ViewID, request.SrchFlds, request.Srch, "", request.QueryID);
+                    matchingIDs = proj.Records.GetIDs(request.ViewID, request.SrchFlds, request.Srch, "", request.QueryID);
 
-                    if (ids_same == null || ids_same.Count() == 0)
+                    if (matchingIDs == null || matchingIDs.Count() == 0)
                     {
                         if (request.AllowPartialMatch)
                         {
-                            ids_same = proj.Records.GetIDsWithPartialKeyMatchInField(request.Srch, request.SrchFlds);
+                            matchingIDs = proj.Records.GetIDsWithPartialKeyMatchInField(request.Srch, request.SrchFlds);
                         }
                     }
                 }
-                if (ids_same != null)
+                if (matchingIDs != null)
                 {
-                    MqEventLog.LogInformation("Found " + ids_same.Length + " matches", MqEventLog.EventLogLevel.Debug);
+                    MqEventLog.LogInformation("Found " + matchingIDs.Length + " matches", MqEventLog.EventLogLevel.Debug);
 
-                    if (ids_same.Length != 0)
+                    if (matchingIDs.Length != 0)
                     {
-                        int id = ids_same[0];
+                        int id = matchingIDs[0];
                         recD.id = id;
                         //construct sql and retrieve fields specified by user and merge
                         recD.xml = GetDataXML(id, request.ViewID, proj, session.DataStore(VNDataStore.DataStoreType.WEBQuaririaExpanded));
@@ -1102,7 +1102,7 @@ namespace ServiceCensusCore.Controllers
                     {
                         MqEventLog.LogInformation($"Found no matches when searching for {request.Srch} in fields {string.Join(",", request.SrchFlds)} for view {request.ViewID}");
                     }
-                    recD.numRecsFound = ids_same.Length;
+                    recD.numRecsFound = matchingIDs.Length;
                 }
             }
             catch (Exception e)

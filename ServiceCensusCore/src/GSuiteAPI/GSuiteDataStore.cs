@@ -175,21 +175,21 @@ namespace GSuiteAPI
         private string GetTokenFromDB(int integrationRecordID)
         {
             string token = "" ;
-            ImportRule impRex = null;
+            ImportRule importRule = null;
             try {
                 MqCensusSessionCore session = new MqCensusSessionCore();
-                VNLogonInfoFile password = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                session.OpenTrustedSession(password.User, password.CenSessionFile, "<TRUSTED_SESSION_KEY>");
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "<TRUSTED_SESSION_KEY>");
                 if (integrationRecordID != 0)
                 {
-                    impRex = ImportRuleCollection.Get(integrationRecordID, session);
+                    importRule = ImportRuleCollection.Get(integrationRecordID, session);
                 }
                 else {
-                    impRex = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.GoogleWorkspaceAPI, session);
+                    importRule = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.GoogleWorkspaceAPI, session);
                 }
-                if (impRex != null)
+                if (importRule != null)
                 {
-                    token = impRex.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Configuration);
+                    token = importRule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Configuration);
                     MqEventLog.LogInformation("GSuiteDataStore.GetTokenFromDB, token retrieved.");
                 }
                 session.CloseSession();
@@ -211,8 +211,8 @@ namespace GSuiteAPI
                 MqEventLog.LogInformation("Updating the Google config token");
 
                 MqCensusSessionCore session = new MqCensusSessionCore();
-                VNLogonInfoFile password = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                session.OpenTrustedSession(password.User, password.CenSessionFile, "<TRUSTED_SESSION_KEY>");
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "<TRUSTED_SESSION_KEY>");
 
                 ImportRule impRec = ImportRuleCollection.Get(_integrationRecID,session);
 
