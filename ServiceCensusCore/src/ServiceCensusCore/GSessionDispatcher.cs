@@ -201,8 +201,7 @@ namespace ServiceCensusCore
 
 			if (!Exists(integrationID))
 			{
-				StandardResponse resp = await OpenSession(importRule, controller);
-				response = resp;
+				response = await OpenSession(importRule, controller);
 			}
 			else
 			{

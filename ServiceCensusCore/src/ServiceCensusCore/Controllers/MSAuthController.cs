@@ -296,8 +296,7 @@ namespace ServiceCensusCore.Controllers
                             if (ExchangeCodeForToken(url,formurlEncodedBody,jsonToken))
                             {
                                 MqEventLog.LogInformation("Step3 ok, now starting to save, sending id:" + id);
-                                ActionResult redirectUri= SaveToken(id, jsonToken, project, result);
-                                res = redirectUri;
+                                res = SaveToken(id, jsonToken, project, result);
                             }
                             MqCenCore.Oauth2 oauthToken = new MqCenCore.Oauth2(configurationItem.ID, cenlogon,true);
                             string rToken = configurationItem.GetFieldValueS(ConfigurationItem.DtsFields.RefreshToken);

@@ -48,7 +48,7 @@ namespace ServiceCensusCore.Controllers
                     VNProject proj = session.OpenProject(request.ProjectName, useCache: false);
 
                     var fv = new FieldValueCollection(proj);
-                    if ((VNProject.ProjTemplate)proj.TemplateID == VNProject.ProjTemplate.Resources)
+                    if (proj.TemplateID == VNProject.ProjTemplate.Resources)
                     {
                         fv.Add(Asset.DtsFields.LastAudit, DateTime.Now);
                         fv.Add(Asset.DtsFields.AuditedBy, session.GetUserName());
@@ -229,7 +229,7 @@ namespace ServiceCensusCore.Controllers
                         }
                         if(bAdd)
                         {
-                            if ((VNProject.ProjTemplate)proj.TemplateID == VNProject.ProjTemplate.Resources)
+                            if (proj.TemplateID == VNProject.ProjTemplate.Resources)
                             {
                                 var assetTypeFV = fieldValues.Get(Asset.DtsFields.AssetType);
                                 if (assetTypeFV != null)
@@ -299,7 +299,7 @@ namespace ServiceCensusCore.Controllers
                 if ( session != null)
                 {
                     VNProject assetsProj = session.OpenProject(project: project, useCache: false);
-                    if((VNProject.ProjTemplate)assetsProj.TemplateID == VNProject.ProjTemplate.Resources)
+                    if(assetsProj.TemplateID == VNProject.ProjTemplate.Resources)
                     {
                         op = AddAssets(assetsProj, items);
                     }
@@ -437,15 +437,13 @@ namespace ServiceCensusCore.Controllers
                 MqCensusSessionCore session = WebSessionProxy.Get(Request);
                 VNProject proj = session.OpenProject(request.Project, useCache: false);
 
-                if ((VNProject.ProjTemplate)proj.TemplateID == VNProject.ProjTemplate.Resources)
+                if (proj.TemplateID == VNProject.ProjTemplate.Resources)
                 {
                     var fields = new FieldValueCollection(proj);
                     fields.Add(Asset.DtsFields.LastAudit, DateTime.Now);
                     fields.Add(Asset.DtsFields.User_Confirmation, DateTime.Now);
                     fields.Add(Asset.DtsFields.AuditedBy, session.GetUserName());
-                    var fv = fields;
-
-                    proj.Records.Update(request.RecordIDs, fv);
+                    proj.Records.Update(request.RecordIDs, fields);
                     op.Result = true;
                 }
                 WebSessionProxy.OnEndRequest(Request);
@@ -672,7 +670,7 @@ namespace ServiceCensusCore.Controllers
 
                     if (proj != null)
                     {
-                        switch ((VNProject.ProjTemplate)proj.TemplateID)
+                        switch (proj.TemplateID)
                         {
                             case VNProject.ProjTemplate.Users:
                                 jsonD = GetDtsRecordInfo_Users(proj, request, out errorCodes, out numberOfMatches);
@@ -737,7 +735,6 @@ namespace ServiceCensusCore.Controllers
         }
         private FieldValueCollection GetDtsRecordInfo_Users(VNProject proj, FindDtsRecordRequest request, out List<ErrorCode> errorCodes, out int numberOfMatches)
         {
-            FieldValueCollection jsonD;
             int[] searchFields;
             string orgType = proj.Session.Settings.GetSettingValue(ConfigurationItemManager.Setting.OrganizationMainService);
 
@@ -780,16 +777,13 @@ namespace ServiceCensusCore.Controllers
                                         UserAccount.DtsFields.NumberOfRepairs.ID
             };
 
-            jsonD = GetDtsRecordInfoCore(proj, request, searchFields, loadedFields, out errorCodes, out numberOfMatches);
-
-            return jsonD;
+            return GetDtsRecordInfoCore(proj, request, searchFields, loadedFields, out errorCodes, out numberOfMatches);
         }
         private FieldValueCollection GetDtsRecordInfo_Resources(VNProject proj, FindDtsRecordRequest request, out List<ErrorCode> errorCodes, out int numberOfMatches)
         {
             var rsd = new ResourcesSetupData(proj);
             rsd.DeleteInvalidAssets();
 
-            FieldValueCollection jsonD;
             int[] searchFields;
             if (request != null && request.SearchInFields?.Length > 0)
             {
@@ -819,9 +813,7 @@ namespace ServiceCensusCore.Controllers
                 Asset.DtsFields.Allocated_To_Person.ID
             };
 
-            jsonD = GetDtsRecordInfoCore(proj, request, searchFields, loadedFields, out errorCodes, out numberOfMatches);
-
-            return jsonD;
+            return GetDtsRecordInfoCore(proj, request, searchFields, loadedFields, out errorCodes, out numberOfMatches);
         }
         private FieldValueCollection GetDtsRecordInfoCore(VNProject proj, FindDtsRecordRequest request, int[] searchFieldsIDs, int[] returnFieldIDs, out List<ErrorCode> errorCodes, out int numberOfMatches)
         {
@@ -907,8 +899,7 @@ namespace ServiceCensusCore.Controllers
                         ErrorMessage = error
                     });
                 }
-                IEnumerable<ErrorCode> codes = errorCodes.Take(20);
-                op.ErrorCodes = codes;
+                op.ErrorCodes = errorCodes.Take(20);
 
                 WebSessionProxy.OnEndRequest(Request);
             }
@@ -993,8 +984,7 @@ namespace ServiceCensusCore.Controllers
                         ErrorMessage = error
                     });
                 }
-                IEnumerable<ErrorCode> codes = errorCodes.Take(20);
-                op.ErrorCodes = codes;
+                op.ErrorCodes = errorCodes.Take(20);
 
                 WebSessionProxy.OnEndRequest(Request);
 
@@ -1277,11 +1267,10 @@ namespace ServiceCensusCore.Controllers
         {
             if (e != null)
             {
-                var result = new List<ErrorCode>()
+                return new List<ErrorCode>()
                 {
                     new MqException(e).GetErrorCode()
                 };
-                return result;
             }
             return Enumerable.Empty<ErrorCode>();
         }
