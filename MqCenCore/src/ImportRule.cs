@@ -36,7 +36,7 @@ namespace MqCenCore
             BRAVOVIO_CENSUS_WIN_10 = 1,
             JAMF_Pro = 2,
             Excel = 3, ExcelUserAccountsLoader = 3, ExcelOrStudentFile = 3,
-            OneRoster = 4, Onerecord = 4,
+            OneRoster = 4,
             GSuite = 5, GoogleWorkspaceAPI = 5,
             PowerSchool = 38
         }

@@ -68,7 +68,7 @@ namespace RecordImporter
 
                     foreach (DataRow dataRow in schoolsData.Rows)
                     {
-                        //CLASSBUG61067,CLASSBUG61069 we have changed the column PowerSchool_ID to Alias1 because that column its used also in 
+                        //We have changed the column PowerSchool_ID to Alias1 because that column its used also in 
                         //assets to compare the assets, so we decide to insert it in locations using security key and using the PowerShchool ID as a
                         //alias1 so we can use it to compare when exist some changes in the source file.
                         VNDataRow vnDataRow = new VNDataRow(dataRow);

@@ -408,7 +408,7 @@ namespace RecordImporter {
                     case (int) ImportRule.SourceSystemType.ExcelOrStudentFile:
                         existingUser = _session.UserAccounts.FirstWithExternalID_Excel(userToImport.ExternalID_Excel);
                         break;
-                    case (int) ImportRule.SourceSystemType.Onerecord:
+                    case (int) ImportRule.SourceSystemType.OneRoster:
                         existingUser = _session.UserAccounts.FirstWithExternalID_OneRoster(userToImport.ExternalID_OneRoster);
                         break;
                     default:
@@ -436,7 +436,7 @@ namespace RecordImporter {
                                     existingUser = null;
 
                                     break;
-                            case (int)ImportRule.SourceSystemType.Onerecord:
+                            case (int)ImportRule.SourceSystemType.OneRoster:
                                 if (!string.IsNullOrEmpty(existingUser.ExternalIDOneRoster))
                                 {
                                     MqEventLog.LogInformationDebug("User Cleared because, was a OneRoster import and ExternalIDOneRoster Contained:" + existingUser.ExternalIDOneRoster);
@@ -793,7 +793,7 @@ namespace RecordImporter {
                             extIdtoLog = userToImport.ExternalID_Excel;
                         }
                         break;
-                    case (int)ImportRule.SourceSystemType.Onerecord:
+                    case (int)ImportRule.SourceSystemType.OneRoster:
                         extIdtoLog = userToImport.ExternalID_OneRoster;
                         break;
                     default:
