@@ -73,8 +73,8 @@ namespace RecordImporter
         {
             try
             {
-                var iGraphUserPage = connector.GetDevicesRequest();
-                if (iGraphUserPage != null)
+                var iGraphDevicePage = connector.GetDevicesRequest();
+                if (iGraphDevicePage != null)
                 {
                     var assetConv = new AzureDevice(Rule);
                     var parameters = new ImportProcessParameters()
@@ -84,7 +84,7 @@ namespace RecordImporter
                     };
                     var iProcess =
                     new ImportProcess<Device, AssetBase, IGraphServiceDevicesCollectionPage>(_assetProject, Rule, parameters);
-                    iProcess.Import(iGraphUserPage, ref iGraphUserPage, assetConv);
+                    iProcess.Import(iGraphDevicePage, ref iGraphDevicePage, assetConv);
                 }
             }
             catch (Exception ex)

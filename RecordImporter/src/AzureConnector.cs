@@ -24,7 +24,7 @@ namespace RecordImporter
     {
         public Exception Exception { get; set; }
         public bool ShouldContinue { get; private set; }
-        public const int MAX_WAITNG = 7200000; // 2 hours
+        public const int MAX_WAITING = 7200000; // 2 hours
         /// <summary>
         /// With DEFAULT_INITIAL_WAIT, this caps the total retry sleep at 7 minutes.
         /// </summary>

@@ -36,7 +36,7 @@ namespace RecordImporter
             // Returns true only when both arguments are non-null and every step finishes without
             // throwing. An exception is logged and gives false, and targetObject keeps whatever
             // was already filled in.
-            bool retrunValue = false;
+            bool returnValue = false;
             try
             {
                 if (assetSrc != null && targetObject != null)
@@ -78,7 +78,7 @@ namespace RecordImporter
                         SetUsers(assetSrc, targetObject);
                     }
                     SetActivesTimes(assetSrc, targetObject);
-                    retrunValue = true;
+                    returnValue = true;
                 }
             }
             catch (Exception ex)
@@ -86,7 +86,7 @@ namespace RecordImporter
 
                 MqEventLog.LogError(ex);
             }
-            return retrunValue;
+            return returnValue;
         }
 
         public override string GetCommonID(Device sourceEntity)

@@ -101,8 +101,8 @@ namespace RecordImporter
             {
                 MqEventLog.LogError($"{serr}. Update the Key or Credentials");
                 string description = $"{serr} Detected. {"<Local Computer Info>"}";
-                VZClientVNS vsn = new VZClientVNS();
-                vsn.SubmitTicket(session.PublicURL(),
+                VZClientVNS vns = new VZClientVNS();
+                vns.SubmitTicket(session.PublicURL(),
                     serr,
                     description,
                     VZClientVNS.Category.DISCOVERY_INTEGRATIONS,
@@ -223,9 +223,9 @@ namespace RecordImporter
             try
             {
                 rule.InitializeImport(false);
-                var impDef = this._session.Projects.Get((VNProject.ProjTemplate)(int)ProjTemplate.IMPORT_RULES).Fields.GetField(ConfigurationItem.DtsFields.Log);
+                var logField = this._session.Projects.Get((VNProject.ProjTemplate)(int)ProjTemplate.IMPORT_RULES).Fields.GetField(ConfigurationItem.DtsFields.Log);
                 // Clears the rule's Log field so each run starts with an empty log.
-                rule.DtsRecord.UpdateField(impDef.ID, (object)string.Empty, "");
+                rule.DtsRecord.UpdateField(logField.ID, (object)string.Empty, "");
                 UserImportRule importer = new UserImportRule(this._session, rule);
 
                 rule.Logger.LogInformation("Staring User Import.", MqEventLog.EventLogLevel.NORMAL);

@@ -23,7 +23,7 @@ namespace RecordImporter
         private MultiChoiceValues _exclude;
         private readonly string _org;
         private readonly string _ou;
-        private int _manager;
+        private int _failedManagerLookups;
         /// <summary>
         /// This table links a directory group, by its name column, to an organization and an OU id.
         /// </summary>
@@ -44,7 +44,7 @@ namespace RecordImporter
             _exclude = new MultiChoiceValues(importRule.Exclude);
             // _ou receives the nID of the matching group row as text, or an empty string.
             _org = GetOrgAndOuFromGroup(_group, out _ou);
-            _manager = 0;
+            _failedManagerLookups = 0;
             // The rule's organization is only a fallback. An organization resolved from the group
             // always takes precedence.
             if (string.IsNullOrEmpty(_org) && _importRule.Organization != null && !string.IsNullOrEmpty(_importRule.Organization.Name))
@@ -454,12 +454,12 @@ namespace RecordImporter
         }
         private void ConvertRecordField_Supervisor(DataColumn col, MappedDataRow record, MappedField mappedField, ImportRule rule)
         {
-            // _manager counts failed supervisor lookups that ended in the outer catch. Once two
+            // _failedManagerLookups counts failed supervisor lookups that ended in the outer catch. Once two
             // have failed in a row, supervisor lookup is skipped for every later record this
             // converter handles. A successful lookup resets the count to 0. For example, after
             // fail, fail the count is 2 and the lookup stops; after fail, success, fail it is only
             // 1.
-            if (_manager < 2)
+            if (_failedManagerLookups < 2)
             {
 
                 try
@@ -484,13 +484,13 @@ namespace RecordImporter
                                         // The supervisor column gets the manager's display name,
                                         // not an id.
                                         uname = manager.DisplayName;
-                                        _manager = 0;
+                                        _failedManagerLookups = 0;
                                     }
                                 }
                                 catch
                                 {
                                     // A failure inside GetManager is caught there and returns
-                                    // null, so this path does not add to _manager.
+                                    // null, so this path does not add to _failedManagerLookups.
                                     MqEventLog.LogInformation($"User {uid} doesn't have a manager", MqEventLog.EventLogLevel.Errors);
                                 }
                             }
@@ -504,7 +504,7 @@ namespace RecordImporter
                 catch (Exception ex)
                 {
                     MqEventLog.LogError(ex, MqEventLog.EventLogLevel.CriticalErrorsOnly);
-                    _manager++;
+                    _failedManagerLookups++;
                 }
             }
         }

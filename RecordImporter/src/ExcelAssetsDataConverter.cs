@@ -20,7 +20,7 @@ namespace RecordImporter
         /// project's fields and session.
         /// </summary>
         private readonly VNProject _project;
-        private DataConverterMatchCache _dataConverter = new DataConverterMatchCache();
+        private DataConverterMatchCache _matchCache = new DataConverterMatchCache();
         public ExcelAssetsDataConverter(MqCensusSessionCore session, ImportRule importRule) : base(session, importRule)
         {
             _project = session.Projects.Get(MqCenCore.VNProject.ProjTemplate.AssetTeacherDevice);
@@ -304,7 +304,7 @@ namespace RecordImporter
                         string originalValue = val;
                         // The cache maps the original cell text to a type ID. On a hit, val
                         // already holds that ID as text.
-                        if (!_dataConverter.LookupMatch(typeMapField.ExternalFieldName, originalValue, ref val))
+                        if (!_matchCache.LookupMatch(typeMapField.ExternalFieldName, originalValue, ref val))
                         {
                             // Look for a matching Ext Id
                             var assetType = new AssetTypeCollection(_project).Get(val);
@@ -312,7 +312,7 @@ namespace RecordImporter
                             {
                                 targetObject.AssetType = assetType.ID;
                                 // Create a match for the original name with the same ID
-                                _dataConverter.AddMatch(typeMapField.ExternalFieldName, originalValue, assetType.ID.ToString());
+                                _matchCache.AddMatch(typeMapField.ExternalFieldName, originalValue, assetType.ID.ToString());
                             }
                         }
                         else

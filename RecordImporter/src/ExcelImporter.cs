@@ -1032,10 +1032,10 @@ namespace RecordImporter
                     dataConverter.ConvertAll(batchData, _session, rule.ImpRuleDefinition);
 
                     // import users as user accounts
-                    List<UserAccountBase> importedStoryUsers = new List<UserAccountBase>();
+                    List<UserAccountBase> importedUsers = new List<UserAccountBase>();
                     // Every batch imports into the same groups array. By default that holds only
                     // the built-in Users group.
-                    rule.Import<UserAccountBase>(batchData, groups, importedStoryUsers);
+                    rule.Import<UserAccountBase>(batchData, groups, importedUsers);
 
                     batchData.Dispose();
                 }
@@ -1104,7 +1104,7 @@ namespace RecordImporter
                                         ret = false;
                                         break;
                                     }
-                                    if (AnotherImporRunning(rule, collection.Items))
+                                    if (AnotherImportRunning(rule, collection.Items))
                                     {
                                         ret = false;
                                         break;
@@ -1126,7 +1126,7 @@ namespace RecordImporter
         }
 
         ///Check if another process is running and submit a ticket if that is the case.
-        private bool AnotherImporRunning(ImportRule rule, List<VNAttachment> items)
+        private bool AnotherImportRunning(ImportRule rule, List<VNAttachment> items)
         {
             bool ret = false;
             // A "tmp" substring in the path marks a file still being processed. The match here is

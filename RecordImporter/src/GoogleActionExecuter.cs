@@ -63,7 +63,7 @@ namespace RecordImporter
 
         public bool ExecutePendingActions()
         {
-            bool showWaitingWindow = false;
+            bool needsSync = false;
             List<Asset> assetsToSync = new List<Asset>();
             DateTime startWaitingTimeToStartSync = DateTime.MinValue;
             int actionsExecCounter = 0;
@@ -78,7 +78,7 @@ namespace RecordImporter
                     {
                         foreach (Asset asset in assetsToProcess)
                         {
-                            showWaitingWindow = Execute_MultipleActionsOnAsset(asset, asset.ToDoActions, ref actionsStillWaitingCounter);
+                            needsSync = Execute_MultipleActionsOnAsset(asset, asset.ToDoActions, ref actionsStillWaitingCounter);
 
                             actionsExecCounter++;
                             // Logs on the 1st action and then every 10th: 1, 10, 20, 30 and so on.
@@ -87,7 +87,7 @@ namespace RecordImporter
                                 MqEventLog.LogInformation($"Already executed {actionsExecCounter} pending actions. " + $"Actions to process in loop {iLoop}: {assetsToProcess.Count} ");
                             }
 
-                            if (showWaitingWindow)
+                            if (needsSync)
                             {
                                 assetsToSync.Add(asset);
                                 // The sync deadline is fixed by the first asset that had an action
@@ -125,7 +125,7 @@ namespace RecordImporter
                 // rethrown.
                 MqEventLog.LogError(ex);
             }
-            return showWaitingWindow;
+            return needsSync;
         }
 
         private static List<Asset> GetAssetsWithPendingAction(VNProject assetsProj, int integrationRecID, int maxAssets)
@@ -259,7 +259,7 @@ namespace RecordImporter
         /// <returns></returns>
         private bool Execute_MultipleActionsOnAsset(Asset asset, string actionsList, ref int countBlockedAlreadyAllowed)
         {
-            bool showWaitingBar = false;
+            bool needsSync = false;
             VNProject assetsProj = _session.Projects.Get(VNProject.ProjTemplate.AssetsGOOGLE);
             try
             {
@@ -293,7 +293,7 @@ namespace RecordImporter
                             // Set for every removed action, including those dropped without a call
                             // to Google (already in the state, device not found). Any of these
                             // puts the asset in the sync list.
-                            showWaitingBar = true;
+                            needsSync = true;
                         }
                         else if (!String.IsNullOrWhiteSpace(log))
                         {
@@ -314,7 +314,7 @@ namespace RecordImporter
             {
                 MqEventLog.LogError(ex);
             }
-            return showWaitingBar;
+            return needsSync;
         }
 
         private bool Execute(Asset asset, string actionNameOrID, ref string log, ref int countBlockedAlreadyAllowed)

@@ -86,14 +86,14 @@ namespace RecordImporter
             {
                 if (assetSrc.LastKnownNetwork != null)
                 {
-                    foreach (LastKnownNetworkData netwotk in assetSrc.LastKnownNetwork)
+                    foreach (LastKnownNetworkData network in assetSrc.LastKnownNetwork)
                     {
-                        if (netwotk != null)
+                        if (network != null)
                         {
                             // Null entries are skipped. Each remaining entry adds both an IP and a
                             // WAN value.
-                            assetToImport.AdditionalData.Add(Asset.DtsFields.IP_Address, MqCenUtils.IfNull(netwotk.IpAddress));
-                            assetToImport.AdditionalData.Add(Asset.DtsFields.WAN_Address, MqCenUtils.IfNull(netwotk.WanIpAddress));
+                            assetToImport.AdditionalData.Add(Asset.DtsFields.IP_Address, MqCenUtils.IfNull(network.IpAddress));
+                            assetToImport.AdditionalData.Add(Asset.DtsFields.WAN_Address, MqCenUtils.IfNull(network.WanIpAddress));
                         }
                     }
                 }

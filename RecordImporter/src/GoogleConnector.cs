@@ -1980,7 +1980,7 @@ namespace RecordImporter
         /// indicating that they were modified by a user and not sync'ed by google
         /// they will be sync'ed again
         /// </summary>
-        public bool SyncAssetsWidthFieldModified(DeclaredDtsField fieldUpdated, DateTime fieldUpdatedSinceTS)
+        public bool SyncAssetsWithFieldModified(DeclaredDtsField fieldUpdated, DateTime fieldUpdatedSinceTS)
         {
             bool synced = false;
             var assetsToSync = new List<Asset>();
@@ -2228,15 +2228,15 @@ namespace RecordImporter
         // This refreshes the Google Status "DEPROVISIONED" for newly deprovisioned assets
         private DateTime SyncDeprovisionedDevicesStatus_Page(IList<ChromeOsDevice> devices)
         {
-            DateTime minSyncSearched = DateTime.MinValue;
+            DateTime maxSyncSearched = DateTime.MinValue;
             try
             {
                 VNProject assetsProject = _session.Projects.Get(VNProject.ProjTemplate.ASSETS);
                 // An empty page makes Max throw. The catch then returns MinValue, which leaves the
                 // caller's running maximum unchanged.
-                minSyncSearched = devices.Max(order => order.LastSyncDateTimeOffset.IfNullDate());
+                maxSyncSearched = devices.Max(order => order.LastSyncDateTimeOffset.IfNullDate());
 
-                assetsProject.FieldValuesToSave().Add(Asset.DtsFields.Google_Status, "DEPROVISIONED", $"Queried Google with Status Deprovisioned, last sync before {minSyncSearched} ");
+                assetsProject.FieldValuesToSave().Add(Asset.DtsFields.Google_Status, "DEPROVISIONED", $"Queried Google with Status Deprovisioned, last sync before {maxSyncSearched} ");
 
                 // Check devices that are marked as Deprovisioned, but are not
                 var deprovisioned = devices.Where(d => d.Status == "DEPROVISIONED").Select(d => d.SerialNumber);
@@ -2250,7 +2250,7 @@ namespace RecordImporter
                     string logAndNotification = $" The total of {notUpdatedInVZ.Count()} assets are to be deprovisioned after quering Google are these: {string.Join(",", notUpdatedInVZ)}." +
                                                 $"\n\nThe full page of deprovisioned SNs returned from Google that were checked is: {string.Join(",", deprovisioned)}" +
                                                 $"\nThese assets have the Google device ids: {string.Join(",", sns)}" +
-                                                $". Queried Google Status Deprovisioned with last sync before {minSyncSearched} ";
+                                                $". Queried Google Status Deprovisioned with last sync before {maxSyncSearched} ";
                     MqEventLog.LogInformation(logAndNotification, MqEventLog.EventLogLevel.LOGLEV_INFO_DATA_MOVEMENTS);
                     VZClientVNS vns = new VZClientVNS();
 
@@ -2260,7 +2260,7 @@ namespace RecordImporter
                 }
                 else
                 {
-                    MqEventLog.LogInformation($"No assets in VZ needed to be updated to Google Status Deprovisioned with last sync before {minSyncSearched} ", MqEventLog.EventLogLevel.LOGLEV_INFO_DATA_MOVEMENTS);
+                    MqEventLog.LogInformation($"No assets in VZ needed to be updated to Google Status Deprovisioned with last sync before {maxSyncSearched} ", MqEventLog.EventLogLevel.LOGLEV_INFO_DATA_MOVEMENTS);
                 }
 
             }
@@ -2268,7 +2268,7 @@ namespace RecordImporter
             {
                 MqEventLog.LogError(e);
             }
-            return minSyncSearched;
+            return maxSyncSearched;
         }
 
         public ChromeosdevicesResource.ListRequest GetDeprovisionedDevicesRequest_TestBug(DateTime syncFromTS)

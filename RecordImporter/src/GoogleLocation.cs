@@ -7,7 +7,7 @@ namespace RecordImporter
 {
     class GoogleLocation
     {
-        public static LocationBase ComvertTo(UserLocation glocation, OrganizationAccount Organization)
+        public static LocationBase ConvertTo(UserLocation glocation, OrganizationAccount Organization)
         {
             LocationBase loc = new LocationBase();
             // The country always comes from the organization account, not from the location.

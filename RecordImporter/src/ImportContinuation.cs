@@ -27,9 +27,9 @@ namespace RecordImporter
 
 			_projectImportedTo = projectImportedTo;
 			_lastImportedItem = _importRule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.LastImportedItem);
-			DtsRecHistoryChange changel = _importRule.DtsRecord.History.GetMostRecentChange(ConfigurationItem.DtsFields.LastImportedItem);
+			DtsRecHistoryChange change = _importRule.DtsRecord.History.GetMostRecentChange(ConfigurationItem.DtsFields.LastImportedItem);
 			// Stays at MinValue when the resume item was never changed in the history.
-			if (changel != null) _lastImportedTimestamp = changel.TimeStamp;
+			if (change != null) _lastImportedTimestamp = change.TimeStamp;
 			else
 			{
 				_lastImportedTimestamp = DateTime.MinValue;
@@ -56,7 +56,7 @@ namespace RecordImporter
 		{
 			//There's more data to be synced if a resume point exists
 			//and the last run of the sync was more than the allocated processing time minutes ago.
-			int miulesReuqred = 60;
+			int minutesRequired = 60;
 			bool ret = true;
 			if (String.IsNullOrEmpty(LastImportedItemInDB))
 			{
@@ -66,7 +66,7 @@ namespace RecordImporter
 			{
 				DateTime mostRecentImportDate = GetMostRecentImportTimestamp();
 				TimeSpan ts = DateTime.Now.Subtract(mostRecentImportDate);
-				if (ts.TotalMinutes > miulesReuqred)
+				if (ts.TotalMinutes > minutesRequired)
 				{
 					ret = false;
 				}

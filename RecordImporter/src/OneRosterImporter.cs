@@ -92,8 +92,8 @@ namespace RecordImporter
                 string strClientSecret = rule.SecretKey;
                 MqEventLog.LogInformation("strURL=" + strURL + "; strClientID=" + strClientID);
 
-                var acsTokenResponse = string.Format("{0}:{1}", strClientID, strClientSecret);
-                var encodedAcsTokenResponse = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(acsTokenResponse));
+                var credentials = string.Format("{0}:{1}", strClientID, strClientSecret);
+                var encodedCredentials = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials));
 
                 var tokenClient = new HttpClient
                 {
@@ -101,7 +101,7 @@ namespace RecordImporter
                 };
 
                 tokenClient.DefaultRequestHeaders.TryAddWithoutValidation(
-                    "Authorization", string.Format("Basic {0}", encodedAcsTokenResponse));
+                    "Authorization", string.Format("Basic {0}", encodedCredentials));
                 // An empty relative URI posts to the token URL itself.
                 var request = new HttpRequestMessage(HttpMethod.Post, "");
                 string strRequest =
@@ -434,11 +434,11 @@ namespace RecordImporter
                             _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.ACCOUNT_CATEGORY_STUDENT).ToString());
                             // Students get the school location; staff get null.
                             new OneRosterDataConverter().ConvertAll(dt, _session, _importRule.ImpRuleDefinition, schoolLocation);
-                            List<UserAccountBase> recordIDs = new List<UserAccountBase>();
+                            List<UserAccountBase> importedUsers = new List<UserAccountBase>();
                             _importRule.Import(dt, new string[1]
                             {
                                 UserGroup.BuiltinGroups.Students.Name
-                            }, recordIDs);
+                            }, importedUsers);
 
                             // Counts records received, not records the import accepted.
                             intTotalImported += students.Count;
@@ -557,11 +557,11 @@ namespace RecordImporter
                             
                             _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.ACCOUNT_CATEGORY_STAFF).ToString());
                             new OneRosterDataConverter().ConvertAll(dt, _session, _importRule.ImpRuleDefinition, null);
-                            List<UserAccountBase> recordIDs = new List<UserAccountBase>();
+                            List<UserAccountBase> importedUsers = new List<UserAccountBase>();
                             _importRule.Import(dt, new string[1]
                             {
                                 UserGroup.BuiltinGroups.Teachers.Name
-                            }, recordIDs);
+                            }, importedUsers);
 
                             intTotalImported += staffs.Count;
                         }
@@ -700,16 +700,16 @@ namespace RecordImporter
         /// </summary>
         private bool UserIsXRole(OneRosterUserDetail user, List<string> rolesToCheck)
         {
-            bool boolIsParent = false;
+            bool hasRole = false;
             if (!string.IsNullOrEmpty(user.role))
             {
                 if (IsXRole(user.role, rolesToCheck))
                 {
-                    boolIsParent = true;
+                    hasRole = true;
                 }
             }
 
-            if (!boolIsParent)
+            if (!hasRole)
             {
                 if (user.roles != null && user.roles.Count > 0)
                 {
@@ -717,14 +717,14 @@ namespace RecordImporter
                     {
                         if (IsXRole(foundrole.role, rolesToCheck))
                         {
-                            boolIsParent = true;
+                            hasRole = true;
                             break;
                         }
                     }
                 }
             }
 
-            return boolIsParent;
+            return hasRole;
         }
 
         private bool IsXRole(string role, List<string> rolesToCheck)

@@ -87,7 +87,7 @@ namespace RecordImporter
 
             try
             {
-                Dictionary<string, string> wronfNames = new Dictionary<string, string>
+                Dictionary<string, string> wrongNames = new Dictionary<string, string>
                 {
                     {EMAILEXPORT,EMAILSEXPORT},
                     {SCHOOLEXPORT,SCHOOLSEXPORT},
@@ -99,12 +99,12 @@ namespace RecordImporter
                 // becomes "in\PSStudentsExport.csv". A plural name never contains its singular
                 // form, so corrected names are not matched again.
                 List<string> fnames = new List<string>(idsOfFiles);
-                foreach (string incorrect in wronfNames.Keys)
+                foreach (string incorrect in wrongNames.Keys)
                 {
                     foreach (string id in from f in idsOfFiles where f.Contains(incorrect) select f)
                     {
 
-                        string correct = wronfNames[incorrect];
+                        string correct = wrongNames[incorrect];
                         string corrected = id.Replace(incorrect, correct);
                         MqFileUtils.RenameFile(id, corrected);
                         fnames.Remove(id);
@@ -373,7 +373,7 @@ namespace RecordImporter
 
             userImpRule.ImpRuleDefinition.ImportNewItemsAndSync = rule.ImportNewItemsAndSync == 0 ? (int)ImportRule.ImportNewAndSyncUpdatesBehavior.NEW_ITEMS_ONLY : rule.ImportNewItemsAndSync;
             userImpRule.ImpRuleDefinition.ImportSource = (int)ImportRule.SourceSystemType.PowerSchool;
-            CleartOldPowerSchoolIDS(userImpRule.ImpRuleDefinition.Session);
+            ClearOldPowerSchoolIDs(userImpRule.ImpRuleDefinition.Session);
         }
 
         
@@ -413,7 +413,7 @@ namespace RecordImporter
         }
 
 
-        private static void CleartOldPowerSchoolIDS(MqCensusSessionCore session)
+        private static void ClearOldPowerSchoolIDs(MqCensusSessionCore session)
         {
             try
             {
@@ -674,7 +674,7 @@ namespace RecordImporter
                             { "TEACHERS.StaffStatus", "Groups" }
                         };
 
-                        Dictionary<string, string> storesReplaceNames = new Dictionary<string, string>
+                        Dictionary<string, string> studentsReplaceNames = new Dictionary<string, string>
                         {
                             { "STUDENTS.ID", "Unique ID" },
                             { "STUDENTS.First_Name", "First Name" },
@@ -691,7 +691,7 @@ namespace RecordImporter
                             { "STUDENTS.Grade_Level", "Grade Level" }
                         };
                         result = FixColumnsNamesWithDictonary(data,teachersReplaceNames);
-                        result = FixColumnsNamesWithDictonary(data, storesReplaceNames);
+                        result = FixColumnsNamesWithDictonary(data, studentsReplaceNames);
                     }
                 }
                 catch (Exception ex)

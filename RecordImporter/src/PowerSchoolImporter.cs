@@ -905,7 +905,7 @@ namespace RecordImporter
 		/// </summary>
 		private bool ShouldImport(UserAccount.CategoryEnum type)
         {
-            var doFilter = false;
+            var shouldImport = false;
 
             try
             {
@@ -917,14 +917,14 @@ namespace RecordImporter
                     {
                         if (mcValues.Values.Contains("Students"))
                         {
-                            doFilter = true;
+                            shouldImport = true;
                         }
                     }
                     else if (type == UserAccount.CategoryEnum.CAT_ADMIN || type == UserAccount.CategoryEnum.CAT_STAFF)
                     {
                         if (mcValues.Values.Contains("Staff"))
                         {
-                            doFilter = true;
+                            shouldImport = true;
                         }
                     }
                 }
@@ -933,7 +933,7 @@ namespace RecordImporter
             {
                 MqEventLog.LogError(ex);
             }
-            return doFilter;
+            return shouldImport;
         }
 
         private HttpClient _httpClient;

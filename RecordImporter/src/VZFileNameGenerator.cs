@@ -43,10 +43,10 @@ namespace RecordImporter
         /// than its file time, or today when no file matches. The pattern is a file-system wildcard
         /// such as "MqLogons*.csv", not a regular expression.
         /// </summary>
-        public DateTime getMoreRecentDate(string filePath, string fileNameRegex)
+        public DateTime getMoreRecentDate(string filePath, string fileNamePattern)
         {
             var date = DateTime.Today;
-            var latestFilesProcessed = Directory.GetFiles(filePath, fileNameRegex)
+            var latestFilesProcessed = Directory.GetFiles(filePath, fileNamePattern)
                                  .Select(f => Path.GetFileName(f))
                                  .ToArray()
                                  .Select(file => new

@@ -42,11 +42,11 @@ namespace RecordImporter
             var logonFiles = nameGenerator.FilesNamesList;
             var fieldDataList = fileReader.Read(MQFolderPath, nameGenerator.FilesNamesList);
             this._dataLogonsManager.SetDataOnDataTable(fieldDataList);
-            var logonPackageData = this._dataLogonsManager.GetUserLastActiveData();
+            var lastActiveUserData = this._dataLogonsManager.GetUserLastActiveData();
             var logonByMonthData = this._dataLogonsManager.GetLogonsUserByMonths();
             logonByMonthData = MqHtmlUtils.ConvertCarriageReturns(logonByMonthData, "<br/>");
-            var logonData = FormatLogonsData(logonPackageData, logonByMonthData);
-            // These three fields must be set before UpdateMultipleFieldsOnVSN, which only reads
+            var logonData = FormatLogonsData(lastActiveUserData, logonByMonthData);
+            // These three fields must be set before UpdateMultipleFieldsOnVNS, which only reads
             // them.
             var (user, date1) = _dataLogonsManager.GetUserClientLastActiveData();
             mostRecentLogonUser = user;
@@ -58,7 +58,7 @@ namespace RecordImporter
             // computed but nothing is sent.
             if (customerProductRecordID > 0)
             {
-                this.UpdateMultipleFieldsOnVSN(customerProductRecordID);
+                this.UpdateMultipleFieldsOnVNS(customerProductRecordID);
             }
         }
 
@@ -66,7 +66,7 @@ namespace RecordImporter
         /// Sends the values kept by the last SendActivity. Called before any SendActivity, all
         /// three values are null.
         /// </summary>
-        public void UpdateMultipleFieldsOnVSN(int customerProductRecordID)
+        public void UpdateMultipleFieldsOnVNS(int customerProductRecordID)
         {
             var fieldData = new List<(int, string)>
             {

@@ -41,7 +41,7 @@ namespace RecordImporter
                     newRow["View ID"] = listLogonData[7];
                     newRow["License Type"] = listLogonData[8];
                     newRow["Assign Type"] = listLogonData[9];
-                    dtProcessor.AddDataTable(newRow);
+                    dtProcessor.AddRow(newRow);
                 }
             }       
         }

@@ -40,7 +40,7 @@ namespace RecordImporter
         /// The row must be created by this table's NewRow. A row that already belongs to another
         /// table makes Rows.Add throw.
         /// </summary>
-        public void AddDataTable(DataRow row)
+        public void AddRow(DataRow row)
         {
             this.dataTable.Rows.Add(row);
         }
