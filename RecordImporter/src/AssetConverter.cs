@@ -156,7 +156,7 @@ namespace RecordImporter
                 i++;
                 if (i > 5)//No need to loop if we have enough notes
                 {
-                    if (fieldVal.ID == Asset.DtsFields.Google_Status.ID && fieldVal.ValueS == "DEPROVISIONED")
+                    if (fieldVal.ID == Asset.DtsFields.Google_Status.ID && fieldVal.ValueS == Asset.GoogleStatus.DEPROVISIONED)
                     {// Deprovisioned google devices still get this specific message.
                         ImpRuleDefinition.Logger.LogInformation($"{logNotesToUpdate} asset {assetToImport.SerialNumber} is DEPROVISIONED ", MqEventLog.EventLogLevel.DebugInformation);
                     }

@@ -28,7 +28,7 @@ namespace RecordImporter
             {
 
                 // Pictures
-                string importFilesSubfolder = Path.Combine(_session.ServerLocation, "Configuration", "Data", "Import Files", 30.ToString(), "Pictures");
+                string importFilesSubfolder = Path.Combine(_session.ServerLocation, "Configuration", "Data", "Import Files", ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_USERS_FROM_EXCEL.ToString(), "Pictures");
                 Field fieldDispPic = _importToProject.Fields.GetField("DisplayPic", true);
                 var extensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".tiff", ".webp" };
                 // Searches the top folder only. Extensions are matched without regard to case. If

@@ -25,9 +25,9 @@ namespace RecordImporter
         /// </summary>
         static readonly Dictionary<string, string> ErrorCodes = new Dictionary<string, string>
         {
-            { "AADSTS7000222", "Azure Expired Key" },
-            { "AADSTS700016", "Azure Auth Error" },
-            { "AADSTS7000215", "Azure Invalid Key" }
+            { ErrorsCodes.EXPIREDKEYCODE, "Azure Expired Key" },
+            { ErrorsCodes.AUTHFAILED, "Azure Auth Error" },
+            { ErrorsCodes.INVALIDKEYCODE, "Azure Invalid Key" }
         };
 
         public AzureConnector Connector { get; set; }

@@ -145,7 +145,7 @@ namespace RecordImporter
             mf.FieldID = UserAccount.DtsFields.Department.ID;
             mf.CreateChoiceValIfMissing = false;
             // Missing departments are created only when the AddNewUserDepts setting is exactly 1.
-            if (_importRule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.AddNewUserDepts) == 1) mf.CreateChoiceValIfMissing = true;
+            if (_importRule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.AddNewUserDepts) == (int)YesNo.Values.Yes) mf.CreateChoiceValIfMissing = true;
             requiredMappedFields.Add(mf);
             mf = new MappedField(_session, _importRule.ID);
             mf.ExternalFieldName = UserAccount.DtsFields.JobTitle.Name;

@@ -322,7 +322,7 @@ namespace RecordImporter
                     }
                     // This check also runs when the cell was empty, so a row without a type is
                     // reported here too.
-                    if (targetObject.AssetType == 0 || targetObject.AssetType == -5555)
+                    if (targetObject.AssetType == 0 || targetObject.AssetType == ChoiceTable.ID_NotFound)
                     {
                         string msg = $" => Failed to add asset [{targetObject.AdditionalData.GetValueS(Asset.DtsFields.Name)}] with external ID: {targetObject.AdditionalData.GetValueS(GetExternalIDField())} because there was no valid Asset Type specified: {val}";
                         ImpRuleDefinition.Logger.LogInformation(msg, MqEventLog.EventLogLevel.Error);

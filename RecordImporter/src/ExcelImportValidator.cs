@@ -165,15 +165,15 @@ namespace RecordImporter
 
                 switch (configurationID)
                 {
-                    case 30:
+                    case ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_USERS_FROM_EXCEL:
                         IsUsers = true;
                         Project = _session.Projects.GetUsersProject();
                         break;
-                    case 28:
+                    case ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_LOCATIONS_FROM_EXCEL:
                         IsLocations = true;
                         Project = _session.Projects.Get(VNProject.ProjTemplate.Locations);
                         break;
-                    case 34:
+                    case ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_ASSETS_FROM_EXCEL:
                         IsAssets = true;
                         break;
                     default:
@@ -692,7 +692,7 @@ namespace RecordImporter
             try
             {
                 var attachments = new VNAttachmentCollection(session.Projects.Get(VNProject.ProjTemplate.ImportConfigurations));
-                attachments.Load(configurationID, 3);
+                attachments.Load(configurationID, VNAttachment.CATEGORY_IMPORT_FILES);
                 if (attachments?.Items.Count > 0)
                 {
                     fileName = attachments.Items.FirstOrDefault(file => file.Name.Contains(excelFile))?.Name ?? string.Empty;

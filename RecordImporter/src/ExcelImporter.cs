@@ -242,7 +242,7 @@ namespace RecordImporter
                 // Without one, the import of that file is refused.
                 if (userImpRule != null)
                 {
-                    userImpRule.ImpRuleDefinition.ImportSource = 38;
+                    userImpRule.ImpRuleDefinition.ImportSource = (int)ImportRule.SourceSystemType.PowerSchool;
 
                     if (userImpRule.ImpRuleDefinition.Organization == null)
                     {
@@ -460,7 +460,7 @@ namespace RecordImporter
             try
             {
                 //To avoid news files being processed while still in the process of being filled and copied
-                collection.Load(rule.ID, 3, rule.ScheduledTask.LastRun);
+                collection.Load(rule.ID, VNAttachment.CATEGORY_IMPORT_FILES, rule.ScheduledTask.LastRun);
                 VNAttachmentCollection attachments = rule.GetAttachmentImportFiles();
                 if (attachments != null)
                 {
@@ -613,7 +613,7 @@ namespace RecordImporter
                 SQLStatementBuilder statement = new SQLStatementBuilder();
                 statement.SelectAll("tblAttachments");
                 statement.AddCondition_IsNotNull("tAttachments");
-                statement.AddEqualCondition("nCategory", 3);
+                statement.AddEqualCondition("nCategory", VNAttachment.CATEGORY_IMPORT_FILES);
                 VNDataRowCollection records = projectconfig.DataStore(VNDataStore.DataStoreType.SQL).ExecuteQuery_GetRows(statement.GetSQL());
                 if (records != null)
                 {
@@ -1167,7 +1167,7 @@ namespace RecordImporter
             fvc.Add(ConfigurationItem.DtsFields.Enabled, 2);
             // 365 * 24 gives 8760 for the interval.
             fvc.Add(ConfigurationItem.DtsFields.Interval, 365 * 24);
-            fvc.Add(ConfigurationItem.DtsFields.IntervalUnits, 1);
+            fvc.Add(ConfigurationItem.DtsFields.IntervalUnits, (int)ScheduledTask.IntervalUnitsEnum.Hours);
             conFig.Update(fvc);
         }
 

@@ -441,7 +441,7 @@ namespace RecordImporter
                             case Asset.Action.retiring_device:
                                 // Status strings are compared exactly as Google returns them; any
                                 // other status falls through to the call.
-                                if (devExisting.Status == "DEPROVISIONED")
+                                if (devExisting.Status == Asset.GoogleStatus.DEPROVISIONED)
                                 {
                                     log += " the device is already Deprovisioned. Removing the action. ";
                                     done = true;
@@ -466,7 +466,7 @@ namespace RecordImporter
                                     log += " the device is already disabled. Removing the action. ";
                                     done = true;
                                 }
-                                else if (devExisting.Status == "DEPROVISIONED")
+                                else if (devExisting.Status == Asset.GoogleStatus.DEPROVISIONED)
                                 {
                                     log += " the device is Deprovisioned and it cannot be disabled. Removing the action. ";
                                     done = true;
@@ -484,7 +484,7 @@ namespace RecordImporter
                                     log += " the device is already active. Removing the action to reenable. ";
                                     done = true;
                                 }
-                                else if (devExisting.Status == "DEPROVISIONED")
+                                else if (devExisting.Status == Asset.GoogleStatus.DEPROVISIONED)
                                 {
                                     log += " the device is Deprovisioned and it cannot be enabled. Removing the action. ";
                                     done = true;
@@ -497,7 +497,7 @@ namespace RecordImporter
 
 
                             case Asset.Action.remote_powerwash:
-                                if (devExisting.Status == "DEPROVISIONED")
+                                if (devExisting.Status == Asset.GoogleStatus.DEPROVISIONED)
                                 {
                                     log += " the device is Deprovisioned and it cannot be powerwashed. Removing the action. ";
                                     done = true;
@@ -511,7 +511,7 @@ namespace RecordImporter
                                 break;
 
                             case Asset.Action.wipe_users:
-                                if (devExisting.Status == "DEPROVISIONED")
+                                if (devExisting.Status == Asset.GoogleStatus.DEPROVISIONED)
                                 {
                                     log += " the device is Deprovisioned and it cannot wipe users. Removing the action. ";
                                     done = true;
@@ -523,7 +523,7 @@ namespace RecordImporter
                                 break;
 
                             case Asset.Action.reboot:
-                                if (devExisting.Status == "DEPROVISIONED")
+                                if (devExisting.Status == Asset.GoogleStatus.DEPROVISIONED)
                                 {
                                     log += " the device is Deprovisioned and it cannot reboot. Removing the action. ";
                                     done = true;

@@ -152,7 +152,7 @@ namespace RecordImporter
             {
 
             }
-            else if (chromeStatus == "DEPROVISIONED")
+            else if (chromeStatus == Asset.GoogleStatus.DEPROVISIONED)
             {
 
             }
@@ -189,7 +189,7 @@ namespace RecordImporter
                 if (field != null)
                 {
                     ChoiceTable models = field.ChoiceValues;
-                    modelValue.ID = -5554;
+                    modelValue.ID = ChoiceTable.Take_Next_ID;
                     modelValue.Name = model;
                     modelValue.DependentValue = modelID;
                     models.AddChoiceToDB(modelValue);
@@ -241,7 +241,7 @@ namespace RecordImporter
                             if (field != null)
                             {
                                 ChoiceTable models = field.ChoiceValues;
-                                modelValue.ID = -5554;
+                                modelValue.ID = ChoiceTable.Take_Next_ID;
                                 modelValue.Name = deviceModel;
                                 modelValue.DependentValue = manufacturerID;
                                 models.AddChoiceToDB(modelValue);
@@ -441,7 +441,7 @@ namespace RecordImporter
             {
                 // These statuses always pass the date filter, whatever the sync and activity dates
                 // are.
-                if (device.Status == "DEPROVISIONED" || device.Status == "DELINQUENT" || device.Status == "DISABLED")
+                if (device.Status == Asset.GoogleStatus.DEPROVISIONED || device.Status == "DELINQUENT" || device.Status == "DISABLED")
                 {
                     hasChanged = true;
                 }
@@ -453,7 +453,7 @@ namespace RecordImporter
                     ConditionExpressionCollection conditions = new ConditionExpressionCollection();
                     conditions.AndEquals(assetsProject.Fields.GetField(Asset.DtsFields.SerialNumber), device.SerialNumber, true);
 
-                    if (assetsProject.Records.GetID(conditions) == -5555)
+                    if (assetsProject.Records.GetID(conditions) == ChoiceTable.ID_NotFound)
                     {
                         log += $"\nThe device: {device.SerialNumber} has a last active time {lastActiveTime}, older than the timestamp [{timestamp} but it does not exist in VIZOR yet so we will continue to checkl and try to import it into VIZOR.";
 
@@ -594,7 +594,7 @@ namespace RecordImporter
                 {
                     VNDataRow vNDataRow = new VNDataRow(row);
 
-                    if (vNDataRow.Get("Status") == "DEPROVISIONED")
+                    if (vNDataRow.Get("Status") == Asset.GoogleStatus.DEPROVISIONED)
                     {
                         string AnnotatedAssetId = vNDataRow.Get("AnnotatedAssetId");
 
@@ -765,7 +765,7 @@ namespace RecordImporter
                 // A deprovisioned device is let through when inactive items are requested or its
                 // serial already exists, so that existing records can be updated. Unknown
                 // deprovisioned devices are never added.
-                if (device.Status == "DEPROVISIONED")
+                if (device.Status == Asset.GoogleStatus.DEPROVISIONED)
                 {
                     if (Parameters.ImportInactiveOrDeprovisionedItems)
                     {

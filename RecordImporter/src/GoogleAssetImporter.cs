@@ -49,7 +49,7 @@ namespace RecordImporter
         {
             try
             {
-                parameters.LogNumber = 2;
+                parameters.LogNumber = GoogleAssetConverter.LOG_NUMBER;
                 // Without a directory service the call does nothing and logs nothing.
                 if (_directoryService != null)
                 {
@@ -339,13 +339,13 @@ namespace RecordImporter
                 // children.
                 MultiChoiceValues mcValues = new MultiChoiceValues(_importRule.Source_Filter_1);
                 _importRule.Logger.LogInformation($"\n***************************************\n{DateTime.Now}: Starting to rconcile devices in all designated OUs. This is a special scan to identify devices that are not seen by other methods.. Top level OUs to scan: {String.Join(",", mcValues.Values)}", MqEventLog.EventLogLevel.Inf);
-                _importRule.CommitLog(2);
+                _importRule.CommitLog(GoogleAssetConverter.LOG_NUMBER);
                 foreach (var oupath in mcValues.Values)
                 {
                     ReconcileAndAddIfMissing_FromOU(gCon, oupath, true, reconParams);
                 }
                 _importRule.Logger.LogInformation($"\n***************************************\n{DateTime.Now}: Finished sync'ing NEW devices (in all designated OUs). . Top level OUs scanned: {String.Join(",", mcValues.Values)}", MqEventLog.EventLogLevel.Inf);
-                _importRule.CommitLog(2);
+                _importRule.CommitLog(GoogleAssetConverter.LOG_NUMBER);
             }
             catch (Exception pex)
             {
@@ -411,13 +411,13 @@ namespace RecordImporter
                     _importRule.Logger.LogInformation($"\n{DateTime.Now}: {count} assets verified in OU {ou}{includeChildrenOUDesc}.\nMissing assets:{assetsNotFound.Count}\n{assetsNotFoundList}", MqEventLog.EventLogLevel.Inf);
                     // Committed before the import so the missing-serial list is logged even if the
                     // import runs long or fails.
-                    _importRule.CommitLog(2);
+                    _importRule.CommitLog(GoogleAssetConverter.LOG_NUMBER);
 
                     // Each missing serial is fetched and imported on its own through the normal
                     // single-device path.
                     Import(assetsNotFound);
                 }
-                _importRule.CommitLog(2);
+                _importRule.CommitLog(GoogleAssetConverter.LOG_NUMBER);
             }
             catch (Exception pex)
             {
@@ -460,7 +460,7 @@ namespace RecordImporter
                 }
                 _importRule.Logger.PopLevel();
                 var sns = string.Join(",", thisRoundSerialNumbersToImport);
-                if (reconParams.ReportDetails || _importRule.Logger.CurrentLogLevel >= 5)
+                if (reconParams.ReportDetails || _importRule.Logger.CurrentLogLevel >= (int)MqEventLog.EventLogLevel.Debug)
                 {
                     _importRule.Logger.LogInformation(DateTime.Now + ": These assets were verified and reconciled with VZ:\n" + sns);
                 }

@@ -1943,7 +1943,7 @@ namespace RecordImporter
                     string comment = "";
                     if (gDevice != null)
                     {
-                        if (gDevice.Status == "DEPROVISIONED")
+                        if (gDevice.Status == Asset.GoogleStatus.DEPROVISIONED)
                         {
                             comment = "Device is Deprovisioned in Google Admin. Retiring it in BRAVOVIO.";
                             fieldsToSave.Add(Asset.DtsFields.Status, Asset.StatusAsInt.RETIRED, comment);
@@ -2135,7 +2135,7 @@ namespace RecordImporter
                 syncFromTS = syncFromTS == DateTime.MinValue ? syncFromTS : syncFromTS.AddDays(-180);
 
                 // Produces "status:DEPROVISIONED sync:<from>.." after any custom filter.
-                queryParams += string.Format("{0}:{1} {2}:{3}..", QRY_STATUS, "DEPROVISIONED", QRY_SYNC,
+                queryParams += string.Format("{0}:{1} {2}:{3}..", QRY_STATUS, Asset.GoogleStatus.DEPROVISIONED, QRY_SYNC,
                     syncFromTS.ToUniversalTime().ToString(GOOGLE_DATETIME_SEARCH_FORMAT));
 
                 chromeRequest.Query = queryParams;
@@ -2236,13 +2236,13 @@ namespace RecordImporter
                 // caller's running maximum unchanged.
                 maxSyncSearched = devices.Max(order => order.LastSyncDateTimeOffset.IfNullDate());
 
-                assetsProject.FieldValuesToSave().Add(Asset.DtsFields.Google_Status, "DEPROVISIONED", $"Queried Google with Status Deprovisioned, last sync before {maxSyncSearched} ");
+                assetsProject.FieldValuesToSave().Add(Asset.DtsFields.Google_Status, Asset.GoogleStatus.DEPROVISIONED, $"Queried Google with Status Deprovisioned, last sync before {maxSyncSearched} ");
 
                 // Check devices that are marked as Deprovisioned, but are not
-                var deprovisioned = devices.Where(d => d.Status == "DEPROVISIONED").Select(d => d.SerialNumber);
+                var deprovisioned = devices.Where(d => d.Status == Asset.GoogleStatus.DEPROVISIONED).Select(d => d.SerialNumber);
                 var sns = devices.Select(d => d.DeviceId);
                 SQLStatementBuilder conditions = new SQLStatementBuilder();
-                conditions.AddNotEqualCondition(Asset.DtsFields.Google_Status.Name, "DEPROVISIONED");
+                conditions.AddNotEqualCondition(Asset.DtsFields.Google_Status.Name, Asset.GoogleStatus.DEPROVISIONED);
                 conditions.AddINCondition(Asset.DtsFields.SerialNumber.Name, deprovisioned);
                 int[] notUpdatedInVZ = assetsProject.Records.GetIDs(conditions);
                 if (notUpdatedInVZ != null && notUpdatedInVZ.Count() > 0)
@@ -2456,7 +2456,7 @@ namespace RecordImporter
                 var gDevice = GetBasicDeviceFromGoogle(asset.SerialNumber, out doNotTryAgain);
                 if (gDevice != null)
                 {
-                    if (gDevice.Status == "DEPROVISIONED")
+                    if (gDevice.Status == Asset.GoogleStatus.DEPROVISIONED)
                     {
                         log += string.Format("\nDevice SN:{0}, ExtID:{1} is Deprovisioned in Google Admin and in BRAVOVIO..all good.", asset.SerialNumber, gDevice.DeviceId);
                     }

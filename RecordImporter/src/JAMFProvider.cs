@@ -276,7 +276,7 @@ namespace RecordImporter
                 //for jamfpro 
                 if (!IsSchoolEdition)
                 {
-                    json = RequestFromJAMF("/JSSResource/mobiledevices", start);
+                    json = RequestFromJAMF(Endpoint.MobileDevices, start);
                 }
                 else
                 {

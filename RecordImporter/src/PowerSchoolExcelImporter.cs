@@ -484,7 +484,7 @@ namespace RecordImporter
             string result = string.Empty;
             try
             {
-                if (filePath.Contains(@"PSStudentEmailsExport.csv") || filePath.Contains(PowerSchoolExcelImporter.STUDENTSEXPORT))
+                if (filePath.Contains(EMAILEXPORT) || filePath.Contains(PowerSchoolExcelImporter.STUDENTSEXPORT))
                 {
                     result = UserAccount.CategoryEnum.Student.ToString();
                 }
@@ -565,7 +565,7 @@ namespace RecordImporter
                 string fileFullName = Path.GetFileName(filePath);
                 string[] powerSchollFiles = [TEACHERSEXPORT, TEACHEREXPORT,
                                              STUDENTSEXPORT,STUDENTEXPORT,
-                                             "PSStudentEmailsExport.csv", "PSStudentEmailsExport.csv",
+                                             EMAILEXPORT, EMAILSEXPORT,
                                              SCHOOLSEXPORT,SCHOOLEXPORT];
                 result = powerSchollFiles.Contains(fileFullName);
                 MqEventLog.LogInformationDebug($"Result:{fileFullName} a powerSchoolFile:{result}");

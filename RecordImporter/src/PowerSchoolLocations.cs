@@ -62,7 +62,7 @@ namespace RecordImporter
                 if (CheckColumns(schoolsData))
                 {
                     var locFld = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
-                    var rule = ImportRuleCollection.Get(30, _session);
+                    var rule = ImportRuleCollection.Get(ConfigurationSetupData.WELL_KNOW_ITEM_ID.IMPORT_USERS_FROM_EXCEL, _session);
                     rule?.GetMappedFields();
                     var mappedLocField = rule?.MappedFields?.Find(x => x.FieldID == locFld.ID);
 

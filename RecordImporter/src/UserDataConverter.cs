@@ -219,7 +219,7 @@ namespace RecordImporter{
                                 rule.Logger.LogInformation("Could not find a match for the location '" + value + "' rows so VIZOR can import them.", MqEventLog.EventLogLevel.LogAlways);
                                 MqEventLog.LogInformation("No match found for location " + originalValue);
 
-                                var missingLocation = new VNLocation(_session, -5555);
+                                var missingLocation = new VNLocation(_session, ChoiceTable.ID_NotFound);
                                 missingLocation.Name = originalValue;
                                 value = "";
                             }
@@ -407,7 +407,7 @@ namespace RecordImporter{
                                 {
                                     int num;
                                     string name = fld.ChoiceValues.FirstNameFromAlias(value, out num);
-                                    if (num != 0 && num != -5555)
+                                    if (num != 0 && num != ChoiceTable.ID_NotFound)
                                     {
                                         value = name;
                                     }
