@@ -535,11 +535,9 @@ namespace RecordImporter
             _defaultValues.Add(Asset.DtsFields.Source_Type, importProcess.RuleDefinition.ImportSource);
             _defaultValues.Add(Asset.DtsFields.Source_Name, importProcess.RuleDefinition.Name);
 
-            FieldValueCollection Defvalues = _defaultValues;
-
             // The source fields become additional values, so SetCommonData puts them on every
             // asset, whether it is updated or created.
-            importProcess.Converter.AdditionalFieldValues.Add(Defvalues);
+            importProcess.Converter.AdditionalFieldValues.Add(_defaultValues);
 
             // From here on, the process's parameters decide the import and sync mode instead of
             // the ones built in the constructor.

@@ -223,9 +223,9 @@ namespace RecordImporter
             try
             {
                 rule.InitializeImport(false);
-                var logField = this._session.Projects.Get((VNProject.ProjTemplate)(int)ProjTemplate.IMPORT_RULES).Fields.GetField(ConfigurationItem.DtsFields.Log);
+                var logField = this._session.Projects.Get(VNProject.ProjTemplate.IMPORT_RULES).Fields.GetField(ConfigurationItem.DtsFields.Log);
                 // Clears the rule's Log field so each run starts with an empty log.
-                rule.DtsRecord.UpdateField(logField.ID, (object)string.Empty, "");
+                rule.DtsRecord.UpdateField(logField.ID, string.Empty, "");
                 UserImportRule importer = new UserImportRule(this._session, rule);
 
                 rule.Logger.LogInformation("Staring User Import.", MqEventLog.EventLogLevel.NORMAL);
@@ -313,7 +313,7 @@ namespace RecordImporter
                     if (integrations.Count > 0)
                     {
                         MqEventLog.LogInformation("MSGraphImporter.SyncAll. Will import " + integrations.Count + " rules from Azure", MqEventLog.EventLogLevel.VERBOSE);
-                        var entitiesField = _session.Projects.Get((VNProject.ProjTemplate)(int)ProjTemplate.IMPORT_RULES).Fields.GetField(ConfigurationItem.DtsFields.EntitiesToSynchronize);
+                        var entitiesField = _session.Projects.Get(VNProject.ProjTemplate.IMPORT_RULES).Fields.GetField(ConfigurationItem.DtsFields.EntitiesToSynchronize);
                         foreach (var rule in integrations)
                         {
                             var entities = rule.DtsRecord.GetFieldValueMC(ConfigurationItem.DtsFields.EntitiesToSynchronize).ValueIDs(entitiesField);

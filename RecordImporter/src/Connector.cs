@@ -85,10 +85,8 @@ namespace RecordImporter
                 req.Headers.TryAddWithoutValidation(AUTHORIZATION, authorization);
                 req.Headers.TryAddWithoutValidation(ACCEPT, accept);
 
-                var httpClient = SharedHttpClient;
-
                 // Envía el request (no lanza por status ≠ 2xx)
-                using (var resp = await httpClient.SendAsync(req, ct).ConfigureAwait(false))
+                using (var resp = await SharedHttpClient.SendAsync(req, ct).ConfigureAwait(false))
                 {
                     // Lee el contenido como string (puede ser JSON u otro)
                     string content = await resp.Content.ReadAsStringAsync();

@@ -127,8 +127,7 @@ namespace RecordImporter
         {
             // Matches VNPart followed by digits anywhere in the name, not only in the generated
             // position.
-            bool returnValue = Regex.IsMatch(Path.GetFileNameWithoutExtension(filePath), $@"{PART}\d+");
-            return returnValue;
+            return Regex.IsMatch(Path.GetFileNameWithoutExtension(filePath), $@"{PART}\d+");
         }
         public static bool TryGetPartNumber(string filePath, out int partNumber)
         {

@@ -73,7 +73,7 @@ namespace RecordImporter
 
                 for (int iLoop = 1; iLoop <= 10; iLoop++)
                 {
-                    List<Asset> assetsToProcess = GetAssetsWithPendingAction(_project, _gc.ImportRule.ID, (int)10);
+                    List<Asset> assetsToProcess = GetAssetsWithPendingAction(_project, _gc.ImportRule.ID, 10);
                     if (assetsToProcess != null && assetsToProcess.Count > 0)
                     {
                         foreach (Asset asset in assetsToProcess)

@@ -1009,8 +1009,7 @@ namespace RecordImporter
             VNQuery query = asset.DtsRecAsset.Project.Queries.Get(VNQuery.QUERY_ASSETS_IS_ALLOWED_SYNC_IN_GOOGLE);
             if (asset.DtsRecAsset.InQuery(query))
             {
-                string assetExtID = asset.ExternalID;
-                moved = UpdateOUOfDeviceInGoogle(assetExtID, newOU);
+                moved = UpdateOUOfDeviceInGoogle(asset.ExternalID, newOU);
             }
             return moved;
         }

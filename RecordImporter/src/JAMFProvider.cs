@@ -102,8 +102,7 @@ namespace RecordImporter
                     MqEventLog.LogInformation("Classic API combo sent");
                     if (response.IsSuccessStatusCode)
                     {
-                        string reponseBody = response.Content.ReadAsStringAsync().Result;
-                        ProcessResponse(reponseBody);
+                        ProcessResponse(response.Content.ReadAsStringAsync().Result);
                         res = true;
                     }
                 }
@@ -498,16 +497,15 @@ namespace RecordImporter
             {
                 // Classic requests use the bearer token obtained from the token endpoint or reused
                 // from the rule.
-                string token = $"{"Bearer"} {this.Token}";
+                string token = $"{Connector.BEARER} {this.Token}";
 
                 //Classic API Parameters 
-                string contentType = "application/json";
                 // Every caller passes start 0, so with the default size this is
                 // "?page=0&page-size=10000", and only that first page is requested.
                 string range = $"?page={startPage}&page-size={this.MAX_RESULTS_PER_QUERY_PAGE}";
                 
                 //getting the response
-                Task<Connector.HttpResponseDto> result = Connector.DoRequestAsync(_serviceURL, JAMFobjectToImport, token, range, contentType);
+                Task<Connector.HttpResponseDto> result = Connector.DoRequestAsync(_serviceURL, JAMFobjectToImport, token, range, Connector.APPLICATIONJSON);
                 Connector.WaitForTask(result);
                 // If the task faulted or had not finished when the wait returned, json stays empty
                 // and the caller uses the file fallback.

@@ -475,7 +475,7 @@ namespace RecordImporter
             {
                 var locationField = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
                 MqEventLog.LogInformation("looking for location " + school.name);
-                var foundLocation = _session.Locations.FindMatchOrCreateInLevel(school.name, (VNLocation)null, locationField, false, true);           
+                var foundLocation = _session.Locations.FindMatchOrCreateInLevel(school.name, null, locationField, false, true);           
                 if (foundLocation == null)
                 {
                     MqEventLog.LogInformation("location not found, so create one");

@@ -376,8 +376,8 @@ namespace RecordImporter {
                 }
                 if (setAuth && ImpRuleDefinition.ImportAuthType > 0)
                 {
-                    userToImport.Authentication = (int)this.ImpRuleDefinition.ImportAuthType;
-                    userToImport.AdditionalData.Add(UserAccount.DtsFields.Authentication, (int)this.ImpRuleDefinition.ImportAuthType);
+                    userToImport.Authentication = this.ImpRuleDefinition.ImportAuthType;
+                    userToImport.AdditionalData.Add(UserAccount.DtsFields.Authentication, this.ImpRuleDefinition.ImportAuthType);
 
                     // Sign-in is turned on together with the authentication type, never on its
                     // own.
