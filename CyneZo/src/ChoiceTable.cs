@@ -537,23 +537,23 @@ namespace CyneZo
             sqlIns.Start_Insert(SourceTableName);
             sqlIns.AddInsertField(FLD_ID, newChoice.ID);
             sqlIns.AddInsertField(FLD_NAME, newChoice.Name);
-            if (Table.FieldExists("nChoiceID"))
+            if (Table.FieldExists(ChoiceValue.FLD_CUSTOM_ID))
             {
               // A CustomID of 0 means "unset" and takes the next order number, e.g. a highest
               // nChoiceID of 7 gives 8.
               if (newChoice.CustomID == 0)
               {
                 // Take the next available custom ID
-                newChoice.CustomID = Table.GetMax("nChoiceID", "") + 1;
+                newChoice.CustomID = Table.GetMax(ChoiceValue.FLD_CUSTOM_ID, "") + 1;
               }
-              sqlIns.AddInsertField("nChoiceID", newChoice.CustomID);
+              sqlIns.AddInsertField(ChoiceValue.FLD_CUSTOM_ID, newChoice.CustomID);
             }
             // 0 and ID_NotFound both mean "no dependent value", so neither is written to
             // nDependentFieldID.
             if ((newChoice.DependentValue != 0) && (newChoice.DependentValue != ID_NotFound) &&
-              Table.FieldExists("nDependentFieldID"))
+              Table.FieldExists(ChoiceValue.FLD_DEPENDENT_VALUE))
             {
-              sqlIns.AddInsertField("nDependentFieldID", newChoice.DependentValue);
+              sqlIns.AddInsertField(ChoiceValue.FLD_DEPENDENT_VALUE, newChoice.DependentValue);
             }
             sqlIns.FinishInsert();
             ChoicesDataStore.ExecuteScalar(sqlIns);
@@ -772,7 +772,7 @@ namespace CyneZo
       // In custom order, rows are sorted by nChoiceID, otherwise by the display name.
       if (CustomOrder)
       {
-        sql.Sort("nChoiceID");
+        sql.Sort(ChoiceValue.FLD_CUSTOM_ID);
       }
       else
       {
@@ -917,10 +917,10 @@ namespace CyneZo
           ChoiceValue newValue = null;
           SQLStatementBuilder sqlSel = new SQLStatementBuilder();
           sqlSel.SelectAll(SourceTableName, 1);
-          sqlSel.AddLTCondition("nChoiceID", customIDToSearch);
+          sqlSel.AddLTCondition(ChoiceValue.FLD_CUSTOM_ID, customIDToSearch);
           // Descending order puts the highest nChoiceID below the target first, e.g. for 10 with
           // rows 7 and 12 this gives 7.
-          sqlSel.Sort("nChoiceID", OrderDirection.Descending);
+          sqlSel.Sort(ChoiceValue.FLD_CUSTOM_ID, OrderDirection.Descending);
           VNDataRow dataRow = _choicesDS.GetRow(sqlSel.GetSQL());
           if (dataRow != null)
           {
@@ -937,8 +937,8 @@ namespace CyneZo
           ChoiceValue newValue = null;
           SQLStatementBuilder sqlSel = new SQLStatementBuilder();
           sqlSel.SelectAll(SourceTableName, 1);
-          sqlSel.AddGTCondition("nChoiceID", customIDToSearch);
-          sqlSel.Sort("nChoiceID");
+          sqlSel.AddGTCondition(ChoiceValue.FLD_CUSTOM_ID, customIDToSearch);
+          sqlSel.Sort(ChoiceValue.FLD_CUSTOM_ID);
           VNDataRow dataRow = _choicesDS.GetRow(sqlSel.GetSQL());
           if (dataRow != null)
           {
@@ -963,7 +963,7 @@ namespace CyneZo
           ChoiceValue newValue = null;
           SQLStatementBuilder sqlSel = new SQLStatementBuilder();
           sqlSel.SelectAll(SourceTableName);
-          sqlSel.AddEqualCondition("nChoiceID", customIDToSearch);
+          sqlSel.AddEqualCondition(ChoiceValue.FLD_CUSTOM_ID, customIDToSearch);
           VNDataRow dataRow = _choicesDS.GetRow(sqlSel.GetSQL());
           if (dataRow != null)
           {
@@ -1095,7 +1095,7 @@ namespace CyneZo
     public void CreateDependentValueColumnInTable(string dependentTable)
     {
       // The column is named nDependentFieldID whatever dependentTable is passed.
-      Table.AddField("nDependentFieldID", DataType.Number, 0, "");
+      Table.AddField(ChoiceValue.FLD_DEPENDENT_VALUE, DataType.Number, 0, "");
     }
 
     public void RegisterDependentTable(string dependentTable)

@@ -208,10 +208,10 @@ namespace CyneZo
                 bracketValue = column;
                 if (
                     (column.IndexOf(" AS ") < 0) &&
-                    (column.IndexOf("COUNT(*) ".Trim()) < 0) &&
+                    (column.IndexOf(SQLClause.CountColumn.Trim()) < 0) &&
                     (column.IndexOf(SQLClause.Sum.Name.Trim()) < 0) &&
-                    (column.IndexOf(" SUBSTRING(".Trim()) < 0) &&
-                    (column.IndexOf(" LEN(".Trim()) < 0)
+                    (column.IndexOf(SQLClause.Functions.Substring.Trim()) < 0) &&
+                    (column.IndexOf(SQLClause.Functions.Len.Trim()) < 0)
                     )
                 {
                     bracketValue = MqUtilsNET.MqCenUtils.BracketString(column);

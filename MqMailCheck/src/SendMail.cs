@@ -119,7 +119,7 @@ namespace MqMailCheck
                 Settings = new SMTPSettings(_session);
                 MqEventLog.LogInformation($"SMTP settings:{Environment.NewLine}" + $"Host: {Settings.Host}{Environment.NewLine}" + $"Port: {Settings.Port}{Environment.NewLine}" + $"TLS: {Settings.EnableTLS}{Environment.NewLine}" + $"User: {Settings.Username}{Environment.NewLine}" + $"Disabled: {Settings.IsDisabled}");
                 // A null Host gives false, so the Ionos fallback stays off.
-                _ionos = Settings.Host?.ToLower().Contains("ionos") ?? false;
+                _ionos = Settings.Host?.ToLower().Contains(ChilkatService.IONOS) ?? false;
                 // Upper limit of successful sends per run; SendOneMail clears _keepSending once
                 // _sentMails reaches it.
                 _sendCycle = Settings.SendCycle;
