@@ -323,13 +323,9 @@ namespace RecordImporter
                     if (!string.IsNullOrWhiteSpace(errorList))
                         AzureImporter.SaveErrorsToRule(_rule, $"ExcuteIntuneRequest errors:{errorList}");
 
-                    // IsCompleted is also true for faulted or cancelled tasks, so those end the
-                    // loop as well. Only exceptions thrown inside the try lead to a retry.
-                    if (deviceManagement.IsCompleted)
-                    {
-                        break;
-                    }
-                    // A wait that ran out also ends the loop; the task is returned as it is.
+                    // The loop ends here whether the task completed (faulted and cancelled
+                    // included) or the wait ran out; the task is returned as it is. Only
+                    // exceptions thrown inside the try lead to a retry.
                     break;
                 }
                 catch (Exception e)
