@@ -131,5 +131,20 @@ namespace ServiceCensusCore.Tests
             Assert.AreEqual("", MvcCall.Run(new VNConfigController(), "RunSystemQuery", query: "queryName=MailQueue&secKey=guess", token: token).Body);
             StringAssert.StartsWith(MvcCall.Run(new VNConfigController(), "RunTask", id: "1", token: token).Body, "Google:\n", "the health checks, run here without the configuration program");
         }
+
+        [TestMethod()]
+        public void ExcelFileWithErrorsSetAsideOnlyInASessionTest()
+        {
+            Environment.SetEnvironmentVariable("MQ_INSTALL_FOLDER", Path.Combine(_server, "install"));
+            string file = Path.Combine(BRAVOVIOInstallationPaths.ConfigurationImportsFolder(), "34", "assets.csv.err");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "Unique ID,Name\n");
+            string request = "{\"ExcelFile\":\"assets.csv\",\"ConfigurationID\":34}";
+
+            MvcCall.Run(new ServiceCoreController(), "ExcelCancel", "POST", json: request);
+            Assert.IsTrue(File.Exists(file), "no file is set aside without a session");
+            MvcCall.Run(new ServiceCoreController(), "ExcelCancel", "POST", json: request, token: LogOn("ann"));
+            Assert.IsFalse(File.Exists(file));
+        }
     }
 }

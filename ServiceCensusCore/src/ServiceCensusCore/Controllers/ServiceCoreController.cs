@@ -1337,7 +1337,7 @@ namespace ServiceCensusCore.Controllers
             };
             try
             {
-                if (!String.IsNullOrWhiteSpace(request.ExcelFile) && (request.ConfigurationID > 0))
+                if (!String.IsNullOrWhiteSpace(request.ExcelFile) && (request.ConfigurationID > 0) && WebSessionProxy.Get(Request) != null)
                 {
                     string fileToProcess = GetImportFilePath(request.ConfigurationID.ToString(), request.ExcelFile + ".err");
                     MqEventLog.LogInformationDebug($"User said no. Not continuing import.{fileToProcess}");
