@@ -76,7 +76,7 @@ namespace RecordImporter
                 {
                     // Must run before RemoveExcludedFieldsFromSaving and Update, so that an asset
                     // whose main source is VZ_ASSET keeps its source fields.
-                    PreventOverwritingTheMainSource(assetToImport);
+                    PreventOverwritingTheMainSource(assetToImport, assetToUpdate);
                     SetUpdateNotes(assetToImport);
                     
                     // An empty external ID is left out of the values sent to Update.
@@ -170,12 +170,12 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// For assets whose source type is VZ_ASSET, the source type, name and integration source
-        /// are dropped from the update so the stored values stay.
+        /// For assets whose stored source type is VZ_ASSET, the source type, name and integration
+        /// source are dropped from the update so the stored values stay.
         /// </summary>
-        private void PreventOverwritingTheMainSource(AssetBase assetToImport)
+        private void PreventOverwritingTheMainSource(AssetBase assetToImport, DtsRecord assetToUpdate)
         {
-            if (assetToImport.SourceType == (int)ImportSource.VZ_ASSET)
+            if (assetToUpdate.GetFieldValueL(Asset.DtsFields.Source_Type) == (int)ImportSource.VZ_ASSET)
             {
                 assetToImport.AdditionalData.Remove(Asset.DtsFields.Source_Type);
                 assetToImport.AdditionalData.Remove(Asset.DtsFields.Source_Name);

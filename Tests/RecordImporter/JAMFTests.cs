@@ -62,7 +62,10 @@ namespace RecordImporter.Tests
             Assert.AreEqual(AssetBase.AssetTypes.Tablet, iPad.GetFieldValueL(Res.AssetType));
             Assert.AreEqual(rule, iPad.GetFieldValueL(Res.IntegrationSource));
 
+            assets.DataStore(VNDataStore.DataStoreType.Records).ExecuteNonQuery("UPDATE [tblDts] SET [Source_Type] = @p0, [Source_Name] = 'Kept' WHERE [ExternalID] = 'D-1'", -1,
+                (int)Enums.ImportSource.VZ_ASSET);
             new JAMFImporter(session).SyncAll(true);
+            Assert.AreEqual("Kept", Asset(assets, "D-1").GetFieldValueS(Res.Source_Name), "an asset whose main source is this program keeps its source");
             Assert.AreEqual(3, MqCenUtils.IfNullL(assets.ExecuteScalar("SELECT COUNT(*) FROM [tblDts] WHERE [nUsageType] = " + (int)MqCenCore.Asset.UsageEnum.Asset)), "the second run finds the assets by their UDID");
         }
     }
