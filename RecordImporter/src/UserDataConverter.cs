@@ -23,6 +23,11 @@ namespace RecordImporter{
 
         private MqCensusSessionCore _session;
 
+        /// <summary>
+        /// Keeps the choice step's cached matches apart from those of the conversions before it.
+        /// </summary>
+        private const string CHOICE_MATCH = "Choice:";
+
         public UserDataConverter(MqCensusSessionCore session)
         {
             _session = session;
@@ -385,7 +390,7 @@ namespace RecordImporter{
         /// <summary>
         /// For choice and multi-choice fields, replaces an alias with its choice name. A result
         /// number of 0 or -5555 keeps the source value; either way the result is cached for that
-        /// column and value.
+        /// column and value, apart from what the conversions before it cache for the column.
         /// </summary>
         private void ConvertMappedField_ChoiceValue(DataColumn col, MappedDataRow record, MappedField mappedField)
         {
@@ -403,7 +408,7 @@ namespace RecordImporter{
                             if (value != "")
                             {
                                 string originalValue = value;
-                                if (!this.LookupMatch(mappedField.ExternalFieldName, originalValue, ref value))
+                                if (!this.LookupMatch(CHOICE_MATCH + mappedField.ExternalFieldName, originalValue, ref value))
                                 {
                                     int num;
                                     string name = fld.ChoiceValues.FirstNameFromAlias(value, out num);
@@ -411,7 +416,7 @@ namespace RecordImporter{
                                     {
                                         value = name;
                                     }
-                                    this.AddMatch(mappedField.ExternalFieldName, originalValue, value);
+                                    this.AddMatch(CHOICE_MATCH + mappedField.ExternalFieldName, originalValue, value);
                                 }
                             }
                             record.VNDataRow.DataRow[mappedField.ExternalFieldName] = value;
