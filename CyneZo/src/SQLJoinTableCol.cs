@@ -39,7 +39,7 @@ namespace CyneZo
         /// Otherwise the alias is left as passed. Any error, such as a null name, is logged and
         /// gives false.
         /// </summary>
-        public bool IsTableJoined(SQLJoinTable joinedTableToCheck, int numberOfInstancesOfTable, ref string joinedTableAlias)
+        public bool IsTableJoined(SQLJoinTable joinedTableToCheck, ref int numberOfInstancesOfTable, ref string joinedTableAlias)
         {
             bool fPreviousJoin = false;
             try
