@@ -556,7 +556,7 @@ namespace RecordImporter
                     }
                     else
                     {
-                        log += "\nThe integration ID: " + importRuleID + " is not enabled and was last run on:" + importRule.ScheduledTask.LastRun;
+                        log += "\nThe integration ID: " + importRuleID + " is not enabled and was last run on:" + importRule?.ScheduledTask.LastRun;
                     }
                 }
                 MqEventLog.LogInformation(log, MqEventLog.EventLogLevel.DBG_DISPLAY);
