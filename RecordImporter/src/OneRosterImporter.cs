@@ -362,7 +362,7 @@ namespace RecordImporter
         /// <summary>
         /// Resets the rule for each school, then pages active students 100 at a time. Each page is
         /// enriched, converted, defaulted to the student category and imported into the Students
-        /// group.
+        /// group. A failed page ends the school's paging and counts as an error of the run.
         /// </summary>
         private async Task ImportStudents(OneRosterSchoolDetail school, MqCenCore.ImportRule importRule, VNLocation schoolLocation)
         {
@@ -462,6 +462,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                importRule.TotalErrors++;
             }
         }
 
@@ -583,6 +584,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                importRule.TotalErrors++;
             }
         }
         

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using CyneZo;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
@@ -157,6 +160,49 @@ namespace RecordImporter.Tests
             ImportPage(rule, students, UserAccount.CategoryEnum.ACCOUNT_CATEGORY_STUDENT, UserGroup.BuiltinGroups.Students.Name, school, new OneRosterDataConverter());
             Assert.AreEqual(ann.ID, _session.UserAccounts.FirstWithExternalID_OneRoster("st1").ID, "the account of the OneRoster ID is updated");
             Assert.AreEqual("Ray", _session.UserAccounts.Get(ann.ID).DtsRecUser.GetFieldValueS(Usr.Last_Name));
+        }
+
+        [TestMethod()]
+        public void OneRosterStudentPageThatFailsIsAnErrorOfTheRun()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string service = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(service);
+            listener.Start();
+            // The token, one page of one school, then an empty page; the school's students page fails.
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    string path = context.Request.Url.AbsolutePath;
+                    string answer = path == "/token" ? "{\"access_token\":\"t\",\"expires_in\":\"3600\"}" : !path.EndsWith("/schools") ? null
+                        : context.Request.QueryString["offset"] == "0" ? "{\"orgs\":[{\"sourcedId\":\"s1\",\"name\":\"North High\"}]}" : "{\"orgs\":[],\"schools\":[]}";
+                    context.Response.StatusCode = answer == null ? 500 : 200;
+                    byte[] body = Encoding.UTF8.GetBytes(answer ?? "");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                DtsRecord rule = _config.Records.GetRecord(Rule(ImportRule.SourceSystemType.OneRoster, "sourcedId", Usr.ExternalID_OneRoster).ImpRuleDefinition.ID);
+                rule.UpdateField(CI.ServiceURL, service + "v1p1/");
+                rule.UpdateField(CI.TokenURL, service + "token");
+                rule.UpdateField(CI.RunNow, (int)YesNo.Values.Yes);
+                _session.Settings.GetRecord(ConfigurationItem.RecordIDs.OtherServicesConfig_OneRoster).UpdateField(CI.TypesToImport_OneRoster, "Students");
+
+                new OneRosterConnector().ImportUsers(_session);
+
+                Assert.AreEqual(1, _config.Records.GetRecord(rule.ID).GetFieldValueL(CI.Total_Errors), "the school whose students were not read");
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }
