@@ -178,7 +178,7 @@ namespace RecordImporter
                             }
 
                             //no more records
-                            if (schools.Count == 0)
+                            if (schools == null || schools.Count == 0)
                             {
                                 boolMoreRecords = false;
                                 // The flag is already false, so continue leaves the loop without
@@ -411,7 +411,7 @@ namespace RecordImporter
                             }
 
                             //no more records
-                            if (students.Count == 0)
+                            if (students == null || students.Count == 0)
                             {
                                 boolMoreRecords = false;
                                 continue;
@@ -541,7 +541,7 @@ namespace RecordImporter
                             }
 
                             //no more records
-                            if (staffs.Count == 0)
+                            if (staffs == null || staffs.Count == 0)
                             {
                                 boolMoreRecords = false;
                                 continue;

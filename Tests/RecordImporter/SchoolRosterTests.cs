@@ -172,15 +172,17 @@ namespace RecordImporter.Tests
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(service);
             listener.Start();
-            // The token, one page of one school, then an empty page; the school's students page fails.
+            // The token, a page of two schools, then empty pages as OneRoster 1.1 gives them (orgs, users
+            // alone); the first school's students page fails.
             Task.Run(() =>
             {
                 while (listener.IsListening)
                 {
                     HttpListenerContext context = listener.GetContext();
                     string path = context.Request.Url.AbsolutePath;
-                    string answer = path == "/token" ? "{\"access_token\":\"t\",\"expires_in\":\"3600\"}" : !path.EndsWith("/schools") ? null
-                        : context.Request.QueryString["offset"] == "0" ? "{\"orgs\":[{\"sourcedId\":\"s1\",\"name\":\"North High\"}]}" : "{\"orgs\":[],\"schools\":[]}";
+                    string answer = path == "/token" ? "{\"access_token\":\"t\",\"expires_in\":\"3600\"}" : path.EndsWith("/s1/students") ? null
+                        : !path.EndsWith("/schools") ? "{\"users\":[]}" : context.Request.QueryString["offset"] == "0"
+                        ? "{\"orgs\":[{\"sourcedId\":\"s1\",\"name\":\"North High\"},{\"sourcedId\":\"s2\",\"name\":\"South High\"}]}" : "{\"orgs\":[]}";
                     context.Response.StatusCode = answer == null ? 500 : 200;
                     byte[] body = Encoding.UTF8.GetBytes(answer ?? "");
                     context.Response.OutputStream.Write(body, 0, body.Length);
@@ -193,11 +195,11 @@ namespace RecordImporter.Tests
                 rule.UpdateField(CI.ServiceURL, service + "v1p1/");
                 rule.UpdateField(CI.TokenURL, service + "token");
                 rule.UpdateField(CI.RunNow, (int)YesNo.Values.Yes);
-                _session.Settings.GetRecord(ConfigurationItem.RecordIDs.OtherServicesConfig_OneRoster).UpdateField(CI.TypesToImport_OneRoster, "Students");
+                _session.Settings.GetRecord(ConfigurationItem.RecordIDs.OtherServicesConfig_OneRoster).UpdateField(CI.TypesToImport_OneRoster, "Students;Staff");
 
                 new OneRosterConnector().ImportUsers(_session);
 
-                Assert.AreEqual(1, _config.Records.GetRecord(rule.ID).GetFieldValueL(CI.Total_Errors), "the school whose students were not read");
+                Assert.AreEqual(1, _config.Records.GetRecord(rule.ID).GetFieldValueL(CI.Total_Errors), "the school whose students were not read, alone, and the run saved");
             }
             finally
             {
