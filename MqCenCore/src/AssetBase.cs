@@ -64,7 +64,6 @@ namespace MqCenCore
         public int AllocatedToPerson { get => AdditionalData.GetValueL(Asset.DtsFields.Allocated_To_Person); set => AdditionalData.Add(Asset.DtsFields.Allocated_To_Person, value); }
         public int Location { get => AdditionalData.GetValueL(Asset.DtsFields.Location); set => AdditionalData.Add(Asset.DtsFields.Location, value); }
         public int AssetClass => AdditionalData.GetValueL(Asset.DtsFields.AssetClass);
-        public int SourceType => AdditionalData.GetValueL(Asset.DtsFields.Source_Type);
         public int IntegrationSource => AdditionalData.GetValueL(Asset.DtsFields.IntegrationSource);
 
         /// <summary>
